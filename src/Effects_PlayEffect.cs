@@ -1,0 +1,20 @@
+using UnityEngine;
+
+// Only this script is required for scene
+public class Effects_PlayEffect : MonoBehaviour {
+    [SerializeField] private GameObject[] m_Effects;
+    [SerializeField] private Vector3[] m_SpawnLocations;
+
+    void Update () {
+        if (Input.GetKeyDown("space"))
+        {
+            // Effect i spawns at m_SpawnLocations[i], so that array needs at least as many entries
+            // as m_Effects.
+            for (int i = 0; i < m_Effects.Length; i++)
+            {
+                Vector3 spawnPosition = m_SpawnLocations[i];
+                var instance = Instantiate(m_Effects[i], spawnPosition, gameObject.transform.localRotation);
+            }
+        }
+    }
+}
