@@ -5,6 +5,7 @@ using TMPro;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
 using System;
+using GameStruct;
 
 namespace TordeTec
 {

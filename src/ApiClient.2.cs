@@ -29,12 +29,12 @@ namespace TordeTec
 		/// Fail and Success leave RetryAfterSeconds and both auth generations at 0; callers set
 		/// them afterwards.
 		/// </summary>
-		public static ApiResult<T> Fail(long status, string code, string raw)
+		public static ApiResult<T> Fail(long status, string code, string raw = null)
 		{
 			return new ApiResult<T> { Ok = false, HttpStatus = status, ErrorCode = code, RawBody = raw };
 		}
 
-		public static ApiResult<T> Success(long status, T data, string raw)
+		public static ApiResult<T> Success(long status, T data, string raw = null)
 		{
 			return new ApiResult<T> { Ok = true, HttpStatus = status, Data = data, RawBody = raw };
 		}

@@ -631,7 +631,7 @@ public sealed class ApiClient : MonoBehaviour
     public IEnumerator GetLeagueReceipt(string matchId,
         Action<ApiResult<LeagueReceiptDto>> onDone, long? expectedSession = null)
         => Get("/league/matches/" +
-               net.syvilio.tordetec.wire.LeagueWireValidation.Id(matchId),
+               LeagueWireValidation.Id(matchId),
                onDone, true, expectedSession ?? SessionGeneration);
     internal IEnumerator StartLeagueMatch(LeagueStartCommand command,
                                           Action<ApiResult<LeagueActionResponseDto>> onDone,
@@ -652,7 +652,7 @@ public sealed class ApiClient : MonoBehaviour
                                             Action<ApiResult<LeagueActionResponseDto>> onDone,
                                             long expectedSession)
         => Post("/league/matches/" +
-                net.syvilio.tordetec.wire.LeagueWireValidation.Id(matchId) + "/forfeit",
+                LeagueWireValidation.Id(matchId) + "/forfeit",
                 null, onDone, true, expectedSession);
 
     // ------------------------------------------- 닉네임 변경 후 기존 세션 최신화
@@ -1245,7 +1245,7 @@ public sealed class ApiClient : MonoBehaviour
             yield break;
         }
         ApiResult<T> res = null;
-        yield return sendOnce(path, json, post, auth, r => res = r);
+        yield return sendOnce<T>(path, json, post, auth, r => res = r);
 
         // 401이면 한 번만 재로그인한 뒤 같은 요청을 다시 보낸다.
         if (auth && res != null && !res.Ok && shouldReloginRetry(res.HttpStatus, res.ErrorCode))
@@ -1261,7 +1261,7 @@ public sealed class ApiClient : MonoBehaviour
             else if (expectedSession.HasValue && !IsCurrentSession(expectedSession.Value))
                 res = ApiResult<T>.Fail(0, "AUTH_SESSION_CHANGED");
             else if (IsAuthenticated && (userNo == 0 || userNo == UserNo))
-                yield return sendOnce(path, json, post, auth, r => res = r);
+                yield return sendOnce<T>(path, json, post, auth, r => res = r);
         }
         // A revocation that lands at any point during the exchange overrides whatever result was
         // obtained.
@@ -1662,6 +1662,8 @@ public sealed class ApiClient : MonoBehaviour
             requestId, attemptToken, expectedBuildRevision = SingletonObject<Player>.Instance.Storage.SkillPresets?.StageBuildRevision ?? 0L,
             requestStageRankingTiming = SingletonObject<Battle>.Instance != null && SingletonObject<Battle>.Instance.StageRankingTimingEligible, schemaVersion = observation != null ? observation.ParamSchemaVersion : 0, paramDigest = observation != null ? observation.ParamDigest : null, powerVersion = observation != null ? observation.PowerVersion : 0, partyPower = observation != null ? observation.PartyPower : 0d, dataFingerprint = ApiConfig.LocalDataFingerprint }, onDone, true, session);
     public IEnumerator SelectStage(int stage, int difficulty, string requestId, Action<ApiResult<JObject>> onDone, long? expectedSession = null) =>
+        Post("/progress/select", new { stageNo = stage, difficulty, requestId }, onDone, true, expectedSession);
+    public IEnumerator SubmitSelect(int stage, int difficulty, string requestId, Action<ApiResult<SelectResult>> onDone, long? expectedSession = null) =>
         Post("/progress/select", new { stageNo = stage, difficulty, requestId }, onDone, true, expectedSession);
     public IEnumerator SaveHeroFormation(object order, int inactiveMask, string requestId, Action<ApiResult<HeroFormationResponseDto>> onDone, long? expectedSession = null) =>
         Post("/hero/formation", new { heroFormationOrder = order, inactiveMask, requestId }, onDone, true, expectedSession);

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using Popup = TordeTec.UIHud;
 
 namespace TordeTec
 {
@@ -3501,10 +3500,10 @@ namespace TordeTec
                     if (target.IsDied()) continue;
 
                     SkillManager.Instance.CreateSkill(
-                        paralysisSkill, level: 1, transcendenceLevel: 1,
-                        owner: target, target: target,
-                        targetTag: type, retake: false,
-                        parentType: CreatureType.NONE, actionSkillSlot: -1);
+                        paralysisSkill, skillLevel: 1, skillNo: 1,
+                        caster: target, target: target,
+                        targetTag: type, isAlterEgo: false,
+                        damageMeterType: CreatureType.NONE, damageMeterGroupId: -1);
                 }
             }
 

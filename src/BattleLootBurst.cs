@@ -2,6 +2,7 @@ namespace TordeTec {
 	using System.Collections.Generic;
 	using UnityEngine;
 	using UnityEngine.UI;
+	using GameStruct;
 
 	/// <summary>
 	/// 전투에서 획득한 아이템 아이콘이 부채꼴로 솟구치는 버스트 이펙트.

@@ -39,7 +39,7 @@ namespace TordeTec
         /// <summary>
         /// SetStorage must run before this, or initSkill returns early and the unit has no skills.
         /// </summary>
-        public virtual void Init(Battle battle_, PartyType partyType, CreatureType creatureType, int creatureId_, bool soldier, bool alterEgo)
+        public virtual void Init(Battle battle_, PartyType partyType, CreatureType creatureType, int creatureId_ = 0, bool soldier = false, bool alterEgo = false)
         {
             if (partyType == PartyType.Allies)
             {
@@ -132,7 +132,7 @@ namespace TordeTec
                     _livingTargets.Clear();
                     if (getLivingTargetList(GetTargetTagForSkill(skillInfo), _livingTargets) != 0)
                     {
-                        if (getAttackTargets(skillInfo, offsetOfAttackRange: 0.0f))
+                        if (getAttackTargets(skillInfo, extraRange: 0.0f))
                         {
                             createSkill(_targetUnits, skillInfo);
                         }

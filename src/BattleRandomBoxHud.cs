@@ -909,7 +909,7 @@ namespace TordeTec
 			{
 				if (null != SingletonObject<DataText>.Instance)
 				{
-					Popup.Notification(SingletonObject<DataText>.Instance.GetText("TEXT_INVENTORY_FULL"), 0f, showCancelButton: false);
+					Popup.Notification(SingletonObject<DataText>.Instance.GetText("TEXT_INVENTORY_FULL"), 0f, showEffect: false);
 				}
 				return;
 			}
@@ -934,7 +934,7 @@ namespace TordeTec
 			{
 				if (null != SingletonObject<DataText>.Instance)
 				{
-					Popup.Notification(SingletonObject<DataText>.Instance.GetText("TEXT_INVENTORY_FULL"), 0f, showCancelButton: false);
+					Popup.Notification(SingletonObject<DataText>.Instance.GetText("TEXT_INVENTORY_FULL"), 0f, showEffect: false);
 				}
 				return;
 			}

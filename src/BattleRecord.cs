@@ -1,6 +1,7 @@
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI.Extensions;
+using GameStruct;
 
 
 #nullable enable

@@ -7,6 +7,7 @@ namespace TordeTec
         #region Variable
         System.Threading.Timer _timer;
         float                  _interval;
+        Stopwatch              _sw;
         #endregion
 
         #region WorkerThread

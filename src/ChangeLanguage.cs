@@ -50,7 +50,7 @@ namespace TordeTec
     private void updateSelectedLanguage()
     {
       // Stays -1 when no toggle is on. Otherwise the first toggle found on decides the language.
-      GameStruct.Language language = unchecked ((GameStruct.Language) -1);
+      GameStruct.Language language = unchecked ((GameStruct.Language)(-1));
       int num = 0;
       foreach (Toggle language1 in this.languages)
       {

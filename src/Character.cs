@@ -8,6 +8,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
+using GameStruct;
 
 namespace TordeTec
 {
@@ -100,7 +101,7 @@ namespace TordeTec
         /// League state and playback storage are set first, because initBattleParam, updateHero and
         /// initSkill all read LeagueUnit and GetStorage().
         /// </summary>
-        public virtual void Init(Battle battle_, GameStruct.CreatureType creatureType, int creatureId_, bool soldier, bool alterEgo, GameStruct.FrozenLeagueUnit leagueUnit = null)
+        public virtual void Init(Battle battle_, GameStruct.CreatureType creatureType, int creatureId_, bool soldier, bool alterEgo = false, GameStruct.FrozenLeagueUnit leagueUnit = null)
         {
             InitLeagueUnit(leagueUnit, creatureType, creatureId_);
             // League units get playback storage built from their frozen unit. Others get null, so
@@ -364,7 +365,7 @@ namespace TordeTec
             // _skillUpdate stays false while the list is rebuilt and returns to true at the end.
             _skillUpdate = false;
             GameStruct.PropertyStorage storage = GetStorage();
-            bool heroUnit = IsHero();
+            bool heroUnit = SingletonObject<DataGame>.Instance.IsHero(_type);
             int heroLevel = 1;
             if (heroUnit && storage != null)
             {

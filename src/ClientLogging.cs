@@ -2,13 +2,20 @@ namespace TordeTec
 {
     public class ClientLogging : SingletonObject<ClientLogging>
     {
+        // Log categories the callers pass as the log type.
+        public enum CategoryDetail
+        {
+            CashIncreased = 14,
+            DungeonChallenge = 16,
+        }
+
         /// <summary>
         /// Forwards the values unchanged. Any value left out is sent as 0.
         /// </summary>
         public void Send(string content, int logType = 0, long logValue1 = 0, long logValue2 = 0, long logValue3 = 0, long logValue4 = 0, long logValue5 = 0)
         {
             SendPacket.Server.ClientLogReq(
-                content: content,
+                clientLog: content,
                 logType: logType,
                 logValue1: logValue1,
                 logValue2: logValue2,

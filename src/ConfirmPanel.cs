@@ -4,6 +4,7 @@ using UnityEngine.UI.Extensions;
 using DG.Tweening;
 using UnityEngine.UI;
 using TMPro;
+using GameStruct;
 
 namespace TordeTec
 {

@@ -726,7 +726,7 @@ namespace TordeTec
                 GameLogUI.L("TEXT_CHALLENGE"),
                 SingletonObject<DataText>.Instance.GetTextValue("TEXT_LEAGUE_PAID_CONFIRM", cost.ToString("N0")),
                 TextAlignmentOptions.Center,
-                onOK: () =>
+                onClickOK: () =>
                 {
                     if (this == null || !isActiveAndEnabled || !EnsurePopupSession() || popupSession != session || !CanStartLeague(allowPaid: true))
                         return;                 // cost, trigger time and eligibility recheck before POST
@@ -739,7 +739,7 @@ namespace TordeTec
                         SuppressPaidConfirm(day);
                     SubmitLeagueStart(cost, day);
                 },
-                onCancel: () => { });
+                onClickCancel: () => { });
             if (dialog != null)
             {
                 // Layout is adjusted through child names; each piece is skipped when not found.

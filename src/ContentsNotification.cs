@@ -55,7 +55,7 @@ namespace TordeTec
 			CommonData commonData = DataGame.Instance.CommonData;
 			PropertyStorage storage = Player.Instance.Storage;
 			UserProperty userProperty = Player.Instance.UserProperty;
-			long curTime = DataServer.Instance.GetServerTime();
+			DateTime curTime = DataServer.Instance.GetServerTime();
 
 			switch (type)
 			{
@@ -314,7 +314,7 @@ namespace TordeTec
 					{
 						// The mode only counts once the tutorial has reached its unlock quest, so
 						// no badge shows before then.
-						if (Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.DUEL)
+						if ((int)Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.DUEL)
 						{
 							ContentQuotaProperty quotaProp = storage.GetContentQuota(ContentQuotaType.DUEL, 1);
 
@@ -332,7 +332,7 @@ namespace TordeTec
 
 				case NotificationType.DUEL_RANKING_REWARD_EXIST:
 					{
-						if (Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.DUEL)
+						if ((int)Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.DUEL)
 						{
 							ContentQuotaProperty quotaProp = storage.GetContentQuota(ContentQuotaType.DUEL_RANKING, 1);
 
@@ -356,7 +356,7 @@ namespace TordeTec
 
 				case NotificationType.RAID_FREE_QUOTA_REMAINED:
 					{
-						if (Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.RAID)
+						if ((int)Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.RAID)
 						{
 							ContentQuotaProperty quotaProp = storage.GetContentQuota(ContentQuotaType.RAID, 1);
 
@@ -372,7 +372,7 @@ namespace TordeTec
 
 				case NotificationType.RAID_RANKING_REWARD_EXIST:
 					{
-						if (Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.RAID)
+						if ((int)Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.RAID)
 						{
 							RaidRankingProperty raidRanking = storage.RaidRankingProp;
 							// Either an unclaimed personal reward or an unclaimed guild reward is
@@ -424,7 +424,7 @@ namespace TordeTec
 
 				case NotificationType.DEFENSIVE_BATTLE_FREE_QUOTA_REMAINED:
 					{
-						if (Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.DEFENSE)
+						if ((int)Player.Instance.GetCurrentTutorialQuestId() >= (int)GameDefine.ExceptIgnoreTutorialId.DEFENSE)
 						{
 							ContentQuotaProperty quotaProp = storage.GetContentQuota(ContentQuotaType.DEFENSIVE_BATTLE, 1);
 

@@ -17,6 +17,8 @@ namespace TordeTec
     public class DataGame : SingletonObject<DataGame>
     {
         public delegate int ReadData(XmlDocument doc, bool versionOnly=false);
+        // Index into ClientStoredData.ReservedBoolValues.
+        public enum ReservedBoolIndex { DAMAGETEXT = 1 }
         private const string AUDIO_MIX_VERSION_KEY = "DH_AudioMixVersion";
         private const int CURRENT_AUDIO_MIX_VERSION = 1;
 
@@ -428,7 +430,7 @@ namespace TordeTec
         }
 
         // 암호 데이터를 로딩한다.
-        public void LoadCommonData(CommonDataType type, bool versionOnly)
+        public void LoadCommonData(CommonDataType type = CommonDataType.NULL, bool versionOnly = false)
         {
             if (CommonDataType.TEXT == type || type == CommonDataType.NULL)
             {
@@ -1607,7 +1609,7 @@ namespace TordeTec
 
 
 
-        public GameObject CreateEffectFromObjectPool(GameObject itemObj, string effectPrefabName, float duration, Vector3 postion, float scaleRatio = 1.0f)
+        public GameObject CreateEffectFromObjectPool(GameObject itemObj, string effectPrefabName, float duration, Vector3 postion = default, float scaleRatio = 1.0f)
         {
             GameObject effectDataObject = SingletonObject<ResourceManager>.Instance.GetResource<GameObject>(effectPrefabName);
             GameObject oEffect = SingletonObject<ObjectPool>.Instance.GetObject(effectPrefabName);
@@ -1666,7 +1668,7 @@ namespace TordeTec
         /// <param name="itemId"></param>
         /// <param name="usePool"></param>
         /// <returns></returns>
-        public GameObject CreateHeroItem(CreatureData hero, Transform transform, GameObject parent, bool usePool, bool useEffect, bool showCount = false, int itemCount = 0)
+        public GameObject CreateHeroItem(CreatureData hero, Transform transform, GameObject parent, bool usePool, bool useEffect = false, bool showCount = false, int itemCount = 0)
         {
             ItemGrade grade = hero.Grade;
             string prefabName = GetItemPrefabName(grade);

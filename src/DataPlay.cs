@@ -292,7 +292,7 @@ namespace TordeTec
                                 Application.Quit();
                             },
                             null,
-                            okStr: "TEXT_OK", cancelStr: "TEXT_CANCEL");
+                            okAlias: "TEXT_OK", cancelAlias: "TEXT_CANCEL");
                         break;
                     }
                 case PACKET_RESULT.FAIL_BANNED_BY_ADMIN:
@@ -307,7 +307,7 @@ namespace TordeTec
                                 Application.Quit();
                             },
                             null,
-                            okStr: "TEXT_OK", cancelStr: "TEXT_CANCEL");
+                            okAlias: "TEXT_OK", cancelAlias: "TEXT_CANCEL");
                         break;
                     }
                 case PACKET_RESULT.FAIL_BANNED_BY_ADMIN_TEMP:
@@ -322,7 +322,7 @@ namespace TordeTec
                                 Application.Quit();
                             },
                             null,
-                            okStr: "TEXT_OK", cancelStr: "TEXT_CANCEL");
+                            okAlias: "TEXT_OK", cancelAlias: "TEXT_CANCEL");
                         break;
                     }
                 // OK opens a prefilled support mail and then quits. Cancel resets the locally
@@ -360,7 +360,7 @@ namespace TordeTec
                                 SingletonObject<DataGame>.Instance.SaveClientStoredData();
                                 ConnectToServer();
                             },
-                            okStr: "TEXT_CC_QUESTION", cancelStr: "TEXT_CREATE_NEW_CHARACTER");
+                            okAlias: "TEXT_CC_QUESTION", cancelAlias: "TEXT_CREATE_NEW_CHARACTER");
                         break;
                     }
                 case PACKET_RESULT.FAIL_APP_VIOLATION:
@@ -566,7 +566,7 @@ namespace TordeTec
                     Application.Quit();
                 },
                 null,
-                okStr: "TEXT_OK", cancelStr: "TEXT_CANCEL");
+                okAlias: "TEXT_OK", cancelAlias: "TEXT_CANCEL");
         }
 
         /// <summary>

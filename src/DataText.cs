@@ -157,6 +157,12 @@ namespace TordeTec
             return null;
         }
 
+        // The text whose alias is the TextType's name.
+        public string GetText(TextType type)
+        {
+            return GetText(type.ToString());
+        }
+
         public string GetText(string alias)
         {
             var raw = ResolveRaw(alias);

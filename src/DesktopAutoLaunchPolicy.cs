@@ -90,6 +90,14 @@ namespace TordeTec {
 		/// </summary>
 		public static uint AppId(bool useTestServer) => useTestServer ? PlaytestAppId : LiveAppId;
 		public static string SteamUri(bool useTestServer) => "steam://run/" + AppId(useTestServer).ToString(CultureInfo.InvariantCulture);
+		/// <summary>
+		/// The Windows Run value: the quoted launcher path, then the Steam URI. A path that is empty
+		/// or holds a quote can't be quoted and is refused.
+		/// </summary>
+		public static string WindowsCommand(string launcher, bool useTestServer) {
+			if (string.IsNullOrEmpty(launcher) || launcher.IndexOf('"') >= 0) throw new ArgumentException("Invalid launcher path.");
+			return "\"" + launcher + "\" " + SteamUri(useTestServer);
+		}
 
 		public static string MacPlist(bool useTestServer) => new XDocument(
 			new XDeclaration("1.0", "utf-8", null), new XElement("plist", new XAttribute("version", "1.0"), new XElement("dict",

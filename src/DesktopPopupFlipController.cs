@@ -155,8 +155,8 @@ namespace TordeTec
 
             clampEntries.Clear();
             slotPrune.Clear();
-            foreach (KeyValuePair<RectTransform, float> p in slotBase)
-                slotPrune.Add(p.Key);
+            foreach (KeyValuePair<RectTransform, float> entry in slotBase)
+                slotPrune.Add(entry.Key);
 
             for (int i = 0; i < popupLayout.childCount; ++i)
             {

@@ -5,6 +5,7 @@ using DG.Tweening;
 using System.Collections;
 using System.Linq;
 using System.Collections.Generic;
+using GameStruct;
 
 /// <summary>
 /// Ready banner for a duel: fills both sides' names, ratings and league icons, then fades out and

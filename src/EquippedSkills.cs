@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
-using static GameStruct;
+using GameStruct;
 
 namespace TordeTec
 {

@@ -6,6 +6,9 @@ namespace TordeTec
 { 
 	public class FieldMonster : Enemy
 	{
+		// Members of a monster party, one spawn marker each.
+		public const int PARTY_MAN_MAX = 5;
+
 		public override void GiveReward()
 		{
 			// 리그 유닛은 여기서 보상을 지급하지 않는다.

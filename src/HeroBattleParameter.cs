@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
 using UnityEngine.UI.Extensions;
+using GameStruct;
 
 namespace TordeTec
 {

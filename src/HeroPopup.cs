@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using TMPro;
 using Spine.Unity;
+using GameStruct;
 
 namespace TordeTec
 {

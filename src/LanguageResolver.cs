@@ -10,6 +10,9 @@ namespace TordeTec
     /// </summary>
     public static class LanguageResolver
     {
+        // Used when neither Steam nor the OS gives a supported language.
+        public const Language FallbackDefault = Language.en;
+
         public static Language FromSystem()
         {
             // Application.systemLanguage reflects the device or OS language setting.

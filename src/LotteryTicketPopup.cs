@@ -3,6 +3,7 @@ using UnityEngine.UI;
 
 using TMPro;
 using UnityEngine.UI.Extensions;
+using GameStruct;
 
 namespace TordeTec
 {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
-using static GameStruct;
+using GameStruct;
 
 namespace TordeTec
 {

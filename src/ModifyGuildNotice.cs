@@ -2,6 +2,7 @@ namespace TordeTec
 {
     using Newtonsoft.Json;
     using TMPro;
+    using GameStruct;
     using UnityEngine;
 
 

@@ -5,6 +5,7 @@ namespace TordeTec
 	using System.Linq;
 	using DG.Tweening;
 	using UnityEngine;
+	using GameStruct;
 
 	public class MonsterSpawner : MonoBehaviour
     {

@@ -53,7 +53,7 @@ namespace TordeTec
 		/// </summary>
 		readonly Vector3[] blockingMaskWorldCorners = new Vector3[4];
 
-		public void SetDownloadText(bool visible, int dataType) 
+		public void SetDownloadText(bool visible, int dataType = 0) 
 		{
 			// Text is set only when shown, so hiding keeps the last message.
 			if(visible)

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using GameDefine;
 using UnityEngine;
 using DG.Tweening;
 
@@ -8,6 +7,7 @@ using TMPro;
 using System;
 using Spine.Unity;
 using Spine;
+using GameStruct;
 
 namespace TordeTec
 {

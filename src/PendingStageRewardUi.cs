@@ -97,7 +97,7 @@ namespace TordeTec
             var trigger = label.GetComponent<DeskTooltipTrigger>();
             if (trigger == null)
                 trigger = label.gameObject.AddComponent<DeskTooltipTrigger>();
-            trigger.SetText(TooltipAlias, keepOpenInHitbox: true, linkId: TooltipLinkId);
+            trigger.SetText(TooltipAlias, isRefKey: true, requiredLinkId: TooltipLinkId);
         }
     }
 }

@@ -1,6 +1,7 @@
 using DG.Tweening;
 using System.Collections;
 using UnityEngine;
+using GameStruct;
 
 namespace TordeTec
 {
@@ -185,7 +186,7 @@ namespace TordeTec
 			}
 		}
 
-		public void SetAnimation(MonsterAnimations anim, bool isLoop)
+		public void SetAnimation(MonsterAnimations anim, bool isLoop = false)
 		{
 			if ( null == petAnimator )
 			{

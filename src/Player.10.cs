@@ -135,7 +135,7 @@ namespace TordeTec
 
             // Quests and achievements count the configured number of draws, not heroDatas.Count.
             // They advance even when the box's DrawType skipped every roll.
-            var rewardCount = shopData.Reward.Value;
+            var rewardCount = (int)shopData.Reward.Value;
 
             if (ShopType.SHOP == shopData.ShopType)
             {
@@ -519,7 +519,7 @@ namespace TordeTec
                 }
             }
 
-            var rewardCount = shopData.Reward.Value;
+            var rewardCount = (int)shopData.Reward.Value;
 
             if (ShopType.SHOP == shopData.ShopType)
             {
@@ -767,7 +767,7 @@ namespace TordeTec
             // type returns first.
             if (ItemType.DIAMOND == shopData.Reward.ItemType)
             {
-                UpdateMoney(0, shopData.Reward.Value);
+                UpdateMoney(0, (long)shopData.Reward.Value);
                 ShowItemAcquisitionNotification(ItemType.DIAMOND, 0, shopData.Reward.Value, 0.65f);
 
                 SingletonObject<ClientLogging>.Instance.Send(string.Format("AD, BYS, val:{0}, cur:{1}",
@@ -776,7 +776,7 @@ namespace TordeTec
                                                                             (int)GameStruct.ClientLoggingType.GE_0CNT,
                                                                             (int)shopType,
                                                                             shopId,
-                                                                            shopData.Reward.Value);
+                                                                            (long)shopData.Reward.Value);
             }
             else if (ItemType.ITEM == shopData.Reward.ItemType)
             {

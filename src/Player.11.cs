@@ -595,7 +595,7 @@ namespace TordeTec
                     try
                     {
                         gateBlock = Popup.ShowOKCancel(Popup.DefaultSize, DataText.Instance.GetText(TextType.TEXT_NOTMATCH_VERSION_TITLE), DataText.Instance.GetText(TextType.TEXT_NOTMATCH_VERSION_CONTENT_1), TextAlignmentOptions.Center,
-                            () => retryRequested = true, () => Application.Quit(), TextType.TEXT_RETRY, TextType.TEXT_APP_CLOSE_TITLE);
+                            () => retryRequested = true, () => Application.Quit(), TextType.TEXT_RETRY.ToString(), TextType.TEXT_APP_CLOSE_TITLE.ToString());
                     }
                     catch (Exception e) { Debug.LogException(e); }
                     // If the update popup could not be created, this falls through to the ordinary
@@ -772,7 +772,7 @@ namespace TordeTec
                 {
                     string local = untilUtc.Value.ToLocalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture);
                     body = null != SingletonObject<DataText>.Instance
-                        ? SingletonObject<DataText>.Instance.GetTextValue(TextType.TEXT_ACCOUNT_BLOCKED_BODY_UNTIL, local) : null;
+                        ? SingletonObject<DataText>.Instance.GetTextValue(TextType.TEXT_ACCOUNT_BLOCKED_BODY_UNTIL.ToString(), local) : null;
                     // The unblock time is local time in a fixed format. Both "<0>" and "{0}"
                     // placeholders are filled.
                     if (string.IsNullOrEmpty(body) || body == "TEXT_ACCOUNT_BLOCKED_BODY_UNTIL")
@@ -797,7 +797,7 @@ namespace TordeTec
                     {
                         onAppeal();
                     }
-                }, () => Application.Quit(), TextType.TEXT_HOMEPAGE, TextType.TEXT_APP_CLOSE_TITLE);
+                }, () => Application.Quit(), TextType.TEXT_HOMEPAGE.ToString(), TextType.TEXT_APP_CLOSE_TITLE.ToString());
             }
             catch (Exception e) { Debug.LogException(e); return null; }
         }
@@ -820,7 +820,7 @@ namespace TordeTec
                     {
                         onDiscord();
                     }
-                }, () => Application.Quit(), TextType.TEXT_HOMEPAGE, TextType.TEXT_APP_CLOSE_TITLE);
+                }, () => Application.Quit(), TextType.TEXT_HOMEPAGE.ToString(), TextType.TEXT_APP_CLOSE_TITLE.ToString());
             }
             catch (Exception e) { Debug.LogException(e); return null; }
         }
@@ -861,7 +861,7 @@ namespace TordeTec
                 if (string.IsNullOrEmpty(titel) || titel == "TEXT_SESSION_REVOKED_TITLE") titel = "연결 종료";
                 string body = null != SingletonObject<DataText>.Instance ? SingletonObject<DataText>.Instance.GetText(TextType.TEXT_SESSION_REVOKED_BODY) : null;
                 if (string.IsNullOrEmpty(body) || body == "TEXT_SESSION_REVOKED_BODY") body = "다른 기기에서 로그인되어 연결이 종료되었습니다.\n게임을 재시작하면 이 기기로 다시 연결됩니다.";
-                Popup.ShowOKCancel(new Vector2(560f, 320f), titel, body, TextAlignmentOptions.Center, null, null, TextType.TEXT_OK, TextType.TEXT_CANCEL);
+                Popup.ShowOKCancel(new Vector2(560f, 320f), titel, body, TextAlignmentOptions.Center, null, null, TextType.TEXT_OK.ToString(), TextType.TEXT_CANCEL.ToString());
             }
             catch (Exception ex) { Debug.LogException(ex); }
         }

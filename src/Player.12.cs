@@ -231,6 +231,12 @@ namespace TordeTec
             RandomBoxAutoOpenRules.HasDlcBenefit(AutomationPopup.IsDevBuild, AutomationOwnershipHint);
         public static event Action DlcOwnershipHintChangedEvent;
 
+        // Whether applying the hint would change it, by the rule ApplyDlcOwnershipHints follows.
+        private static bool ownershipHintChanged(string current, string incoming)
+        {
+            return (incoming == "owned" || incoming == "notOwned") && current != incoming;
+        }
+
         /// <summary>서버 소유권 힌트("owned"/"notOwned")를 적용하고, 바뀐 경우 이벤트를 알린다.</summary>
         public static void ApplyDlcOwnershipHints(string automation, string spacePack, string supporter)
         {
@@ -473,8 +479,8 @@ namespace TordeTec
         {
             try
             {
-                yield return submitClearRoutine(
-                    stage, difficulty, kills, elapsedSeconds, achToken, previewGeneration, auditAttempt, clearObservation);
+                yield return submitLeagueClearRoutine(
+                    auditAttempt, achToken, stage, difficulty, elapsedSeconds, kills, clearObservation, previewGeneration);
             }
             finally
             {

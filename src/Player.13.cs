@@ -585,7 +585,7 @@ namespace TordeTec
             _pendingSelectedDifficulty = difficulty;
             _selectionSubmitPending = true;
             if (!_selectionSubmitRunning)
-                ApiClient.Instance.StartCoroutine(submitSelectRoutine());
+                ApiClient.Instance.StartCoroutine(SubmitStageSelectionRoutine());
         }
 
         private IEnumerator submitSelectRoutine()

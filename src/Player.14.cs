@@ -7,7 +7,6 @@ using GameStruct;
 using UnityEngine.UI;
 using DG.Tweening;
 using Steamworks;
-using static TordeTec.Utility;
 using UnityEngine.AddressableAssets;
 using Newtonsoft.Json;
 using System.Linq;

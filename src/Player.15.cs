@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using Random = UnityEngine.Random;
+using GameStruct;
 
 namespace TordeTec
 {

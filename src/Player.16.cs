@@ -7,7 +7,7 @@ using UnityEngine;
 using System.IO.Compression;
 using I2.Loc;
 using DG.Tweening;
-using static GameStruct;
+using GameStruct;
 using Random = UnityEngine.Random;
 using UnityEngine.UI;
 using AccountSystem;

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using GameStruct;
 
 namespace TordeTec {
 	//~ 플레이어의 모든 정보를 가지고있는 클래스, 모든시스템이 여기서 파생됨!

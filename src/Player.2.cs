@@ -24,7 +24,7 @@ namespace TordeTec
             //영웅 패시브
             //스테이지 경험치 획득량 증가 배율
             //스테이지 골드 획득량 증가 배율
-            for (GameStruct.CreatureType type = GameStruct.CreatureType.Archer; type <= GameStruct.CreatureType.Assasin; type++)
+            for (GameStruct.CreatureType type = GameStruct.CreatureType.Warrior; type <= GameStruct.CreatureType.Assasin; type++)
             {
                 // The class's hero ids start at (type - 1) × 100 + 1. Type 3 covers ids 201 to
                 // 216, 16 heroes per class.
@@ -864,7 +864,7 @@ namespace TordeTec
 
                     // Entries with no Type read as 0 and fall outside the class range, so they are
                     // dropped. If a type repeats, the last entry wins.
-                    if (type >= (int)CreatureType.Archer && type <= (int)CreatureType.Assasin)
+                    if (type >= (int)CreatureType.Warrior && type <= (int)CreatureType.Assasin)
                     {
                         heroExpByType[type] = (heroToken[@"ExpGained"] != null) ? (long)heroToken[@"ExpGained"] : 0;
                         heroMasteryExpByType[type] = (long?)heroToken[@"MasteryExpGained"] ?? 0;
@@ -872,7 +872,7 @@ namespace TordeTec
                 }
             }
 
-            for (CreatureType type = CreatureType.Archer; type <= CreatureType.Assasin; type++)
+            for (CreatureType type = CreatureType.Warrior; type <= CreatureType.Assasin; type++)
             {
                 if (IsClassUnlocked(type) == false)
                 {
@@ -1129,7 +1129,7 @@ namespace TordeTec
             //파티에 포함된 영웅 수
             int equipedHeroCount = 0;
 
-            for (GameStruct.CreatureType type = GameStruct.CreatureType.Archer; type <= GameStruct.CreatureType.Assasin; type++)
+            for (GameStruct.CreatureType type = GameStruct.CreatureType.Warrior; type <= GameStruct.CreatureType.Assasin; type++)
             {
                 if (IsClassUnlocked(type) == false)
                 {
@@ -1151,7 +1151,7 @@ namespace TordeTec
             // empty. This also avoids dividing by zero below.
             if (equipedHeroCount > 0)
             {
-                for (GameStruct.CreatureType type = GameStruct.CreatureType.Archer; type <= GameStruct.CreatureType.Assasin; type++)
+                for (GameStruct.CreatureType type = GameStruct.CreatureType.Warrior; type <= GameStruct.CreatureType.Assasin; type++)
                 {
                     if (IsClassUnlocked(type) == false)
                     {

@@ -9,8 +9,8 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI.Extensions;
+using GameStruct;
 using static FreeNet.CPacket;
-using static TordeTec.Scene;
 using static TordeTec.SendPacket;
 
 namespace TordeTec
@@ -48,7 +48,7 @@ namespace TordeTec
             GiveReward(reward.ItemType, reward.DataId, reward.Value);
 
             Popup.Notification(DataText.Instance.GetText("TEXT_GUILD_ATTENDANCE_REWARD_DESC"));
-            Guild.UpdateGuildAttendanceReq();
+            SendPacket.Guild.UpdateGuildAttendanceReq();
 
             if (GameStruct.ItemType.Diamond == reward.ItemType)
             {
@@ -535,7 +535,7 @@ namespace TordeTec
                     Content = "",
                     AttachItemType = itemType,
                     AttachItemId = itemId,
-                    Value = itemValue,
+                    Value = (int)itemValue,
                     ReceiveTime = serverTime,
                     ExpiredTime = expiredTime
                 }
@@ -874,7 +874,7 @@ namespace TordeTec
             try
             {
                 NotifyOnlineBoxOpenState(kind, true);
-                ApiClient.Instance.StartCoroutine(openBoxOnlineRoutine(kind, count));
+                ApiClient.Instance.StartCoroutine(openOnlineBoxesRoutine(kind, count));
             }
             catch
             {

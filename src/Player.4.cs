@@ -48,7 +48,7 @@ namespace TordeTec
         }
         /********** 프로퍼티 **********/
         // 재화 설정
-        public void UpdateMoney(double gold, long diamond)
+        public void UpdateMoney(double gold, long diamond = 0)
         {
             if (Storage == null || Storage.UserProp == null)
                 throw new InvalidOperationException(

@@ -13,7 +13,7 @@ public partial class Player : SingletonObject<Player>
 {
 	bool canEquipClassSkill(CreatureType type, int skillId)
 	{
-		if (type < CreatureType.ARCHER || type > CreatureType.WARRIOR || Storage == null || commonData == null)
+		if (type < CreatureType.WARRIOR || type > CreatureType.ARCHER || Storage == null || commonData == null)
 			return false;
 		// The class hero id is derived from the enum value; a type value of 2 gives hero 101.
 		int heroId = ((int)type - 1) * 100 + 1;
@@ -31,7 +31,7 @@ public partial class Player : SingletonObject<Player>
 	public void ChangeClassSkillSlot(CreatureType type, int skillId, int slotIndex)
 	{
 		if (RejectActBossChange()) return;
-		if (type < CreatureType.ARCHER || type > CreatureType.WARRIOR
+		if (type < CreatureType.WARRIOR || type > CreatureType.ARCHER
 			|| slotIndex < 0 || slotIndex >= 4
 			|| skillId < 0)
 			return;
@@ -63,7 +63,7 @@ public partial class Player : SingletonObject<Player>
 	public void UnequipClassSkill(CreatureType type, int skillId, bool fireEvent = true)
 	{
 		if (RejectActBossChange()) return;
-		if (type < CreatureType.ARCHER || type > CreatureType.WARRIOR)
+		if (type < CreatureType.WARRIOR || type > CreatureType.ARCHER)
 			return;
 		// 온라인 모드: 슬롯 해제는 서버에 요청
 		if (OnlineMode.Enabled)
@@ -120,7 +120,7 @@ public partial class Player : SingletonObject<Player>
 	/// <summary>자동 합성: 트랜센던스 7단계에 도달한 영웅을 모두 합성.</summary>
 	public void ProcessAutoHeroSynthesis()
 	{
-		for (CreatureType type = CreatureType.ARCHER; type <= CreatureType.WARRIOR; ++type)
+		for (CreatureType type = CreatureType.WARRIOR; type <= CreatureType.ARCHER; ++type)
 		{
 			foreach (CreatureData creature in commonData.HeroList)
 			{
@@ -752,7 +752,7 @@ public partial class Player : SingletonObject<Player>
 				if (idx > maxIdx) maxIdx = idx;
 			}
 		}
-		for (int ct = (int)CreatureType.ARCHER; ct <= (int)CreatureType.WARRIOR; ct++)
+		for (int ct = (int)CreatureType.WARRIOR; ct <= (int)CreatureType.ARCHER; ct++)
 		{
 			List<GearInstanceProperty> equipped = Storage.GetEquippedGears((CreatureType)ct);
 			if (equipped == null) continue;

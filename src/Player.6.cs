@@ -352,6 +352,113 @@ namespace TordeTec
 			return -1;
 		}
 
+		/// <summary>
+		/// Makes the layout match the storage: one cell per unequipped gear, and for each shown item
+		/// cells holding exactly its stored count. Cells of gone or equipped gear, repeated gear cells,
+		/// hidden items and surplus units (from the last cells first, locked cells last) are dropped;
+		/// unplaced gear and missing units go to free bag cells (units top up partial bag cells first,
+		/// 5 a cell). What finds no free cell stays unplaced until there is room.
+		/// </summary>
+		public void ReconcileInventoryLayout()
+		{
+			var layout = Storage != null ? Storage.GetInventoryLayout() : null;
+			if (layout == null)
+				return;
+			var gearIds = new HashSet<long>();
+			List<GearInstanceProperty> gears = Storage.GetGearInventory();
+			if (gears != null)
+				for (int i = 0; i < gears.Count; i++)
+					if (gears[i] != null && (CreatureType)gears[i].EquippedCreatureType == CreatureType.None)
+						gearIds.Add(gears[i].InstanceId);
+			var placedGear = new HashSet<long>();
+			var cellsByItem = new Dictionary<long, List<InventorySlotProperty>>();
+			for (int i = 0; i < layout.Count; i++)
+			{
+				var e = layout[i];
+				bool keep;
+				if (e.Kind == (int)InventoryEntryKind.Gear)
+					keep = gearIds.Contains(e.GearInstanceId) && placedGear.Add(e.GearInstanceId);
+				else
+				{
+					keep = IsInventoryShownItem((ItemType)e.ItemType) && !IsInventoryHiddenItem((ItemType)e.ItemType, e.ItemId);
+					if (keep)
+					{
+						long key = NewItemKey((ItemType)e.ItemType, e.ItemId);
+						if (!cellsByItem.TryGetValue(key, out var cells))
+							cellsByItem[key] = cells = new List<InventorySlotProperty>();
+						cells.Add(e);
+					}
+				}
+				if (!keep)
+					layout.RemoveAt(i--);
+			}
+			// Surplus units leave unlocked cells before locked ones, the last container and slot first.
+			foreach (var pair in cellsByItem)
+			{
+				var cells = pair.Value;
+				ItemProperty item = Storage.GetItem(NewItemType(pair.Key), NewItemId(pair.Key));
+				long surplus = -(item != null ? item.Count : 0);
+				for (int i = 0; i < cells.Count; i++)
+					surplus += ItemCellUnits(cells[i]);
+				cells.Sort((a, b) => a.Locked != b.Locked ? (a.Locked ? 1 : -1)
+					: a.Container != b.Container ? b.Container.CompareTo(a.Container) : b.Slot.CompareTo(a.Slot));
+				for (int i = 0; i < cells.Count && surplus > 0; i++)
+				{
+					long units = ItemCellUnits(cells[i]);
+					if (units <= surplus)
+						layout.Remove(cells[i]);
+					else
+						cells[i].Count = units - surplus;
+					surplus -= units;
+				}
+			}
+			int bag = (int)InventoryContainer.Bag;
+			if (gears != null)
+				for (int i = 0; i < gears.Count; i++)
+				{
+					var g = gears[i];
+					if (g == null || !gearIds.Contains(g.InstanceId) || placedGear.Contains(g.InstanceId))
+						continue;
+					int slot = FindFreeContainerSlot(bag);
+					if (slot < 0)
+						break;
+					layout.Add(new InventorySlotProperty { Container = bag, Slot = slot, Kind = (int)InventoryEntryKind.Gear, GearInstanceId = g.InstanceId });
+					placedGear.Add(g.InstanceId);
+				}
+			if (Storage.ItemList != null)
+				foreach (var group in Storage.ItemList)
+					foreach (var owned in group.Value)
+					{
+						if (owned.Value == null || !IsInventoryShownItem(group.Key) || IsInventoryHiddenItem(group.Key, owned.Key))
+							continue;
+						long missing = owned.Value.Count - GetItemContainerCountAll(group.Key, owned.Key);
+						missing = FillPartialItemCells(bag, (int)group.Key, owned.Key, missing, null);
+						while (missing > 0)
+						{
+							int slot = FindFreeContainerSlot(bag);
+							if (slot < 0)
+								break;
+							long add = missing < 5 ? missing : 5;
+							layout.Add(new InventorySlotProperty { Container = bag, Slot = slot, Kind = (int)InventoryEntryKind.Item, ItemType = (int)group.Key, ItemId = owned.Key, Count = add });
+							missing -= add;
+						}
+					}
+		}
+
+		// Units of an item over all containers' cells.
+		long GetItemContainerCountAll(ItemType type, int id)
+		{
+			long total = 0;
+			var layout = Storage.GetInventoryLayout();
+			for (int i = 0; i < layout.Count; i++)
+			{
+				var e = layout[i];
+				if (e.Kind == (int)InventoryEntryKind.Item && e.ItemType == (int)type && e.ItemId == id)
+					total += ItemCellUnits(e);
+			}
+			return total;
+		}
+
 		InventorySlotProperty FindLayoutEntry(int container, int slot)
 		{
 			var layout = Storage.GetInventoryLayout();

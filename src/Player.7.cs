@@ -502,6 +502,87 @@ namespace TordeTec
         }
 
         /// <summary>
+        /// The crafted gear's instance id from the craft reply: InstanceId (either casing) at the
+        /// top level, then inside a gear object. Missing or non-positive values give 0.
+        /// </summary>
+        private static long ParseCraftResultInstanceId(JObject result)
+        {
+            try
+            {
+                if (result == null)
+                    return 0;
+                JToken token = result["InstanceId"] ?? result["instanceId"];
+                if (token == null)
+                {
+                    JObject gear = result["gear"] as JObject ?? result["Gear"] as JObject;
+                    if (gear != null)
+                        token = gear["InstanceId"] ?? gear["instanceId"];
+                }
+                long id;
+                return token != null && long.TryParse(token.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out id) && id > 0
+                    ? id : 0;
+            }
+            catch
+            {
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Sale price of one unequipped or equipped gear: its grade's base price scaled by its level
+        /// (DataGame.GetSellPrice). Unknown gear or grade sells for 0.
+        /// </summary>
+        public long GetGearSellPrice(long instanceId)
+        {
+            GearInstanceProperty gear = Storage != null ? Storage.GetGearInstance(instanceId) : null;
+            int grade = gear != null ? GearDomainRules.InstanceGradeIndex(gear) : -1;
+            return grade < 0 ? 0 : DataGame.Instance.GetSellPrice(grade, gear.Level, true);
+        }
+
+        /// <summary>
+        /// Adds the cube's sale gold bonus (the cube gold rune, in percent) to a sale total. The
+        /// fixed part (coin chest gold) gets no bonus; the result is truncated.
+        /// </summary>
+        public long ApplyCubeSellGoldBonus(long rawGold, long fixedGold)
+        {
+            double percent = GetRuneBonus(RuneEffectType.CubeGoldPercent);
+            long bonusBase = rawGold - fixedGold;
+            if (percent <= 0.0 || bonusBase <= 0)
+                return rawGold;
+            return checked(rawGold + (long)(bonusBase * percent * 0.01));
+        }
+
+        /// <summary>
+        /// The offline gear-only sale: all of the plan or nothing. The gear is removed, the gold
+        /// with the cube bonus and the blacksmith exp are credited. Returns the gold paid, or 0.
+        /// </summary>
+        private long SellGears(List<long> instanceIds)
+        {
+            List<long> plan;
+            long rawGold, exp;
+            if (!TryBuildGearSalePlan(instanceIds, out plan, out rawGold, out exp))
+                return 0;
+            long gold = ApplyCubeSellGoldBonus(rawGold, 0L);
+            if (!CanCreditGold(gold))
+                return 0;
+            foreach (var id in plan)
+            {
+                Storage.RemoveGear(id);
+                ClearNewGear(id);
+            }
+            UpdateMoney(gold, 0);
+            AddBlacksmithExp(exp);
+            Storage.SetDataChanged(PropertySyncType.TYPE_BASIC_GEAR | PropertySyncType.TYPE_USER_PROPERTY);
+            if (EquipmentChangedEvent != null)
+                EquipmentChangedEvent(EquipmentType.TYPE_GEAR);
+            if (InventoryChangedEvent != null)
+                InventoryChangedEvent();
+            if (null != SingletonObject<DataText>.Instance)
+                GameLog.Add(GameLogCategory.CubeSell, SingletonObject<DataText>.Instance.GetTextValue("TEXT_LOG_CUBE_SELL", new object[] { plan.Count.ToString(), gold.ToString() }), -1);
+            return gold;
+        }
+
+        /// <summary>
         /// Shorthand for one stack of nine of a single material.
         /// </summary>
         public int SynthesizeMaterials(ItemType type, int id, bool includeWarehouse)

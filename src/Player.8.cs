@@ -486,6 +486,28 @@ namespace TordeTec
             return entry.Locked;
         }
 
+        // The gear counterpart of ToggleItemLock: flips the stored lock at once and, online, asks the
+        // server for the same flip (/gear/lock). Returns the new lock state, or false for unknown gear.
+        public bool ToggleGearLock(long instanceId)
+        {
+            GameStruct.GearInstanceProperty gear = Storage != null ? Storage.GetGearInstance(instanceId) : null;
+            if (gear == null)
+            {
+                return false;
+            }
+            gear.Locked = !gear.Locked;
+            Storage.SetDataChanged(GameStruct.PropertySyncType.EQUIPMENT);
+            if (OnlineMode.Enabled)
+            {
+                submitOnlineAction((rid, cb) => ApiClient.Instance.GearLock(instanceId, rid, cb), "GearLock");
+            }
+            if (!BatchInventoryOps)
+            {
+                RaiseInventoryChanged();
+            }
+            return gear.Locked;
+        }
+
         // Removes one unit from a specific item container.
         public bool RemoveOneItemUnit(GameStruct.ItemType type, int id, int container)
         {
@@ -989,7 +1011,7 @@ namespace TordeTec
 
                     if (GameStruct.ItemType.DIAMOND == data.Reward.ItemType)
                     {
-                        diamond += data.Reward.Value;
+                        diamond += (long)data.Reward.Value;
 
                         GameStruct.AchievementAllReqPacket.AchievementInfo info = new GameStruct.AchievementAllReqPacket.AchievementInfo();
                         info.Id = data.Id;

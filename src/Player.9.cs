@@ -9,30 +9,6 @@ namespace TordeTec
     /// </summary>
     public partial class Player : SingletonObject<Player>
     {
-        private CommonData commonData;
-
-        /// <summary>
-        /// While true, inventory refresh is deferred to whoever set it; the battle result path
-        /// restores the previous value and refreshes only at the outermost level.
-        /// </summary>
-        public bool BatchInventoryOps;
-
-        public PropertyStorage Storage { get; }
-
-        // User property
-        public UserProperty UserProperty { get; }
-
-        // Highest league ever reached
-        public int MaxLeagueId { get; }
-
-        public AbilityOption AbilityOpt { get; }
-
-        // User number
-        public long UserNo { get; }
-
-        // User PlayInfo
-        public PlayInfoData PlayInfo { get; }
-
         /// <summary>
         /// Claims up to count reward tiers of one achievement, stopping at the first tier that is
         /// not in N_COMPLETED state or has no data. A missing achievement does nothing.
@@ -208,7 +184,7 @@ namespace TordeTec
                 // A single diamond claim is logged with structured fields. Only when several tiers
                 // were claimed is the per-tier list sent in AchievementAllReq.
                 if (1 == rewardCount)
-                    SingletonObject<ClientLogging>.Instance.Send($"AD, ACR, val:{diamondReward}, cur:{UserProperty.Diamond}, type:{achievementType}, dataId:{id}, subId:{preSubId}, repeat:{ach.RepeatCount}", ClientLoggingType.ACH, ach.Id, preSubId, diamondReward);
+                    SingletonObject<ClientLogging>.Instance.Send($"AD, ACR, val:{diamondReward}, cur:{UserProperty.Diamond}, type:{achievementType}, dataId:{id}, subId:{preSubId}, repeat:{ach.RepeatCount}", (int)ClientLoggingType.ACH, ach.Id, preSubId, diamondReward);
                 else
                 {
                     SingletonObject<ClientLogging>.Instance.Send($"AD, ACR, val:{diamondReward}, cur:{UserProperty.Diamond}, type:{achievementType}, dataId:{id}");
@@ -778,7 +754,7 @@ namespace TordeTec
             // Plunder stone reward — adds Item to Inventory
             GiveReward(reward);
 
-            SingletonObject<ClientLogging>.Instance.Send($"UQ, PLR, cur:{quota.Value}, id:{dataId}, val:{reward.Value}, PLv:{dimension.Level}", ClientLoggingType.QUO, (long)ContentQuotaType.DIMENSIONPLUNDER_QUOTA_REMAINED, 1, quota.Value);
+            SingletonObject<ClientLogging>.Instance.Send($"UQ, PLR, cur:{quota.Value}, id:{dataId}, val:{reward.Value}, PLv:{dimension.Level}", (int)ClientLoggingType.QUO, (long)ContentQuotaType.DIMENSIONPLUNDER_QUOTA_REMAINED, 1, quota.Value);
             ShowItemAcquisitionNotification(reward, 0.65f);
 
             DimensionPlunderChangedEvent?.Invoke();
@@ -822,7 +798,7 @@ namespace TordeTec
                 long bfMoney = SingletonObject<Player>.Instance.UserProperty.Diamond;
 
                 UpdateMoney(0, -cost);
-                SingletonObject<ClientLogging>.Instance.Send($"CD, PLU, val:{-cost}, cur:{SingletonObject<Player>.Instance.UserProperty.Diamond}", ClientLoggingType.MON, -cost, bfMoney, SingletonObject<Player>.Instance.UserProperty.Diamond);
+                SingletonObject<ClientLogging>.Instance.Send($"CD, PLU, val:{-cost}, cur:{SingletonObject<Player>.Instance.UserProperty.Diamond}", (int)ClientLoggingType.MON, -cost, bfMoney, SingletonObject<Player>.Instance.UserProperty.Diamond);
 
                 Storage.UpdateDimensionPlunder(dataId, (short)(dimensionPlunderData.Level + 1));
             }

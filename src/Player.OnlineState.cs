@@ -17,7 +17,7 @@ namespace TordeTec
     {
         // ==================== Refresh & Apply ====================
 
-        IEnumerator refreshStateRoutine(Action onDone, bool includeSelection = false,
+        IEnumerator refreshStateRoutine(Action onDone = null, bool includeSelection = false,
             int? includeSelectionLeaguePreviewGeneration = null,
             int? settleLeaguePreviewGeneration = null,
             bool refreshDlc = false, Action<bool> onSettled = null,
@@ -305,6 +305,9 @@ namespace TordeTec
 
         // ==================== Actions (single in-flight + reqId + single reload) ====================
 
+        // Tags of the online actions in flight, one slot per tag (the mod reads it by name).
+        private readonly HashSet<string> _onlineActionsInFlight = new HashSet<string>();
+
         bool submitOnlineAction(Func<string, Action<ApiResult<JObject>>, IEnumerator> call,
             string tag, Action<JObject> onOk = null, bool blockingLoading = false,
             RectTransform blockingLoadingTarget = null)
@@ -324,7 +327,7 @@ namespace TordeTec
             try
             {
                 NotifyOnlineActionState(actionTag, true, false);
-                var routine = onlineActionRoutine(reqId, call, actionTag, onOk);
+                var routine = runOnlineActionWithReplay(reqId, call, actionTag, onOk);
                 if (blockingLoading)
                     routine = withBlockingLoading(routine, blockingLoadingTarget);
                 ApiClient.Instance.StartCoroutine(routine);

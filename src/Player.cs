@@ -26,7 +26,7 @@ namespace TordeTec
         private CommonData commonData;
         private PropertyStorage propStorage;
         private PropertySync propertySync;
-        private AbilityOption abilityOption;
+        private AbilityOption abilityOption = new AbilityOption();
 
         public bool autoHeroSynthesis = false;
         public bool autoEquipmentSynthesis = false;
@@ -115,16 +115,16 @@ namespace TordeTec
         public const int MAX_WAREHOUSE_PAGES = 7;
 
         public bool BatchInventoryOps;
-        private static readonly ItemType[] InventoryShownItemTypes;
-        public static readonly Dictionary<long, int> NewItemCounts;
-        private static readonly string[] GearSlotSortOrder;
+        private static readonly ItemType[] InventoryShownItemTypes = { ItemType.Gem, ItemType.AwakenMaterial, ItemType.Scroll, ItemType.Grocery };
+        public static readonly Dictionary<long, int> NewItemCounts = new Dictionary<long, int>();
+        private static readonly string[] GearSlotSortOrder = { "WEAPON", "SUB_WEAPON", "HELMET", "GLOVES", "ARMOR", "PANTS", "BELT", "SHOES", "RING", "NECKLACE", "EARRING", "BRACELET" };
 
         public const int SYNTHESIS_INPUT_COUNT = 9;
         private const int CUBE_SELL_GRID_SLOTS = 9;
         public const int CRAFT_UNLOCK_BLACKSMITH_LEVEL = 5;
         public const int SELL_UNLOCK_BLACKSMITH_LEVEL = 2;
-        private static readonly long[] ExtractCoinByGrade;
-        private static readonly long[] CubeExpByGrade;
+        private static readonly long[] ExtractCoinByGrade = { 100, 300, 900, 2700, 8100, 24300, 72900, 218700 };
+        private static readonly long[] CubeExpByGrade = { 10, 25, 60, 150, 400, 1000, 2500, 6000 };
         public const int MAX_CUBE_LEVEL = 70;
         public const int MAX_MAGETOWER_LEVEL = 30;
         public const int MAGETOWER_UNLOCK_BLACKSMITH_LEVEL = 3;
@@ -138,7 +138,7 @@ namespace TordeTec
         private const double MAGETOWER_EXP_GROWTH = 1.9;
         private const int MAGETOWER_RESAMPLE_START_LEVEL = 8;
         private const int MAGETOWER_LEGACY_MAX_LEVEL = 20;
-        private static readonly long[] MageTowerExpThreshold;
+        private static readonly long[] MageTowerExpThreshold = BuildMageTowerExpThresholds();
         private static long[] _cubeExpThreshold;
         private const double CUBE_LV2_XP = 30.0;
         private const double CUBE_EXP_GROWTH = 1.22;
@@ -712,7 +712,7 @@ namespace TordeTec
 
         public GameStruct.AutomationConfigProperty AutomationConfig;
         public string AutomationConfirmedHash;
-        private static readonly Dictionary<string, int> _snapshotEventFaults;
+        private static readonly Dictionary<string, int> _snapshotEventFaults = new Dictionary<string, int>();
         private readonly Dictionary<string, string> _pendingMarketReqId =
             new Dictionary<string, string>();
         private const int MARKET_MAX_ATTEMPTS = 4;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using TMPro;
 using UnityEngine.UI.Extensions;
+using GameStruct;
 
 namespace TordeTec
 {

@@ -273,7 +273,7 @@ namespace TordeTec
                     string.Format("AD, RL, val:{0}, cur:{1}", data.Value, SingletonObject<Player>.Instance.UserProperty.Diamond),
                     (int) LogTypeClient.AD_DIA,
                     (long) SingletonObject<Player>.Instance.UserProperty.MaxLeagueId,
-                    data.Value,
+                    (long)data.Value,
                     0L,
                     0L,
                     0L);

@@ -242,7 +242,7 @@ namespace TordeTec
         }
         public class Chat
         {
-            public static void ChatReq(ChatType type, SystemMsgType systemMsgType, ItemGrade itemGrade, string message, int dataId, int transcendenceLevel, int enhancementStep, int page)
+            public static void ChatReq(ChatType type, SystemMsgType systemMsgType, ItemGrade itemGrade, string message, int dataId = 0, int transcendenceLevel = 0, int enhancementStep = 0, int page = 0)
             {
                 var PacketData = new ChatReqPacket
                 {
@@ -579,7 +579,7 @@ namespace TordeTec
                 NetworkManager.Instance.Send(msg);
             }
 
-            public static void PurchaseGuildBuffReq(short dataId, bool useGuildPoint)
+            public static void PurchaseGuildBuffReq(short dataId, bool useGuildPoint = false)
             {
                 var PacketData = new PurchaseGuildBuffReqPacket
                 {

@@ -3,7 +3,7 @@ using Spine.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static GameStruct;
+using GameStruct;
 
 namespace TordeTec
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UI.Extensions;
-using static GameStruct;
+using GameStruct;
 
 namespace TordeTec
 {

@@ -4,6 +4,7 @@ using UnityEngine.UI.Extensions;
 using UnityEngine.Events;
 using TMPro;
 using FreeNet;
+using GameStruct;
 
 namespace TordeTec
 {

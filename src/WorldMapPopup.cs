@@ -821,7 +821,7 @@ namespace TordeTec
                 infoType.color = boss ? bossTypeColor : _normalTypeColor;
             }
             // 권장 카운터: 현재 보는 난이도 기준
-            int counterType = LeagueStage.GetThreatCounterAlias(gs, _browseDifficulty);
+            string counterType = LeagueStage.GetThreatCounterAlias(gs, _browseDifficulty);
             string counterName = DataText.Instance.GetText(counterType);
             if (null != infoLevel)
             {

@@ -53,7 +53,7 @@ namespace TordeTec
         /// monsterId:몬스터ID,
         /// bossNo:지금 몇번째 보스인가.
         /// </summary>
-        public void Init(CreatureType type_, int monsterId_, int stageNo, bool isBoss_, bool alterEgo, FrozenLeagueUnit leagueUnit = null)
+        public void Init(CreatureType type_, int monsterId_, int stageNo, bool isBoss_ = false, bool alterEgo = false, FrozenLeagueUnit leagueUnit = null)
         {
 
             InitLeagueUnit(leagueUnit, type_, monsterId_);

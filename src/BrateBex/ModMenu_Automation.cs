@@ -378,7 +378,7 @@ namespace BrateBex
         /// Draws one row of grade toggles 1-8 per label and returns true if any cell changed. valid
         /// == null means every cell can be used.
         /// </summary>
-        private bool DrawGradeMatrix(string[] rows, bool[][] m, Color onColor, Func<int, int, bool> valid)
+        private bool DrawGradeMatrix(string[] rows, bool[][] m, Color onColor, Func<int, int, bool> valid = null)
         {
             bool changed = false;
             // Under 900 px wide, cells show short T1..T8 labels, and a single colored legend row

@@ -1,0 +1,217 @@
+// Stand-in for the game's server (not the real server): each player's state, kept in memory as the JSON the client binds.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
+
+namespace GameServer
+{
+    public sealed class Session
+    {
+        public string Token;
+        public long UserNo;
+        public DateTime ExpiresAt;
+        public bool Revoked;
+        public int Requests;
+    }
+
+    /// <summary>One account. S is its ServerPlayerStateDto (field names as the client's DTOs spell them).</summary>
+    public sealed class Player
+    {
+        public long UserNo;
+        public string Account;
+        public JObject S;
+        public DateTime LastSeen;
+        public bool OfflineCredited;
+        public int HighestClear;
+        public int Rating = 1000;
+        public readonly Dictionary<string, JObject> Attempts = new Dictionary<string, JObject>();
+
+        public JObject User => (JObject)S["User"];
+        public JArray Heroes => (JArray)S["Heroes"];
+        public JArray Gears => (JArray)S["Gears"];
+        public JArray Items => (JArray)S["Items"];
+        public long Version => (long)S["DataVersion"];
+        public double Gold { get => (double)User["Gold"]; set => User["Gold"] = value; }
+        public string Name => (string)User["UserName"];
+        public int TitleId;
+        public void Bump() => S["DataVersion"] = Version + 1;
+    }
+
+    public sealed partial class Server
+    {
+        public const string NotOwned = "notOwned";
+        const int StartingGold = 1000;
+        const int BagCapacity = 30;
+
+        readonly Dictionary<long, Player> players = new Dictionary<long, Player>();
+        readonly Dictionary<string, long> accounts = new Dictionary<string, long>();
+        readonly Dictionary<string, Session> sessions = new Dictionary<string, Session>();
+
+        Player PlayerFor(string account, DateTime now)
+        {
+            if (accounts.TryGetValue(account, out long no)) return players[no];
+            var p = new Player { UserNo = players.Count + 1, Account = account, LastSeen = now };
+            p.S = NewState(p.UserNo, now);
+            players[p.UserNo] = p;
+            accounts[account] = p.UserNo;
+            return p;
+        }
+
+        /// <summary>A new account: the first hero of each class, stage 1 difficulty 1, some gold, an empty bag and a welcome mail.</summary>
+        JObject NewState(long userNo, DateTime now)
+        {
+            var heroes = new JArray();
+            foreach (var h in data.StartHeroes)
+                heroes.Add(Obj(new { UserNo = userNo, Type = h.Type, DataId = h.Id, Level = 1, Exp = 0.0, Count = 1,
+                    TranscendenceLevel = 1, EquipState = 1, StatPoint = 0, MasteryExp = 0L, MasteryLevel = 0, MasteryPoints = 0 }));
+            var decks = new JArray(Enumerable.Range(0, 5).Select(i => Obj(new { UserNo = userNo, DeckIndex = i, SkillIdList = new short[4] })));
+            var pages = new JArray(Enumerable.Range(1, 3).Select(i => Obj(new { Page = i, Revision = 1L,
+                Skills = new JArray(), Decks = decks.DeepClone(), HeroPassives = new JArray() })));
+            return Obj(new
+            {
+                AutomationOwnership = NotOwned, SpacePackOwnership = NotOwned, SupporterOwnership = NotOwned,
+                AutomationConfig = (object)null, AutomationConfirmedHash = (string)null,
+                DataVersion = 1L,
+                User = new
+                {
+                    UserNo = userNo, UserName = "Player" + userNo, PlayTime = 0L, Gold = (double)StartingGold, Diamond = 0L,
+                    ClassNo = 1, StatPoint = 0, BlacksmithExp = 0L, MageTowerExp = 0L, GearSynthesisFailureCounts = new byte[56],
+                    InventorySlotCount = BagCapacity, RepresentativeHeroId = 1, RepresentativeHeroRevision = 0L,
+                    SteamGoldEarned = 0.0, SteamBoxNormal = 0L, SteamBoxStageBoss = 0L, SteamBoxActBoss = 0L,
+                    SelectedStage = 1, SelectedDifficulty = 1, FrontierStage = 1, MaxUnlockedDifficulty = 1, BattlePower = 0.0
+                },
+                Karma = 0L, RelicLevels = new byte[11],
+                Heroes = heroes, Gears = new JArray(), Items = new JArray(),
+                SkillPresets = new { SelectedStagePage = 1, SelectedLeaguePage = 1, StageSelectionRevision = 1L,
+                    LeagueSelectionRevision = 1L, StageBuildRevision = 1L, Pages = pages },
+                Skills = new JArray(), Decks = decks, HeroPassives = new JArray(), Costumes = new JArray(),
+                GearCollections = new JArray(), GearDiscoveries = new JArray(), Pets = new JArray(),
+                RuneNodeLevels = new JObject(), StarLevels = new JObject(), MonsterKillCounts = new JObject(),
+                HeroFormationOrder = data.StartHeroes.Select(h => h.Type).ToArray(), HeroInactiveMask = 0,
+                InventoryLayout = new JArray(), RandomBoxStash = new { Counts = new int[3], Capacities = new[] { 100, 100, 100 } },
+                Achievements = new JArray(),
+                Mails = new[] { new { InstanceId = 1L, UserNo = userNo, Title = "Welcome", Content = "", AttachItemType = ItemTypes.Gold,
+                    AttachItemId = 0, Value = 1000, ReceiveTime = now, ExpiredTime = now.AddDays(30) } }
+            });
+        }
+
+        /// <summary>The state as sent: a copy, with the ownership hints (no licence or DLC is ever granted).</summary>
+        static JObject StateOf(Player p)
+        {
+            var s = (JObject)p.S.DeepClone();
+            s["AutomationOwnership"] = NotOwned;
+            s["SpacePackOwnership"] = NotOwned;
+            s["SupporterOwnership"] = NotOwned;
+            return s;
+        }
+
+        /// <summary>The usual write reply: bump the data version and answer {state, result}.</summary>
+        static JObject Done(Player p, object result = null)
+        {
+            p.Bump();
+            return new JObject { ["state"] = StateOf(p), ["result"] = result == null ? new JObject() : JToken.FromObject(result) };
+        }
+
+        static JObject FindItem(Player p, int type, int id) =>
+            p.Items.OfType<JObject>().FirstOrDefault(i => (int)i["ItemType"] == type && (int)i["ItemId"] == id);
+
+        static long ItemCount(Player p, int type, int id) => (long?)FindItem(p, type, id)?["Count"] ?? 0;
+
+        /// <summary>Gold, diamonds and exp go to the wallet/heroes; everything else becomes an item row.</summary>
+        void Grant(Player p, int type, int id, long count, DateTime now)
+        {
+            if (count <= 0) return;
+            if (type == ItemTypes.Gold) { p.Gold += count; return; }
+            if (type == ItemTypes.Diamond) { p.User["Diamond"] = (long)p.User["Diamond"] + count; return; }
+            if (type == ItemTypes.Exp) { foreach (JObject h in ActiveHeroes(p)) AddHeroExp(h, count); return; }
+            JObject item = FindItem(p, type, id);
+            if (item != null) item["Count"] = (long)item["Count"] + count;
+            else p.Items.Add(Obj(new { UserNo = p.UserNo, ItemType = type, ItemId = id, Count = count, Created = now, Expired = now.AddYears(100) }));
+        }
+
+        static bool Take(Player p, int type, int id, long count)
+        {
+            JObject item = FindItem(p, type, id);
+            if (count <= 0 || item == null || (long)item["Count"] < count) return false;
+            item["Count"] = (long)item["Count"] - count;
+            if ((long)item["Count"] == 0) item.Remove();
+            return true;
+        }
+
+        static JObject FindGear(Player p, long instanceId) =>
+            p.Gears.OfType<JObject>().FirstOrDefault(g => (long)g["InstanceId"] == instanceId);
+
+        static int FreeGears(Player p) => p.Gears.Count(g => (int)g["EquippedCreatureType"] == 0);
+
+        /// <summary>A new gear instance of a template, grade tier 1..8, its base value drawn from gear_grade_profile.</summary>
+        JObject AddGear(Player p, int gearId, int tier, int level = 1)
+        {
+            XElement t = data.Row("gear", "Id", gearId);
+            XElement prof = data.Row("gear_grade_profile", "GradeTier", tier);
+            double min = GameData.Num(prof, "BaseMin"), max = GameData.Num(prof, "BaseMax");
+            long id = p.Gears.Select(g => (long)g["InstanceId"]).DefaultIfEmpty(0).Max() + 1;
+            var gear = Obj(new
+            {
+                InstanceId = id, UserNo = p.UserNo, GearId = gearId, SlotType = GameData.Str(t, "SlotType"),
+                CreatureType = GameData.Str(t, "CreatureType"), Level = level, GradeTier = tier, EnhancementStep = 0,
+                BaseStat = GameData.Str(t, "BaseStat"), BaseStatValue = Math.Round(min + rng.NextDouble() * (max - min), 2),
+                Options = new JArray(), Enchants = new JArray(), Sockets = new JArray(), Awakens = new JArray(),
+                EquippedCreatureType = 0, InventorySlot = -1, Locked = false, Bound = false
+            });
+            p.Gears.Add(gear);
+            return gear;
+        }
+
+        static void RemoveGear(Player p, JObject gear)
+        {
+            long id = (long)gear["InstanceId"];
+            gear.Remove();
+            foreach (JObject cell in ((JArray)p.S["InventoryLayout"]).OfType<JObject>().Where(e => (int)e["Kind"] == 0 && (long)e["GearInstanceId"] == id).ToList())
+                cell.Remove();
+        }
+
+        /// <summary>The heroes that fight: the equipped hero of each class in the formation whose inactive bit is clear.</summary>
+        static List<JObject> ActiveHeroes(Player p)
+        {
+            int mask = (int)p.S["HeroInactiveMask"];
+            var order = p.S["HeroFormationOrder"].Select(t => (int)t).ToList();
+            return p.Heroes.OfType<JObject>()
+                .Where(h => (int)h["EquipState"] == 1 && order.Contains((int)h["Type"]) && (mask & (1 << ((int)h["Type"] - 1))) == 0)
+                .ToList();
+        }
+
+        static JObject EquippedHero(Player p, int type) =>
+            p.Heroes.OfType<JObject>().FirstOrDefault(h => (int)h["Type"] == type && (int)h["EquipState"] == 1);
+
+        /// <summary>Exp is a running total; each level reached (level_exp) gives LEVEL_UP_STATUS_POINT stat points.</summary>
+        void AddHeroExp(JObject hero, long exp)
+        {
+            if (exp <= 0) return;
+            double total = (double)hero["Exp"] + exp;
+            int level = (int)hero["Level"];
+            int reached = level;
+            while (reached < data.MaxLevel && total >= data.LevelTotalExp(reached + 1)) reached++;
+            hero["Exp"] = total;
+            if (reached > level)
+            {
+                hero["Level"] = reached;
+                hero["StatPoint"] = (int)hero["StatPoint"] + (int)(data.Rule("LEVEL_UP_STATUS_POINT", 1) * (reached - level));
+            }
+        }
+
+        /// <summary>A rune bonus: the sum over the runes with that effect of the rune_level Value at the owned level.</summary>
+        double RuneBonus(Player p, string effect)
+        {
+            double sum = 0;
+            foreach (var kv in (JObject)p.S["RuneNodeLevels"])
+            {
+                int id = int.Parse(kv.Key);
+                if (!string.Equals(GameData.Str(data.Row("rune", "Id", id), "Effect"), effect, StringComparison.OrdinalIgnoreCase)) continue;
+                sum += GameData.Num(data.Rows("rune_level").FirstOrDefault(r => GameData.Int(r, "RuneId") == id && GameData.Int(r, "Level") == (int)kv.Value), "Value");
+            }
+            return sum;
+        }
+    }
+}
