@@ -556,7 +556,7 @@ namespace TordeTec
         /// The offline gear-only sale: all of the plan or nothing. The gear is removed, the gold
         /// with the cube bonus and the blacksmith exp are credited. Returns the gold paid, or 0.
         /// </summary>
-        private long SellGears(List<long> instanceIds)
+        public long SellGears(List<long> instanceIds)
         {
             List<long> plan;
             long rawGold, exp;

@@ -8,6 +8,7 @@ using UnityEngine.UI;
 using UnityEngine.SceneManagement;
 using UnityEngine.Networking;
 using TMPro;
+using GameStruct;
 using TordeTec;
 using Spine;
 using Spine.Unity;

@@ -1,8 +1,10 @@
 // Stand-in for Unity's UnityEngine.AddressableAssets.Addressables (not Unity's code). Keys map to files under
-// Application.dataPath (the game's Assets folder): an address is a file's path there without its extension
-// ("Data/creature" = Assets/Data/creature.xml), and a label is a folder (Assets/<Label>/, its files being the
-// label's locations). Text assets are read from their files. Art is not shipped, so a sprite, clip, font,
-// material, texture or atlas is a blank placeholder of the type asked for, and a prefab comes from PrefabLoader.
+// Application.dataPath (the game's Assets folder): a label is a folder (Assets/<Label>/, its files being the
+// label's locations) and an address is a file's path there without its extension ("Data/creature" =
+// Assets/Data/creature.xml), except in the label folders the game reads by short name (UI, Atlas, Effect),
+// where the folder is left out ("CommonPopup" = Assets/UI/CommonPopup.prefab). Text assets are read from their
+// files; a prefab is read from its .prefab file by PrefabLoader (see PrefabFile). Art is not shipped, so a
+// sprite, clip, font, material, texture or atlas is a blank placeholder of the type asked for.
 // Loads finish at once; an asset stays cached while any handle to it is held.
 using System;
 using System.Collections.Generic;
@@ -20,11 +22,15 @@ namespace UnityEngine.AddressableAssets
     public static class Addressables
     {
         /// <summary>
-        /// Stand-in hook: makes the prefab for an address (a prefab-file reader may set it). The default is an
-        /// empty GameObject named like the address's file, made as an asset: outside the scene and the player loop.
-        /// Whatever is returned is kept out of every scene as a loaded asset.
+        /// Stand-in hook: makes the prefab for an address. The default reads its prefab file (PrefabFile), or
+        /// gives an empty GameObject named like the address when there is none, made as an asset: outside the
+        /// scene and the player loop. Whatever is returned is kept out of every scene as a loaded asset.
         /// </summary>
-        public static Func<string, GameObject> PrefabLoader = address => new GameObject(Path.GetFileName(address), new Transform());
+        public static Func<string, GameObject> PrefabLoader = PrefabFile.Load;
+
+        // Label folders whose assets the game asks for by their path inside the folder ("CommonPopup", "UI_Item",
+        // "UIEffect/Firework_01"); elsewhere the address keeps the folder ("Data/creature", "SFX/Blank").
+        private static readonly string[] s_ShortAddressLabels = { "UI", "Atlas", "Effect" };
 
         private sealed class Location : IResourceLocation
         {
@@ -275,7 +281,13 @@ namespace UnityEngine.AddressableAssets
             return file != null && s_TypeByExtension.TryGetValue(Path.GetExtension(file), out Type type) ? type : null;
         }
 
-        // The file at an address: Assets/<address>.<one of the known extensions>.
+        internal static string FileOf(string address)
+        {
+            return FindFile(address);
+        }
+
+        // The file whose address this is: Assets/<address>.<known extension>, or Assets/<Label>/<address>.<...>
+        // in a short-address label folder.
         private static string FindFile(string address)
         {
             string basePath = FolderPath(address);
@@ -283,14 +295,40 @@ namespace UnityEngine.AddressableAssets
             {
                 return null;
             }
+            foreach (string label in s_ShortAddressLabels)
+            {
+                string file = FileAt(Path.Combine(Application.dataPath, label, address), address);
+                if (file != null)
+                {
+                    return file;
+                }
+            }
+            return FileAt(basePath, address);
+        }
+
+        private static string FileAt(string basePath, string address)
+        {
             foreach (string extension in s_TypeByExtension.Keys)
             {
-                if (File.Exists(basePath + extension))
+                if (File.Exists(basePath + extension) && AddressOf(basePath + extension) == address)
                 {
                     return basePath + extension;
                 }
             }
             return null;
+        }
+
+        // A file's address: its path under Assets without extension, less a short-address label folder.
+        private static string AddressOf(string file)
+        {
+            string relative = Path.GetRelativePath(Path.GetFullPath(Application.dataPath), Path.GetFullPath(file)).Replace('\\', '/');
+            relative = relative.Substring(0, relative.Length - Path.GetExtension(relative).Length);
+            int slash = relative.IndexOf('/');
+            if (slash > 0 && Array.IndexOf(s_ShortAddressLabels, relative.Substring(0, slash)) >= 0)
+            {
+                return relative.Substring(slash + 1);
+            }
+            return relative;
         }
 
         private static List<IResourceLocation> Locations(string key)
@@ -301,7 +339,6 @@ namespace UnityEngine.AddressableAssets
             {
                 return found;
             }
-            string root = Path.GetFullPath(Application.dataPath);
             IEnumerable<string> files = Directory.Exists(folder)
                 ? SortedFiles(folder)
                 : new[] { FindFile(key) };
@@ -312,11 +349,10 @@ namespace UnityEngine.AddressableAssets
                 {
                     continue;
                 }
-                string relative = Path.GetRelativePath(root, Path.GetFullPath(file)).Replace('\\', '/');
                 found.Add(new Location
                 {
                     InternalId = file,
-                    PrimaryKey = relative.Substring(0, relative.Length - Path.GetExtension(relative).Length),
+                    PrimaryKey = AddressOf(file),
                     ResourceType = type,
                 });
             }
