@@ -197,8 +197,12 @@ namespace GameStruct
     }
 
     /// <summary>What the player earned while away (built from the server answer or the local save).</summary>
-    public class OfflineRewardData
+    public struct OfflineRewardData
     {
+        public OfflineRewardData()
+        {
+        }
+
         public double Gold;
         public double Exp;
         public long MasteryExp;

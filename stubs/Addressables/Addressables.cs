@@ -120,6 +120,8 @@ namespace UnityEngine.AddressableAssets
         /// <summary>Loads an empty scene named after the key; with activateOnLoad false it waits for ActivateAsync.</summary>
         public static AsyncOperationHandle<SceneInstance> LoadSceneAsync(object key, LoadSceneMode loadMode = LoadSceneMode.Single, bool activateOnLoad = true, int priority = 100)
         {
+            // Engine scenes are not written: the scene comes up empty. The line tells a reader of the log.
+            UnityEngine.Debug.Log("[Scene] load " + key + " (" + loadMode + ")");
             var op = new AsyncOp();
             Scene scene = SceneManager.Create(key?.ToString());
             var instance = new SceneInstance(scene, loadMode);

@@ -188,12 +188,15 @@ namespace UnityEngine
 
         private static string FindAssetsFolder()
         {
-            for (DirectoryInfo dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
+            foreach (string start in new[] { AppContext.BaseDirectory, Directory.GetCurrentDirectory() })
             {
-                string candidate = Path.Combine(dir.FullName, "Assets");
-                if (Directory.Exists(candidate))
+                for (DirectoryInfo dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
                 {
-                    return candidate;
+                    string candidate = Path.Combine(dir.FullName, "Assets");
+                    if (Directory.Exists(candidate))
+                    {
+                        return candidate;
+                    }
                 }
             }
             return Path.Combine(AppContext.BaseDirectory, "Assets");
