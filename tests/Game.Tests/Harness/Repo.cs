@@ -12,9 +12,10 @@ namespace Game.Tests
 
         static string FindRoot()
         {
-            for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-                if (Directory.Exists(Path.Combine(dir.FullName, "stubs", "GameServer")))
-                    return dir.FullName;
+            foreach (string start in new[] { AppContext.BaseDirectory, Environment.GetEnvironmentVariable("GAME_REPO_ROOT") ?? "/" })
+                for (var dir = new DirectoryInfo(start); dir != null; dir = dir.Parent)
+                    if (Directory.Exists(Path.Combine(dir.FullName, "stubs", "GameServer")))
+                        return dir.FullName;
             throw new InvalidOperationException("checkout not found above " + AppContext.BaseDirectory);
         }
 

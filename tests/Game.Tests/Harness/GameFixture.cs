@@ -1,0 +1,98 @@
+using System;
+using System.Collections;
+using System.IO;
+using GameStruct;
+using TordeTec;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// One game, booted as the start boots it (Start.FirstScene), logged in against the server
+    /// stand-in on a loopback port, kept for every test of the "Game" collection. The engine and the
+    /// game hold static state, so there is one such game per test run.
+    /// </summary>
+    public sealed class GameFixture : IDisposable
+    {
+        public ServerProcess Server { get; }
+        public string DataDir { get; }
+
+        public GameFixture()
+        {
+            Server = new ServerProcess();
+            // The Assets folder is fixed for the process at its first use, so it is set before the boot.
+            Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", Repo.AssetsFor(Server.Port));
+            DataDir = Repo.NewTempDir("data");
+            Application.SetPersistentDataPath(DataDir);
+            EngineHost.Unpaced = true;
+            EngineHost.FirstSceneLoader = () => Start.FirstScene.Create(false);
+            EngineHost.Boot(typeof(InitScene).Assembly);
+            if (!Run(() => SceneUtil.LoadSceneName == "Main" && Player.Instance.ConnectSuccessReceived, 20000))
+                throw new InvalidOperationException("the game did not reach GameStart");
+        }
+
+        public static Player Player => SingletonObject<Player>.Instance;
+
+        /// <summary>Runs frames until the condition holds; false after maxFrames.</summary>
+        public static bool Run(Func<bool> condition, int maxFrames = 6000)
+        {
+            return EngineHost.RunUntil(condition, maxFrames);
+        }
+
+        /// <summary>Runs a coroutine on the game's ApiClient object to its end.</summary>
+        public static void Await(IEnumerator routine)
+        {
+            bool done = false;
+            ApiClient.Instance.StartCoroutine(Wrap(routine, () => done = true));
+            Assert.True(Run(() => done), "the request did not finish");
+        }
+
+        static IEnumerator Wrap(IEnumerator routine, Action onDone)
+        {
+            yield return routine;
+            onDone();
+        }
+
+        /// <summary>Starts an online action through the game's own call and waits until its tag ends.</summary>
+        public static bool Action(string tag, Func<bool> start)
+        {
+            bool? succeeded = null;
+            Action<string, bool, bool> handler = (t, running, ok) => { if (t == tag && !running) succeeded = ok; };
+            TordeTec.Player.OnlineActionStateChanged += handler;
+            try
+            {
+                if (!start())
+                    return false;
+                Assert.True(Run(() => succeeded.HasValue), "the action " + tag + " did not end");
+                return succeeded.Value;
+            }
+            finally
+            {
+                TordeTec.Player.OnlineActionStateChanged -= handler;
+            }
+        }
+
+        /// <summary>The player's state as the server holds it, read through the game's ApiClient.</summary>
+        public static ServerPlayerStateDto ServerState()
+        {
+            ApiResult<ServerPlayerStateDto> res = null;
+            Await(ApiClient.Instance.GetPlayerState(false, r => res = r));
+            Assert.True(res != null && res.Ok, "GET /player/state failed: " + res?.ErrorCode);
+            return res.Data;
+        }
+
+        public void Dispose()
+        {
+            EngineHost.Reset();
+            Server.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture>
+    {
+    }
+}
