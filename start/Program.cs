@@ -21,7 +21,21 @@ namespace Start
             }
             EngineHost.FirstSceneLoader = () => FirstScene.Create(offline);
             EngineHost.Boot(typeof(TordeTec.InitScene).Assembly);
-            EngineHost.Run(frames);
+            int ran = EngineHost.Run(frames);
+            // One closing line a test can read: the scene requested and the player's state applied.
+            TordeTec.Player player = TordeTec.Player.Instance;
+            Debug.Log("[Start] frames=" + ran + " scene=" + TordeTec.SceneUtil.LoadSceneName +
+                " online=" + TordeTec.OnlineMode.Enabled +
+                " connected=" + (player != null && player.ConnectSuccessReceived) +
+                " userNo=" + (player != null && player.Storage != null ? player.Storage.UserProp.UserNo : 0L) +
+                " created=" + (player != null && player.Storage != null ? player.Storage.UserProp.Created.ToString("o") : ""));
+            // At the frame limit the window is closed, as a user would: the game's quit handlers run
+            // (logout, saves) until the quit goes through.
+            if (!EngineHost.QuitRequested)
+            {
+                Application.Quit();
+                EngineHost.Run(600);
+            }
             return 0;
         }
     }
