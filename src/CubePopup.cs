@@ -332,14 +332,22 @@ namespace TordeTec
         private List<Player.MaterialStackRef> SelectedStacks(out bool includeWarehouse)
         {
             includeWarehouse = false;
+            // Cells of one material make one stack (a cell holds at most five units), and the
+            // cube takes nine units at most, as the sale and the synthesis count them.
             var stacks = new List<Player.MaterialStackRef>();
+            int left = GRID_SIZE;
             foreach (ItemCell c in _items)
             {
-                long units = Player.Instance.GetCellUnitsAt(c.Container, c.Slot);
+                int units = (int)Math.Min(Player.Instance.GetCellUnitsAt(c.Container, c.Slot), left);
                 if (units <= 0)
                     continue;
+                left -= units;
                 includeWarehouse |= c.Container > 0;
-                stacks.Add(new Player.MaterialStackRef { Type = c.Type, Id = c.Id, Count = (int)Math.Min(units, int.MaxValue) });
+                int at = stacks.FindIndex(s => s.Type == c.Type && s.Id == c.Id);
+                if (at >= 0)
+                    stacks[at] = new Player.MaterialStackRef { Type = c.Type, Id = c.Id, Count = stacks[at].Count + units };
+                else
+                    stacks.Add(new Player.MaterialStackRef { Type = c.Type, Id = c.Id, Count = units });
             }
             return stacks;
         }

@@ -68,7 +68,7 @@ namespace TordeTec {
 			return () => WritePlist(path, previous);
 		}
 
-		static string PlistPath() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Library", "LaunchAgents", "com.deskheroes.autolaunch.plist"); }
+		static string PlistPath() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "LaunchAgents", "com.deskheroes.autolaunch.plist"); }
 
 		static void WritePlist(string path, string content) {
             // Null content means disable: the file is removed.

@@ -165,7 +165,7 @@ namespace TordeTec
 
             if (_skillMode)
                 ItemTooltip.Instance.ShowSkill(_skillClass, _skillGroupId, anchorRect);
-            else if (_itemType == GameStruct.ItemType.Gear)
+            else if (_itemType == GameStruct.ItemType.Gear || _instanceId > 0)
             {
                 PropertyStorage st = SingletonObject<Player>.Instance != null
                     ? SingletonObject<Player>.Instance.Storage : null;

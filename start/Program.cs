@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using UnityEngine;
 
 namespace Start
@@ -22,13 +23,15 @@ namespace Start
             EngineHost.FirstSceneLoader = () => FirstScene.Create(offline);
             EngineHost.Boot(typeof(TordeTec.InitScene).Assembly);
             int ran = EngineHost.Run(frames);
-            // One closing line a test can read: the scene requested and the player's state applied.
+            // One closing line a test can read: the scene requested, the player's state applied and the dialogs up.
             TordeTec.Player player = TordeTec.Player.Instance;
             Debug.Log("[Start] frames=" + ran + " scene=" + TordeTec.SceneUtil.LoadSceneName +
                 " online=" + TordeTec.OnlineMode.Enabled +
                 " connected=" + (player != null && player.ConnectSuccessReceived) +
                 " userNo=" + (player != null && player.Storage != null ? player.Storage.UserProp.UserNo : 0L) +
-                " created=" + (player != null && player.Storage != null ? player.Storage.UserProp.Created.ToString("o") : ""));
+                " created=" + (player != null && player.Storage != null ? player.Storage.UserProp.Created.ToString("o") : "") +
+                " popups=" + string.Join(",", UnityEngine.Object.FindObjectsByType<TordeTec.PopupBase>(FindObjectsSortMode.None)
+                    .Select(p => p.GetType().Name).Distinct().OrderBy(n => n, StringComparer.Ordinal)));
             // At the frame limit the window is closed, as a user would: the game's quit handlers run
             // (logout, saves) until the quit goes through.
             if (!EngineHost.QuitRequested)

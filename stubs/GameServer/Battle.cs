@@ -22,7 +22,7 @@ namespace GameServer
             On("POST", "/battle/advice", c => Obj(new
             {
                 analysisVersion = 1, stage = (int)c.P.User["SelectedStage"], difficulty = (int)c.P.User["SelectedDifficulty"],
-                kind = "baseline", modelReason = "", dominantElement = "NONE", baselineClearable = true, cached = false,
+                kind = "clearable", modelReason = "", dominantElement = "NONE", baselineClearable = true, cached = false,
                 estimatedSeconds = 60.0, completionPercent = 100.0, incomingElementalPercent = 0.0, offensePercent = 100,
                 survivalPercent = 100, resistancePoints = 0, mixedPercent = 0
             }));
@@ -43,9 +43,11 @@ namespace GameServer
             On("POST", "/hero/costume", c =>
             {
                 int type = c.B<int>("type"), id = c.B<int>("dataId");
-                var costumes = ((JArray)c.P.S["Costumes"]).OfType<JObject>().Where(x => (int)x["Type"] == type).ToList();
-                if (id != 0 && !costumes.Any(x => (int)x["DataId"] == id)) throw new ApiError(400, "COSTUME_NOT_OWNED");
-                foreach (JObject x in costumes) x["EquipState"] = (int)x["DataId"] == id ? 1 : 0;
+                // A class's costume is one of its hero rows (creature id (type - 1) * 100 + n); the client reads the worn one
+                // as the row with EquipState 1 (HeroCostumeFrame.GetEquippedCostumeNo).
+                var rows = c.P.Heroes.OfType<JObject>().Where(x => (int)x["Type"] == type).ToList();
+                if (!rows.Any(x => (int)x["DataId"] == id)) throw new ApiError(400, "COSTUME_NOT_OWNED");
+                foreach (JObject x in rows) x["EquipState"] = (int)x["DataId"] == id ? 1 : 0;
                 return Done(c.P);
             });
         }
@@ -100,6 +102,9 @@ namespace GameServer
             added[kind] = AddBoxes(p, kind, 1);
             if (stage == Frontier(p) && difficulty == MaxDifficulty(p))
             {
+                // The first clear of an act's region 9 gives the act boss's entry tickets (soul stone 20 + difficulty).
+                if (stage % 10 == 9)
+                    Grant(p, ItemTypes.Grocery, 20 + difficulty, (long)data.Rule("FIRST_CLEAR_ACT_BOSS_TICKET_COUNT", 1), c.Now);
                 if (stage < GameData.MaxStage) p.User["FrontierStage"] = stage + 1;
                 else if (difficulty < ReleasedMaxDifficulty) { p.User["MaxUnlockedDifficulty"] = difficulty + 1; p.User["FrontierStage"] = 1; }
             }

@@ -95,12 +95,19 @@ namespace GameServer
         public long MaterialSellPrice(int itemType, int id)
         {
             if (itemType == ItemTypes.Grocery && id == 601) return (long)Rule("COIN_CHEST_SELL_PRICE", 100);
+            int grade = MaterialGrade(itemType, id);
+            return grade < 0 ? 0 : SellBaseByGrade[grade];
+        }
+
+        /// <summary>Grade index 0..7 of a material by its table; -1 when it has none.</summary>
+        public int MaterialGrade(int itemType, int id)
+        {
             int grade = -1;
             if (itemType == ItemTypes.Gem) grade = GradeIndex(Str(Row("gem", "Id", id), "Grade"));
             else if (itemType == ItemTypes.AwakenMaterial) grade = GradeIndex(Str(Row("awaken_material", "Id", id), "Grade"));
             else if (itemType == ItemTypes.Scroll && (id >= 1 && id <= 8 || id >= 11 && id <= 18)) grade = (id - 1) % 10;
             else if (itemType == ItemTypes.Grocery && Row("grocery", "Id", id) != null) grade = Math.Clamp(Int(Row("grocery", "Id", id), "Grade") / 4, 0, 7);
-            return grade < 0 ? 0 : SellBaseByGrade[grade];
+            return grade;
         }
     }
 

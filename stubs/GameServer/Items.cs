@@ -38,11 +38,7 @@ namespace GameServer
             On("POST", "/cube/awaken", c => AddLayer(c, "Awakens", ItemTypes.AwakenMaterial, c.B<int>("materialId")));
             On("POST", "/cube/socket", c => AddLayer(c, "Sockets", ItemTypes.Gem, c.B<int>("gemId")));
             On("POST", "/cube/extract", Extract);
-            On("GET", "/probability-stats", c => new JObject
-            {
-                ["startedUtc"] = started.ToString("o"), ["asOfUtc"] = c.Now.ToString("o"),
-                ["windows"] = new JArray(new JObject { ["hours"] = 24, ["fromUtc"] = c.Now.AddHours(-24).ToString("o"), ["fullWindow"] = false, ["rows"] = new JArray() })
-            });
+            On("GET", "/probability-stats", ProbabilityStats);
             On("POST", "/meta/orb/buy", BuyRune);
             On("POST", "/meta/star/buy", BuyStar);
             On("POST", "/meta/pet/activate", ActivatePet);
@@ -61,6 +57,33 @@ namespace GameServer
         }
 
         readonly DateTime started = DateTime.UtcNow;
+        /// <summary>Every cube outcome since the server started (all players): content, grade index, success.</summary>
+        readonly List<(DateTime At, string Content, int Grade, bool Success)> outcomes = new List<(DateTime, string, int, bool)>();
+
+        /// <summary>GET /probability-stats: the recorded outcomes over the last 3, 24 and 72 hours, per content and grade.
+        /// This stand-in's cube always succeeds, so the applied rate is 100%.</summary>
+        JToken ProbabilityStats(Ctx c) => new JObject
+        {
+            ["startedUtc"] = started.ToString("o"), ["asOfUtc"] = c.Now.ToString("o"),
+            ["windows"] = new JArray(new[] { 3, 24, 72 }.Select(h => new JObject
+            {
+                ["hours"] = h, ["fromUtc"] = c.Now.AddHours(-h).ToString("o"), ["fullWindow"] = started <= c.Now.AddHours(-h),
+                ["rows"] = new JArray(outcomes.Where(o => o.At >= c.Now.AddHours(-h)).GroupBy(o => (o.Content, o.Grade)).Select(g =>
+                {
+                    int ok = g.Count(o => o.Success);
+                    return new JObject
+                    {
+                        ["content"] = g.Key.Content, ["gradeIndex"] = g.Key.Grade, ["attempts"] = g.Count(), ["averageSuccessBasisPoints"] = 10000,
+                        ["naturalAttempts"] = g.Count(), ["naturalSuccesses"] = ok, ["successes"] = ok, ["failures"] = g.Count() - ok
+                    };
+                }))
+            }))
+        };
+        static readonly long[] CubeExpByGrade = { 10, 25, 60, 150, 400, 1000, 2500, 6000 };
+
+        /// <summary>Cube exp (User BlacksmithExp / MageTowerExp): the grade's exp per unit, times the units, over the divider (sales: gear 2, materials 4).</summary>
+        static void CubeExp(Player p, string field, int grade, long units, int divider) =>
+            p.User[field] = (long)p.User[field] + CubeExpByGrade[Math.Clamp(grade, 0, 7)] * units / divider;
 
         JObject GearOf(Ctx c) => FindGear(c.P, c.B<long>("gearInstanceId")) ?? throw new ApiError(404, "GEAR_NOT_FOUND");
 
@@ -210,6 +233,8 @@ namespace GameServer
             foreach (JObject g in sold) RemoveGear(p, g);
             foreach (var t in take) Take(p, t.Type, t.Id, t.Count);
             p.Gold += gold;
+            foreach (JObject g in sold) CubeExp(p, "BlacksmithExp", (int)g["GradeTier"] - 1, 1, 2);
+            foreach (var t in take) CubeExp(p, "BlacksmithExp", data.MaterialGrade(t.Type, t.Id), t.Count, 4);
             return Done(p, new { GoldGained = gold });
         }
 
@@ -223,8 +248,10 @@ namespace GameServer
                 throw new ApiError(400, "CUBE_BAD_MATERIALS");
             int tier = Math.Min(8, gears.Max(g => (int)g["GradeTier"]) + 1);
             foreach (JObject g in gears) RemoveGear(p, g);
+            CubeExp(p, "BlacksmithExp", tier - 2, gears.Count, 1);
             var rows = data.Rows("gear");
             JObject made = AddGear(p, GameData.Int(rows[rng.Next(rows.Count)], "Id"), tier);
+            outcomes.Add((c.Now, "GEAR_SYNTHESIS", tier - 2, true));
             return Done(p, new { InstanceId = made["InstanceId"], gear = made, upgraded = true });
         }
 
@@ -242,7 +269,9 @@ namespace GameServer
             foreach (var t in list) Take(p, t.Type, t.Id, t.Count);
             int made = GameData.Int(rows[at + 1], "Id");
             Grant(p, list[0].Type, made, 1, c.Now);
-            return Done(p, new { ItemType = list[0].Type, ItemId = made, Count = 1 });
+            CubeExp(p, "BlacksmithExp", data.MaterialGrade(list[0].Type, list[0].Id), list.Sum(t => t.Count), 1);
+            outcomes.Add((c.Now, "MATERIAL_SYNTHESIS", data.MaterialGrade(list[0].Type, list[0].Id), true));
+            return Done(p, new { ItemType = list[0].Type, ItemId = made, ResultId = made, Count = 1 });
         }
 
         /// <summary>Craft: pays the quoted gold and makes a gear of grade tier bandIndex + 1.</summary>
@@ -253,9 +282,16 @@ namespace GameServer
             if (cost <= 0) throw new ApiError(400, "BAD_REQUEST");
             if (p.Gold < cost) throw new ApiError(409, "INSUFFICIENT_GOLD");
             if (FreeGears(p) >= BagCapacity) throw new ApiError(409, "INVENTORY_FULL");
+            // The band's ore (3..6 units) and one or two special units (band 0: 101 for weapons, 102 otherwise).
+            int band = Math.Clamp(c.B<int>("bandIndex"), 0, 7), ore = 100 + band * 10, oreCount = 3 + band / 2, specialCount = band < 4 ? 1 : 2;
+            int special = band == 0 && c.B<string>("category") != "Weapon" ? ore + 2 : ore + 1;
+            if (ItemCount(p, ItemTypes.Grocery, ore) < oreCount || ItemCount(p, ItemTypes.Grocery, special) < specialCount) throw new ApiError(409, "ITEM_SHORTAGE");
+            Take(p, ItemTypes.Grocery, ore, oreCount);
+            Take(p, ItemTypes.Grocery, special, specialCount);
+            CubeExp(p, "BlacksmithExp", band, oreCount + specialCount, 1);
             p.Gold -= cost;
             var rows = data.Rows("gear");
-            JObject made = AddGear(p, GameData.Int(rows[rng.Next(rows.Count)], "Id"), Math.Clamp(c.B<int>("bandIndex") + 1, 1, 8));
+            JObject made = AddGear(p, GameData.Int(rows[rng.Next(rows.Count)], "Id"), band + 1);
             return Done(p, new { InstanceId = made["InstanceId"], gear = made });
         }
 
@@ -278,6 +314,8 @@ namespace GameServer
             }
             else entry = new JObject { ["Tier"] = 1, ["Stat"] = GameData.Str(data.Rows("enchant_affix").FirstOrDefault(), "Stat") is string s && s.Length > 0 ? s : "Atk", ["Value"] = 1.0 };
             ((JArray)gear[layer]).Add(entry);
+            CubeExp(p, "MageTowerExp", (int)gear["GradeTier"] - 1, 1, 1);
+            if (type == ItemTypes.Scroll) outcomes.Add((c.Now, "ENCHANT", (int)gear["GradeTier"] - 1, true));
             return Done(p, new { Result = 1, InstanceId = gear["InstanceId"] });
         }
 
@@ -293,6 +331,7 @@ namespace GameServer
             if (p.Gold < cost) throw new ApiError(409, "INSUFFICIENT_GOLD");
             p.Gold -= cost;
             list.RemoveAt(index);
+            CubeExp(p, "MageTowerExp", (int)gear["GradeTier"] - 1, 1, 1);
             return Done(p);
         }
 

@@ -74,6 +74,8 @@ namespace GameServer
                 if (!data.Rows("hero_passive").Any(r => GameData.Int(r, "PassiveId") == id)) throw new ApiError(404, "SKILL_NOT_FOUND");
                 XElement ability = data.Rows("hero_passive_ability").FirstOrDefault();
                 max = Math.Max(1, GameData.Str(ability?.Element("PassiveInfo"), "ValueList").Split(',', StringSplitOptions.RemoveEmptyEntries).Length);
+                // As the client's SkillDomainRules.PassiveInvestmentMaxLevel: one more level every 5 hero levels.
+                max = Math.Min(max, (int)hero["Level"] / 5 + 1);
                 row = list.OfType<JObject>().FirstOrDefault(s => (int)s["HeroId"] == (int)hero["DataId"] && (int)s["PassiveId"] == id);
             }
             else

@@ -84,7 +84,15 @@ namespace GameServer
         List<Player> LeagueOrder() => players.Values.Where(p => league.ContainsKey(p.UserNo))
             .OrderByDescending(p => p.Rating).ThenBy(p => p.UserNo).ToList();
 
-        int TierOf(int rating) => Math.Clamp(data.Rows("league").Count(r => GameData.Num(r, "StartingRating") <= rating), 1, 8);
+        static readonly string[] Tiers = { "BRONZE", "SILVER", "GOLD", "PLATINUM", "DIAMOND", "MASTER", "GRAND_MASTER", "CHALLENGER" };
+
+        /// <summary>The tier (1..8) of the League named by the league row holding the rating (the last row past the table), as the client ranks it.</summary>
+        int TierOf(int rating)
+        {
+            var rows = data.Rows("league");
+            var row = rows.FirstOrDefault(r => GameData.Num(r, "StartingRating") <= rating && rating <= GameData.Num(r, "EndRating")) ?? rows.LastOrDefault();
+            return Math.Max(1, Array.IndexOf(Tiers, GameData.Str(row, "League")) + 1);
+        }
 
         JToken StageRanking(Ctx c)
         {
@@ -112,7 +120,7 @@ namespace GameServer
             };
         }
 
-        /// <summary>Tier page: the tier of a rating is the number of league rows whose StartingRating it reaches (1..8).</summary>
+        /// <summary>Tier page: the players of one tier (TierOf), by rating.</summary>
         JToken TierRanking(Ctx c)
         {
             int tier = int.TryParse(c.Q("tier"), out int t) ? t : TierOf(c.P.Rating);

@@ -42,7 +42,7 @@ namespace GameServer
     public sealed partial class Server
     {
         public const string NotOwned = "notOwned";
-        const int StartingGold = 1000;
+        const int StartingGold = 10000;
         const int BagCapacity = 30;
 
         readonly Dictionary<long, Player> players = new Dictionary<long, Player>();
@@ -54,12 +54,18 @@ namespace GameServer
             if (accounts.TryGetValue(account, out long no)) return players[no];
             var p = new Player { UserNo = players.Count + 1, Account = account, LastSeen = now };
             p.S = NewState(p.UserNo, now);
+            // A starter kit: six plain gears, a rare one, craft ores and an awaken material.
+            for (int i = 0; i < 6; i++) AddGear(p, 1001 + i, 1);
+            AddGear(p, 1001, 3);
+            Grant(p, ItemTypes.Grocery, 100, 60, now);
+            Grant(p, ItemTypes.Grocery, 101, 2, now);
+            Grant(p, ItemTypes.AwakenMaterial, 1, 2, now);
             players[p.UserNo] = p;
             accounts[account] = p.UserNo;
             return p;
         }
 
-        /// <summary>A new account: the first hero of each class, stage 1 difficulty 1, some gold, an empty bag and a welcome mail.</summary>
+        /// <summary>A new account: the first hero of each class, stage 1 difficulty 1, some gold, 60 normal boxes, 100 karma (the bag's starter kit is added in PlayerFor) and two welcome mails (gold, diamonds).</summary>
         JObject NewState(long userNo, DateTime now)
         {
             var heroes = new JArray();
@@ -82,7 +88,7 @@ namespace GameServer
                     SteamGoldEarned = 0.0, SteamBoxNormal = 0L, SteamBoxStageBoss = 0L, SteamBoxActBoss = 0L,
                     SelectedStage = 1, SelectedDifficulty = 1, FrontierStage = 1, MaxUnlockedDifficulty = 1, BattlePower = 0.0
                 },
-                Karma = 0L, RelicLevels = new byte[11],
+                Karma = 100L, RelicLevels = new byte[11],
                 Heroes = heroes, Gears = new JArray(), Items = new JArray(),
                 SkillPresets = new { SelectedStagePage = 1, SelectedLeaguePage = 1, StageSelectionRevision = 1L,
                     LeagueSelectionRevision = 1L, StageBuildRevision = 1L, Pages = pages },
@@ -90,10 +96,12 @@ namespace GameServer
                 GearCollections = new JArray(), GearDiscoveries = new JArray(), Pets = new JArray(),
                 RuneNodeLevels = new JObject(), StarLevels = new JObject(), MonsterKillCounts = new JObject(),
                 HeroFormationOrder = data.StartHeroes.Select(h => h.Type).ToArray(), HeroInactiveMask = 0,
-                InventoryLayout = new JArray(), RandomBoxStash = new { Counts = new int[3], Capacities = new[] { 100, 100, 100 } },
+                InventoryLayout = new JArray(), RandomBoxStash = new { Counts = new[] { 60, 0, 0 }, Capacities = new[] { 100, 100, 100 } },
                 Achievements = new JArray(),
                 Mails = new[] { new { InstanceId = 1L, UserNo = userNo, Title = "Welcome", Content = "", AttachItemType = ItemTypes.Gold,
-                    AttachItemId = 0, Value = 1000, ReceiveTime = now, ExpiredTime = now.AddDays(30) } }
+                    AttachItemId = 0, Value = 1000, ReceiveTime = now, ExpiredTime = now.AddDays(30) },
+                    new { InstanceId = 2L, UserNo = userNo, Title = "Welcome", Content = "", AttachItemType = ItemTypes.Diamond,
+                    AttachItemId = 0, Value = 50, ReceiveTime = now, ExpiredTime = now.AddDays(30) } }
             });
         }
 

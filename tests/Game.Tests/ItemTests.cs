@@ -1,0 +1,377 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using GameStruct;
+using TordeTec;
+using Xunit;
+
+namespace Game.Tests
+{
+    // Jobs 24-32: gear, bag and warehouse, cube, growth, relics, tooltip, automation, trade vessel.
+    [Collection("Game")]
+    public class ItemTests
+    {
+        static Player P => GameFixture.Player;
+
+        /// <summary>Bag gears that are free to use (not equipped, not locked).</summary>
+        static List<GearInstanceProperty> FreeGears() =>
+            P.Storage.GetGearInventory().Where(g => g.EquippedCreatureType == CreatureType.None && !g.Locked).ToList();
+
+        /// <summary>Free bag gears (the starter kit); short of n, normal boxes are opened the way the box button does.</summary>
+        static List<GearInstanceProperty> BagGears(int n)
+        {
+            while (FreeGears().Count < n && P.Storage.GetRandomBoxCount(0) > 0)
+            {
+                Assert.True(P.OpenRandomBoxOnline(0, 10));
+                Assert.True(GameFixture.Run(() => !P.IsBoxOpenRunning), "the box open did not end");
+            }
+            Assert.True(FreeGears().Count >= n, "too few bag gears");
+            return FreeGears();
+        }
+
+        static GearInstanceProperty ServerGear(long id) => GameFixture.ServerState().Gears.First(g => g.InstanceId == id);
+
+        /// <summary>Polls the server's state (every few frames, up to some seconds) until the condition holds.</summary>
+        static bool ServerSoon(Func<ServerPlayerStateDto, bool> condition, double seconds = 10)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                if (condition(GameFixture.ServerState()))
+                    return true;
+                GameFixture.Run(() => false, 50);
+            }
+            return false;
+        }
+
+        /// <summary>As GameFixture.Action, with room for the client's replays of a refused (409) request.</summary>
+        static bool SlowAction(string tag, Func<bool> start)
+        {
+            bool? ok = null;
+            Action<string, bool, bool> handler = (t, running, success) => { if (t == tag && !running) ok = success; };
+            Player.OnlineActionStateChanged += handler;
+            try
+            {
+                if (!start())
+                    return false;
+                var clock = Stopwatch.StartNew();
+                Assert.True(GameFixture.Run(() => ok.HasValue || clock.Elapsed.TotalSeconds > 20, int.MaxValue) && ok.HasValue, tag + " did not end");
+                return ok.Value;
+            }
+            finally
+            {
+                Player.OnlineActionStateChanged -= handler;
+            }
+        }
+
+        static InventorySlotProperty GearCell(long id) =>
+            P.Storage.GetInventoryLayout().FirstOrDefault(e => e.Kind == (int)InventoryEntryKind.Gear && e.GearInstanceId == id);
+
+        [Fact]
+        public void EquipAndUnequipGearReachTheServer()
+        {
+            GearInstanceProperty gear = BagGears(1)[0];
+            long id = gear.InstanceId;
+            Assert.True(GameFixture.Action("Equip", () => P.EquipGear(id, CreatureType.WARRIOR)));
+            Assert.Equal(CreatureType.WARRIOR, P.Storage.GetGearInstance(id).EquippedCreatureType);
+            Assert.Equal(CreatureType.WARRIOR, ServerGear(id).EquippedCreatureType);
+
+            Assert.True(GameFixture.Action("Unequip", () => P.UnequipGear(id)));
+            Assert.Equal(CreatureType.None, P.Storage.GetGearInstance(id).EquippedCreatureType);
+            Assert.Equal(CreatureType.None, ServerGear(id).EquippedCreatureType);
+
+            // Unequipping a gear that sits in the bag is refused and changes nothing.
+            Assert.False(SlowAction("Unequip", () => P.UnequipGear(id)));
+            Assert.Equal(CreatureType.None, P.Storage.GetGearInstance(id).EquippedCreatureType);
+        }
+
+        [Fact]
+        public void WarehouseMovesAndLocksReachTheServerAndReconcileKeepsTheLayoutWhole()
+        {
+            long id = BagGears(1)[0].InstanceId;
+            int bag = (int)InventoryContainer.Bag;
+            // The inventory window reconciles the layout before it reads it: a new gear gets its bag cell.
+            P.ReconcileInventoryLayout();
+            InventorySlotProperty cell = GearCell(id);
+            Assert.Equal(bag, cell.Container);
+
+            // Deposit and withdraw go to the server as the layout.
+            Assert.True(P.DepositToWarehouse(cell.Slot));
+            int page = GearCell(id).Container;
+            Assert.True(page >= (int)InventoryContainer.WarehouseFirst);
+            Assert.True(ServerSoon(s => s.InventoryLayout.Any(e => e.GearInstanceId == id && e.Container == page)));
+            Assert.True(P.WithdrawToBag(page, GearCell(id).Slot));
+            Assert.True(ServerSoon(s => s.InventoryLayout.Any(e => e.GearInstanceId == id && e.Container == bag)));
+
+            // The gear lock flips here and on the server (/gear/lock), and back.
+            Assert.True(GameFixture.Action("GearLock", () => P.ToggleGearLock(id)));
+            Assert.True(P.Storage.GetGearInstance(id).Locked);
+            Assert.True(ServerGear(id).Locked);
+            Assert.True(GameFixture.Action("GearLock", () => !P.ToggleGearLock(id)));
+            Assert.False(ServerGear(id).Locked);
+
+            // A lost cell comes back: one cell for the gear again.
+            P.Storage.GetInventoryLayout().Remove(GearCell(id));
+            P.ReconcileInventoryLayout();
+            Assert.Single(P.Storage.GetInventoryLayout(), e => e.Kind == (int)InventoryEntryKind.Gear && e.GearInstanceId == id);
+
+            // The item lock refuses a gear cell.
+            cell = GearCell(id);
+            Assert.False(P.ToggleItemLock(cell.Container, cell.Slot));
+            Assert.False(cell.Locked);
+        }
+
+        [Fact]
+        public void RuneStarAndPetPurchasesReachTheServerAndTooLittleGoldIsRefused()
+        {
+            Assert.True(GameFixture.Action("ActivatePet", () => P.ActivatePet(1)));
+            Assert.NotNull(P.Storage.GetPet(1));
+            Assert.True(GameFixture.Action("EquipPet", () => { P.ChangePet(1); return true; }));
+            Assert.Equal(1, P.Storage.GetPet(1).EquipState);
+            Assert.Equal(1, GameFixture.ServerState().Pets.Single(x => x.DataId == 1).EquipState);
+
+            int rune = P.GetRuneLevel(1), star = P.Storage.GetStarLevel(11);
+            double runeCost = P.GetRuneNextCost(1), starCost = P.GetStarNextCost(11), gold = P.Storage.UserProp.Gold;
+            Assert.True(GameFixture.Action("BuyOrb", () => P.BuyRune(1)));
+            Assert.True(GameFixture.Action("BuyStar", () => P.BuyStar(11)));
+            var server = GameFixture.ServerState();
+            Assert.Equal(rune + 1, server.RuneNodeLevels[1]);
+            Assert.Equal(star + 1, server.StarLevels[11]);
+            Assert.Equal(gold - runeCost - starCost, server.User.Gold);
+            Assert.Equal(rune + 1, P.GetRuneLevel(1));
+            Assert.Equal(server.User.Gold, P.Storage.UserProp.Gold);
+
+            // A player short of gold: the orb is refused before any request.
+            double held = P.Storage.UserProp.Gold;
+            P.Storage.UserProp.Gold = P.GetRuneNextCost(1) - 1;
+            bool bought = P.BuyRune(1);
+            P.Storage.UserProp.Gold = held;
+            Assert.False(bought);
+        }
+
+        [Fact]
+        public void RelicUpgradesSpendKarmaAndTooLittleKarmaIsRefused()
+        {
+            var rules = new RelicRules(SingletonObject<DataGame>.Instance.CommonData.GetRuleServer);
+            int level = P.Storage.RelicLevels[0];
+            long karma = P.Storage.Karma;
+            ApiClient.Instance.UpgradeRelic(1, level + 1);
+            Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
+            Assert.Equal(level + 1, P.Storage.RelicLevels[0]);
+            Assert.Equal(karma - rules.Quote(level, level + 1), P.Storage.Karma);
+            Assert.Equal(P.Storage.Karma, GameFixture.ServerState().Karma);
+
+            // "Max" takes the relic as far as the karma goes; then ten more levels cost too much.
+            level = P.Storage.RelicLevels[0];
+            int max = rules.AffordableTarget(level, P.Storage.Karma);
+            ApiClient.Instance.UpgradeRelic(1, max);
+            Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
+            Assert.Equal(max, (int)GameFixture.ServerState().RelicLevels[0]);
+            ApiClient.Instance.UpgradeRelic(1, max + 10);
+            Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
+            Assert.Equal(max, (int)P.Storage.RelicLevels[0]);
+            Assert.Equal(max, (int)GameFixture.ServerState().RelicLevels[0]);
+        }
+
+        static void Click(string button) =>
+            UnityEngine.Object.FindFirstObjectByType<CubePopup>().GetComponentsInChildren<UnityEngine.UI.Button>(true)
+                .First(b => b.name == button).onClick.Invoke();
+
+        static long ServerItem(ServerPlayerStateDto s, ItemType type, int id) =>
+            s.Items.Where(i => i.ItemType == type && i.ItemId == id).Sum(i => i.Count);
+
+        /// <summary>Puts the bag cells of a material into the open cube until it holds nine units.</summary>
+        static void CellsIntoCube(ItemType type, int id)
+        {
+            long units = 0;
+            foreach (var cell in P.Storage.GetInventoryLayout().Where(e => e.Kind == (int)InventoryEntryKind.Item && e.ItemType == (int)type
+                && e.ItemId == id && !e.Locked).ToList())
+            {
+                if (units >= 9)
+                    break;
+                Assert.True(CubePopup.ToggleExternalItem(type, id, cell.Container, cell.Slot));
+                units += P.GetCellUnitsAt(cell.Container, cell.Slot);
+            }
+            Assert.True(units >= 9, "too few units of " + id);
+        }
+
+        [Fact]
+        public void BlacksmithCubeSynthesizesSellsAndCraftsWithTheServer()
+        {
+            P.ReconcileInventoryLayout();
+            CubePopup.Open(CubePopup.Building.BLACKSMITH);
+            Assert.True(CubePopup.IsBuildingOpen(CubePopup.Building.BLACKSMITH));
+
+            // Synthesize nine ores, twice: the ores go, the blacksmith gains exp (sales open at level 2, crafts at 5).
+            var before = GameFixture.ServerState();
+            for (int i = 0; i < 2; i++)
+            {
+                CellsIntoCube(ItemType.CraftMaterial, 100);
+                Assert.True(GameFixture.Action("SynthMaterial", () => { Click("Button_Synthesize"); return true; }));
+            }
+            var after = GameFixture.ServerState();
+            Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 100) - 18, ServerItem(after, ItemType.CraftMaterial, 100));
+            Assert.True(after.User.BlacksmithExp > before.User.BlacksmithExp);
+            Assert.True(P.GetBlacksmithLevel() >= 5);
+
+            // Sell a gear: the sale gold is its price with the cube's gold bonus.
+            List<GearInstanceProperty> gears = FreeGears();
+            long id = gears[0].InstanceId, locked = gears[1].InstanceId;
+            long gold = P.ApplyCubeSellGoldBonus(P.GetGearSellPrice(id), 0);
+            Assert.True(gold > 0);
+            Assert.True(CubePopup.ToggleExternalGear(id));
+            Assert.True(GameFixture.Action("SellCombined", () => { Click("Button_Sell"); return true; }));
+            before = after;
+            after = GameFixture.ServerState();
+            Assert.Equal(before.User.Gold + gold, after.User.Gold);
+            Assert.DoesNotContain(after.Gears, g => g.InstanceId == id);
+            Assert.Null(P.Storage.GetGearInstance(id));
+
+            // A locked gear stays out of the cube.
+            Assert.True(GameFixture.Action("GearLock", () => P.ToggleGearLock(locked)));
+            CubePopup.ToggleExternalGear(locked);
+            Assert.False(CubePopup.IsInCube(locked));
+            Assert.True(GameFixture.Action("GearLock", () => !P.ToggleGearLock(locked)));
+            CubePopup.CloseIfOpen();
+
+            // Craft a weapon of the first band: gold and materials go, the new gear comes back marked new.
+            var known = new HashSet<long>(P.Storage.GetGearInventory().Select(g => g.InstanceId));
+            Assert.True(GameFixture.Action("Craft", () => P.CraftGear("Weapon", 0, false) != null));
+            after = GameFixture.ServerState();
+            GearInstanceProperty made = P.Storage.GetGearInventory().Single(g => !known.Contains(g.InstanceId));
+            Assert.True(P.IsNewGear(made.InstanceId));
+            Assert.Equal(before.User.Gold + gold - CubeBandRules.CraftGoldByBand[0], after.User.Gold);
+            Assert.Contains(after.Gears, g => g.InstanceId == made.InstanceId);
+        }
+
+        [Fact]
+        public void MageTowerAwakensARareGearWithTheServer()
+        {
+            // The tower opens at blacksmith level 3: a synthesis of nine ores gives that exp.
+            P.ReconcileInventoryLayout();
+            CubePopup.Open(CubePopup.Building.BLACKSMITH);
+            CellsIntoCube(ItemType.CraftMaterial, 100);
+            Assert.True(GameFixture.Action("SynthMaterial", () => { Click("Button_Synthesize"); return true; }));
+            Assert.True(P.IsMageTowerUnlocked());
+
+            CubePopup.Open(CubePopup.Building.MAGETOWER);
+            P.ReconcileInventoryLayout();
+            GearInstanceProperty plain = FreeGears().First(g => g.GradeTier == 1);
+            GearInstanceProperty rare = FreeGears().First(g => g.GradeTier == 3 && (g.Awakens == null || g.Awakens.Count == 0));
+            var cell = P.Storage.GetInventoryLayout().First(e => e.Kind == (int)InventoryEntryKind.Item && e.ItemType == (int)ItemType.AwakenMaterial && e.ItemId == 1);
+            var before = GameFixture.ServerState();
+
+            // A plain gear takes no awaken layer: nothing is sent.
+            Assert.True(CubePopup.ToggleExternalGear(plain.InstanceId));
+            Assert.True(CubePopup.ToggleExternalItem(ItemType.AwakenMaterial, 1, cell.Container, cell.Slot));
+            Click("Button_Apply");
+            GameFixture.Run(() => false, 100);
+            Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1), ServerItem(GameFixture.ServerState(), ItemType.AwakenMaterial, 1));
+            Assert.True(P.Storage.GetGearInstance(plain.InstanceId).Awakens == null || P.Storage.GetGearInstance(plain.InstanceId).Awakens.Count == 0);
+
+            Assert.True(CubePopup.ToggleExternalGear(rare.InstanceId));
+            Assert.True(GameFixture.Action("Awaken", () => { Click("Button_Apply"); return true; }));
+            var after = GameFixture.ServerState();
+            Assert.Single(after.Gears.First(g => g.InstanceId == rare.InstanceId).Awakens);
+            Assert.Single(P.Storage.GetGearInstance(rare.InstanceId).Awakens);
+            Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 1, ServerItem(after, ItemType.AwakenMaterial, 1));
+            Assert.True(after.User.MageTowerExp > before.User.MageTowerExp);
+            CubePopup.CloseIfOpen();
+        }
+
+        static string PanelText(string name)
+        {
+            UnityEngine.Transform panel = ItemTooltip.Instance.transform.parent.Find(name);
+            return panel == null || !panel.gameObject.activeSelf ? ""
+                : string.Join("\n", panel.GetComponentsInChildren<TMPro.TextMeshProUGUI>(true).Select(x => x.text));
+        }
+
+        [Fact]
+        public void TooltipShowsAHoveredGearBesideTheEquippedOne()
+        {
+            List<GearInstanceProperty> weapons = FreeGears().Where(g => g.SlotType == "WEAPON").ToList();
+            GearInstanceProperty worn = weapons.First(g => g.GradeTier == 1), hovered = weapons.First(g => g.InstanceId != worn.InstanceId);
+            Assert.True(GameFixture.Action("Equip", () => P.EquipGear(worn.InstanceId, CreatureType.WARRIOR)));
+            try
+            {
+                // A bag cell as the inventory builds it: its trigger compares with the class's gear in that slot.
+                // (The engine scene's popup canvas is not written: the test gives one.)
+                var canvas = UnityEngine.GameObject.Find("Canvas Popup")
+                    ?? new UnityEngine.GameObject("Canvas Popup", typeof(UnityEngine.RectTransform), typeof(UnityEngine.Canvas));
+                var cell = new UnityEngine.GameObject("Cell", typeof(UnityEngine.RectTransform));
+                cell.transform.SetParent(canvas.transform, false);
+                var tip = cell.AddComponent<ItemTooltipTrigger>();
+                tip.Set(hovered.InstanceId, ItemType.NONE, 0, true);
+                tip.compareProvider = () => P.Storage.GetEquippedGearBySlot(CreatureType.WARRIOR, hovered.SlotType);
+                tip.OnPointerEnter(null);
+                // The trigger waits its hover delay (0.1 s of unscaled time) before it shows.
+                var clock = Stopwatch.StartNew();
+                GameFixture.Run(() => ItemTooltip.Instance != null && ItemTooltip.Instance.gameObject.activeSelf && PanelText("ItemTooltipCompare").Length > 0
+                    || clock.Elapsed.TotalSeconds > 5, int.MaxValue);
+                Assert.True(ItemTooltip.Instance != null && ItemTooltip.Instance.gameObject.activeSelf);
+                DataGame data = SingletonObject<DataGame>.Instance;
+                Assert.Contains(data.GetGearDisplayName(P.Storage.GetGearInstance(hovered.InstanceId)), PanelText("ItemTooltip"));
+                Assert.Contains(data.GetGearDisplayName(P.Storage.GetGearInstance(worn.InstanceId)), PanelText("ItemTooltipCompare"));
+                tip.OnPointerExit(null);
+                Assert.False(ItemTooltip.Instance.gameObject.activeSelf);
+
+                // An empty cell shows nothing.
+                tip.Set(0, ItemType.NONE, 0, false);
+                tip.OnPointerEnter(null);
+                clock.Restart();
+                GameFixture.Run(() => clock.Elapsed.TotalSeconds > 0.3, int.MaxValue);
+                Assert.False(ItemTooltip.Instance.gameObject.activeSelf);
+                UnityEngine.Object.Destroy(cell);
+            }
+            finally
+            {
+                Assert.True(GameFixture.Action("Unequip", () => P.UnequipGear(worn.InstanceId)));
+            }
+        }
+
+        [Fact]
+        public void AutomationStaysGatedWithoutTheDlc()
+        {
+            Assert.Equal("notOwned", Player.AutomationOwnershipHint);
+            Assert.False(AutomationPopup.IsOwnedHint());
+            // The engine scene's popup canvas is not written: the test gives one.
+            if (UnityEngine.GameObject.Find("Canvas Popup") == null)
+                new UnityEngine.GameObject("Canvas Popup", typeof(UnityEngine.RectTransform), typeof(UnityEngine.Canvas));
+            AutomationPopup.Open();
+            Assert.True(AutomationPopup.IsOpen);
+
+            // Saving a config is refused by the server, so the loop has nothing confirmed to run.
+            var cfg = new AutomationConfigProperty { SellEnabled = true, SellMaxGrade = 1 };
+            ApiResult<Newtonsoft.Json.Linq.JObject> res = null;
+            GameFixture.Await(AutomationMode.SaveConfig(cfg, true, r => res = r));
+            Assert.Equal("AUTOMATION_NOT_OWNED", res.ErrorCode);
+            Assert.False(AutomationMode.TryStart(out string reason));
+            Assert.NotNull(reason);
+            Assert.False(AutomationMode.IsOn);
+            AutomationPopup.Close();
+
+            // Ownership marked by the test opens the client's gate (the world button shows); the server still holds no licence.
+            Player.ApplyDlcOwnershipHints("owned", null, null);
+            bool owned = AutomationPopup.IsOwnedHint();
+            Player.ApplyDlcOwnershipHints("notOwned", null, null);
+            Assert.True(owned);
+        }
+
+        [Fact]
+        public void TradeVesselAnswersUnavailableWithoutSteam()
+        {
+            TradeVesselPopup.Open();
+            Assert.True(TradeVesselPopup.IsOpen);
+            long id = BagGears(1)[0].InstanceId;
+            bool? ok = null;
+            P.MarketDepositGear(id, r => ok = r);
+            var clock = Stopwatch.StartNew();
+            Assert.True(GameFixture.Run(() => ok.HasValue || clock.Elapsed.TotalSeconds > 30, int.MaxValue) && ok.HasValue, "the deposit did not end");
+            Assert.False(ok.Value);
+            Assert.NotNull(P.Storage.GetGearInstance(id));
+            Assert.Contains(GameFixture.ServerState().Gears, g => g.InstanceId == id);
+            TradeVesselPopup.CloseIfOpen();
+        }
+    }
+}
