@@ -425,9 +425,9 @@ namespace TordeTec
             {
                 GearApplyEnchantResult result = player.EnchantGear(gearId, cell.Id, cell.Container, cell.Slot, false);
                 ok = result != GearApplyEnchantResult.NONE;
-                resultAlias = result == Player.ENCHANT_APPLIED ? "TEXT_CUBE_RESULT_ENCHANT"
-                    : result == Player.ENCHANT_FAILED_PRESERVED ? "TEXT_CUBE_RESULT_ENCHANT_FAIL"
-                    : result == Player.ENCHANT_FAILED_DESTROYED ? "TEXT_CUBE_RESULT_ENCHANT_DESTROY"
+                resultAlias = result == GearApplyEnchantResult.APPLIED ? "TEXT_CUBE_RESULT_ENCHANT"
+                    : result == GearApplyEnchantResult.FAILED_PRESERVED ? "TEXT_CUBE_RESULT_ENCHANT_FAIL"
+                    : result == GearApplyEnchantResult.FAILED_DESTROYED ? "TEXT_CUBE_RESULT_ENCHANT_DESTROY"
                     : null;
             }
             if (!ok)

@@ -8,14 +8,6 @@ namespace TordeTec
 {
     public partial class Player : SingletonObject<Player>
     {
-        // GearApplyEnchantResult names only NONE (refused). The other outcomes carry the values of
-        // EnchantResult (Success 1, FailedPreserved 3, FailedDestroyed 4); 2, which EnchantResult
-        // leaves free, marks an online request that was sent and awaits the server.
-        public const GearApplyEnchantResult ENCHANT_APPLIED = (GearApplyEnchantResult)EnchantResult.Success;
-        public const GearApplyEnchantResult ENCHANT_SUBMITTED = (GearApplyEnchantResult)2;
-        public const GearApplyEnchantResult ENCHANT_FAILED_PRESERVED = (GearApplyEnchantResult)EnchantResult.FailedPreserved;
-        public const GearApplyEnchantResult ENCHANT_FAILED_DESTROYED = (GearApplyEnchantResult)EnchantResult.FailedDestroyed;
-
         /// <summary>
         /// Base enchant success by scroll grade 1..8, before the mage tower mastery bonus: 90% for
         /// a grade 1 scroll, 10 points less per grade, 20% for grade 8.
@@ -137,7 +129,7 @@ namespace TordeTec
         /// the scroll's kind for the gear's group, picked by weight and rolled in the scroll
         /// grade's range; it replaces an affix of the same kind the gear already holds. A failure
         /// keeps the gear unchanged, or destroys it when destructive is set. NONE means refused;
-        /// online the result is ENCHANT_SUBMITTED and the server decides.
+        /// online the result is GearApplyEnchantResult.SUBMITTED and the server decides.
         /// </summary>
         public GearApplyEnchantResult EnchantGear(long gearInstanceId, int scrollId, int container, int slot, bool destructive)
         {
@@ -163,7 +155,7 @@ namespace TordeTec
                     "Enchant",
                     jo => SteamAchievements.OnEnchantServerResult(jo, scrollId),
                     false, null);
-                return submitted ? ENCHANT_SUBMITTED : GearApplyEnchantResult.NONE;
+                return submitted ? GearApplyEnchantResult.SUBMITTED : GearApplyEnchantResult.NONE;
             }
 
             int scrollGrade = CommonData.GetScrollGrade(scrollId);
@@ -186,20 +178,20 @@ namespace TordeTec
                     inst.Enchants[sameKind] = entry;
                 else
                     inst.Enchants.Add(entry);
-                result = ENCHANT_APPLIED;
+                result = GearApplyEnchantResult.APPLIED;
                 logAlias = "TEXT_LOG_CUBE_ENCHANT";
             }
             else if (destructive)
             {
-                result = ENCHANT_FAILED_DESTROYED;
+                result = GearApplyEnchantResult.FAILED_DESTROYED;
                 logAlias = "TEXT_LOG_CUBE_ENCHANT_DESTROY";
             }
             else
             {
-                result = ENCHANT_FAILED_PRESERVED;
+                result = GearApplyEnchantResult.FAILED_PRESERVED;
                 logAlias = "TEXT_LOG_CUBE_ENCHANT_FAIL";
             }
-            if (result == ENCHANT_FAILED_DESTROYED)
+            if (result == GearApplyEnchantResult.FAILED_DESTROYED)
             {
                 Storage.RemoveGear(gearInstanceId);
                 ClearNewGear(gearInstanceId);
@@ -207,7 +199,7 @@ namespace TordeTec
             // The exp and the log read the instance itself, so a destroyed piece still counts.
             FinishMageTowerAction(inst, GameLogCategory.CubeEnchant, logAlias);
             // A preserved failure is no achievement event; a destroyed piece is the failed one.
-            if (result != ENCHANT_FAILED_PRESERVED)
+            if (result != GearApplyEnchantResult.FAILED_PRESERVED)
                 SteamAchievements.OnEnchantResult(success, scrollGrade);
             return result;
         }

@@ -549,9 +549,10 @@ namespace GameStruct
         GUILD = 1,
     }
 
+    // LeagueArenaPresentation.TierIndex reads the first tier as value 2.
     public enum LeagueType
     {
-        BRONZE = 0,
+        BRONZE = 2,
     }
 
     public enum LeagueRewardBandKind

@@ -272,5 +272,9 @@ namespace GameStruct
     public enum GearApplyEnchantResult
     {
         NONE = 0,
+        APPLIED = 1,
+        SUBMITTED = 2, // sent online; the server decides
+        FAILED_PRESERVED = 3,
+        FAILED_DESTROYED = 4,
     }
 }
