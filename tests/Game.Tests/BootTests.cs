@@ -116,23 +116,27 @@ namespace Game.Tests
     public class BootSessionUpkeepTests
     {
         [Fact]
-        public void HeartbeatKeepsTheSessionAndARefreshTakesTheServersOwnership()
+        public void UpkeepRefreshesTheTokenNearExpiryAndARefreshTakesTheServersOwnership()
         {
             var problems = new List<string>();
-            Action<string, LogType> watch = (text, type) => { if (text.Contains("heartbeat")) problems.Add(text); };
+            Action<string, LogType> watch = (text, type) => { if (text.Contains("heartbeat") || text.Contains("refresh")) problems.Add(text); };
             long session = ApiClient.Instance.SessionGeneration;
             var upkeep = typeof(ApiClient).GetField("_sessionMaintenance", BindingFlags.NonPublic | BindingFlags.Instance);
+            var expiry = typeof(ApiClient).GetField("_tokenExpiresAtUtc", BindingFlags.NonPublic | BindingFlags.Instance);
+            var expiresBefore = (DateTime)expiry.GetValue(ApiClient.Instance);
             Assert.NotNull(upkeep.GetValue(ApiClient.Instance));
             Debug.Logged += watch;
             try
             {
-                // The upkeep loop waits 300 s of real time; its heartbeat is then answered within the window.
+                // The upkeep loop waits 300 s of real time; its request is then answered within the window.
                 EngineHost.AdvanceTime(301f);
                 var window = System.Diagnostics.Stopwatch.StartNew();
                 GameFixture.Run(() => window.ElapsedMilliseconds > 3000, 1000000);
             }
             finally { Debug.Logged -= watch; }
             Assert.Empty(problems);
+            // two hours left is under the four-hour margin: the tick refreshed the token
+            Assert.True((DateTime)expiry.GetValue(ApiClient.Instance) > expiresBefore);
             Assert.True(ApiClient.Instance.IsCurrentSession(session));
             Assert.NotNull(upkeep.GetValue(ApiClient.Instance));
 

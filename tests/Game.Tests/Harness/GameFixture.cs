@@ -22,7 +22,8 @@ namespace Game.Tests
 
         public GameFixture()
         {
-            Server = new ServerProcess();
+            // Tokens last two hours, so the session upkeep's first tick already refreshes the token.
+            Server = new ServerProcess("--token-ttl-seconds", "7200");
             // The Assets folder is fixed for the process at its first use, so it is set before the boot.
             Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", Repo.AssetsFor(Server.Port));
             DataDir = Repo.NewTempDir("data");
