@@ -393,13 +393,17 @@ namespace TordeTec
 					layout.RemoveAt(i--);
 			}
 			// Surplus units leave unlocked cells before locked ones, the last container and slot first.
+			var heldByItem = new Dictionary<long, long>();
 			foreach (var pair in cellsByItem)
 			{
 				var cells = pair.Value;
 				ItemProperty item = Storage.GetItem(NewItemType(pair.Key), NewItemId(pair.Key));
-				long surplus = -(item != null ? item.Count : 0);
+				long owned = item != null ? item.Count : 0;
+				long surplus = -owned;
 				for (int i = 0; i < cells.Count; i++)
 					surplus += ItemCellUnits(cells[i]);
+				// What the cells hold once the surplus is gone.
+				heldByItem[pair.Key] = surplus > 0 ? owned : owned + surplus;
 				cells.Sort((a, b) => a.Locked != b.Locked ? (a.Locked ? 1 : -1)
 					: a.Container != b.Container ? b.Container.CompareTo(a.Container) : b.Slot.CompareTo(a.Slot));
 				for (int i = 0; i < cells.Count && surplus > 0; i++)
@@ -431,7 +435,8 @@ namespace TordeTec
 					{
 						if (owned.Value == null || !IsInventoryShownItem(group.Key) || IsInventoryHiddenItem(group.Key, owned.Key))
 							continue;
-						long missing = owned.Value.Count - GetItemContainerCountAll(group.Key, owned.Key);
+						heldByItem.TryGetValue(NewItemKey(group.Key, owned.Key), out long held);
+						long missing = owned.Value.Count - held;
 						missing = FillPartialItemCells(bag, (int)group.Key, owned.Key, missing, null);
 						while (missing > 0)
 						{
