@@ -24,6 +24,21 @@ namespace Game.Tests
             Assert.True(stage.Gold > 0 && stage.Exp > 0);
             Assert.NotNull(data.GetMonsterParty(LeagueStage.GetMonsterPartyId(7)));
             Assert.NotNull(data.GetLeague(0));
+
+            // The text tables answer in the stored language and fall back to English.
+            DataText text = SingletonObject<DataText>.Instance;
+            Language language = game.clientStoredData.Language;
+            try
+            {
+                game.clientStoredData.Language = Language.Korean;
+                Assert.Equal("인벤토리가 가득 찼습니다.", text.GetText("TEXT_INVENTORY_FULL"));
+                game.clientStoredData.Language = Language.Thai;
+                Assert.Equal("Inventory full", text.GetText("TEXT_INVENTORY_FULL"));
+            }
+            finally
+            {
+                game.clientStoredData.Language = language;
+            }
         }
     }
 
