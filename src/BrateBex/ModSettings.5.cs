@@ -933,6 +933,8 @@ namespace BrateBex
                 LastSellStatus = "Blacksmith level too low to sell items (Need Lvl 2+).";
                 return 0;
             }
+            // Online, one cube sale of at most 9 gears per call goes to the server (SellGears is the offline sale).
+            if (OnlineMode.Enabled && maxItems > 9) maxItems = 9;
 
             List<GearInstanceProperty> inventory = new List<GearInstanceProperty>(player.Storage.GetGearInventory());
             if (inventory.Count == 0)
@@ -981,7 +983,7 @@ namespace BrateBex
 
             if (sellQueue.Count > 0)
             {
-                long earnedGold = player.SellGears(sellQueue);
+                long earnedGold = OnlineMode.Enabled ? player.SellCombined(sellQueue, null, false) : player.SellGears(sellQueue);
                 TotalGoldFromAutoSell += earnedGold;
                 TotalGearsSold += sellQueue.Count;
                 LastSellStatus = string.Format(ModLang.L("Sold {0} gears for +{1:N0} Gold!"), sellQueue.Count, earnedGold);

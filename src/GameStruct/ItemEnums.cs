@@ -211,11 +211,12 @@ namespace GameStruct
         PICKAXE = 1,
     }
 
-    /// <summary>What an inventory layout cell holds (InventorySlotProperty.Kind). 0 is an empty cell.</summary>
+    /// <summary>What an inventory layout cell holds (InventorySlotProperty.Kind): 0 a gear, 1 an item stack, as
+    /// InventoryPopup, WarehousePopup, Player.15 and AutomationMode write and read it.</summary>
     public enum InventoryItemKind
     {
-        GEAR = 1,
-        ITEM = 2,
+        GEAR = 0,
+        ITEM = 1,
     }
 
     /// <summary>The same cell kinds as InventoryItemKind, as Player.6 spells them.</summary>

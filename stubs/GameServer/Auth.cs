@@ -23,14 +23,19 @@ namespace GameServer
             On("POST", "/auth/logout", Logout, false);
             On("POST", "/session/heartbeat", c => new JObject { ["ok"] = true, ["serverUtc"] = c.Now });
             On("GET", "/health", c => new JObject { ["status"] = "ok", ["serverUtc"] = c.Now }, false);
-            On("GET", "/service/maintenance-notice", c => new JObject { ["revision"] = 0, ["startsAtUnixMs"] = null,
-                ["serverUnixMs"] = new DateTimeOffset(c.Now).ToUnixTimeMilliseconds() });
+            // None unless --maintenance-in-seconds announced one.
+            On("GET", "/service/maintenance-notice", c => new JObject
+            {
+                ["revision"] = opt.MaintenanceAtUnixMs > 0 ? 1 : 0,
+                ["startsAtUnixMs"] = opt.MaintenanceAtUnixMs > 0 ? opt.MaintenanceAtUnixMs : null,
+                ["serverUnixMs"] = new DateTimeOffset(c.Now).ToUnixTimeMilliseconds()
+            });
             On("GET", "/player/state", c => StateOf(c.P));
             On("GET", "/player/ownership", c => new JObject
             {
                 ["dataVersion"] = c.P.Version,
                 ["stateChanged"] = long.TryParse(c.Q("knownDataVersion"), out long known) && known != c.P.Version,
-                ["automationOwnership"] = NotOwned, ["spacePackOwnership"] = NotOwned, ["supporterOwnership"] = NotOwned
+                ["automationOwnership"] = c.P.S["AutomationOwnership"], ["spacePackOwnership"] = NotOwned, ["supporterOwnership"] = NotOwned
             });
             On("POST", "/offline/claim", c =>
             {
@@ -88,7 +93,7 @@ namespace GameServer
             {
                 ["token"] = token, ["expiresAt"] = session.ExpiresAt, ["userNo"] = p.UserNo, ["state"] = StateOf(p),
                 ["capabilities"] = caps, ["offline"] = offline,
-                ["automationOwnership"] = NotOwned, ["spacePackOwnership"] = NotOwned, ["supporterOwnership"] = NotOwned,
+                ["automationOwnership"] = p.S["AutomationOwnership"], ["spacePackOwnership"] = NotOwned, ["supporterOwnership"] = NotOwned,
                 ["marketSellRestricted"] = false, ["leagueRecoveryRequired"] = ActiveMatch(p, c.Now) != null,
                 ["leagueDefense"] = Obj(new { Wins = 0L, Losses = 0L, Draws = 0L })
             };

@@ -1,6 +1,7 @@
 // Stand-in for the game's server (not the real server): campaign battles, stage selection, formation, costume, sweep.
 using System;
 using System.Linq;
+using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace GameServer
@@ -50,6 +51,36 @@ namespace GameServer
                 foreach (JObject x in rows) x["EquipState"] = (int)x["DataId"] == id ? 1 : 0;
                 return Done(c.P);
             });
+        }
+
+        /// <summary>
+        /// A gear kind found at a grade tier is recorded once. Then, as Player.RefreshCostumeCollections does offline, a costume
+        /// collection (id 10000 + hero id) whose pieces are all found at its tier ("GRADEn"), on a reached difficulty, is registered
+        /// at level 0 and gives its costume hero. The difficulty is the highest one its pieces' native levels (20 a difficulty) come
+        /// from, raised until that difficulty drops the tier or better (tiers up to difficulty + 3).
+        /// </summary>
+        void Discover(Player p, int gearId, int tier)
+        {
+            var found = (JArray)p.S["GearDiscoveries"];
+            if (!found.Any(d => (int)d["GearId"] == gearId && (int)d["GradeTier"] == tier))
+                found.Add(new JObject { ["GearId"] = gearId, ["GradeTier"] = tier });
+            var latched = (JArray)p.S["GearCollections"];
+            foreach (XElement col in data.Rows("gear_collection").Where(x => GameData.Int(x, "Id") > 10000))
+            {
+                int id = GameData.Int(col, "Id"), hero = id - 10000;
+                string grade = GameData.Str(col, "Grade");
+                int need = grade.StartsWith("GRADE") && int.TryParse(grade.Substring(5), out int t) ? t : 0;
+                var pieces = GameData.Str(col, "EquipmentIdList").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
+                if (need < 1 || pieces.Count == 0 || data.Row("creature", "Id", hero) == null || latched.Any(x => (int)x["DataId"] == id)
+                    || !pieces.All(g => found.Any(d => (int)d["GearId"] == g && (int)d["GradeTier"] == need)))
+                    continue;
+                int difficulty = Math.Max(need - 3, pieces.Max(g => (Math.Max(1, GameData.Int(data.Row("gear", "Id", g), "NativeLevel")) - 1) / 20 + 1));
+                if (difficulty > 5 || MaxDifficulty(p) < difficulty) continue;
+                latched.Add(new JObject { ["DataId"] = id, ["Level"] = 0 });
+                if (!p.Heroes.Any(h => (int)h["DataId"] == hero))
+                    p.Heroes.Add(Obj(new { UserNo = p.UserNo, Type = (hero - 1) / 100 + 1, DataId = hero, Level = 1, Exp = 0.0, Count = 1,
+                        TranscendenceLevel = 1, EquipState = 0, StatPoint = 0, MasteryExp = 0L, MasteryLevel = 0, MasteryPoints = 0 }));
+            }
         }
 
         static int Frontier(Player p) => (int)p.User["FrontierStage"];

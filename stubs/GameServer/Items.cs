@@ -1,4 +1,4 @@
-// Stand-in for the game's server (not the real server): boxes, bag layout, gear, cube, growth purchases, relics, mail.
+// Stand-in for the game's server (not the real server): boxes, bag layout, gear, cube, growth, relics, mail, automation config.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,8 +50,19 @@ namespace GameServer
                 foreach (JObject x in pets) x["EquipState"] = (int)x["DataId"] == id ? 1 : 0;
                 return Done(c.P);
             });
-            // Automation is a DLC; none is ever granted here, so its config cannot be saved.
-            On("POST", "/meta/automation/config", c => throw new ApiError(403, "AUTOMATION_NOT_OWNED"));
+            On("POST", "/meta/automation/config", SaveAutomationConfig);
+            // TEST CONTROL, called by tests only (the listener is loopback-only; no client calls it): sets a
+            // player's automation DLC ownership, {"userNo": n, "automation": "owned" | "notOwned"}. Nothing else
+            // ever grants it, so every player is "notOwned" until a test sets otherwise.
+            On("POST", "/test/ownership", c =>
+            {
+                string owned = c.B<string>("automation");
+                if (!players.TryGetValue(c.B<long>("userNo"), out Player p) || owned != "owned" && owned != NotOwned)
+                    throw new ApiError(400, "BAD_REQUEST");
+                p.S["AutomationOwnership"] = owned;
+                p.Bump();
+                return new JObject { ["userNo"] = p.UserNo, ["automation"] = owned };
+            }, false);
             On("POST", "/relic/upgrade", UpgradeRelic);
             On("POST", "/mail/claim", ClaimMail);
         }
@@ -266,8 +277,16 @@ namespace GameServer
             var rows = table == null ? new List<XElement>() : data.Rows(table);
             int at = rows.FindIndex(r => GameData.Int(r, "Id") == list[0].Id);
             if (at < 0 || at + 1 >= rows.Count) throw new ApiError(400, "CUBE_NOT_SYNTHESIZABLE");
-            foreach (var t in list) Take(p, t.Type, t.Id, t.Count);
             int made = GameData.Int(rows[at + 1], "Id");
+            if (table == "grocery")
+            {
+                // Craft ores (rows with a CraftGrade): a grade's base id gives the next grade's base id, its other ids base + 1.
+                int BaseOf(int g) => rows.Where(r => r.Element("CraftGrade") != null && GameData.Int(r, "CraftGrade") == g).Select(r => GameData.Int(r, "Id")).DefaultIfEmpty(0).Min();
+                int grade = rows[at].Element("CraftGrade") != null ? GameData.Int(rows[at], "CraftGrade") : -1, next = grade < 0 ? 0 : BaseOf(grade + 1);
+                if (next == 0) throw new ApiError(400, "CUBE_NOT_SYNTHESIZABLE");
+                made = list[0].Id == BaseOf(grade) ? next : next + 1;
+            }
+            foreach (var t in list) Take(p, t.Type, t.Id, t.Count);
             Grant(p, list[0].Type, made, 1, c.Now);
             CubeExp(p, "BlacksmithExp", data.MaterialGrade(list[0].Type, list[0].Id), list.Sum(t => t.Count), 1);
             outcomes.Add((c.Now, "MATERIAL_SYNTHESIS", data.MaterialGrade(list[0].Type, list[0].Id), true));
@@ -305,12 +324,12 @@ namespace GameServer
             if (type == ItemTypes.Gem)
             {
                 XElement gem = data.Row("gem", "Id", materialId);
-                entry = new JObject { ["Stat"] = GameData.Str(gem, "WeaponStat"), ["Value"] = GameData.Num(gem, "WeaponMin") };
+                entry = new JObject { ["GemId"] = materialId, ["Tier"] = GameData.Int(gem, "Tier"), ["Stat"] = GameData.Str(gem, "WeaponStat"), ["Value"] = GameData.Num(gem, "WeaponMin") };
             }
             else if (type == ItemTypes.AwakenMaterial)
             {
                 XElement m = data.Row("awaken_material", "Id", materialId);
-                entry = new JObject { ["Stat1"] = GameData.Str(m, "WeaponStat1"), ["Value1"] = 1.0, ["Stat2"] = GameData.Str(m, "WeaponStat2"), ["Value2"] = 1.0 };
+                entry = new JObject { ["MaterialId"] = materialId, ["Stat1"] = GameData.Str(m, "WeaponStat1"), ["Value1"] = 1.0, ["Stat2"] = GameData.Str(m, "WeaponStat2"), ["Value2"] = 1.0 };
             }
             else entry = new JObject { ["Tier"] = 1, ["Stat"] = GameData.Str(data.Rows("enchant_affix").FirstOrDefault(), "Stat") is string s && s.Length > 0 ? s : "Atk", ["Value"] = 1.0 };
             ((JArray)gear[layer]).Add(entry);
@@ -319,19 +338,40 @@ namespace GameServer
             return Done(p, new { Result = 1, InstanceId = gear["InstanceId"] });
         }
 
-        /// <summary>Extract: pays the quoted gold and removes one layer entry (layer 0 enchant, 1 socket, 2 awaken).</summary>
+        /// <summary>Extract: pays the quoted gold and removes one layer entry (the client's GearLayer: 0 socket, 1 awaken, 2 enchant).</summary>
         JToken Extract(Ctx c)
         {
             Player p = c.P;
             JObject gear = GearOf(c);
             int layer = c.B<int>("layer"), index = c.B<int>("index");
             long cost = c.B<long>("expectedCostGold");
-            var list = gear[layer == 0 ? "Enchants" : layer == 1 ? "Sockets" : "Awakens"] as JArray;
+            var list = gear[layer == 0 ? "Sockets" : layer == 1 ? "Awakens" : "Enchants"] as JArray;
             if (list == null || index < 0 || index >= list.Count || cost < 0) throw new ApiError(400, "BAD_REQUEST");
             if (p.Gold < cost) throw new ApiError(409, "INSUFFICIENT_GOLD");
             p.Gold -= cost;
             list.RemoveAt(index);
             CubeExp(p, "MageTowerExp", (int)gear["GradeTier"] - 1, 1, 1);
+            return Done(p);
+        }
+
+        /// <summary>Automation config: saved only for an owner of the automation DLC; a confirmed save also records the
+        /// config's hash (the client's format, AutomationRules.ComputeConfigHash) as the confirmed one.</summary>
+        JToken SaveAutomationConfig(Ctx c)
+        {
+            Player p = c.P;
+            if ((string)p.S["AutomationOwnership"] != "owned") throw new ApiError(403, "AUTOMATION_NOT_OWNED");
+            if (!(c.Body["config"] is JObject cfg)) throw new ApiError(400, "BAD_REQUEST");
+            p.S["AutomationConfig"] = cfg.DeepClone();
+            if (c.B<bool>("saveConfirmed"))
+            {
+                string B(string f) => (bool?)cfg[f] == true ? "1" : "0";
+                string I(string f) => ((int?)cfg[f] ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                int[] map = cfg["StashMap"]?.ToObject<int[]>() ?? new int[0];
+                string text = "automation-config-v1|synth=" + B("SynthEnabled") + "," + I("SynthMinGrade") + "," + I("SynthMaxGrade")
+                    + "|sell=" + B("SellEnabled") + "," + I("SellMaxGrade") + "," + B("SellEnhanced") + "|stashGearMin=" + I("StashGearMinGrade")
+                    + "|stash=" + string.Join(",", Enumerable.Range(0, 10).Select(i => i < map.Length ? map[i] : 0));
+                p.S["AutomationConfirmedHash"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+            }
             return Done(p);
         }
 

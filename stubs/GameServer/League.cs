@@ -14,6 +14,7 @@ namespace GameServer
         public int Used, PaidUsed;
         public long Epoch, Wins, Losses, Draws, DayWins, DayLosses, DayDraws;
         public JObject Defense;
+        public JObject Claimed;
         public readonly Dictionary<string, JObject> Matches = new Dictionary<string, JObject>();
         public readonly List<JObject> History = new List<JObject>();
     }
@@ -48,9 +49,8 @@ namespace GameServer
                 ["ServerUtcNow"] = c.Now, ["DayUtc"] = c.Now.Date,
                 ["Entries"] = new JArray(Record(c.P, c.Now).History.AsEnumerable().Reverse().Take(20).Select(e => e.DeepClone()))
             });
-            On("GET", "/league/rewards/preview", c => RewardPreview(c.Now));
-            // No daily reward snapshot is kept by this stand-in, so there is never one to claim.
-            On("POST", "/league/rewards/claim", c => throw new ApiError(409, "LEAGUE_REWARD_EXPIRED"));
+            On("GET", "/league/rewards/preview", c => RewardPreview(c.P, c.Now));
+            On("POST", "/league/rewards/claim", ClaimReward);
         }
 
         static DateTime Day(DateTime now) => new DateTime(now.Year, now.Month, now.Day, 0, 0, 0, DateTimeKind.Utc);
@@ -208,15 +208,81 @@ namespace GameServer
             }));
         }
 
-        static JObject RewardPreview(DateTime now) => Obj(new
+        /// <summary>Rank bands 1, 2-10 and 11-100: tickets 3, 2, 1 and two material chests (kinds 1 and 2) of 3, 2, 1 each.</summary>
+        static readonly int[] BandThresholds = { 1, 10, 100 };
+
+        static object[] BandMaterials(int band) => new object[] { new { Kind = 1, Count = 3 - band }, new { Kind = 2, Count = 3 - band } };
+
+        /// <summary>
+        /// The day's reward standing, claimable until the UTC day ends: the players with a match settled today, ranked by rating;
+        /// null before the player's first settlement of the day. A claim freezes it as claimed.
+        /// </summary>
+        JObject RewardSnapshot(Player p, DateTime now)
+        {
+            LeagueRecord r = Record(p, now);
+            if (r.Claimed != null && (DateTime)r.Claimed["DayUtc"] == Day(now))
+            {
+                r.Claimed["ServerUtcNow"] = now;
+                return r.Claimed;
+            }
+            if (r.DayWins + r.DayLosses + r.DayDraws == 0) return null;
+            var ranked = league.Where(kv => kv.Value.Day == Day(now) && kv.Value.DayWins + kv.Value.DayLosses + kv.Value.DayDraws > 0)
+                .Select(kv => players[kv.Key]).OrderByDescending(x => x.Rating).ThenBy(x => x.UserNo).ToList();
+            int rank = ranked.IndexOf(p) + 1, band = Array.FindIndex(BandThresholds, t => rank <= t);
+            bool eligible = band >= 0;
+            return Obj(new
+            {
+                DayUtc = Day(now), FrozenUtc = now, ExpiresUtc = Day(now).AddDays(1), ServerUtcNow = now, ClaimedUtc = (DateTime?)null,
+                Rank = rank, Population = ranked.Count, Eligible = eligible, CanClaim = eligible && !Aggregating(now),
+                Tickets = eligible ? 3 - band : 0, TicketDifficulty = Math.Clamp(MaxDifficulty(p), 1, 5),
+                DeliveryStatus = eligible ? "AVAILABLE" : "INELIGIBLE", PolicyStatus = "CURRENT_KST",
+                MaterialBoxes = eligible ? BandMaterials(band) : new object[0], GearBoxes = new object[0]
+            });
+        }
+
+        /// <summary>
+        /// Claims today's standing once: its tickets (dungeon tickets, grocery 3) and each material chest opened (a grade from the
+        /// chest's three by its weights, family 1: craft material 100 + 10 x grade). A repeat answers AlreadyClaimed and grants nothing.
+        /// </summary>
+        JToken ClaimReward(Ctx c)
+        {
+            Player p = c.P;
+            if (Aggregating(c.Now)) throw new ApiError(409, "LEAGUE_AGGREGATING");
+            JObject s = RewardSnapshot(p, c.Now);
+            string cycle = c.B<string>("cycle");
+            if (s == null || !(bool)s["Eligible"] || cycle != Day(c.Now).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture))
+                throw new ApiError(409, "LEAGUE_REWARD_EXPIRED");
+            bool already = s["ClaimedUtc"].Type != JTokenType.Null;
+            var items = new JArray();
+            if (!already)
+            {
+                var grants = new List<(int Id, long Count)> { (3, (int)s["Tickets"]) };
+                foreach (JObject box in s["MaterialBoxes"].OfType<JObject>())
+                    for (int i = 0; i < (int)box["Count"]; i++)
+                    {
+                        int roll = rng.Next(100), step = roll < 70 ? 0 : roll < 95 ? 1 : 2;
+                        grants.Add((100 + 10 * ((int)box["Kind"] - 1 + step), 1));
+                    }
+                foreach (var g in grants.Where(g => g.Count > 0).GroupBy(g => g.Id))
+                {
+                    Grant(p, ItemTypes.Grocery, g.Key, g.Sum(x => x.Count), c.Now);
+                    items.Add(new JObject { ["Type"] = ItemTypes.Grocery, ["Id"] = g.Key, ["Count"] = g.Sum(x => x.Count), ["Gear"] = null });
+                }
+                s["ClaimedUtc"] = c.Now;
+                s["CanClaim"] = false;
+                s["DeliveryStatus"] = "CLAIMED";
+                Record(p, c.Now).Claimed = s;
+                p.Bump();
+            }
+            return new JObject { ["Admission"] = null, ["Settlement"] = null, ["League"] = LeagueState(p, c.Now), ["State"] = StateOf(p),
+                ["RewardClaim"] = new JObject { ["Cycle"] = cycle, ["AlreadyClaimed"] = already, ["Items"] = items } };
+        }
+
+        JObject RewardPreview(Player p, DateTime now) => Obj(new
         {
             DeliveryMethod = "LEAGUE_UI", PolicyStatus = "CURRENT_KST", ClaimEnabled = true, TrackingEnabled = true, PolicyVersion = 5,
-            ClaimCloseMinuteKst = 1425, ServerUtcNow = now, CommonGradeFamilyWeights = new[] { 100, 0, 0 }, Latest = (object)null,
-            Bands = new[] { 1, 10, 100 }.Select((t, i) => new
-            {
-                Kind = 0, Threshold = t, Tickets = 3 - i, GearBoxes = new object[0],
-                Materials = new[] { new { Kind = 1, Count = 3 - i }, new { Kind = 2, Count = 3 - i } }
-            }).ToArray(),
+            ClaimCloseMinuteKst = 1425, ServerUtcNow = now, CommonGradeFamilyWeights = new[] { 100, 0, 0 }, Latest = RewardSnapshot(p, now),
+            Bands = BandThresholds.Select((t, i) => new { Kind = 0, Threshold = t, Tickets = 3 - i, GearBoxes = new object[0], Materials = BandMaterials(i) }).ToArray(),
             Boxes = Enumerable.Range(0, 6).Select(i => new
             {
                 Kind = i + 1, FirstGradeIndex = i, Weights = new[] { 70, 25, 5 }, GearWeights = new int[0], FamilyWeights = new[] { 100, 0, 0 }

@@ -16,6 +16,8 @@ namespace GameServer
         public int TokenTtlSeconds = 86400;
         public int RevokeAfter;
         public long OfflineSeconds = -1;
+        /// <summary>When a maintenance is announced to start (Unix ms); 0: none announced.</summary>
+        public long MaintenanceAtUnixMs;
 
         public static Options Parse(string[] args)
         {
@@ -34,9 +36,12 @@ namespace GameServer
                     case "--token-ttl-seconds": o.TokenTtlSeconds = Int(v); i++; break;
                     case "--revoke-after": o.RevokeAfter = Int(v); i++; break;
                     case "--offline-seconds": o.OfflineSeconds = Int(v); i++; break;
+                    case "--maintenance-in-seconds":
+                        o.MaintenanceAtUnixMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + Int(v) * 1000L; i++; break;
                     case "--help":
                         Console.WriteLine("GameServer [--port N] [--data DIR] [--fail-login CODE] [--capabilities-contract N]\n" +
-                            "  [--data-fingerprint X] [--token-ttl-seconds N] [--revoke-after N] [--offline-seconds N]");
+                            "  [--data-fingerprint X] [--token-ttl-seconds N] [--revoke-after N] [--offline-seconds N]\n" +
+                            "  [--maintenance-in-seconds N]");
                         Environment.Exit(0);
                         break;
                     default: throw new ArgumentException("unknown option " + a);

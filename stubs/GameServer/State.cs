@@ -54,12 +54,23 @@ namespace GameServer
             if (accounts.TryGetValue(account, out long no)) return players[no];
             var p = new Player { UserNo = players.Count + 1, Account = account, LastSeen = now };
             p.S = NewState(p.UserNo, now);
-            // A starter kit: six plain gears, a rare one, craft ores and an awaken material.
-            for (int i = 0; i < 6; i++) AddGear(p, 1001 + i, 1);
+            // A starter kit: plain gears (two weapons, eighteen of the next five templates, nine of them in warehouse page 1),
+            // two rare and a unique weapon, craft ores and one material of each mage tower mode (awaken materials, an enchant
+            // scroll, a gem); 27 of the 30 bag cells.
+            for (int i = 0; i < 20; i++)
+            {
+                JObject g = AddGear(p, i < 2 ? 1001 : 1002 + i % 5, 1);
+                if (i >= 11)
+                    ((JArray)p.S["InventoryLayout"]).Add(Obj(new { Container = 1, Slot = i - 11, Kind = 0, GearInstanceId = (long)g["InstanceId"] }));
+            }
             AddGear(p, 1001, 3);
-            Grant(p, ItemTypes.Grocery, 100, 60, now);
+            AddGear(p, 1001, 3);
+            AddGear(p, 1001, 6);
+            Grant(p, ItemTypes.Grocery, 100, 45, now);
             Grant(p, ItemTypes.Grocery, 101, 2, now);
-            Grant(p, ItemTypes.AwakenMaterial, 1, 2, now);
+            Grant(p, ItemTypes.AwakenMaterial, 1, 4, now);
+            Grant(p, ItemTypes.Scroll, 1, 1, now);
+            Grant(p, ItemTypes.Gem, 1, 1, now);
             players[p.UserNo] = p;
             accounts[account] = p.UserNo;
             return p;
@@ -105,11 +116,11 @@ namespace GameServer
             });
         }
 
-        /// <summary>The state as sent: a copy, with the ownership hints (no licence or DLC is ever granted).</summary>
+        /// <summary>The state as sent: a copy, with the ownership hints (no licence or DLC is granted; the automation
+        /// DLC's ownership is the player's own, "notOwned" unless a test set it through /test/ownership).</summary>
         static JObject StateOf(Player p)
         {
             var s = (JObject)p.S.DeepClone();
-            s["AutomationOwnership"] = NotOwned;
             s["SpacePackOwnership"] = NotOwned;
             s["SupporterOwnership"] = NotOwned;
             return s;
@@ -169,6 +180,7 @@ namespace GameServer
                 EquippedCreatureType = 0, InventorySlot = -1, Locked = false, Bound = false
             });
             p.Gears.Add(gear);
+            Discover(p, gearId, tier);
             return gear;
         }
 

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    // Jobs 1–3 and 7–9: the start run as its own process (README), read from its log and its closing
+    // Jobs 1–4 and 7–9: the start run as its own process (README), read from its log and its closing
     // "[Start] ..." line (popups= lists the dialogs up at the frame limit).
     public class BootTests
     {
@@ -21,10 +21,12 @@ namespace Game.Tests
             return line.Substring(8).Split(' ').Select(kv => kv.Split('=', 2)).ToDictionary(kv => kv[0], kv => kv[1]);
         }
 
-        static string Online(int frames, params string[] serverOptions)
+        static string Online(int frames, params string[] serverOptions) => Online(frames, serverOptions, new string[0]);
+
+        static string Online(int frames, string[] serverOptions, string[] startOptions)
         {
             using (var server = new ServerProcess(serverOptions))
-                return StartProcess.Run(Repo.AssetsFor(server.Port), Repo.NewTempDir("data"), frames);
+                return StartProcess.Run(Repo.AssetsFor(server.Port), Repo.NewTempDir("data"), frames, startOptions);
         }
 
         [Fact]
@@ -97,6 +99,32 @@ namespace Game.Tests
             long gold = long.Parse(line.Split("gold=")[1].Split(' ')[0]);
             long exp = long.Parse(line.Split("exp=")[1].Trim());
             Assert.True(gold > 0 && exp > 0, line);
+            // No UIWorld outside the Main scene: the reward waits for the popup its Update shows.
+            Assert.Equal(gold.ToString(), Summary(log)["offlinePopup"]);
+        }
+
+        [Fact]
+        public async Task UpkeepReLogsInOnceOnA401AndATerminalCodeEndsTheSessionWithItsDialog()
+        {
+            // The token expires while the game sits idle: the upkeep's refresh gets a 401, the client logs in again
+            // once and the refresh goes through. The server revokes the session after one request: the second
+            // upkeep tick gets SESSION_REVOKED, which ends the session without a relogin and shows its dialog.
+            var relogin = Task.Run(() => Online(600, new[] { "--token-ttl-seconds", "1" }, new[] { "--idle", "301" }));
+            var revoke = Task.Run(() => Online(300, new[] { "--revoke-after", "1" }, new[] { "--idle", "301", "--idle", "301" }));
+            string[] logs = await Task.WhenAll(relogin, revoke);
+            int Logins(string log) => log.Split('\n').Count(l => l.StartsWith("[Api] server capabilities", StringComparison.Ordinal));
+
+            var s = Summary(logs[0]);
+            Assert.True(Logins(logs[0]) == 2, logs[0]);
+            Assert.Equal("3", s["session"]);
+            Assert.Equal("", s["revoked"]);
+            Assert.DoesNotContain("[Warning] [Api] ", logs[0]);
+
+            s = Summary(logs[1]);
+            Assert.True(Logins(logs[1]) == 1, logs[1]);
+            Assert.Equal("SESSION_REVOKED", s["revoked"]);
+            Assert.Contains("[Online] 이 세션이 다른 기기 로그인으로 종료됨(SESSION_REVOKED)", logs[1]);
+            Assert.Equal("UICommonPopup", s["popups"]);
         }
 
         [Fact]

@@ -226,8 +226,22 @@ namespace Game.Tests
                 catch (System.NullReferenceException) when (SingletonObject<Battle>.Instance == null) { }
                 return true;
             };
-            Assert.False(GameFixture.Action("EquipCostume", wear(2)));   // costume 2 is not owned
-            Assert.True(GameFixture.Action("EquipCostume", wear(WarriorHero)));
+            // Costume 2's collection (10002 in the data) is the six pieces of the starter kit, so the server registered it and gave
+            // its hero when the kit was found; costume 3 has no collection and is not owned.
+            Assert.NotNull(P.Storage.GetGearCollection(10002));
+            Assert.Null(P.Storage.GetGearCollection(10003));
+            Assert.False(GameFixture.Action("EquipCostume", wear(3)));
+            try
+            {
+                Assert.True(GameFixture.Action("EquipCostume", wear(2)));
+                Assert.Equal(2, P.Storage.GetEquippedHero(Warrior).DataId);
+                Assert.Equal(2, ServerHero(GameFixture.ServerState()).DataId);
+            }
+            finally
+            {
+                // Back to the base costume for the other tests.
+                Assert.True(GameFixture.Action("EquipCostume", wear(WarriorHero)));
+            }
             Assert.Equal(WarriorHero, P.Storage.GetEquippedHero(Warrior).DataId);
             Assert.Equal(WarriorHero, ServerHero(GameFixture.ServerState()).DataId);
 

@@ -12,6 +12,13 @@ namespace Game.Tests
     [Collection("Game")]
     public class ItemTests
     {
+        readonly GameFixture fixture;
+
+        public ItemTests(GameFixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
         static Player P => GameFixture.Player;
 
         /// <summary>Bag gears that are free to use (not equipped, not locked).</summary>
@@ -89,11 +96,14 @@ namespace Game.Tests
         [Fact]
         public void WarehouseMovesAndLocksReachTheServerAndReconcileKeepsTheLayoutWhole()
         {
-            long id = BagGears(1)[0].InstanceId;
             int bag = (int)InventoryContainer.Bag;
-            // The inventory window reconciles the layout before it reads it: a new gear gets its bag cell.
+            // The inventory window reconciles the layout before it reads it: every gear has its cell.
+            long id = BagGears(1)[0].InstanceId;
             P.ReconcileInventoryLayout();
             InventorySlotProperty cell = GearCell(id);
+            if (cell.Container != bag)
+                Assert.True(P.WithdrawToBag(cell.Container, cell.Slot));
+            cell = GearCell(id);
             Assert.Equal(bag, cell.Container);
 
             // Deposit and withdraw go to the server as the layout.
@@ -184,6 +194,7 @@ namespace Game.Tests
         /// <summary>Puts the bag cells of a material into the open cube until it holds nine units.</summary>
         static void CellsIntoCube(ItemType type, int id)
         {
+            P.ReconcileInventoryLayout();
             long units = 0;
             foreach (var cell in P.Storage.GetInventoryLayout().Where(e => e.Kind == (int)InventoryEntryKind.Item && e.ItemType == (int)type
                 && e.ItemId == id && !e.Locked).ToList())
@@ -199,6 +210,10 @@ namespace Game.Tests
         [Fact]
         public void BlacksmithCubeSynthesizesSellsAndCraftsWithTheServer()
         {
+            // The cube gold rune (8) is the sale bonus's source: bought through the growth call unless already owned.
+            if (P.GetRuneLevel(8) == 0)
+                Assert.True(GameFixture.Action("BuyOrb", () => P.BuyRune(8)));
+            Assert.Equal(1, P.GetRuneLevel(8));
             P.ReconcileInventoryLayout();
             CubePopup.Open(CubePopup.Building.BLACKSMITH);
             Assert.True(CubePopup.IsBuildingOpen(CubePopup.Building.BLACKSMITH));
@@ -215,67 +230,122 @@ namespace Game.Tests
             Assert.True(after.User.BlacksmithExp > before.User.BlacksmithExp);
             Assert.True(P.GetBlacksmithLevel() >= 5);
 
-            // Sell a gear: the sale gold is its price with the cube's gold bonus.
-            List<GearInstanceProperty> gears = FreeGears();
-            long id = gears[0].InstanceId, locked = gears[1].InstanceId;
-            long gold = P.ApplyCubeSellGoldBonus(P.GetGearSellPrice(id), 0);
-            Assert.True(gold > 0);
-            Assert.True(CubePopup.ToggleExternalGear(id));
+            // Craft a weapon of the first band: gold goes, the new gear comes back marked new.
+            var known = new HashSet<long>(P.Storage.GetGearInventory().Select(g => g.InstanceId));
+            P.ReconcileInventoryLayout();
+            Assert.True(GameFixture.Action("Craft", () => P.CraftGear("Weapon", 0, false) != null));
+            before = after;
+            after = GameFixture.ServerState();
+            long made = P.Storage.GetGearInventory().Single(g => !known.Contains(g.InstanceId)).InstanceId;
+            Assert.True(P.IsNewGear(made));
+            Assert.Contains(after.Gears, g => g.InstanceId == made);
+            Assert.Equal(before.User.Gold - CubeBandRules.CraftGoldByBand[0], after.User.Gold);
+
+            // Sell it with a rare gear: the sale gold is their price with the rune's 10% bonus.
+            long rare = FreeGears().First(g => g.GradeTier == 3 && !AutomationMode.IsEnhanced(g)).InstanceId;
+            long raw = P.GetGearSellPrice(made) + P.GetGearSellPrice(rare), gold = P.ApplyCubeSellGoldBonus(raw, 0);
+            Assert.True(gold > raw);
+            Assert.True(CubePopup.ToggleExternalGear(made));
+            Assert.True(CubePopup.ToggleExternalGear(rare));
             Assert.True(GameFixture.Action("SellCombined", () => { Click("Button_Sell"); return true; }));
             before = after;
             after = GameFixture.ServerState();
             Assert.Equal(before.User.Gold + gold, after.User.Gold);
-            Assert.DoesNotContain(after.Gears, g => g.InstanceId == id);
-            Assert.Null(P.Storage.GetGearInstance(id));
+            Assert.DoesNotContain(after.Gears, g => g.InstanceId == made || g.InstanceId == rare);
+            Assert.Null(P.Storage.GetGearInstance(made));
 
             // A locked gear stays out of the cube.
+            long locked = BagGears(1)[0].InstanceId;
             Assert.True(GameFixture.Action("GearLock", () => P.ToggleGearLock(locked)));
             CubePopup.ToggleExternalGear(locked);
             Assert.False(CubePopup.IsInCube(locked));
             Assert.True(GameFixture.Action("GearLock", () => !P.ToggleGearLock(locked)));
             CubePopup.CloseIfOpen();
+        }
 
-            // Craft a weapon of the first band: gold and materials go, the new gear comes back marked new.
-            var known = new HashSet<long>(P.Storage.GetGearInventory().Select(g => g.InstanceId));
-            Assert.True(GameFixture.Action("Craft", () => P.CraftGear("Weapon", 0, false) != null));
-            after = GameFixture.ServerState();
-            GearInstanceProperty made = P.Storage.GetGearInventory().Single(g => !known.Contains(g.InstanceId));
-            Assert.True(P.IsNewGear(made.InstanceId));
-            Assert.Equal(before.User.Gold + gold - CubeBandRules.CraftGoldByBand[0], after.User.Gold);
-            Assert.Contains(after.Gears, g => g.InstanceId == made.InstanceId);
+        /// <summary>Synthesizes nine ores in the blacksmith cube until the blacksmith has reached the level.</summary>
+        static void BlacksmithAtLeast(int level)
+        {
+            while (P.GetBlacksmithLevel() < level)
+            {
+                P.ReconcileInventoryLayout();
+                CubePopup.Open(CubePopup.Building.BLACKSMITH);
+                CellsIntoCube(ItemType.CraftMaterial, 100);
+                Assert.True(GameFixture.Action("SynthMaterial", () => { Click("Button_Synthesize"); return true; }));
+            }
+            CubePopup.CloseIfOpen();
+        }
+
+        /// <summary>A gear of the grade tier with no cube layer (the starter kit's), taken off its hero if another test put it on.</summary>
+        static long TowerPiece(int tier)
+        {
+            GearInstanceProperty g = P.Storage.GetGearInventory().First(x => x.GradeTier == tier && !x.Locked && !AutomationMode.IsEnhanced(x));
+            if (g.EquippedCreatureType != CreatureType.None)
+                Assert.True(GameFixture.Action("Unequip", () => P.UnequipGear(g.InstanceId)));
+            return g.InstanceId;
+        }
+
+        /// <summary>Puts the gear and a cell of the material into the open mage tower.</summary>
+        static void IntoTower(long gear, ItemType type, int id)
+        {
+            P.ReconcileInventoryLayout();
+            var cell = P.Storage.GetInventoryLayout().First(e => e.Kind == (int)InventoryEntryKind.Item && e.ItemType == (int)type && e.ItemId == id && !e.Locked);
+            if (!CubePopup.IsInCube(gear))
+                Assert.True(CubePopup.ToggleExternalGear(gear));
+            if (!CubePopup.IsItemInCube(type, id, cell.Container, cell.Slot))
+                Assert.True(CubePopup.ToggleExternalItem(type, id, cell.Container, cell.Slot));
+        }
+
+        static bool ApplyInTower(string tag, long gear, ItemType type, int id)
+        {
+            IntoTower(gear, type, id);
+            return GameFixture.Action(tag, () => { Click("Button_Apply"); return true; });
         }
 
         [Fact]
-        public void MageTowerAwakensARareGearWithTheServer()
+        public void MageTowerAwakensExtractsEnchantsAndSocketsWithTheServer()
         {
-            // The tower opens at blacksmith level 3: a synthesis of nine ores gives that exp.
-            P.ReconcileInventoryLayout();
-            CubePopup.Open(CubePopup.Building.BLACKSMITH);
-            CellsIntoCube(ItemType.CraftMaterial, 100);
-            Assert.True(GameFixture.Action("SynthMaterial", () => { Click("Button_Synthesize"); return true; }));
+            // The tower opens at blacksmith level 3.
+            BlacksmithAtLeast(3);
             Assert.True(P.IsMageTowerUnlocked());
-
+            long rare = TowerPiece(3), unique = TowerPiece(6), plain = BagGears(1).First(g => g.GradeTier == 1).InstanceId;
             CubePopup.Open(CubePopup.Building.MAGETOWER);
-            P.ReconcileInventoryLayout();
-            GearInstanceProperty plain = FreeGears().First(g => g.GradeTier == 1);
-            GearInstanceProperty rare = FreeGears().First(g => g.GradeTier == 3 && (g.Awakens == null || g.Awakens.Count == 0));
-            var cell = P.Storage.GetInventoryLayout().First(e => e.Kind == (int)InventoryEntryKind.Item && e.ItemType == (int)ItemType.AwakenMaterial && e.ItemId == 1);
             var before = GameFixture.ServerState();
 
             // A plain gear takes no awaken layer: nothing is sent.
-            Assert.True(CubePopup.ToggleExternalGear(plain.InstanceId));
-            Assert.True(CubePopup.ToggleExternalItem(ItemType.AwakenMaterial, 1, cell.Container, cell.Slot));
+            IntoTower(plain, ItemType.AwakenMaterial, 1);
             Click("Button_Apply");
             GameFixture.Run(() => false, 100);
             Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1), ServerItem(GameFixture.ServerState(), ItemType.AwakenMaterial, 1));
-            Assert.True(P.Storage.GetGearInstance(plain.InstanceId).Awakens == null || P.Storage.GetGearInstance(plain.InstanceId).Awakens.Count == 0);
+            Assert.False(AutomationMode.IsEnhanced(P.Storage.GetGearInstance(plain)));
 
-            Assert.True(CubePopup.ToggleExternalGear(rare.InstanceId));
-            Assert.True(GameFixture.Action("Awaken", () => { Click("Button_Apply"); return true; }));
+            // The rare piece is awakened, then the layer extracted for its gold (the tower gains exp each time).
+            Assert.True(ApplyInTower("Awaken", rare, ItemType.AwakenMaterial, 1));
+            Assert.Single(ServerGear(rare).Awakens);
+            Assert.Single(P.Storage.GetGearInstance(rare).Awakens);
+            long cost = P.GetExtractCost(rare);
+            double gold = P.Storage.UserProp.Gold;
+            Assert.True(GameFixture.Action("Extract", () => P.ExtractGearLayer(rare, Player.GearLayer.AWAKEN, 0)));
+            Assert.Empty(ServerGear(rare).Awakens);
+            Assert.Empty(P.Storage.GetGearInstance(rare).Awakens);
+            Assert.Equal(gold - cost, GameFixture.ServerState().User.Gold);
+
+            // The unique piece: awakened; with the tower at enchant level, enchanted with a scroll; at socket level, socketed with a gem.
+            Assert.True(ApplyInTower("Awaken", unique, ItemType.AwakenMaterial, 1));
+            Assert.True(P.GetMageTowerLevel() >= Player.MAGETOWER_ENCHANT_MODE_LEVEL);
+            Assert.True(ApplyInTower("Enchant", unique, ItemType.Scroll, 1));
+            Assert.True(P.GetMageTowerLevel() >= Player.MAGETOWER_SOCKET_MODE_LEVEL);
+            Assert.True(ApplyInTower("Socket", unique, ItemType.Gem, 1));
             var after = GameFixture.ServerState();
-            Assert.Single(after.Gears.First(g => g.InstanceId == rare.InstanceId).Awakens);
-            Assert.Single(P.Storage.GetGearInstance(rare.InstanceId).Awakens);
-            Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 1, ServerItem(after, ItemType.AwakenMaterial, 1));
+            foreach (GearInstanceProperty g in new[] { after.Gears.First(x => x.InstanceId == unique), P.Storage.GetGearInstance(unique) })
+            {
+                Assert.Single(g.Awakens);
+                Assert.Single(g.Enchants);
+                Assert.Single(g.Sockets);
+            }
+            Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 2, ServerItem(after, ItemType.AwakenMaterial, 1));
+            Assert.Equal(ServerItem(before, ItemType.Scroll, 1) - 1, ServerItem(after, ItemType.Scroll, 1));
+            Assert.Equal(ServerItem(before, ItemType.Gem, 1) - 1, ServerItem(after, ItemType.Gem, 1));
             Assert.True(after.User.MageTowerExp > before.User.MageTowerExp);
             CubePopup.CloseIfOpen();
         }
@@ -356,6 +426,116 @@ namespace Game.Tests
             bool owned = AutomationPopup.IsOwnedHint();
             Player.ApplyDlcOwnershipHints("notOwned", null, null);
             Assert.True(owned);
+        }
+
+        /// <summary>The server stand-in's test control: sets the player's automation DLC ownership there (billing answers
+        /// "notOwned" unless a test sets it), then the game's own state refresh brings the hint to the client.</summary>
+        void SetAutomationOwnership(string owned)
+        {
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                var body = new System.Net.Http.StringContent("{\"userNo\":" + ApiClient.Instance.UserNo + ",\"automation\":\"" + owned + "\"}");
+                Assert.True(http.PostAsync("http://127.0.0.1:" + fixture.Server.Port + "/test/ownership", body).Result.IsSuccessStatusCode);
+            }
+            bool done = false;
+            P.RefreshStateFromServer(() => done = true);
+            Assert.True(GameFixture.Run(() => done));
+            Assert.Equal(owned, Player.AutomationOwnershipHint);
+        }
+
+        /// <summary>Clicks a row of a panel of the automation popup (a toggle row), or one of its arrows ("Prev"/"Next").</summary>
+        static void ClickAutomationRow(string panel, int row, string arrow = null)
+        {
+            UnityEngine.Transform t = UnityEngine.Object.FindFirstObjectByType<AutomationPopup>().transform.Find("Frame/" + panel)
+                .Cast<UnityEngine.Transform>().Where(x => x.name == "Row").ElementAt(row);
+            (arrow == null ? t : t.Find(arrow)).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        }
+
+        /// <summary>The popup's start button: pending edits are saved, the preview asks for confirmation (answered OK),
+        /// the confirmed config is saved and the loop starts; then the test waits for the server to show the sweep.</summary>
+        static void StartAutomationAndWait(UnityEngine.UI.Button start, Func<ServerPlayerStateDto, bool> swept)
+        {
+            start.onClick.Invoke();
+            UICommonPopup confirm = null;
+            Assert.True(GameFixture.Run(() => (confirm = UnityEngine.Object.FindObjectsByType<UICommonPopup>(UnityEngine.FindObjectsSortMode.None)
+                .FirstOrDefault(x => x.gameObject.activeSelf && x.name == GameLogUI.L("TEXT_AUTOMATION_CONFIRM_TITLE"))) != null), "no confirmation");
+            confirm.transform.Find("BG/OK").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+            Assert.True(GameFixture.Run(() => AutomationMode.IsOn), "the loop did not start: " + AutomationMode.StartBlockReason() + " / "
+                + UnityEngine.Object.FindFirstObjectByType<AutomationPopup>().transform.Find("Frame/Status").GetComponent<TMPro.TextMeshProUGUI>().text);
+            Assert.True(ServerSoon(swept), "the sweep did not reach the server");
+            Assert.True(GameFixture.Run(() => !AutomationMode.IsSweeping));
+            start.onClick.Invoke();
+            Assert.False(AutomationMode.IsOn);
+            GameFixture.Run(() => false, 5);
+        }
+
+        static int PlainGears(ServerPlayerStateDto s) =>
+            s.Gears.Count(g => g.GradeTier == 1 && g.EquippedCreatureType == CreatureType.None && !g.Locked);
+
+        [Fact]
+        public void AutomationRunsItsLoopAndSavesItsConfigWhenTheTestOwnsTheDlc()
+        {
+            BlacksmithAtLeast(2);   // sales open at blacksmith level 2
+            if (UnityEngine.GameObject.Find("Canvas Popup") == null)
+                new UnityEngine.GameObject("Canvas Popup", typeof(UnityEngine.RectTransform), typeof(UnityEngine.Canvas));
+            P.ReconcileInventoryLayout();
+            SetAutomationOwnership("owned");
+            try
+            {
+                Assert.True(AutomationPopup.IsOwnedHint());
+                AutomationPopup.Open();
+                UnityEngine.UI.Button start = UnityEngine.Object.FindFirstObjectByType<AutomationPopup>().GetComponentsInChildren<UnityEngine.UI.Button>(true)
+                    .First(b => b.name == GameLogUI.L("TEXT_AUTOMATION_START"));
+
+                // Nine plain pieces (weapons aside) in the bag: the starter kit keeps more in the warehouse, withdrawn as needed.
+                Func<InventorySlotProperty, bool> plain = e => e.Kind == (int)InventoryEntryKind.Gear && P.Storage.GetGearInstance(e.GearInstanceId) is GearInstanceProperty g
+                    && g.GradeTier == 1 && g.SlotType != "WEAPON" && !g.Locked && g.EquippedCreatureType == CreatureType.None && !AutomationMode.IsEnhanced(g);
+                // (A full bag first sends another of its cells the other way, gear before items.)
+                foreach (InventorySlotProperty cell in P.Storage.GetInventoryLayout().Where(e => plain(e) && e.Container != (int)InventoryContainer.Bag).ToList())
+                {
+                    if (P.Storage.GetInventoryLayout().Count(e => plain(e) && e.Container == (int)InventoryContainer.Bag) >= 9)
+                        break;
+                    if (P.IsInventoryFull())
+                        Assert.True(P.DepositToWarehouse(P.Storage.GetInventoryLayout().Where(e => e.Container == (int)InventoryContainer.Bag && !plain(e))
+                            .OrderBy(e => e.Kind).First().Slot));
+                    Assert.True(P.WithdrawToBag(cell.Container, cell.Slot));
+                }
+                Assert.True(P.Storage.GetInventoryLayout().Count(e => plain(e) && e.Container == (int)InventoryContainer.Bag) >= 9, "too few plain gears");
+
+                // First run: weapons to warehouse page 1, plain gears synthesized nine at a time.
+                var before = GameFixture.ServerState();
+                ClickAutomationRow("Panel_Stash", 1, "Next");
+                ClickAutomationRow("Panel_Synth", 0);
+                int stored = P.Storage.GetInventoryLayout().Count(e => e.Kind == (int)InventoryEntryKind.Gear && e.Container >= (int)InventoryContainer.WarehouseFirst);
+                StartAutomationAndWait(start, s => PlainGears(s) <= PlainGears(before) - 9
+                    && s.InventoryLayout.Count(e => e.Kind == (int)InventoryEntryKind.Gear && e.Container >= (int)InventoryContainer.WarehouseFirst) > stored);
+                var saved = GameFixture.ServerState();
+                Assert.True(saved.AutomationConfig.SynthEnabled);
+                Assert.Equal(1, saved.AutomationConfig.StashMap[0]);
+                Assert.Equal(AutomationRules.ComputeConfigHash(saved.AutomationConfig), saved.AutomationConfirmedHash);
+
+                // Second run: no stash; sales of plain and magic gears on (the synthesis moves up to rare). The plain pieces
+                // left go to the warehouse first (the loop leaves warehouse pieces alone), so the synthesized one is sold.
+                foreach (InventorySlotProperty cell in P.Storage.GetInventoryLayout().Where(e => e.Kind == (int)InventoryEntryKind.Gear
+                    && e.Container == (int)InventoryContainer.Bag && P.Storage.GetGearInstance(e.GearInstanceId)?.GradeTier == 1).ToList())
+                    Assert.True(P.DepositToWarehouse(cell.Slot));
+                ClickAutomationRow("Panel_Stash", 1, "Prev");
+                ClickAutomationRow("Panel_Sell", 0);
+                ClickAutomationRow("Panel_Sell", 1, "Next");
+                StartAutomationAndWait(start, s => s.User.Gold > saved.User.Gold && s.Gears.Count < saved.Gears.Count);
+                Assert.True(GameFixture.ServerState().AutomationConfig.SellEnabled);
+            }
+            finally
+            {
+                AutomationMode.Stop();
+                AutomationPopup.Close();
+                GameFixture.Run(() => false, 5);
+                // The shared player goes back to no config and no licence.
+                ApiResult<Newtonsoft.Json.Linq.JObject> res = null;
+                GameFixture.Await(AutomationMode.SaveConfig(new AutomationConfigProperty(), false, r => res = r));
+                SetAutomationOwnership("notOwned");
+                Assert.True(res.Ok);
+            }
         }
 
         [Fact]

@@ -76,12 +76,16 @@ namespace Game.Tests
             Object.Destroy(lottery.gameObject);
 
             // Prize draw: one draw costs the coin and pays any win; the client's wallet follows the server's.
+            // The panel refuses a draw on a full bag (the starter kit may fill it): room is made through the warehouse first.
+            var p = GameFixture.Player;
+            while (p.IsInventoryFull())
+                Assert.True(p.DepositToWarehouse(p.Storage.GetInventoryLayout().Last(e => e.Container == (int)GameStruct.InventoryContainer.Bag).Slot));
             var prize = Panel(false);
             Assert.True(GameFixture.Run(() => prize.enter.interactable, 600), "the prize state was not read");
             var before = Get<PrizeStateDto>(cb => api.GetPrizeState(cb, api.SessionGeneration));
             double gold = GameFixture.ServerState().User.Gold;
             prize.enter.onClick.Invoke();
-            Assert.True(GameFixture.Run(() => !api.PrizeBusy && prize.result.text.Length > 0, 600), "no draw result");
+            Assert.True(GameFixture.Run(() => !api.PrizeBusy && prize.result.text.Length > 0, 600), "no draw result: " + prize.status.text);
             var after = Get<PrizeStateDto>(cb => api.GetPrizeState(cb, api.SessionGeneration));
             Assert.Equal(before.Remaining - 1, after.Remaining);
             double serverGold = GameFixture.ServerState().User.Gold;
@@ -235,6 +239,63 @@ namespace Game.Tests
             Assert.Equal(before.DailyRecord.Losses + 1, after.DailyRecord.Losses);
             Assert.Equal(before.Used + 1, after.Used);
             Assert.Equal(GameFixture.ServerState().User.Gold, GameFixture.Player.Storage.UserProp.Gold);
+        }
+
+        static long Grocery(ServerPlayerStateDto s, System.Func<int, bool> id) =>
+            s.Items.Where(i => i.ItemType == GameStruct.ItemType.GROCERY && id(i.ItemId)).Sum(i => i.Count);
+
+        /// <summary>ContentHubPopup.ClaimRewards' flow (ClaimFlow) on a popup held off screen, for the cycle it would send.</summary>
+        static void Claim(string cycle)
+        {
+            var go = new GameObject("ContentHubPopup");
+            go.SetActive(false);
+            var hub = go.AddComponent<ContentHubPopup>();
+            var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var slot = (SessionOperationSlot)typeof(ContentHubPopup).GetField("rewardClaims", flags).GetValue(hub);
+            var api = ApiClient.Instance;
+            GameFixture.Await((IEnumerator)typeof(ContentHubPopup).GetMethod("ClaimFlow", flags).Invoke(hub, new object[] { api, cycle, slot.TryBegin(api.SessionGeneration) }));
+            Object.Destroy(go);
+        }
+
+        [Fact]
+        public void CompletedVictoryIsSettledAndTheDaysRewardIsClaimedOnce()
+        {
+            // Job 33's finish: LeagueBattleRunner.Report sends a LeagueFinishCommand built on the live battle's observation, which
+            // needs the Main scene's spawned heroes; the same command goes out here with the state's observation.
+            var api = ApiClient.Instance;
+            var p = GameFixture.Player;
+            FiveHeroParty();
+            var admitted = Admit();
+            Assert.True(admitted.Ok, admitted.ErrorCode);
+            var finish = new LeagueFinishCommand(admitted.Data.Admission.MatchId, GameStruct.LeagueMatchOutcome.Victory, p.CaptureDesiredLeaguePower());
+            ApiResult<LeagueActionResponseDto> done = null;
+            var complete = typeof(ApiClient).GetMethod("CompleteLeagueMatch", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            GameFixture.Await((IEnumerator)complete.Invoke(api, new object[] { finish, (System.Action<ApiResult<LeagueActionResponseDto>>)(r => done = r), api.SessionGeneration }));
+            Assert.True(done.Ok, done.ErrorCode);
+            Assert.Equal(GameStruct.LeagueMatchOutcome.Victory, done.Data.Settlement.Outcome);
+            Assert.Equal(admitted.Data.Admission.RatingBefore + done.Data.Settlement.RatingDelta, done.Data.League.Rating);
+            Assert.True(done.Data.Settlement.RatingDelta > 0);
+            Assert.Null(done.Data.League.ActiveMatch);
+
+            // Job 34: with a match settled today the preview holds the day's standing, and the hub's claim flow takes it once.
+            var preview = Get<LeagueRewardPreviewDto>(cb => api.GetLeagueRewards(cb, api.SessionGeneration));
+            var latest = preview.Latest;
+            Assert.True(preview.IsValid() && latest != null && latest.Eligible && latest.CanClaim && latest.Rank >= 1, "no claimable standing");
+            var before = GameFixture.ServerState();
+            string cycle = latest.DayUtc.ToString("yyyy-MM-dd");
+            Claim(cycle);
+            var after = GameFixture.ServerState();
+            Assert.Equal(Grocery(before, id => id == 3) + latest.Tickets, Grocery(after, id => id == 3));
+            Assert.Equal(Grocery(before, id => id >= 100) + latest.MaterialBoxes.Sum(b => b.Count), Grocery(after, id => id >= 100));
+            foreach (var item in after.Items.Where(i => i.ItemType == GameStruct.ItemType.GROCERY))
+                Assert.Equal(item.Count, p.Storage.GetItem(item.ItemType, item.ItemId)?.Count ?? 0);
+
+            // Claimed: the standing says so and a second claim grants nothing.
+            var claimed = Get<LeagueRewardPreviewDto>(cb => api.GetLeagueRewards(cb, api.SessionGeneration));
+            Assert.True(claimed.IsValid());
+            Assert.True(claimed.Latest.ClaimedUtc.HasValue && !claimed.Latest.CanClaim);
+            Claim(cycle);
+            Assert.Equal(Grocery(after, id => true), Grocery(GameFixture.ServerState(), id => true));
         }
     }
 }

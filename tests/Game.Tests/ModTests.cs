@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using BrateBex;
 using GameStruct;
@@ -67,6 +68,125 @@ namespace Game.Tests
 
         static int EquippedCount() => GameFixture.Player.Storage.GetGearInventory().FindAll(g => (int)g.EquippedCreatureType != 0).Count;
 
+        /// <summary>The bag screen open, as the Main scene shows it: its layout is reconciled when drawn and on every
+        /// inventory change (InventoryPopup.RefreshInventory), so the cube's usable counts see every unit the bag holds;
+        /// the mod counts the warehouse's materials too.</summary>
+        static void WithBagOpen(Action body)
+        {
+            Player player = GameFixture.Player;
+            Action redraw = player.ReconcileInventoryLayout;
+            WithBagRoom(8, () =>
+            {
+                Player.InventoryChangedEvent += redraw;
+                bool warehouse = ModSettings.MaterialIncludeWarehouse;
+                ModSettings.MaterialIncludeWarehouse = true;   // the menu's switch: materials in the warehouse count too
+                try { body(); }
+                finally
+                {
+                    Player.InventoryChangedEvent -= redraw;
+                    ModSettings.MaterialIncludeWarehouse = warehouse;
+                    ModSettings.SavePreferences();
+                }
+            });
+        }
+
+        /// <summary>Frees bag cells for the body as the player does in the warehouse screen: plain gears' cells go to the
+        /// warehouse (the layout reaches the server), so the bag has room for every material and new piece; afterwards
+        /// they come back to the bag as far as it has room.</summary>
+        static void WithBagRoom(int cells, Action body)
+        {
+            Player player = GameFixture.Player;
+            int bag = (int)InventoryContainer.Bag;
+            var moved = new List<long>();
+            for (int i = 0; i < 30; i++)
+            {
+                player.ReconcileInventoryLayout();
+                if (player.GetInventoryCapacity() - player.GetOccupiedInventoryCount() >= cells)
+                    break;
+                InventorySlotProperty cell = player.Storage.GetInventoryLayout().Find(e => e.Container == bag && e.Kind == (int)InventoryEntryKind.Gear
+                    && player.Storage.GetGearInstance(e.GearInstanceId)?.GradeTier == 1);
+                Assert.True(cell != null && player.DepositToWarehouse(cell.Slot), "no plain gear to move to the warehouse");
+                moved.Add(cell.GearInstanceId);
+            }
+            SettleLayout();
+            try { body(); }
+            finally
+            {
+                player.ReconcileInventoryLayout();
+                foreach (long id in moved)
+                {
+                    InventorySlotProperty cell = player.Storage.GetInventoryLayout().Find(e => e.Kind == (int)InventoryEntryKind.Gear && e.GearInstanceId == id);
+                    if (cell != null && cell.Container != bag && player.GetInventoryFreeSlotCount() > 0)
+                        player.WithdrawToBag(cell.Container, cell.Slot);
+                }
+                SettleLayout();
+            }
+        }
+
+        static void SettleLayout()
+        {
+            RunFor(() => false, 30);   // the layout is sent after a short pause
+            Assert.True(RunFor(() => !GameFixture.Player.IsLayoutSubmitRunning, 200));
+        }
+
+        /// <summary>A filter matrix as the menu sets it, with only the given (row, grade) cells on, for the body.</summary>
+        static void OnlyCells(bool[][] matrix, Action body, params (int Row, int Grade)[] cells)
+        {
+            bool[][] saved = Array.ConvertAll(matrix, r => (bool[])r.Clone());
+            for (int r = 0; r < matrix.Length; r++)
+                for (int c = 0; c < matrix[r].Length; c++)
+                    matrix[r][c] = Array.IndexOf(cells, (r, c)) >= 0;
+            ModSettings.SavePreferences();
+            try { body(); }
+            finally
+            {
+                for (int r = 0; r < saved.Length; r++) Array.Copy(saved[r], matrix[r], saved[r].Length);
+                ModSettings.SavePreferences();
+            }
+        }
+
+        /// <summary>Every automation switch the tests use, off and saved.</summary>
+        static void AllOff()
+        {
+            ModSettings.AutoCombineEnabled = ModSettings.AutoSellEnabled = ModSettings.AutoCraftEnabled = false;
+            ModSettings.MaterialCombineEnabled = ModSettings.MaterialSellEnabled = ModSettings.ForgeXpFarmEnabled = false;
+            ModSettings.AutoEngraveEnabled = ModSettings.AutoEnchantEnabled = ModSettings.AutoGemEnabled = ModSettings.TowerXpFarmEnabled = false;
+            ModSettings.SavePreferences();
+            RunFor(() => false, 30);   // replies of requests already sent land
+        }
+
+        static int CraftRow => Array.IndexOf(ModSettings.MaterialTypes, ItemType.CraftMaterial);
+
+        static long ServerItem(ServerPlayerStateDto s, ItemType type, int id) { long n = 0; foreach (var i in s.Items) if (i.ItemType == type && i.ItemId == id) n += i.Count; return n; }
+
+        static long ClientItem(ItemType type, int id) => GameFixture.Player.Storage.GetItem(type, id)?.Count ?? 0;
+
+        /// <summary>Raises the blacksmith by the game's own means: the mod's material combine on nine-ore sets (exp per set).</summary>
+        static void RaiseBlacksmith(int level)
+        {
+            Player player = GameFixture.Player;
+            if (player.GetBlacksmithLevel() >= level)
+                return;
+            WithBagOpen(() => OnlyCells(ModSettings.MatCombineFilter, () =>
+            {
+                ModSettings.MaterialCombineEnabled = true;
+                ModSettings.SavePreferences();
+                try { Assert.True(RunFor(() => player.GetBlacksmithLevel() >= level, 1500), "blacksmith: " + ModSettings.LastMaterialCombineStatus); }
+                finally { AllOff(); }
+            }, (CraftRow, 0)));
+        }
+
+        static List<GearInstanceProperty> BagGears(Func<GearInstanceProperty, bool> match) =>
+            GameFixture.Player.Storage.GetGearInventory().FindAll(g => (int)g.EquippedCreatureType == 0 && !g.Locked && match(g));
+
+        static int AwakenCount(GearInstanceProperty g) => g?.Awakens?.Count ?? 0;
+
+        /// <summary>Takes a layer the test put on a gear off again through the game's own extract, leaving the piece as it was.</summary>
+        static void ExtractAgain(long id, Player.GearLayer layer)
+        {
+            Assert.True(GameFixture.Action("Extract", () => GameFixture.Player.ExtractGearLayer(id, layer, 0)));
+        }
+
         [Fact]
         public void MenuInstallsOnceDrawsItsTabsPassesTextThroughAndKeepsItsSettings()
         {
@@ -112,56 +232,77 @@ namespace Game.Tests
         {
             Player player = GameFixture.Player;
             Menu();
-            int before = player.Storage.GetRandomBoxCount(0);
-            Assert.True(before > 0, "no normal chests in stock");
-            // The chest HUD that runs auto-open, as UIWorld.Init ensures it under the Main scene's canvas.
-            if (GameObject.Find("Canvas Main") == null)
-                new GameObject("Canvas Main", typeof(RectTransform), typeof(Canvas));
-            BattleRandomBoxHud.Ensure();
-            ModSettings.AutoOpenBoxes = true;
-            ModSettings.AutoOpenInterval = 0.05f;
-            ModSettings.SavePreferences();
-            try
+            WithBagRoom(4, () =>   // an open needs a free bag cell
             {
-                // Without the automation DLC the switch does not hold and nothing opens.
-                Assert.False(ModSettings.AutoOpenBoxes);
-                RunFor(() => false, 20);
-                Assert.Equal(before, player.Storage.GetRandomBoxCount(0));
-
-                long opened = ModSettings.TotalChestsOpened;
-                WithAutomationDlc(() =>
-                {
-                    Assert.True(ModSettings.AutoOpenBoxes);
-                    // Every state the server sends carries its "notOwned" hint, so the owner's hint is set again each frame.
-                    Assert.True(RunFor(() =>
-                    {
-                        Player.ApplyDlcOwnershipHints("owned", null, null);
-                        return player.Storage.GetRandomBoxCount(0) < before && ModSettings.TotalChestsOpened > opened;
-                    }),
-                        "auto-open did not open a chest");
-                });
-            }
-            finally
-            {
-                ModSettings.AutoOpenBoxes = false;
-                ModSettings.AutoOpenInterval = 0.5f;
+                while (Boxes() < 3)
+                    ClearStage(1, 1);   // each clear adds a stage boss chest
+                int before = Boxes();
+                // The chest HUD that runs auto-open, as UIWorld.Init ensures it under the Main scene's canvas.
+                if (GameObject.Find("Canvas Main") == null)
+                    new GameObject("Canvas Main", typeof(RectTransform), typeof(Canvas));
+                BattleRandomBoxHud.Ensure();
+                ModSettings.AutoOpenBoxes = true;
+                ModSettings.AutoOpenInterval = 0.05f;
                 ModSettings.SavePreferences();
-            }
-            RunFor(() => !player.IsBoxOpenRunning, 100);
+                try
+                {
+                    // Without the automation DLC the switch does not hold and nothing opens.
+                    Assert.False(ModSettings.AutoOpenBoxes);
+                    RunFor(() => false, 20);
+                    Assert.Equal(before, Boxes());
 
-            int stock = player.Storage.GetRandomBoxCount(0);
-            long chests = ModSettings.TotalChestsOpened;
-            int history = ModSettings.BoxHistory.Count;
-            Call(Menu(), "OpenAllBoxesNow");
-            Assert.True(RunFor(() => ModSettings.BoxHistory.Count > history && !player.IsBoxOpenRunning), "Open Stash Now did not finish");
-            Assert.Equal(stock, ModSettings.BoxHistory[0].OpenedCount);
-            Assert.Equal(chests + stock, ModSettings.TotalChestsOpened);
-            Assert.Equal(0, player.Storage.GetRandomBoxCount(0));
-            Assert.Equal(0, (int)GameFixture.ServerState().RandomBoxStash.Counts[0]);
+                    long opened = ModSettings.TotalChestsOpened;
+                    WithAutomationDlc(() =>
+                    {
+                        Assert.True(ModSettings.AutoOpenBoxes);
+                        // Every state the server sends carries its "notOwned" hint, so the owner's hint is set again each frame.
+                        Assert.True(RunFor(() =>
+                        {
+                            Player.ApplyDlcOwnershipHints("owned", null, null);
+                            return Boxes() < before && ModSettings.TotalChestsOpened > opened;
+                        }),
+                            "auto-open did not open a chest");
+                    });
+                }
+                finally
+                {
+                    ModSettings.AutoOpenBoxes = false;
+                    ModSettings.AutoOpenInterval = 0.5f;
+                    ModSettings.SavePreferences();
+                }
+                RunFor(() => !player.IsBoxOpenRunning, 100);
 
-            // With the stock empty, Open Stash Now sends nothing.
-            Call(Menu(), "OpenAllBoxesNow");
-            Assert.False(player.IsBoxOpenRunning);
+                // Open Stash Now opens the whole stock of the first kind in stock.
+                if (Boxes() == 0)
+                    ClearStage(1, 1);
+                int kind = 0;
+                while (player.Storage.GetRandomBoxCount(kind) == 0) kind++;
+                int stock = player.Storage.GetRandomBoxCount(kind);
+                long chests = ModSettings.TotalChestsOpened;
+                int history = ModSettings.BoxHistory.Count;
+                Call(Menu(), "OpenAllBoxesNow");
+                Assert.True(RunFor(() => ModSettings.BoxHistory.Count > history && !player.IsBoxOpenRunning), "Open Stash Now did not finish");
+                Assert.Equal(stock, ModSettings.BoxHistory[0].OpenedCount);
+                Assert.Equal(chests + stock, ModSettings.TotalChestsOpened);
+                Assert.Equal(0, player.Storage.GetRandomBoxCount(kind));
+                Assert.Equal(0, (int)GameFixture.ServerState().RandomBoxStash.Counts[kind]);
+
+                // With every stock emptied, Open Stash Now sends nothing.
+                for (int i = 0; i < 3 && Boxes() > 0; i++)
+                {
+                    Call(Menu(), "OpenAllBoxesNow");
+                    RunFor(() => !player.IsBoxOpenRunning, 200);
+                }
+                Call(Menu(), "OpenAllBoxesNow");
+                Assert.False(player.IsBoxOpenRunning);
+            });
+        }
+
+        static int Boxes()
+        {
+            int n = 0;
+            for (int k = 0; k < 3; k++) n += GameFixture.Player.Storage.GetRandomBoxCount(k);
+            return n;
         }
 
         [Fact]
@@ -187,84 +328,140 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void GearSellSellsUnwornGearOnceTheBlacksmithAllowsIt()
+        public void GearCombineAndSellRunOnceTheBlacksmithAllowsThem()
         {
             Player player = GameFixture.Player;
             Menu();
-            EnsureBagGears(1);
-            int gears = GameFixture.ServerState().Gears.Count;
-            double gold = player.Storage.UserProp.Gold;
-            bool unlocked = player.IsSellUnlocked();
-            // The sell matrix as the menu sets it: only the category and grade of one bag gear, so the
-            // other tests' gear stays.
-            GearInstanceProperty pick = player.Storage.GetGearInventory().Find(g => (int)g.EquippedCreatureType == 0 && !g.Locked);
-            int row = (int)Call(typeof(ModSettings), "GearCategoryRow", pick), grade = GearDomainRules.InstanceGradeIndex(pick);
-            bool[][] saved = Array.ConvertAll(ModSettings.GearSellFilter, r => (bool[])r.Clone());
-            for (int r = 0; r < saved.Length; r++)
-                for (int c = 0; c < saved[r].Length; c++)
-                    ModSettings.GearSellFilter[r][c] = r == row && c == grade;
-            ModSettings.AutoCombineEnabled = true;
-            ModSettings.AutoSellEnabled = true;
-            ModSettings.LastSellStatus = "Idle";
-            ModSettings.SavePreferences();
+            // Nine plain pieces of the first band in the bag, weapons aside (locked for the test, as a player keeps them
+            // from the cube: other tests use them); worn plain pieces are taken off when the bag has fewer.
+            Func<GearInstanceProperty, bool> plain = g => g.GradeTier == 1 && g.SlotType != "WEAPON";
+            foreach (GearInstanceProperty w in player.Storage.GetGearInventory().FindAll(g => plain(g) && (int)g.EquippedCreatureType != 0 && !g.Locked))
+                if (BagGears(g => plain(g)).Count < 9)
+                    Assert.True(GameFixture.Action("Unequip", () => player.UnequipGear(w.InstanceId)));
+            Assert.True(BagGears(g => plain(g)).Count >= 9, "fewer than nine plain pieces besides weapons");
+            List<long> weapons = BagGears(g => g.GradeTier == 1 && g.SlotType == "WEAPON").ConvertAll(g => g.InstanceId);
+            foreach (long w in weapons) Assert.True(GameFixture.Action("GearLock", () => player.ToggleGearLock(w)));
+            var before = GameFixture.ServerState();
+            var known = new HashSet<long>(before.Gears.ConvertAll(g => g.InstanceId));
+            int combined = ModSettings.TotalGearsCombined;
             try
             {
-                if (unlocked)
-                    Assert.True(RunFor(() => player.Storage.UserProp.Gold > gold, 300), ModSettings.LastSellStatus);
-                else
-                    // Below Blacksmith level 2 the sell phase refuses and nothing leaves the bag.
-                    Assert.True(RunFor(() => ModSettings.LastSellStatus.Contains("Blacksmith level too low"), 300), ModSettings.LastSellStatus);
+                // Combine: nine plain pieces (the matrix's first grade on) become one gear a grade up.
+                OnlyCells(ModSettings.GearCombineFilter, () =>
+                {
+                    ModSettings.AutoCombineEnabled = true;
+                    ModSettings.SavePreferences();
+                    Assert.True(RunFor(() => ModSettings.TotalGearsCombined > combined, 300), ModSettings.LastCombineStatus);
+                    ModSettings.AutoCombineEnabled = false;
+                    Assert.True(RunFor(() => player.Storage.GetGearInventory().Exists(g => !known.Contains(g.InstanceId)), 100));
+                }, (0, 0), (1, 0), (2, 0));
+                var after = GameFixture.ServerState();
+                Assert.Equal(before.Gears.Count - 8, after.Gears.Count);
+                Assert.True(after.User.BlacksmithExp > before.User.BlacksmithExp);
+                GearInstanceProperty made = after.Gears.Find(g => !known.Contains(g.InstanceId));
+                Assert.Equal(2, made.GradeTier);
+                Assert.True(player.IsSellUnlocked());   // the combine's exp opens sales (Blacksmith 2) at the latest
+
+                // Sell: with no cell of the sell matrix on nothing matches; with the new gear's cell on it is sold.
+                OnlyCells(ModSettings.GearSellFilter, () =>
+                {
+                    ModSettings.AutoSellEnabled = true;
+                    ModSettings.LastSellStatus = "Idle";
+                    ModSettings.SavePreferences();
+                    Assert.True(RunFor(() => ModSettings.LastSellStatus.StartsWith("No gear matches"), 300), ModSettings.LastSellStatus);
+                });
+                double gold = player.Storage.UserProp.Gold;
+                OnlyCells(ModSettings.GearSellFilter, () =>
+                {
+                    ModSettings.AutoSellEnabled = true;
+                    ModSettings.SavePreferences();
+                    Assert.True(RunFor(() => player.Storage.GetGearInstance(made.InstanceId) == null, 300), ModSettings.LastSellStatus);
+                }, ((int)Call(typeof(ModSettings), "GearCategoryRow", player.Storage.GetGearInstance(made.InstanceId) ?? made), 1));
+                AllOff();
+                var sold = GameFixture.ServerState();
+                Assert.DoesNotContain(sold.Gears, g => g.InstanceId == made.InstanceId);
+                Assert.True(sold.User.Gold > gold);
+                Assert.Equal(sold.User.Gold, player.Storage.UserProp.Gold);
             }
             finally
             {
-                ModSettings.AutoCombineEnabled = false;
-                ModSettings.AutoSellEnabled = false;
-                for (int r = 0; r < saved.Length; r++) Array.Copy(saved[r], ModSettings.GearSellFilter[r], saved[r].Length);
-                ModSettings.SavePreferences();
+                AllOff();
+                foreach (long w in weapons) GameFixture.Action("GearLock", () => !player.ToggleGearLock(w));
             }
-            RunFor(() => false, 30);
-            var server = GameFixture.ServerState();
-            Assert.Equal(unlocked, server.Gears.Count < gears);
-            Assert.Equal(server.User.Gold, player.Storage.UserProp.Gold);
         }
 
-        static long Units(ServerPlayerStateDto s) { long n = 0; foreach (var i in s.Items) n += i.Count; return n; }
-
         [Fact]
-        public void MaterialCombineSellAndCraftKeepTheirGates()
+        public void MaterialCombineSellRulesAndAutoCraftReachTheServer()
         {
             Player player = GameFixture.Player;
             Menu();
-            long units = Units(GameFixture.ServerState());
-            int combined = ModSettings.TotalMaterialsCombined + ModSettings.TotalForgeFarmMatSynths;
-            ModSettings.MaterialCombineEnabled = true;
-            ModSettings.AutoCraftEnabled = true;
-            ModSettings.LastMaterialCombineStatus = ModSettings.LastCraftStatus = "Idle";
-            ModSettings.SavePreferences();
-            try
+            WithBagOpen(() =>
             {
-                // The chests' drops hold no gem, engraving, enchant or craft stack of 9 (the forge XP farm
-                // combines the other kinds): the combine phase runs and leaves the stock alone.
-                RunFor(() => false, 100);
-                if (ModSettings.TotalMaterialsCombined + ModSettings.TotalForgeFarmMatSynths > combined)
-                    Assert.True(RunFor(() => Units(GameFixture.ServerState()) < units, 50), ModSettings.LastMaterialCombineStatus);
-                if (player.GetBlacksmithLevel() < 5)
-                    Assert.True(RunFor(() => ModSettings.LastCraftStatus.Contains("Blacksmith level 5"), 100), ModSettings.LastCraftStatus);
+                try
+                {
+                    // Combine: one set of nine ores (the craft row's first grade, the only cell on) makes one ore of the next grade.
+                    var before = GameFixture.ServerState();
+                    long ore = ClientItem(ItemType.CraftMaterial, 100);
+                    int combined = ModSettings.TotalMaterialsCombined;
+                    OnlyCells(ModSettings.MatCombineFilter, () =>
+                    {
+                        ModSettings.MaterialCombineEnabled = true;
+                        ModSettings.SavePreferences();
+                        Assert.True(RunFor(() => ModSettings.TotalMaterialsCombined > combined, 300), ModSettings.LastMaterialCombineStatus);
+                        ModSettings.MaterialCombineEnabled = false;
+                        Assert.True(RunFor(() => ClientItem(ItemType.CraftMaterial, 100) == ore - 9, 100));
+                    }, (CraftRow, 0));
+                    var after = GameFixture.ServerState();
+                    Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 100) - 9, ServerItem(after, ItemType.CraftMaterial, 100));
+                    Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 110) + 1, ServerItem(after, ItemType.CraftMaterial, 110));
+                    Assert.True(after.User.BlacksmithExp > before.User.BlacksmithExp);
 
-                ModSettings.MaterialCombineEnabled = false;
-                ModSettings.MaterialSellEnabled = true;
-                ModSettings.LastMaterialSellStatus = "Idle";
-                Assert.True(RunFor(() => ModSettings.LastMaterialSellStatus != "Idle", 300));
-                if (!player.IsSellUnlocked())
-                    Assert.Contains("Blacksmith level too low", ModSettings.LastMaterialSellStatus);
-            }
-            finally
-            {
-                ModSettings.MaterialCombineEnabled = false;
-                ModSettings.MaterialSellEnabled = false;
-                ModSettings.AutoCraftEnabled = false;
-                ModSettings.SavePreferences();
-            }
+                    // Auto-craft (Blacksmith 5): a gold reserve above the purse crafts nothing; without it one weapon is made.
+                    RaiseBlacksmith(5);
+                    ModSettings.AutoCraftCategory = 0;
+                    ModSettings.AutoCraftGoldReserve = player.Storage.UserProp.Gold + 1e9;
+                    ModSettings.AutoCraftEnabled = true;
+                    ModSettings.LastCraftStatus = "Idle";
+                    ModSettings.SavePreferences();
+                    Assert.True(RunFor(() => ModSettings.LastCraftStatus.StartsWith("Nothing to craft"), 300), ModSettings.LastCraftStatus);
+                    before = GameFixture.ServerState();
+                    int gears = player.Storage.GetGearInventory().Count, crafted = ModSettings.TotalGearsCrafted;
+                    ModSettings.AutoCraftGoldReserve = 0;
+                    ModSettings.SavePreferences();
+                    Assert.True(RunFor(() => ModSettings.TotalGearsCrafted > crafted, 300), ModSettings.LastCraftStatus);
+                    ModSettings.AutoCraftEnabled = false;
+                    Assert.True(RunFor(() => player.Storage.GetGearInventory().Count > gears, 100));
+                    after = GameFixture.ServerState();
+                    Assert.Equal(before.Gears.Count + 1, after.Gears.Count);
+                    Assert.Equal(before.User.Gold - CubeBandRules.CraftGoldByBand[0], after.User.Gold);
+                    Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 101) - 1, ServerItem(after, ItemType.CraftMaterial, 101));
+
+                    // Sell under rules: the craft row may sell its first two grades, but the ores and specials are kept,
+                    // so only the next-grade ore goes.
+                    foreach (int id in new[] { 100, 101, 102 }) ModSettings.SetMaterialRule(ItemType.CraftMaterial, id, MaterialRule.Keep);
+                    ModSettings.MaterialSellKeepCount = 0;
+                    before = after;
+                    OnlyCells(ModSettings.MatSellFilter, () =>
+                    {
+                        ModSettings.MaterialSellEnabled = true;
+                        ModSettings.SavePreferences();
+                        Assert.True(RunFor(() => ClientItem(ItemType.CraftMaterial, 110) == 0, 300), ModSettings.LastMaterialSellStatus);
+                    }, (CraftRow, 0), (CraftRow, 1));
+                    AllOff();
+                    after = GameFixture.ServerState();
+                    Assert.Equal(0, ServerItem(after, ItemType.CraftMaterial, 110));
+                    foreach (int id in new[] { 100, 101 })
+                        Assert.Equal(ServerItem(before, ItemType.CraftMaterial, id), ServerItem(after, ItemType.CraftMaterial, id));
+                    Assert.True(after.User.Gold > before.User.Gold);
+                }
+                finally
+                {
+                    foreach (int id in new[] { 100, 101, 102 }) ModSettings.SetMaterialRule(ItemType.CraftMaterial, id, MaterialRule.None);
+                    ModSettings.MaterialSellKeepCount = 10;
+                    ModSettings.AutoCraftGoldReserve = 0;
+                    AllOff();
+                }
+            });
         }
 
         static int Sum(System.Collections.Generic.Dictionary<int, int> d) { int n = 0; if (d != null) foreach (int v in d.Values) n += v; return n; }
@@ -293,7 +490,8 @@ namespace Game.Tests
                 ModSettings.StarGoldReserve = 0;
                 ModSettings.SavePreferences();
             }
-            Assert.True(player.Storage.UserProp.Gold < gold);
+            RunFor(() => false, 20);   // the last purchase's reply lands
+            Assert.Equal(GameFixture.ServerState().User.Gold, player.Storage.UserProp.Gold);
         }
 
         [Fact]
@@ -327,21 +525,24 @@ namespace Game.Tests
         public void PrizeDrawAndLotteryEnterThroughTheServer()
         {
             Menu();
-            int draws = ModSettings.PrizeDrawsDone;
-            ModSettings.AutoPrizeDraw = true;
-            ModSettings.AutoLottery = true;
-            ModSettings.SavePreferences();
-            try
+            WithBagRoom(2, () =>   // a prize gear needs a free bag cell
             {
-                Assert.True(RunFor(() => ModSettings.PrizeDrawsDone > draws, 400), "prize: " + ModSettings.PrizeStatus);
-                Assert.True(RunFor(() => ModSettings.LotteryStatus.StartsWith("Entered with"), 400), "lottery: " + ModSettings.LotteryStatus);
-            }
-            finally
-            {
-                ModSettings.AutoPrizeDraw = false;
-                ModSettings.AutoLottery = false;
+                int draws = ModSettings.PrizeDrawsDone;
+                ModSettings.AutoPrizeDraw = true;
+                ModSettings.AutoLottery = true;
                 ModSettings.SavePreferences();
-            }
+                try
+                {
+                    Assert.True(RunFor(() => ModSettings.PrizeDrawsDone > draws, 400), "prize: " + ModSettings.PrizeStatus);
+                    Assert.True(RunFor(() => ModSettings.LotteryStatus.StartsWith("Entered with"), 400), "lottery: " + ModSettings.LotteryStatus);
+                }
+                finally
+                {
+                    ModSettings.AutoPrizeDraw = false;
+                    ModSettings.AutoLottery = false;
+                    ModSettings.SavePreferences();
+                }
+            });
         }
 
         [Fact]
@@ -416,39 +617,108 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void CubeOpsForgeAndTowerFarmsRespectTheirLevelGates()
+        public void ForgeXpFarmCombinesANineSetForBlacksmithExp()
         {
+            Player player = GameFixture.Player;
             Menu();
-            EnsureBagGears(1);
-            long units = Units(GameFixture.ServerState());
-            ModSettings.AutoEngraveEnabled = ModSettings.AutoEnchantEnabled = ModSettings.AutoGemEnabled = true;
-            ModSettings.ForgeXpFarmEnabled = true;
-            ModSettings.TowerXpFarmEnabled = true;
-            ModSettings.LastCubeStatus = ModSettings.LastForgeFarmStatus = ModSettings.LastTowerFarmStatus = "Idle";
-            ModSettings.SavePreferences();
+            // The bag's gear is locked for the test (as a player keeps pieces from the forge), so the step combines a
+            // material set and the other tests keep their gear.
+            List<long> locked = BagGears(g => true).ConvertAll(g => g.InstanceId);
+            foreach (long id in locked) Assert.True(GameFixture.Action("GearLock", () => player.ToggleGearLock(id)));
             try
             {
-                // The forge farm is stopped after its first step, leaving the other tests' stock.
-                Assert.True(RunFor(() => ModSettings.LastForgeFarmStatus != "Idle", 300), ModSettings.LastForgeFarmStatus);
-                ModSettings.ForgeXpFarmEnabled = false;
-                if (ModSettings.LastForgeFarmStatus.StartsWith("Sent"))   // nine units went into one synthesis
-                    Assert.True(RunFor(() => Units(GameFixture.ServerState()) == units - 8, 100), ModSettings.LastForgeFarmStatus);
-                else
-                    Assert.StartsWith("Nothing to combine", ModSettings.LastForgeFarmStatus);
-                Assert.True(RunFor(() => ModSettings.LastCubeStatus != "Idle" && ModSettings.LastTowerFarmStatus != "Idle", 300),
-                    ModSettings.LastCubeStatus + " / " + ModSettings.LastForgeFarmStatus + " / " + ModSettings.LastTowerFarmStatus);
-                // Below Blacksmith level 3 the Mage Tower is shut.
-                if (GameFixture.Player.GetBlacksmithLevel() < 3)
-                    Assert.Contains("Mage Tower is locked", ModSettings.LastTowerFarmStatus);
-                Assert.DoesNotContain("rror", ModSettings.LastCubeStatus + ModSettings.LastForgeFarmStatus + ModSettings.LastTowerFarmStatus);
+            WithBagOpen(() =>
+            {
+                long exp = GameFixture.ServerState().User.BlacksmithExp;
+                ModSettings.ForgeXpFarmEnabled = true;
+                ModSettings.LastForgeFarmStatus = "Idle";
+                ModSettings.SavePreferences();
+                try
+                {
+                    // One step combines at most one gear set and one material set; the farm is stopped after it.
+                    Assert.True(RunFor(() => ModSettings.LastForgeFarmStatus != "Idle", 300), ModSettings.LastForgeFarmStatus);
+                    ModSettings.ForgeXpFarmEnabled = false;
+                    Assert.StartsWith("Sent: combined", ModSettings.LastForgeFarmStatus);
+                }
+                finally { AllOff(); }
+                Assert.True(GameFixture.ServerState().User.BlacksmithExp > exp);
+            });
             }
             finally
             {
-                ModSettings.AutoEngraveEnabled = ModSettings.AutoEnchantEnabled = ModSettings.AutoGemEnabled = false;
-                ModSettings.ForgeXpFarmEnabled = false;
-                ModSettings.TowerXpFarmEnabled = false;
-                ModSettings.SavePreferences();
+                foreach (long id in locked) GameFixture.Action("GearLock", () => !player.ToggleGearLock(id));
             }
+        }
+
+        [Fact]
+        public void TowerFarmAndCubeOpsEngraveRareGearThroughTheServer()
+        {
+            Player player = GameFixture.Player;
+            Menu();
+            RaiseBlacksmith(3);   // the Mage Tower opens at Blacksmith 3
+            WithBagOpen(() =>
+            {
+                Func<GearInstanceProperty, bool> open = g => GearDomainRules.InstanceGradeIndex(g) >= 2 && AwakenCount(g) == 0 && !g.Locked;
+                Assert.True(ClientItem(ItemType.AwakenMaterial, 1) >= 2, "too few awaken materials");
+                // A Rare-or-better piece with a free engrave slot, in the bag (spare gear).
+                GearInstanceProperty piece = player.Storage.GetGearInventory().Find(g => open(g) && (int)g.EquippedCreatureType == 0)
+                    ?? player.Storage.GetGearInventory().Find(g => open(g));
+                Assert.NotNull(piece);
+                long id = piece.InstanceId;
+                bool worn = false, layered = false;
+                if ((int)piece.EquippedCreatureType != 0)
+                    Assert.True(GameFixture.Action("Unequip", () => player.UnequipGear(id)));
+                try
+                {
+                    // Job 8: the tower farm puts the cheapest spare material on the spare piece.
+                    var before = GameFixture.ServerState();
+                    int applies = ModSettings.TotalTowerFarmApplies;
+                    ModSettings.TowerXpFarmEnabled = true;
+                    ModSettings.TowerFarmKeepPerMaterial = (int)ClientItem(ItemType.AwakenMaterial, 1) - 1;   // one unit to spend
+                    ModSettings.LastTowerFarmStatus = "Idle";
+                    ModSettings.SavePreferences();
+                    Assert.True(RunFor(() => ModSettings.TotalTowerFarmApplies > applies, 400), ModSettings.LastTowerFarmStatus);
+                    AllOff();
+                    GearInstanceProperty hit = player.Storage.GetGearInventory().Find(g => AwakenCount(g) > AwakenCount(before.Gears.Find(x => x.InstanceId == g.InstanceId)));
+                    Assert.NotNull(hit);
+                    var after = GameFixture.ServerState();
+                    Assert.Single(after.Gears.Find(g => g.InstanceId == hit.InstanceId).Awakens);
+                    Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 1, ServerItem(after, ItemType.AwakenMaterial, 1));
+                    Assert.True(after.User.MageTowerExp > before.User.MageTowerExp);
+                    ExtractAgain(hit.InstanceId, Player.GearLayer.AWAKEN);
+
+                    // Job 6 on worn gear. Its plan values a layer by the hero's power, and the data's weapon stats
+                    // (Atk, CriticalProb) map to no ability, so the worn weapon scores no gain and no fill is planned;
+                    // the engrave therefore goes through what the plan's fill calls (SubmitCubeAction), and the cube
+                    // tick confirms it from the server's state.
+                    Assert.True(GameFixture.Action("Equip", () => player.EquipGear(id, CreatureType.WARRIOR)));
+                    worn = true;
+                    before = GameFixture.ServerState();
+                    int engraves = ModSettings.TotalCubeEngraves;
+                    Type actionType = typeof(ModSettings).GetNestedType("CubeAction", BindingFlags.Public | BindingFlags.NonPublic);
+                    object act = Activator.CreateInstance(actionType);
+                    actionType.GetField("Op").SetValue(act, Enum.Parse(typeof(ModSettings).GetNestedType("CubeOp", BindingFlags.Public | BindingFlags.NonPublic), "Engrave"));
+                    actionType.GetField("Gear").SetValue(act, player.Storage.GetGearInstance(id));
+                    actionType.GetField("MatType").SetValue(act, ItemType.AwakenMaterial);
+                    actionType.GetField("MatId").SetValue(act, 1);
+                    ModSettings.AutoEngraveEnabled = true;
+                    ModSettings.SavePreferences();
+                    Assert.True((bool)Call(typeof(ModSettings), "SubmitCubeAction", player, act, "engrave the worn piece"), ModSettings.LastCubeStatus);
+                    layered = true;
+                    Assert.True(RunFor(() => ModSettings.TotalCubeEngraves > engraves, 400), ModSettings.LastCubeStatus);
+                    AllOff();
+                    after = GameFixture.ServerState();
+                    Assert.Single(after.Gears.Find(g => g.InstanceId == id).Awakens);
+                    Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 1, ServerItem(after, ItemType.AwakenMaterial, 1));
+                }
+                finally
+                {
+                    ModSettings.TowerFarmKeepPerMaterial = 0;
+                    AllOff();
+                    if (layered && AwakenCount(player.Storage.GetGearInstance(id)) > 0) ExtractAgain(id, Player.GearLayer.AWAKEN);
+                    if (worn) GameFixture.Action("Unequip", () => player.UnequipGear(id));
+                }
+            });
         }
 
         [Fact]
@@ -462,12 +732,13 @@ namespace Game.Tests
             var seen = new System.Collections.Generic.List<string>();
             try
             {
-                RunFor(() =>
+                // The sell matrix with no cell on: the sell phase runs and reports, and no gear leaves the bag.
+                OnlyCells(ModSettings.GearSellFilter, () => RunFor(() =>
                 {
                     if (ModSettings.LastEquipStatus != "" && !seen.Contains("equip")) seen.Add("equip");
                     if (ModSettings.LastSellStatus != "" && !seen.Contains("sell")) seen.Add("sell");
                     return seen.Count == 2;
-                }, 300);
+                }, 300));
             }
             finally
             {
@@ -491,6 +762,50 @@ namespace Game.Tests
             Assert.True(p.ConfirmLeagueBattleObservation(observation));
             p.SubmitLeagueClear(stage, difficulty, 30, 45.0, 0, observation);
             Assert.True(GameFixture.Run(() => !p.LeagueClearInFlight && !p.LeagueAttemptInProgress, 3000), "the clear did not end");
+        }
+
+        static long Tickets(ServerPlayerStateDto s) => ServerItem(s, ItemType.Grocery, 21);   // act boss entry stones, difficulty 1
+
+        [Fact]
+        public void ActBossSweepRunsWithoutABattleAndKeepsItsStoneReserve()
+        {
+            Menu();
+            // The bot's sweep needs no live battle: the act's boss cleared and a spare entry stone. The clears run up to
+            // the next act boss past stage 10; each first clear of a stage x9 gives a stone.
+            int start = GameFixture.ServerState().User.FrontierStage, target = ((Math.Max(start, 11) - 1) / 10 + 1) * 10;
+            long had = Tickets(GameFixture.ServerState());
+            for (int stage = start; stage <= target; stage++)
+                ClearStage(stage, 1);
+            var before = GameFixture.ServerState();
+            long gained = Tickets(before) - had;
+            Assert.True(gained >= 1, "no entry stone from the clears");
+            WithBagOpen(() =>   // the stones are counted in the bag's cells
+            {
+                ModSettings.AutoActBossSweep = true;
+                ModSettings.ActBossSweepAct = 0;
+                ModSettings.ActBossSweepKeepStones = (int)Tickets(before);   // every stone kept: nothing is swept
+                ModSettings.SavePreferences();
+                try
+                {
+                    Assert.True(RunFor(() => ModSettings.ActBossSweepStatus.StartsWith("Nothing to sweep"), 100), ModSettings.ActBossSweepStatus);
+                    // One stone above the reserve: one sweep (the others' stones stay).
+                    ModSettings.ActBossSweepKeepStones = (int)Tickets(before) - 1;
+                    ModSettings.SavePreferences();
+                    Assert.True(RunFor(() => ModSettings.ActBossSweepStatus.StartsWith("Swept"), 100), ModSettings.ActBossSweepStatus);
+                    ModSettings.AutoActBossSweep = false;
+                    Assert.True(RunFor(() => !ApiClient.Instance.ActBossSweepBusy, 200));
+                }
+                finally
+                {
+                    ModSettings.AutoActBossSweep = false;
+                    ModSettings.ActBossSweepKeepStones = 0;
+                    ModSettings.SavePreferences();
+                }
+            });
+            var after = GameFixture.ServerState();
+            Assert.Equal(Tickets(before) - 1, Tickets(after));
+            Assert.Equal(before.RandomBoxStash.Counts[2] + 1, after.RandomBoxStash.Counts[2]);
+            Assert.True(after.User.Gold > before.User.Gold);
         }
 
         [Fact]
@@ -522,13 +837,15 @@ namespace Game.Tests
                 EnsureBagGears(1);
                 ModSettings.GearTargetId = GameFixture.Player.Storage.GetGearInventory()[0].GearId;
                 ModSettings.GearTargetCount = 20;
+                ModSettings.ActBossSweepKeepStones = 99;   // where its best plan is an act boss sweep, every entry stone is kept
                 ModSettings.SetFarmingMode(ModSettings.FarmingMode.GearTarget);
                 Assert.True(RunFor(() => ModSettings.FarmingStatusText.StartsWith("Farming"), 100), ModSettings.FarmingStatusText);
-                Assert.Contains("Target: <b>", ModSettings.FarmingProgressText);
+                Assert.Matches("Target: <b>|Sweep: ", ModSettings.FarmingProgressText);
             }
             finally
             {
                 ModSettings.SetFarmingMode(ModSettings.FarmingMode.None);
+                ModSettings.ActBossSweepKeepStones = 0;
                 ModSettings.GearTargetId = 0;
                 ModSettings.GearTargetCount = 1;
                 UnityEngine.Object.Destroy(go);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using TordeTec;
 using Kirurobo;
 using TMPro;
@@ -37,7 +38,9 @@ namespace Game.Tests
             var root = new GameObject("SettingPopup", typeof(RectTransform));
             root.SetActive(false);
             new GameObject("Frame", typeof(RectTransform)).transform.SetParent(root.transform, false);
-            var onOff = Child(Child(root.transform, "Settings"), "OnOff");
+            var settings = Child(root.transform, "Settings");
+            Child(Child(Child(settings, "Menus"), "Menu1"), "Button_Language").gameObject.AddComponent<Button>();
+            var onOff = Child(settings, "OnOff");
             Child(Child(onOff, "Music"), "Slider").gameObject.AddComponent<Slider>();
             Child(Child(onOff, "SkillEffect"), "Button").gameObject.AddComponent<Button>();
             var popup = root.AddComponent<SettingPopup>();
@@ -313,6 +316,135 @@ namespace Game.Tests
             {
                 Close(popup);
             }
+        }
+
+        // Job 41, its first half: the settings popup's language button opens the language popup on the
+        // saved language, and leaving it changes nothing. Its confirm saves the choice and relaunches
+        // through Application.Quit, which would log the shared game out and end it, so it is not pressed.
+        [Fact]
+        public void LanguageButtonOpensTheLanguagePopupOnTheSavedLanguage()
+        {
+            var popup = OpenSettingPopup();
+            var go = new GameObject("ChangeLanguage", typeof(RectTransform));
+            go.SetActive(false);
+            var change = go.AddComponent<ChangeLanguage>();
+            change.confirmBtn = Child(go.transform, "Confirm").gameObject.AddComponent<Button>();
+            change.exitBtn = Child(go.transform, "Exit").gameObject.AddComponent<Button>();
+            change.languages = Enumerable.Range(0, 14).Select(i => Child(go.transform, "Toggle" + i).gameObject.AddComponent<Toggle>()).ToArray();
+            popup.languagePopup = go;
+            var saved = Stored.Language;
+            try
+            {
+                Click(popup, "Button_Language");
+                GameFixture.Run(() => false, 2);
+                Assert.True(go.activeSelf);
+                Assert.Equal(new[] { (int)saved }, Enumerable.Range(0, 14).Where(i => change.languages[i].isOn));
+                change.exitBtn.onClick.Invoke();
+                Assert.False(go.activeSelf);
+                Assert.Equal(saved, Saved().Language);
+            }
+            finally
+            {
+                Close(change);
+                Close(popup);
+            }
+        }
+
+        // Job 46: a menu chip goes through UIMainMenu.ChangeMenu to BattlePopupLayoutController.OnMenuButton
+        // (both in the Main scene, with the battle). Hero and inventory exclude each other, the large
+        // popups open one at a time over them, the selected tabs follow, the top function bar stays
+        // hidden, and Esc's close-all shuts everything. No menu is locked: the tutorial is retired.
+        [Fact]
+        public void MenuButtonsOpenTheirPopupsOneAtATime()
+        {
+            var root = new GameObject("MainPopupLayout", typeof(RectTransform));
+            root.SetActive(false);
+            var layout = root.AddComponent<BattlePopupLayoutController>();
+            string[] names = { "heroPopup", "inventoryPopup", "growthPopup", "worldPopup", "contentPopup", "rankingPopup" };
+            var popups = names.Select(n => Child(root.transform, n).gameObject).ToArray();
+            var tabs = names.Select(n => Child(root.transform, n + "Tab").gameObject).ToArray();
+            var bar = Child(root.transform, "TopFunctionBar").gameObject;
+            for (int i = 0; i < names.Length; i++)
+                Serialized(layout, names[i], popups[i]);
+            Serialized(layout, "tabSelected", tabs);
+            Serialized(layout, "topFunctionBar", bar);
+            root.SetActive(true);
+            Func<GameObject[], string> shown = list => string.Concat(list.Select(p => p.activeSelf ? "1" : "0"));
+            try
+            {
+                Assert.Equal("000000", shown(popups));
+                Assert.False(bar.activeSelf);
+                Assert.DoesNotContain(names.Select((n, i) => (UIMainMenu.MenuType)i), UIMainMenu.IsMenuLocked);
+
+                layout.OnMenuButton(UIMainMenu.MenuType.HERO);
+                Assert.Equal("100000", shown(popups));
+                layout.OnMenuButton(UIMainMenu.MenuType.INVENTORY);
+                Assert.Equal("010000", shown(popups));
+                layout.OnMenuButton(UIMainMenu.MenuType.WORLD);
+                layout.OnMenuButton(UIMainMenu.MenuType.RANKING);
+                Assert.Equal("010001", shown(popups));
+                Assert.Equal(shown(popups), shown(tabs));
+                // A small popup closes the large ones; pressed again, it closes.
+                layout.OnMenuButton(UIMainMenu.MenuType.HERO);
+                Assert.Equal("100000", shown(popups));
+                layout.OnMenuButton(UIMainMenu.MenuType.HERO);
+                Assert.False(layout.IsAnyMainPopupOpen());
+
+                layout.OnMenuButton(UIMainMenu.MenuType.CONTENT);
+                Assert.True(layout.IsMenuOpen(UIMainMenu.MenuType.CONTENT));
+                layout.CloseAllMainPopups();
+                Assert.Equal("000000", shown(popups));
+                Assert.Equal("000000", shown(tabs));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(root);
+            }
+        }
+
+        // Job 47: the maintenance banner polls the server's notice, shows the announced start and
+        // counts it down on the local clock between polls.
+        [Fact]
+        public void MaintenanceBannerCountsDownToTheAnnouncedStart()
+        {
+            var root = new GameObject("MaintenanceNotice", typeof(RectTransform));
+            root.SetActive(false);
+            var panel = Child(root.transform, "Panel");
+            var label = Child(panel, "Label").gameObject.AddComponent<TextMeshProUGUI>();
+            var banner = root.AddComponent<MaintenanceNoticeBanner>();
+            banner.panel = (RectTransform)panel;
+            banner.label = label;
+            try
+            {
+                root.SetActive(true);
+                Assert.True(GameFixture.Run(() => panel.gameObject.activeSelf && label.text != "", 600), "no banner");
+
+                ApiResult<MaintenanceNoticeBanner.NoticeDto> res = null;
+                GameFixture.Await(ApiClient.Instance.Get<MaintenanceNoticeBanner.NoticeDto>("/service/maintenance-notice", r => res = r));
+                double left = (res.Data.startsAtUnixMs.Value - res.Data.serverUnixMs) / 1000.0;
+                // The local clock moves on (less than the 45 s poll interval) to the middle of a minute.
+                double step = ((left - 30) % 60 + 60) % 60;
+                if (step > 40)
+                    step -= 20;
+                EngineHost.AdvanceTime((float)step);
+                int minutes = (int)Math.Ceiling((left - step) / 60);
+                string expected = SingletonObject<DataText>.Instance.GetTextValue("TEXT_MAINTENANCE_COUNTDOWN", minutes);
+                Assert.Contains(minutes.ToString(), expected);
+                Assert.True(GameFixture.Run(() => label.text == expected, 60), label.text + " / " + expected);
+
+                root.SetActive(false);
+                Assert.False(panel.gameObject.activeSelf);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(root);
+            }
+        }
+
+        /// <summary>Sets a [SerializeField] field as the scene would.</summary>
+        static void Serialized(object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
         }
     }
 }

@@ -23,7 +23,8 @@ namespace Game.Tests
         public GameFixture()
         {
             // Tokens last two hours, so the session upkeep's first tick already refreshes the token.
-            Server = new ServerProcess("--token-ttl-seconds", "7200");
+            // A maintenance is announced ten hours ahead, for the banner (job 47); nothing else reads it.
+            Server = new ServerProcess("--token-ttl-seconds", "7200", "--maintenance-in-seconds", "36000");
             // The Assets folder is fixed for the process at its first use, so it is set before the boot.
             Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", Repo.AssetsFor(Server.Port));
             DataDir = Repo.NewTempDir("data");
