@@ -54,19 +54,22 @@ namespace GameServer
             if (accounts.TryGetValue(account, out long no)) return players[no];
             var p = new Player { UserNo = players.Count + 1, Account = account, LastSeen = now };
             p.S = NewState(p.UserNo, now);
-            // A starter kit: plain gears (two weapons, eighteen of the next five templates, nine of them in warehouse page 1),
-            // two rare and a unique weapon, craft ores and one material of each mage tower mode (awaken materials, an enchant
-            // scroll, a gem); 27 of the 30 bag cells.
-            for (int i = 0; i < 20; i++)
+            // A starter kit: plain gears (two weapons, twenty-seven of the next five templates, eighteen of them in warehouse
+            // page 1), two rare and a unique weapon, craft ores (fifteen in warehouse page 1) and one material of each mage
+            // tower mode (awaken materials, an enchant scroll, a gem); 27 of the 30 bag cells.
+            var layout = (JArray)p.S["InventoryLayout"];
+            for (int i = 0; i < 29; i++)
             {
                 JObject g = AddGear(p, i < 2 ? 1001 : 1002 + i % 5, 1);
                 if (i >= 11)
-                    ((JArray)p.S["InventoryLayout"]).Add(Obj(new { Container = 1, Slot = i - 11, Kind = 0, GearInstanceId = (long)g["InstanceId"] }));
+                    layout.Add(Obj(new { Container = 1, Slot = i - 11, Kind = 0, GearInstanceId = (long)g["InstanceId"] }));
             }
+            for (int i = 18; i < 21; i++)
+                layout.Add(Obj(new { Container = 1, Slot = i, Kind = 1, GearInstanceId = 0L, ItemType = ItemTypes.Grocery, ItemId = 100, Count = 5L, Locked = false }));
             AddGear(p, 1001, 3);
             AddGear(p, 1001, 3);
             AddGear(p, 1001, 6);
-            Grant(p, ItemTypes.Grocery, 100, 45, now);
+            Grant(p, ItemTypes.Grocery, 100, 60, now);
             Grant(p, ItemTypes.Grocery, 101, 2, now);
             Grant(p, ItemTypes.AwakenMaterial, 1, 4, now);
             Grant(p, ItemTypes.Scroll, 1, 1, now);
@@ -162,7 +165,13 @@ namespace GameServer
         static JObject FindGear(Player p, long instanceId) =>
             p.Gears.OfType<JObject>().FirstOrDefault(g => (long)g["InstanceId"] == instanceId);
 
-        static int FreeGears(Player p) => p.Gears.Count(g => (int)g["EquippedCreatureType"] == 0);
+        /// <summary>The unequipped gears held in the bag (a gear in a warehouse cell takes no bag cell).</summary>
+        static int FreeGears(Player p)
+        {
+            var stored = ((JArray)p.S["InventoryLayout"]).Where(e => (int)e["Container"] > 0 && (int)e["Kind"] == 0)
+                .Select(e => (long)e["GearInstanceId"]).ToHashSet();
+            return p.Gears.Count(g => (int)g["EquippedCreatureType"] == 0 && !stored.Contains((long)g["InstanceId"]));
+        }
 
         /// <summary>A new gear instance of a template, grade tier 1..8, its base value drawn from gear_grade_profile.</summary>
         JObject AddGear(Player p, int gearId, int tier, int level = 1)
