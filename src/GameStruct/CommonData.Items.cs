@@ -389,8 +389,12 @@ namespace GameStruct
         }
 
         /// <summary>The ability a stat token names (an AbilityType name, any case); NONE when unknown.</summary>
+        /// <summary>A gear stat token (gear, options, layers) as its ability: the tooltip's ATK and DEF are the gear's attack
+        /// and defence (AbilityType.ATK is the hero's strength); other tokens are ability names.</summary>
         public static AbilityType GetGearStatAbility(string stat)
         {
+            if (stat == "ATK") return AbilityType.Attack;
+            if (stat == "DEF") return AbilityType.Defence;
             AbilityType ability;
             if (!string.IsNullOrEmpty(stat) && Enum.TryParse(stat.Trim(), true, out ability))
                 return ability;

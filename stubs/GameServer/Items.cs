@@ -331,7 +331,7 @@ namespace GameServer
                 XElement m = data.Row("awaken_material", "Id", materialId);
                 entry = new JObject { ["MaterialId"] = materialId, ["Stat1"] = GameData.Str(m, "WeaponStat1"), ["Value1"] = 1.0, ["Stat2"] = GameData.Str(m, "WeaponStat2"), ["Value2"] = 1.0 };
             }
-            else entry = new JObject { ["Tier"] = 1, ["Stat"] = GameData.Str(data.Rows("enchant_affix").FirstOrDefault(), "Stat") is string s && s.Length > 0 ? s : "Atk", ["Value"] = 1.0 };
+            else entry = new JObject { ["Tier"] = 1, ["Stat"] = GameData.Str(data.Rows("enchant_affix").FirstOrDefault(), "Stat") is string s && s.Length > 0 ? s : "ATK", ["Value"] = 1.0 };
             ((JArray)gear[layer]).Add(entry);
             CubeExp(p, "MageTowerExp", (int)gear["GradeTier"] - 1, 1, 1);
             if (type == ItemTypes.Scroll) outcomes.Add((c.Now, "ENCHANT", (int)gear["GradeTier"] - 1, true));

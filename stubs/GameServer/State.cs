@@ -64,6 +64,9 @@ namespace GameServer
                 if (i >= 11)
                     layout.Add(Obj(new { Container = 1, Slot = i - 11, Kind = 0, GearInstanceId = (long)g["InstanceId"] }));
             }
+            // A spare stock of second-grade gears on warehouse page 2.
+            for (int i = 0; i < 12; i++)
+                layout.Add(Obj(new { Container = 2, Slot = i, Kind = 0, GearInstanceId = (long)AddGear(p, 1002 + i % 5, 2)["InstanceId"] }));
             for (int i = 18; i < 21; i++)
                 layout.Add(Obj(new { Container = 1, Slot = i, Kind = 1, GearInstanceId = 0L, ItemType = ItemTypes.Grocery, ItemId = 100, Count = 5L, Locked = false }));
             AddGear(p, 1001, 3);

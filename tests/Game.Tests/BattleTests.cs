@@ -115,10 +115,28 @@ namespace Game.Tests
             Assert.True(GameFixture.Run(() => !P.IsBoxOpenRunning, 3000));
             Assert.Equal(total - 1, Boxes(GameFixture.ServerState()));
 
-            // Left click opens one box; a second click while it runs opens no other.
+            // A full bag refuses the click: cells withdrawn from the warehouse fill it, and go back after.
             GameFixture.Run(() => false, 2);
             have = P.Storage.GetRandomBoxCount(kind);
             Button open = canvas.transform.Find(columnPath + "/OpenHitTarget").GetComponent<Button>();
+            var bagSlots = P.Storage.GetInventoryLayout().Where(e => e.Container == (int)InventoryContainer.Bag).Select(e => e.Slot).ToList();
+            foreach (InventorySlotProperty cell in P.Storage.GetInventoryLayout().Where(e => e.Container != (int)InventoryContainer.Bag)
+                .OrderBy(e => e.Kind).ToList())
+            {
+                if (P.IsInventoryFull())
+                    break;
+                Assert.True(P.WithdrawToBag(cell.Container, cell.Slot));
+            }
+            Assert.True(P.IsInventoryFull());
+            open.onClick.Invoke();
+            Assert.False(P.IsBoxOpenRunning);
+            Assert.Equal(have, GameFixture.ServerState().RandomBoxStash.Counts[kind]);
+            foreach (InventorySlotProperty cell in P.Storage.GetInventoryLayout().Where(e => e.Container == (int)InventoryContainer.Bag
+                && !bagSlots.Contains(e.Slot)).ToList())
+                Assert.True(P.DepositToWarehouse(cell.Slot));
+
+            // Left click opens one box; a second click while it runs opens no other.
+            GameFixture.Run(() => false, 2);
             open.onClick.Invoke();
             Assert.True(P.IsBoxOpenRunning);
             open.onClick.Invoke();

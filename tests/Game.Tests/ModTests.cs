@@ -687,23 +687,14 @@ namespace Game.Tests
                     Assert.True(after.User.MageTowerExp > before.User.MageTowerExp);
                     ExtractAgain(hit.InstanceId, Player.GearLayer.AWAKEN);
 
-                    // Job 6 on worn gear. Its plan values a layer by the hero's power, and the data's weapon stats
-                    // (Atk, CriticalProb) map to no ability, so the worn weapon scores no gain and no fill is planned;
-                    // the engrave therefore goes through what the plan's fill calls (SubmitCubeAction), and the cube
-                    // tick confirms it from the server's state.
+                    // Job 6 on worn gear: its plan values a layer by the hero's power and fills the worn piece's free
+                    // engrave slot; the cube tick confirms it from the server's state.
                     Assert.True(GameFixture.Action("Equip", () => player.EquipGear(id, CreatureType.WARRIOR)));
                     worn = true;
                     before = GameFixture.ServerState();
                     int engraves = ModSettings.TotalCubeEngraves;
-                    Type actionType = typeof(ModSettings).GetNestedType("CubeAction", BindingFlags.Public | BindingFlags.NonPublic);
-                    object act = Activator.CreateInstance(actionType);
-                    actionType.GetField("Op").SetValue(act, Enum.Parse(typeof(ModSettings).GetNestedType("CubeOp", BindingFlags.Public | BindingFlags.NonPublic), "Engrave"));
-                    actionType.GetField("Gear").SetValue(act, player.Storage.GetGearInstance(id));
-                    actionType.GetField("MatType").SetValue(act, ItemType.AwakenMaterial);
-                    actionType.GetField("MatId").SetValue(act, 1);
                     ModSettings.AutoEngraveEnabled = true;
                     ModSettings.SavePreferences();
-                    Assert.True((bool)Call(typeof(ModSettings), "SubmitCubeAction", player, act, "engrave the worn piece"), ModSettings.LastCubeStatus);
                     layered = true;
                     Assert.True(RunFor(() => ModSettings.TotalCubeEngraves > engraves, 400), ModSettings.LastCubeStatus);
                     AllOff();
