@@ -40,7 +40,7 @@ namespace Game.Tests
         static GearInstanceProperty ServerGear(long id) => GameFixture.ServerState().Gears.First(g => g.InstanceId == id);
 
         /// <summary>Polls the server's state (every few frames, up to some seconds) until the condition holds.</summary>
-        static bool ServerSoon(Func<ServerPlayerStateDto, bool> condition, double seconds = 10)
+        static bool ServerSoon(Func<ServerPlayerStateDto, bool> condition, double seconds = 30)
         {
             var clock = Stopwatch.StartNew();
             while (clock.Elapsed.TotalSeconds < seconds)

@@ -38,10 +38,22 @@ namespace Game.Tests
 
         public static Player Player => SingletonObject<Player>.Instance;
 
-        /// <summary>Runs frames until the condition holds; false after maxFrames.</summary>
+        /// <summary>
+        /// Runs frames until the condition holds; false after maxFrames. Unpaced frames are fast and the server's replies
+        /// take real time on a loaded machine, so a wait (400 frames or more) also lasts up to ten seconds.
+        /// </summary>
         public static bool Run(Func<bool> condition, int maxFrames = 6000)
         {
-            return EngineHost.RunUntil(condition, maxFrames);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            if (EngineHost.RunUntil(condition, maxFrames))
+                return true;
+            while (maxFrames >= 400 && clock.Elapsed.TotalSeconds < 10)
+            {
+                if (EngineHost.RunUntil(condition, 50))
+                    return true;
+                System.Threading.Thread.Sleep(5);
+            }
+            return false;
         }
 
         /// <summary>Runs a coroutine on the game's ApiClient object to its end.</summary>
