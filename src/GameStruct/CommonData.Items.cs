@@ -388,9 +388,8 @@ namespace GameStruct
             return 1.0 + Math.Max(0, level - 1) * GetRuleServer("GEAR_LEVEL_COEF_STEP");
         }
 
-        /// <summary>The ability a stat token names (an AbilityType name, any case); NONE when unknown.</summary>
         /// <summary>A gear stat token (gear, options, layers) as its ability: the tooltip's ATK and DEF are the gear's attack
-        /// and defence (AbilityType.ATK is the hero's strength); other tokens are ability names.</summary>
+        /// and defence (AbilityType.ATK is the hero's strength); other tokens are AbilityType names, any case; NONE when unknown.</summary>
         public static AbilityType GetGearStatAbility(string stat)
         {
             if (stat == "ATK") return AbilityType.Attack;
