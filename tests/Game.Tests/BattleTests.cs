@@ -30,18 +30,6 @@ namespace Game.Tests
             return canvas != null ? canvas : new GameObject("Canvas Main", typeof(RectTransform), typeof(Canvas));
         }
 
-        /// <summary>The battle's start → clear, as Battle's state machine makes it (job 10).</summary>
-        static void ClearStage(int stage, int difficulty)
-        {
-            bool? ready = null;
-            GameFixture.Await(P.PrepareLeagueBattle(stage, difficulty, ok => ready = ok));
-            Assert.True(ready == true, "the server did not start stage " + stage);
-            BattleStaticObservation observation = P.CaptureDesiredLeaguePower();
-            Assert.True(P.ConfirmLeagueBattleObservation(observation));
-            P.SubmitLeagueClear(stage, difficulty, 30, 45.0, 0, observation);
-            Assert.True(GameFixture.Run(() => !P.LeagueClearInFlight && !P.LeagueAttemptInProgress, 3000), "the clear did not end");
-        }
-
         [Fact]
         public void StageClearPaysGoldAndExpAndOpensTheNextStage()
         {
@@ -52,7 +40,7 @@ namespace Game.Tests
             // The start's party observation comes from the shipped hero data (BattleParameterCalculator).
             BattleStaticObservation party = P.CaptureDesiredLeaguePower();
             Assert.True(party.PartySize > 0 && party.PartyPower > 0 && party.ParamDigest.Length == 64);
-            ClearStage(stage, difficulty);
+            GameFixture.ClearStage(stage, difficulty);
 
             var after = GameFixture.ServerState();
             Assert.Equal(stage + 1, after.User.FrontierStage);
@@ -87,7 +75,7 @@ namespace Game.Tests
             const int kind = (int)RandomBoxKind.StageBoss;
             string columnPath = "BattleRandomBoxHud/Box_" + RandomBoxKind.StageBoss;
             for (int i = 0; i < 5; i++)
-                ClearStage(1, 1);
+                GameFixture.ClearStage(1, 1);
             int have = P.Storage.GetRandomBoxCount(kind);
             Assert.True(have >= 5);
             GameObject canvas = MainCanvas();
@@ -158,15 +146,14 @@ namespace Game.Tests
             Assert.Null(canvas.transform.Find(columnPath));
         }
 
-        static long Tickets(ServerPlayerStateDto state) =>
-            state.Items.Where(i => i.ItemType == ItemType.GROCERY && i.ItemId == 21).Sum(i => (long)i.Count);
+        static long Tickets(ServerPlayerStateDto state) => GameFixture.ServerItem(state, ItemType.GROCERY, 21);
 
         [Fact]
         public void ActBossSweepSpendsATicketAndPaysTheClearReward()
         {
             // Act 1's boss (stage 10) cleared on difficulty 1; the first clear of stage 9 gives its ticket.
             for (int stage = GameFixture.ServerState().User.FrontierStage; stage <= 10; stage++)
-                ClearStage(stage, 1);
+                GameFixture.ClearStage(stage, 1);
             var before = GameFixture.ServerState();
             Assert.True(Tickets(before) >= 1);
 
@@ -242,7 +229,7 @@ namespace Game.Tests
                 new GameObject("Canvas Popup", typeof(RectTransform), typeof(Canvas));
             BattleLogBar.Ensure();
             var user = GameFixture.ServerState().User;
-            ClearStage(user.FrontierStage, user.MaxUnlockedDifficulty);
+            GameFixture.ClearStage(user.FrontierStage, user.MaxUnlockedDifficulty);
             GameLogEntry entry = GameLog.Entries.Last(e => e.Category == GameLogCategory.StageClear);
             Assert.Contains(LeagueStage.GetDisplay(user.FrontierStage), entry.Message);
             Assert.True(BarShows(entry.Message));

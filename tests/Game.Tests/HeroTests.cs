@@ -30,14 +30,7 @@ namespace Game.Tests
             while (ServerHero(GameFixture.ServerState()).StatPoint < 1)
             {
                 var s = GameFixture.ServerState();
-                int stage = s.User.FrontierStage, difficulty = s.User.MaxUnlockedDifficulty;
-                bool? ready = null;
-                GameFixture.Await(P.PrepareLeagueBattle(stage, difficulty, ok => ready = ok));
-                Assert.True(ready == true, "the server did not start stage " + stage);
-                BattleStaticObservation observation = P.CaptureDesiredLeaguePower();
-                Assert.True(P.ConfirmLeagueBattleObservation(observation));
-                P.SubmitLeagueClear(stage, difficulty, 30, 45.0, 0, observation);
-                Assert.True(GameFixture.Run(() => !P.LeagueClearInFlight && !P.LeagueAttemptInProgress, 3000), "the clear did not end");
+                GameFixture.ClearStage(s.User.FrontierStage, s.User.MaxUnlockedDifficulty);
             }
             Assert.True(GameFixture.Run(() => ClientHero().StatPoint >= 1, 600));
         }

@@ -188,9 +188,6 @@ namespace Game.Tests
             UnityEngine.Object.FindFirstObjectByType<CubePopup>().GetComponentsInChildren<UnityEngine.UI.Button>(true)
                 .First(b => b.name == button).onClick.Invoke();
 
-        static long ServerItem(ServerPlayerStateDto s, ItemType type, int id) =>
-            s.Items.Where(i => i.ItemType == type && i.ItemId == id).Sum(i => i.Count);
-
         /// <summary>Puts the bag cells of a material into the open cube until it holds nine units.</summary>
         static void CellsIntoCube(ItemType type, int id)
         {
@@ -226,7 +223,7 @@ namespace Game.Tests
                 Assert.True(GameFixture.Action("SynthMaterial", () => { Click("Button_Synthesize"); return true; }));
             }
             var after = GameFixture.ServerState();
-            Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 100) - 18, ServerItem(after, ItemType.CraftMaterial, 100));
+            Assert.Equal(GameFixture.ServerItem(before, ItemType.CraftMaterial, 100) - 18, GameFixture.ServerItem(after, ItemType.CraftMaterial, 100));
             Assert.True(after.User.BlacksmithExp > before.User.BlacksmithExp);
             Assert.True(P.GetBlacksmithLevel() >= 5);
 
@@ -316,7 +313,7 @@ namespace Game.Tests
             IntoTower(plain, ItemType.AwakenMaterial, 1);
             Click("Button_Apply");
             GameFixture.Run(() => false, 100);
-            Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1), ServerItem(GameFixture.ServerState(), ItemType.AwakenMaterial, 1));
+            Assert.Equal(GameFixture.ServerItem(before, ItemType.AwakenMaterial, 1), GameFixture.ServerItem(GameFixture.ServerState(), ItemType.AwakenMaterial, 1));
             Assert.False(AutomationMode.IsEnhanced(P.Storage.GetGearInstance(plain)));
 
             // The rare piece is awakened, then the layer extracted for its gold (the tower gains exp each time).
@@ -343,9 +340,9 @@ namespace Game.Tests
                 Assert.Single(g.Enchants);
                 Assert.Single(g.Sockets);
             }
-            Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 2, ServerItem(after, ItemType.AwakenMaterial, 1));
-            Assert.Equal(ServerItem(before, ItemType.Scroll, 1) - 1, ServerItem(after, ItemType.Scroll, 1));
-            Assert.Equal(ServerItem(before, ItemType.Gem, 1) - 1, ServerItem(after, ItemType.Gem, 1));
+            Assert.Equal(GameFixture.ServerItem(before, ItemType.AwakenMaterial, 1) - 2, GameFixture.ServerItem(after, ItemType.AwakenMaterial, 1));
+            Assert.Equal(GameFixture.ServerItem(before, ItemType.Scroll, 1) - 1, GameFixture.ServerItem(after, ItemType.Scroll, 1));
+            Assert.Equal(GameFixture.ServerItem(before, ItemType.Gem, 1) - 1, GameFixture.ServerItem(after, ItemType.Gem, 1));
             Assert.True(after.User.MageTowerExp > before.User.MageTowerExp);
             CubePopup.CloseIfOpen();
         }

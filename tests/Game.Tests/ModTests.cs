@@ -157,8 +157,6 @@ namespace Game.Tests
 
         static int CraftRow => Array.IndexOf(ModSettings.MaterialTypes, ItemType.CraftMaterial);
 
-        static long ServerItem(ServerPlayerStateDto s, ItemType type, int id) { long n = 0; foreach (var i in s.Items) if (i.ItemType == type && i.ItemId == id) n += i.Count; return n; }
-
         static long ClientItem(ItemType type, int id) => GameFixture.Player.Storage.GetItem(type, id)?.Count ?? 0;
 
         /// <summary>Raises the blacksmith by the game's own means: the mod's material combine on nine-ore sets (exp per set).</summary>
@@ -235,7 +233,7 @@ namespace Game.Tests
             WithBagRoom(4, () =>   // an open needs a free bag cell
             {
                 while (Boxes() < 3)
-                    ClearStage(1, 1);   // each clear adds a stage boss chest
+                    GameFixture.ClearStage(1, 1);   // each clear adds a stage boss chest
                 int before = Boxes();
                 // The chest HUD that runs auto-open, as UIWorld.Init ensures it under the Main scene's canvas.
                 if (GameObject.Find("Canvas Main") == null)
@@ -274,7 +272,7 @@ namespace Game.Tests
 
                 // Open Stash Now opens the whole stock of the first kind in stock.
                 if (Boxes() == 0)
-                    ClearStage(1, 1);
+                    GameFixture.ClearStage(1, 1);
                 int kind = 0;
                 while (player.Storage.GetRandomBoxCount(kind) == 0) kind++;
                 int stock = player.Storage.GetRandomBoxCount(kind);
@@ -412,8 +410,8 @@ namespace Game.Tests
                         Assert.True(RunFor(() => ClientItem(ItemType.CraftMaterial, 100) == ore - 9, 100));
                     }, (CraftRow, 0));
                     var after = GameFixture.ServerState();
-                    Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 100) - 9, ServerItem(after, ItemType.CraftMaterial, 100));
-                    Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 110) + 1, ServerItem(after, ItemType.CraftMaterial, 110));
+                    Assert.Equal(GameFixture.ServerItem(before, ItemType.CraftMaterial, 100) - 9, GameFixture.ServerItem(after, ItemType.CraftMaterial, 100));
+                    Assert.Equal(GameFixture.ServerItem(before, ItemType.CraftMaterial, 110) + 1, GameFixture.ServerItem(after, ItemType.CraftMaterial, 110));
                     Assert.True(after.User.BlacksmithExp > before.User.BlacksmithExp);
 
                     // Auto-craft (Blacksmith 5): a gold reserve above the purse crafts nothing; without it one weapon is made.
@@ -434,7 +432,7 @@ namespace Game.Tests
                     after = GameFixture.ServerState();
                     Assert.Equal(before.Gears.Count + 1, after.Gears.Count);
                     Assert.Equal(before.User.Gold - CubeBandRules.CraftGoldByBand[0], after.User.Gold);
-                    Assert.Equal(ServerItem(before, ItemType.CraftMaterial, 101) - 1, ServerItem(after, ItemType.CraftMaterial, 101));
+                    Assert.Equal(GameFixture.ServerItem(before, ItemType.CraftMaterial, 101) - 1, GameFixture.ServerItem(after, ItemType.CraftMaterial, 101));
 
                     // Sell under rules: the craft row may sell its first two grades, but the ores and specials are kept,
                     // so only the next-grade ore goes.
@@ -449,9 +447,9 @@ namespace Game.Tests
                     }, (CraftRow, 0), (CraftRow, 1));
                     AllOff();
                     after = GameFixture.ServerState();
-                    Assert.Equal(0, ServerItem(after, ItemType.CraftMaterial, 110));
+                    Assert.Equal(0, GameFixture.ServerItem(after, ItemType.CraftMaterial, 110));
                     foreach (int id in new[] { 100, 101 })
-                        Assert.Equal(ServerItem(before, ItemType.CraftMaterial, id), ServerItem(after, ItemType.CraftMaterial, id));
+                        Assert.Equal(GameFixture.ServerItem(before, ItemType.CraftMaterial, id), GameFixture.ServerItem(after, ItemType.CraftMaterial, id));
                     Assert.True(after.User.Gold > before.User.Gold);
                 }
                 finally
@@ -596,7 +594,7 @@ namespace Game.Tests
             Menu();
             // Stat points come from hero levels: clear the frontier stage until a hero has some.
             for (int i = 0; i < 12 && StatPoints(GameFixture.ServerState()) == 0; i++)
-                ClearStage(Math.Min(GameFixture.ServerState().User.FrontierStage, 9), 1);
+                GameFixture.ClearStage(Math.Min(GameFixture.ServerState().User.FrontierStage, 9), 1);
             int points = StatPoints(GameFixture.ServerState());
             Assert.True(points > 0, "no hero gained a stat point");
             ModSettings.AutoSkillPointsEnabled = true;
@@ -683,7 +681,7 @@ namespace Game.Tests
                     Assert.NotNull(hit);
                     var after = GameFixture.ServerState();
                     Assert.Single(after.Gears.Find(g => g.InstanceId == hit.InstanceId).Awakens);
-                    Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 1, ServerItem(after, ItemType.AwakenMaterial, 1));
+                    Assert.Equal(GameFixture.ServerItem(before, ItemType.AwakenMaterial, 1) - 1, GameFixture.ServerItem(after, ItemType.AwakenMaterial, 1));
                     Assert.True(after.User.MageTowerExp > before.User.MageTowerExp);
                     ExtractAgain(hit.InstanceId, Player.GearLayer.AWAKEN);
 
@@ -700,7 +698,7 @@ namespace Game.Tests
                     AllOff();
                     after = GameFixture.ServerState();
                     Assert.Single(after.Gears.Find(g => g.InstanceId == id).Awakens);
-                    Assert.Equal(ServerItem(before, ItemType.AwakenMaterial, 1) - 1, ServerItem(after, ItemType.AwakenMaterial, 1));
+                    Assert.Equal(GameFixture.ServerItem(before, ItemType.AwakenMaterial, 1) - 1, GameFixture.ServerItem(after, ItemType.AwakenMaterial, 1));
                 }
                 finally
                 {
@@ -742,20 +740,7 @@ namespace Game.Tests
             Assert.Equal(0, ModSettings.AutoPipelinePhase);   // everything off: the order starts again at equip
         }
     
-        /// <summary>A stage clear as Battle's state machine makes it (start, observation, clear).</summary>
-        static void ClearStage(int stage, int difficulty)
-        {
-            Player p = GameFixture.Player;
-            bool? ready = null;
-            GameFixture.Await(p.PrepareLeagueBattle(stage, difficulty, ok => ready = ok));
-            Assert.True(ready == true, "the server did not start stage " + stage);
-            BattleStaticObservation observation = p.CaptureDesiredLeaguePower();
-            Assert.True(p.ConfirmLeagueBattleObservation(observation));
-            p.SubmitLeagueClear(stage, difficulty, 30, 45.0, 0, observation);
-            Assert.True(GameFixture.Run(() => !p.LeagueClearInFlight && !p.LeagueAttemptInProgress, 3000), "the clear did not end");
-        }
-
-        static long Tickets(ServerPlayerStateDto s) => ServerItem(s, ItemType.Grocery, 21);   // act boss entry stones, difficulty 1
+        static long Tickets(ServerPlayerStateDto s) => GameFixture.ServerItem(s, ItemType.Grocery, 21);   // act boss entry stones, difficulty 1
 
         [Fact]
         public void ActBossSweepRunsWithoutABattleAndKeepsItsStoneReserve()
@@ -766,7 +751,7 @@ namespace Game.Tests
             int start = GameFixture.ServerState().User.FrontierStage, target = ((Math.Max(start, 11) - 1) / 10 + 1) * 10;
             long had = Tickets(GameFixture.ServerState());
             for (int stage = start; stage <= target; stage++)
-                ClearStage(stage, 1);
+                GameFixture.ClearStage(stage, 1);
             var before = GameFixture.ServerState();
             long gained = Tickets(before) - had;
             Assert.True(gained >= 1, "no entry stone from the clears");
@@ -810,7 +795,7 @@ namespace Game.Tests
             try
             {
                 var before = GameFixture.ServerState();
-                if (before.User.FrontierStage < 2) ClearStage(1, 1);
+                if (before.User.FrontierStage < 2) GameFixture.ClearStage(1, 1);
                 // The unstarted battle reads as stage 1, so the move goes to stage 2 from a selection of 1.
                 const int target = 2;
                 GameFixture.Player.SubmitStageSelection(1, 1);

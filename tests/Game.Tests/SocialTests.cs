@@ -238,17 +238,8 @@ namespace Game.Tests
         /// <summary>Clears stages of the first difficulty through the battle's calls until stage `last` is cleared.</summary>
         static void ClearStagesUpTo(int last)
         {
-            Player p = GameFixture.Player;
             for (var user = GameFixture.ServerState().User; user.MaxUnlockedDifficulty == 1 && user.FrontierStage <= last; user = GameFixture.ServerState().User)
-            {
-                bool? ready = null;
-                GameFixture.Await(p.PrepareLeagueBattle(user.FrontierStage, 1, ok => ready = ok));
-                Assert.True(ready == true, "the server did not start stage " + user.FrontierStage);
-                BattleStaticObservation observation = p.CaptureDesiredLeaguePower();
-                Assert.True(p.ConfirmLeagueBattleObservation(observation));
-                p.SubmitLeagueClear(user.FrontierStage, 1, 30, 45.0, 0, observation);
-                Assert.True(GameFixture.Run(() => !p.LeagueClearInFlight && !p.LeagueAttemptInProgress, 3000), "the clear did not end");
-            }
+                GameFixture.ClearStage(user.FrontierStage, 1);
         }
 
         static T Child<T>(GameObject parent, string name) where T : Component

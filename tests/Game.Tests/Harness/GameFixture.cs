@@ -98,6 +98,28 @@ namespace Game.Tests
             return res.Data;
         }
 
+        /// <summary>The units of an item the server holds for the player.</summary>
+        public static long ServerItem(ServerPlayerStateDto s, ItemType type, int id)
+        {
+            long n = 0;
+            foreach (var i in s.Items)
+                if (i.ItemType == type && i.ItemId == id)
+                    n += i.Count;
+            return n;
+        }
+
+        /// <summary>A stage clear as Battle's state machine makes it (start, observation, clear).</summary>
+        public static void ClearStage(int stage, int difficulty)
+        {
+            bool? ready = null;
+            GameFixture.Await(Player.PrepareLeagueBattle(stage, difficulty, ok => ready = ok));
+            Assert.True(ready == true, "the server did not start stage " + stage);
+            BattleStaticObservation observation = Player.CaptureDesiredLeaguePower();
+            Assert.True(Player.ConfirmLeagueBattleObservation(observation));
+            Player.SubmitLeagueClear(stage, difficulty, 30, 45.0, 0, observation);
+            Assert.True(Run(() => !Player.LeagueClearInFlight && !Player.LeagueAttemptInProgress, 3000), "the clear did not end");
+        }
+
         public void Dispose()
         {
             EngineHost.Reset();
