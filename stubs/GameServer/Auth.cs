@@ -39,11 +39,20 @@ namespace GameServer
             });
             On("POST", "/offline/claim", c =>
             {
-                JObject reward = OfflineReward(c.P, (c.Now - c.PrevSeen).TotalSeconds, c.PrevSeen, true);
+                double away = c.P.Away ?? (c.Now - c.PrevSeen).TotalSeconds;
+                c.P.Away = null;
+                JObject reward = OfflineReward(c.P, away, c.Now.AddSeconds(-away), true);
                 if (reward == null) return new JObject { ["GoldGained"] = 0, ["ExpGranted"] = 0, ["MasteryExpGranted"] = 0 };
                 c.P.Bump();
                 return reward;
             });
+            // Test control: the player has been away this many seconds (only tests call it).
+            On("POST", "/test/away", c =>
+            {
+                if (!players.TryGetValue(c.B<long>("userNo"), out Player p)) throw new ApiError(400, "BAD_REQUEST");
+                p.Away = c.B<double>("seconds");
+                return new JObject { ["userNo"] = p.UserNo, ["seconds"] = p.Away };
+            }, false);
             // Field authority is off in the capabilities, so the field routes refuse.
             foreach (string path in new[] { "/field/sync", "/field/calibration", "/field/act-boss/resolve", "/field/offline-ack" })
                 On("POST", path, c => throw new ApiError(409, "FIELD_AUTHORITY_DISABLED"));

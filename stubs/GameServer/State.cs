@@ -24,6 +24,8 @@ namespace GameServer
         public JObject S;
         public DateTime LastSeen;
         public bool OfflineCredited;
+        /// <summary>Time away a test set through /test/away; the next /offline/claim pays for it instead of the time since the last request.</summary>
+        public double? Away;
         public int HighestClear;
         public int Rating = 1000;
         public readonly Dictionary<string, JObject> Attempts = new Dictionary<string, JObject>();

@@ -139,7 +139,7 @@ namespace Game.Tests
         }
     }
 
-    // Job 4: session upkeep in the shared game (heartbeat, state and DLC ownership refresh).
+    // Jobs 4 and 8: session upkeep in the shared game (heartbeat, state and DLC ownership refresh) and the idle claim.
     [Collection("Game")]
     public class BootSessionUpkeepTests
     {
@@ -177,6 +177,34 @@ namespace Game.Tests
             Player.ApplyDlcOwnershipHints(before ?? "notOwned", null, null);
             Assert.Equal("notOwned", after);
             Assert.Equal(GameFixture.ServerState().User.Gold, GameFixture.Player.Storage.UserProp.Gold);
+        }
+
+        // Job 8's claim: the boot settles the idle reward through the login, and nothing in the first commit starts
+        // Player.claimOfflineRoutine, so the test starts it as jobs.md names it. Its popup is UIWorld's (Main scene):
+        // the reward waits for it.
+        [Fact]
+        public void IdleClaimPaysOnceAndAReplayOfItsIdIsNotPaidAgain()
+        {
+            var claim = typeof(Player).GetMethod("claimOfflineRoutine", BindingFlags.NonPublic | BindingFlags.Instance);
+            string away = "{\"userNo\":" + ApiClient.Instance.UserNo + ",\"seconds\":600}";
+            string id = ApiClient.NewRequestId();
+            double before = GameFixture.ServerState().User.Gold;
+            Assert.True(SteamAchievements.StoreOfflineClaimRequestId(id));
+            GameFixture.TestControl("/test/away", away);
+            GameFixture.Await((System.Collections.IEnumerator)claim.Invoke(GameFixture.Player, null));
+            double paid = GameFixture.ServerState().User.Gold - before;
+            Assert.True(paid > 0);
+            Assert.Equal(before + paid, GameFixture.Player.Storage.UserProp.Gold);
+            Assert.True(GameFixture.Player.OfflineRewardNeedsPopup);
+            Assert.Equal(paid, GameFixture.Player.OfflineRewardData.Gold);
+            Assert.True(string.IsNullOrEmpty(SteamAchievements.LoadOfflineClaimRequestId()));
+
+            // Its answer lost on the way, the id is still stored at the next boot: the replay is answered, not paid again.
+            Assert.True(SteamAchievements.StoreOfflineClaimRequestId(id));
+            GameFixture.TestControl("/test/away", away);
+            GameFixture.Await((System.Collections.IEnumerator)claim.Invoke(GameFixture.Player, null));
+            Assert.Equal(before + paid, GameFixture.ServerState().User.Gold);
+            Assert.Equal(before + paid, GameFixture.Player.Storage.UserProp.Gold);
         }
     }
 }

@@ -12,13 +12,6 @@ namespace Game.Tests
     [Collection("Game")]
     public class ItemTests
     {
-        readonly GameFixture fixture;
-
-        public ItemTests(GameFixture fixture)
-        {
-            this.fixture = fixture;
-        }
-
         static Player P => GameFixture.Player;
 
         /// <summary>Bag gears that are free to use (not equipped, not locked).</summary>
@@ -427,13 +420,9 @@ namespace Game.Tests
 
         /// <summary>The server stand-in's test control: sets the player's automation DLC ownership there (billing answers
         /// "notOwned" unless a test sets it), then the game's own state refresh brings the hint to the client.</summary>
-        void SetAutomationOwnership(string owned)
+        static void SetAutomationOwnership(string owned)
         {
-            using (var http = new System.Net.Http.HttpClient())
-            {
-                var body = new System.Net.Http.StringContent("{\"userNo\":" + ApiClient.Instance.UserNo + ",\"automation\":\"" + owned + "\"}");
-                Assert.True(http.PostAsync("http://127.0.0.1:" + fixture.Server.Port + "/test/ownership", body).Result.IsSuccessStatusCode);
-            }
+            GameFixture.TestControl("/test/ownership", "{\"userNo\":" + ApiClient.Instance.UserNo + ",\"automation\":\"" + owned + "\"}");
             bool done = false;
             P.RefreshStateFromServer(() => done = true);
             Assert.True(GameFixture.Run(() => done));

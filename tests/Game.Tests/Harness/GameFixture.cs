@@ -19,12 +19,14 @@ namespace Game.Tests
     {
         public ServerProcess Server { get; }
         public string DataDir { get; }
+        static int port;
 
         public GameFixture()
         {
             // Tokens last two hours, so the session upkeep's first tick already refreshes the token.
             // A maintenance is announced ten hours ahead, for the banner (job 47); nothing else reads it.
             Server = new ServerProcess("--token-ttl-seconds", "7200", "--maintenance-in-seconds", "36000");
+            port = Server.Port;
             // The Assets folder is fixed for the process at its first use, so it is set before the boot.
             Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", Repo.AssetsFor(Server.Port));
             DataDir = Repo.NewTempDir("data");
@@ -96,6 +98,13 @@ namespace Game.Tests
             Await(ApiClient.Instance.GetPlayerState(false, r => res = r));
             Assert.True(res != null && res.Ok, "GET /player/state failed: " + res?.ErrorCode);
             return res.Data;
+        }
+
+        /// <summary>Posts to a test control of the server stand-in (only tests call them).</summary>
+        public static void TestControl(string path, string json)
+        {
+            using (var http = new System.Net.Http.HttpClient())
+                Assert.True(http.PostAsync("http://127.0.0.1:" + port + path, new System.Net.Http.StringContent(json)).Result.IsSuccessStatusCode, path);
         }
 
         /// <summary>The units of an item the server holds for the player.</summary>
