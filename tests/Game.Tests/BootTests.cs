@@ -180,7 +180,7 @@ namespace Game.Tests
         }
 
         // Job 8's claim: the boot settles the idle reward through the login, and nothing in the first commit starts
-        // Player.claimOfflineRoutine, so the test starts it as jobs.md names it. Its popup is UIWorld's (Main scene):
+        // Player.claimOfflineRoutine, so the test starts it as jobs.md names it. UIWorld (Main scene) opens its popup:
         // the reward waits for it.
         [Fact]
         public void IdleClaimPaysOnceAndAReplayOfItsIdIsNotPaidAgain()
@@ -198,6 +198,11 @@ namespace Game.Tests
             Assert.True(GameFixture.Player.OfflineRewardNeedsPopup);
             Assert.Equal(paid, GameFixture.Player.OfflineRewardData.Gold);
             Assert.True(string.IsNullOrEmpty(SteamAchievements.LoadOfflineClaimRequestId()));
+            // The popup UIWorld opens for it (its prefab, given the reward as UIWorld gives it) shows the gold.
+            var popup = UnityEngine.Object.Instantiate(ResourceManager.Instance.GetResource<GameObject>("OfflineRewardPopup")).GetComponent<OfflinewReward>();
+            popup.SetData(GameFixture.Player.OfflineRewardData);
+            Assert.Equal(paid.ToDamageString(), popup.goldText.text);
+            popup.Hide(true);
 
             // Its answer lost on the way, the id is still stored at the next boot: the replay is answered, not paid again.
             Assert.True(SteamAchievements.StoreOfflineClaimRequestId(id));
