@@ -69,7 +69,7 @@ namespace Game.Tests
             P.Storage.GetInventoryLayout().FirstOrDefault(e => e.Kind == (int)InventoryEntryKind.Gear && e.GearInstanceId == id);
 
         [Fact]
-        public void EquipAndUnequipGearReachTheServer()
+        public void EquipAndUnequipGearReachTheServer() => ModTests.WithBagRoom(1, () =>   // an unequip needs a free bag cell
         {
             GearInstanceProperty gear = BagGears(1)[0];
             long id = gear.InstanceId;
@@ -84,7 +84,7 @@ namespace Game.Tests
             // Unequipping a gear that sits in the bag is refused and changes nothing.
             Assert.False(SlowAction("Unequip", () => P.UnequipGear(id)));
             Assert.Equal(CreatureType.None, P.Storage.GetGearInstance(id).EquippedCreatureType);
-        }
+        });
 
         [Fact]
         public void WarehouseMovesAndLocksReachTheServerAndReconcileKeepsTheLayoutWhole()
@@ -348,7 +348,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TooltipShowsAHoveredGearBesideTheEquippedOne()
+        public void TooltipShowsAHoveredGearBesideTheEquippedOne() => ModTests.WithBagRoom(1, () =>
         {
             List<GearInstanceProperty> weapons = FreeGears().Where(g => g.SlotType == "WEAPON").ToList();
             GearInstanceProperty worn = weapons.First(g => g.GradeTier == 1), hovered = weapons.First(g => g.InstanceId != worn.InstanceId);
@@ -388,7 +388,7 @@ namespace Game.Tests
             {
                 Assert.True(GameFixture.Action("Unequip", () => P.UnequipGear(worn.InstanceId)));
             }
-        }
+        });
 
         [Fact]
         public void AutomationStaysGatedWithoutTheDlc()

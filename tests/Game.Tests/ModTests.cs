@@ -93,7 +93,7 @@ namespace Game.Tests
         /// <summary>Frees bag cells for the body as the player does in the warehouse screen: plain gears' cells go to the
         /// warehouse (the layout reaches the server), so the bag has room for every material and new piece; afterwards
         /// they come back to the bag as far as it has room.</summary>
-        static void WithBagRoom(int cells, Action body)
+        internal static void WithBagRoom(int cells, Action body)
         {
             Player player = GameFixture.Player;
             int bag = (int)InventoryContainer.Bag;
