@@ -21,7 +21,12 @@ namespace Start
             {
                 if (args[i] == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
                 else if (args[i] == "--offline") offline = true;
-                else if (args[i] == "--data" && i + 1 < args.Length) Application.SetPersistentDataPath(args[++i]);
+                else if (args[i] == "--data" && i + 1 < args.Length)
+                {
+                    // Also in the environment, which a relaunch (AppRelaunch) inherits: the new start keeps the folder.
+                    Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Path.GetFullPath(args[++i]));
+                    Application.SetPersistentDataPath(args[i]);
+                }
                 else if (args[i] == "--idle" && i + 1 < args.Length) idles.Add(float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture));
             }
             EngineHost.FirstSceneLoader = () => FirstScene.Create(offline);
