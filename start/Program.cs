@@ -24,8 +24,9 @@ namespace Start
                 else if (args[i] == "--data" && i + 1 < args.Length)
                 {
                     // Also in the environment, which a relaunch (AppRelaunch) inherits: the new start keeps the folder.
-                    Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Path.GetFullPath(args[++i]));
-                    Application.SetPersistentDataPath(args[i]);
+                    string data = System.IO.Path.GetFullPath(args[++i]);
+                    Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", data);
+                    Application.SetPersistentDataPath(data);
                 }
                 else if (args[i] == "--idle" && i + 1 < args.Length) idles.Add(float.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture));
             }
