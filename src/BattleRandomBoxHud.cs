@@ -1294,7 +1294,7 @@ namespace TordeTec
 				// no open already running, the arrival delay has elapsed, the timer is full,
 				// inventory is not full, and no exclusive automation write. The open call comes
 				// last, so it is never attempted while a gate is closed.
-				if (instance.Storage.GetRandomBoxCount(num) > 0 && !instance.IsBoxOpenRunning && !(Time.unscaledTime < _autoOpenNotBefore[num]) && !(_autoOpenTimer[num] < num2) && !instance.IsInventoryFull() && !AutomationMode.IsWriteExclusive && instance.OpenRandomBoxOnline((int)kind, 1))
+				if (instance.Storage.GetRandomBoxCount(num) > 0 && !instance.IsBoxOpenRunning && !(Time.unscaledTime < _autoOpenNotBefore[num]) && !(_autoOpenTimer[num] < num2) && !instance.IsInventoryFull() && !AutomationMode.IsWriteExclusive && instance.OpenRandomBoxOnline((int)kind, BrateBex.ModSettings.AutoOpenBoxes && BrateBex.ModSettings.AutoOpenBatch ? instance.Storage.GetRandomBoxCount(num) : 1))
 				{
 					// The timer resets only when the open request is accepted. A rejected call
 					// leaves it full, so the next frame retries at once.

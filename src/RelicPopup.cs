@@ -100,7 +100,7 @@ namespace TordeTec
             notice.text = rules.CostsConfigured ? L("TEXT_RELIC_NEXT_BATTLE") : L("TEXT_RELIC_KARMA_PENDING");
             summary.GetComponentInChildren<TextMeshProUGUI>().text = L("TEXT_RELIC_TOTAL_STATS");
             back.GetComponentInChildren<TextMeshProUGUI>().text = L("TEXT_LEAGUE_BACK");
-            retry.GetComponentInChildren<TextMeshProUGUI>().text = L("TEXT_RETRY");
+            retry.GetComponentInChildren<TextMeshProUGUI>(true).text = L("TEXT_RETRY");
             retry.gameObject.SetActive(api != null && api.RelicRetryPending);
             retry.interactable = api != null && !api.RelicBusy;
             for (int i = 0; i < rows.Length; i++)

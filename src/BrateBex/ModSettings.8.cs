@@ -726,7 +726,6 @@ namespace BrateBex
                 case OrbBranchPriority.GoldBranch: return "GOLD (Gold Gain)";
                 case OrbBranchPriority.VioletBranch: return "VIOLET (EXP Gain)";
                 case OrbBranchPriority.ChestBranch: return "CHEST (Chests & Auto-Open)";
-                case OrbBranchPriority.CheapestFirst: return "Cheapest First";
                 case OrbBranchPriority.Balanced: return "Balanced";
                 default: return prio.ToString();
             }

@@ -13,7 +13,7 @@ namespace BrateBex
         public enum CubeOp { Engrave, Enchant, Gem, Extract, Unlock, Relock }
         /// <summary>Combat..Loot line up with StarChartFocus.Combat..Loot.</summary>
         public enum StarCategory { Combat, Gold, Exp, Loot, Other }
-        public enum OrbBranchPriority { None, Balanced, CheapestFirst, RedBranch, BlueBranch, GreenBranch, GoldBranch, VioletBranch, ChestBranch }
+        public enum OrbBranchPriority { None, Balanced, RedBranch, BlueBranch, GreenBranch, GoldBranch, VioletBranch, ChestBranch }
         /// <summary>Gold and Exp rank stages like StageAdvisorSort 0 and 1; Kills like 2.</summary>
         public enum GoalFarmMode { Off, Gold, Exp, Kills }
         /// <summary>Slot keys of a battle unit's skill list: 0 is the basic attack's group.</summary>

@@ -176,7 +176,7 @@ namespace GameServer
             return list[list.Count - 1];
         }
 
-        /// <summary>Equip moves the gear onto the hero of that class (off the bag, replacing the gear in the same slot); unequip puts it back.</summary>
+        /// <summary>Equip moves the gear onto the hero of that class (off the bag, replacing the gear in the same slot) and binds it; unequip puts it back.</summary>
         JToken EquipGear(Ctx c)
         {
             Player p = c.P;
@@ -189,6 +189,7 @@ namespace GameServer
                     other["EquippedCreatureType"] = 0;
                 gear["EquippedCreatureType"] = target;
                 gear["InventorySlot"] = -1;
+                gear["Bound"] = true;   // equipping binds for good, as the client's offline equip does
                 foreach (JObject cell in ((JArray)p.S["InventoryLayout"]).OfType<JObject>().Where(e => (int)e["Kind"] == 0 && (long)e["GearInstanceId"] == (long)gear["InstanceId"]).ToList())
                     cell.Remove();
             }
@@ -303,16 +304,33 @@ namespace GameServer
             if (FreeGears(p) >= BagCapacity) throw new ApiError(409, "INVENTORY_FULL");
             // The band's ore (3..6 units) and one or two special units (band 0: 101 for weapons, 102 otherwise).
             int band = Math.Clamp(c.B<int>("bandIndex"), 0, 7), ore = 100 + band * 10, oreCount = 3 + band / 2, specialCount = band < 4 ? 1 : 2;
-            int special = band == 0 && c.B<string>("category") != "Weapon" ? ore + 2 : ore + 1;
+            string category = c.B<string>("category");
+            int special = band == 0 && category != "Weapon" ? ore + 2 : ore + 1;
+            // The candidates of the client's offline craft (GearDomainRules.GetCandidates): the category's templates (all without one) whose native
+            // level lies in the band (1 + 12 * band .. 16 + 12 * band) and whose slot holds the tier (accessories from tier 3).
+            var families = data.Rows("gear").Where(r => GameData.Int(r, "NativeLevel") >= 1 + 12 * band && GameData.Int(r, "NativeLevel") <= 16 + 12 * band)
+                .Where(r => (string.IsNullOrEmpty(category) || StatGroup(GameData.Str(r, "SlotType")) == category) && (category != "Accessory" || band + 1 >= 3))
+                .GroupBy(r => GameData.Str(r, "SlotType")).ToList();
+            if (families.Count == 0) throw new ApiError(409, "CRAFT_NO_CANDIDATE");
             if (ItemCount(p, ItemTypes.Grocery, ore) < oreCount || ItemCount(p, ItemTypes.Grocery, special) < specialCount) throw new ApiError(409, "ITEM_SHORTAGE");
             Take(p, ItemTypes.Grocery, ore, oreCount);
             Take(p, ItemTypes.Grocery, special, specialCount);
             CubeExp(p, "BlacksmithExp", band, oreCount + specialCount, 1);
             p.Gold -= cost;
-            var rows = data.Rows("gear");
-            JObject made = AddGear(p, GameData.Int(rows[rng.Next(rows.Count)], "Id"), band + 1);
+            // A slot family first, then one of its templates (GearDomainRules.PickUniformByFamily).
+            var family = families[rng.Next(families.Count)].ToList();
+            JObject made = AddGear(p, GameData.Int(family[rng.Next(family.Count)], "Id"), band + 1);
             return Done(p, new { InstanceId = made["InstanceId"], gear = made });
         }
+
+        /// <summary>A slot's stat group as the client's CommonData.GetGearStatGroup names it.</summary>
+        static string StatGroup(string slotType) => slotType switch
+        {
+            "WEAPON" or "SUB_WEAPON" => "Weapon",
+            "HELMET" or "GLOVES" or "ARMOR" or "PANTS" or "BELT" or "SHOES" => "Armor",
+            "RING" or "NECKLACE" or "EARRING" or "BRACELET" => "Accessory",
+            _ => ""
+        };
 
         /// <summary>Enchant / awaken / socket: uses one unit of the material and adds a layer to the gear with the material's stat.</summary>
         JToken AddLayer(Ctx c, string layer, int type, int materialId)

@@ -33,7 +33,7 @@ namespace GameServer
                 JObject m = Match(c.P, c.Args[0]);
                 return new JObject { ["Admission"] = m["Admission"].DeepClone(), ["Settlement"] = m["Settlement"]?.DeepClone() };
             });
-            On("POST", "/league/matches/{}/complete", c => Finish(c, c.B<int>("outcome"), "COMPLETE"));
+            On("POST", "/league/matches/{}/complete", c => Finish(c, c.B<int>("outcome"), "COMPLETED"));
             On("POST", "/league/matches/{}/forfeit", c => Finish(c, 2, "FORFEIT"));
             On("POST", "/league/defense", c =>
             {

@@ -156,6 +156,7 @@ namespace GameServer
             JObject item = FindItem(p, type, id);
             if (item != null) item["Count"] = (long)item["Count"] + count;
             else p.Items.Add(Obj(new { UserNo = p.UserNo, ItemType = type, ItemId = id, Count = count, Created = now, Expired = now.AddYears(100) }));
+            FitCells(p, type, id);
         }
 
         static bool Take(Player p, int type, int id, long count)
@@ -164,7 +165,43 @@ namespace GameServer
             if (count <= 0 || item == null || (long)item["Count"] < count) return false;
             item["Count"] = (long)item["Count"] - count;
             if ((long)item["Count"] == 0) item.Remove();
+            FitCells(p, type, id);
             return true;
+        }
+
+        /// <summary>
+        /// Keeps an item's layout cells at its count, by the layout rule of the client (Player.ReconcileInventoryLayout):
+        /// surplus units leave unlocked cells first, the last container and slot first; missing units top up the item's
+        /// unlocked bag cells, then take the first free bag cells, 5 a cell. What finds no free cell stays unplaced.
+        /// </summary>
+        static void FitCells(Player p, int type, int id)
+        {
+            const int CellUnits = 5;
+            var layout = (JArray)p.S["InventoryLayout"];
+            var cells = layout.OfType<JObject>().Where(e => (int)e["Kind"] == 1 && (int)e["ItemType"] == type && (int)e["ItemId"] == id)
+                .OrderBy(e => (bool?)e["Locked"] == true).ThenByDescending(e => (int)e["Container"]).ThenByDescending(e => (int)e["Slot"]).ToList();
+            long missing = ItemCount(p, type, id) - cells.Sum(e => Math.Max(1, (long)e["Count"]));
+            for (int i = 0; i < cells.Count && missing < 0; i++)
+            {
+                long units = Math.Max(1, (long)cells[i]["Count"]);
+                if (units <= -missing) cells[i].Remove(); else cells[i]["Count"] = units + missing;
+                missing += units;
+            }
+            foreach (JObject cell in cells.Where(e => (int)e["Container"] == 0 && (bool?)e["Locked"] != true).OrderBy(e => (int)e["Slot"]))
+            {
+                if (missing <= 0) break;
+                long add = Math.Min(missing, Math.Max(0, CellUnits - (long)cell["Count"]));
+                cell["Count"] = (long)cell["Count"] + add;
+                missing -= add;
+            }
+            var used = layout.Where(e => (int)e["Container"] == 0).Select(e => (int)e["Slot"]).ToHashSet();
+            for (int slot = 0; slot < (int)p.User["InventorySlotCount"] && missing > 0; slot++)
+            {
+                if (used.Contains(slot)) continue;
+                long add = Math.Min(missing, CellUnits);
+                layout.Add(Obj(new { Container = 0, Slot = slot, Kind = 1, GearInstanceId = 0L, ItemType = type, ItemId = id, Count = add, Locked = false }));
+                missing -= add;
+            }
         }
 
         static JObject FindGear(Player p, long instanceId) =>

@@ -1,7 +1,6 @@
 // Stand-in for Steamworks.NET (not its code): a machine where Steam is not running. Init fails, there is no
-// user and no ticket, no DLC is owned unless a test marks it, and no callback is ever queued.
+// user and no ticket, no DLC is owned, and no callback is ever queued.
 using System;
-using System.Collections.Generic;
 using System.IO;
 
 namespace Steamworks
@@ -184,10 +183,10 @@ namespace Steamworks
 
     public static class SteamApps
     {
-        /// <summary>False unless a test marked the DLC owned through <see cref="SteamStandIn.SetDlcOwned"/>.</summary>
+        /// <summary>False: with Steam not running no DLC is owned.</summary>
         public static bool BIsDlcInstalled(AppId_t appID)
         {
-            return SteamStandIn.IsDlcOwned(appID);
+            return false;
         }
 
         public static string GetCurrentGameLanguage()
@@ -226,35 +225,6 @@ namespace Steamworks
         {
             SteamGuard.RequireInit();
             return AppId_t.Invalid;
-        }
-    }
-
-    /// <summary>Stand-in only (not a Steamworks.NET name): lets a test mark a DLC as owned.</summary>
-    public static class SteamStandIn
-    {
-        private static readonly HashSet<uint> s_OwnedDlc = new HashSet<uint>();
-
-        public static void SetDlcOwned(AppId_t appID, bool owned)
-        {
-            lock (s_OwnedDlc)
-            {
-                if (owned)
-                {
-                    s_OwnedDlc.Add(appID.m_AppId);
-                }
-                else
-                {
-                    s_OwnedDlc.Remove(appID.m_AppId);
-                }
-            }
-        }
-
-        internal static bool IsDlcOwned(AppId_t appID)
-        {
-            lock (s_OwnedDlc)
-            {
-                return s_OwnedDlc.Contains(appID.m_AppId);
-            }
         }
     }
 }

@@ -11,7 +11,9 @@ namespace UnityEngine
     public enum RuntimePlatform
     {
         WindowsPlayer,
-        Android
+        Android,
+        OSXPlayer,
+        LinuxPlayer
     }
 
     public enum SystemLanguage
@@ -55,7 +57,10 @@ namespace UnityEngine
 
         public static bool isEditor => false;
 
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
+        /// <summary>The player of the machine this runs on.</summary>
+        public static RuntimePlatform platform =>
+            RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? RuntimePlatform.WindowsPlayer
+            : RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
 
         public static SystemLanguage systemLanguage => SystemLanguage.English;
 

@@ -156,6 +156,7 @@ namespace Game.Tests
                 GameFixture.ClearStage(stage, 1);
             var before = GameFixture.ServerState();
             Assert.True(Tickets(before) >= 1);
+            Assert.Equal(Tickets(before), P.GetActBossEntryItemOwned(1));   // the popup's count, from the bag's cells
 
             // The popup's confirm: sweep act 1 once.
             ApiClient.Instance.SweepActBoss(10, 1, 1);
@@ -166,6 +167,7 @@ namespace Game.Tests
             Assert.True(after.User.Gold > before.User.Gold);
             Assert.Equal(after.User.Gold, P.Storage.UserProp.Gold);
             Assert.Equal(after.RandomBoxStash.Counts[2], P.Storage.GetRandomBoxCount(2));
+            Assert.Equal(Tickets(after), P.GetActBossEntryItemOwned(1));
 
             // More sweeps than tickets: refused, nothing paid or spent.
             ApiClient.Instance.SweepActBoss(10, 1, (int)Tickets(after) + 1);

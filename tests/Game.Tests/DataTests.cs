@@ -34,6 +34,7 @@ namespace Game.Tests
                 Assert.Equal("인벤토리가 가득 찼습니다.", text.GetText("TEXT_INVENTORY_FULL"));
                 game.clientStoredData.Language = Language.Thai;
                 Assert.Equal("Inventory full", text.GetText("TEXT_INVENTORY_FULL"));
+                Assert.Equal("Class 2", game.GetHeroClassText(CreatureType.Mage));   // keyed by the name the class's ToString gives
             }
             finally
             {

@@ -80,6 +80,7 @@ namespace Game.Tests
             Assert.True(GameFixture.Action("Unequip", () => P.UnequipGear(id)));
             Assert.Equal(CreatureType.None, P.Storage.GetGearInstance(id).EquippedCreatureType);
             Assert.Equal(CreatureType.None, ServerGear(id).EquippedCreatureType);
+            Assert.True(P.Storage.GetGearInstance(id).Bound);   // equipping binds for good
 
             // Unequipping a gear that sits in the bag is refused and changes nothing.
             Assert.False(SlowAction("Unequip", () => P.UnequipGear(id)));
@@ -153,28 +154,71 @@ namespace Game.Tests
             Assert.False(bought);
         }
 
+        /// <summary>RelicPopup as its prefab wires it (the opener is scene-only): labels, buttons with a label each, and a row per relic.</summary>
+        static RelicPopup OpenRelicPopup()
+        {
+            var go = new UnityEngine.GameObject("RelicPopup", typeof(UnityEngine.RectTransform));
+            go.SetActive(false);
+            UnityEngine.GameObject Child(UnityEngine.GameObject parent, string name)
+            {
+                var child = new UnityEngine.GameObject(name, typeof(UnityEngine.RectTransform));
+                child.transform.SetParent(parent.transform, false);
+                return child;
+            }
+            TMPro.TextMeshProUGUI Label(UnityEngine.GameObject parent) => Child(parent, "Text").AddComponent<TMPro.TextMeshProUGUI>();
+            UnityEngine.UI.Button Button(string name)
+            {
+                var b = Child(go, name);
+                Label(b);
+                return b.AddComponent<UnityEngine.UI.Button>();
+            }
+            var popup = go.AddComponent<RelicPopup>();
+            popup.wallet = Label(go); popup.total = Label(go); popup.notice = Label(go);
+            popup.close = Button("Close"); popup.summary = Button("Summary"); popup.back = Button("Back"); popup.retry = Button("Retry");
+            popup.listView = new UnityEngine.GameObject("List"); popup.summaryView = new UnityEngine.GameObject("Summary");
+            int count = P.Storage.RelicLevels.Length;
+            popup.rows = Enumerable.Range(0, count).Select(i => new RelicPopup.Row
+            {
+                icon = new UnityEngine.GameObject("Icon").AddComponent<UnityEngine.UI.Image>(), name = Label(go), level = Label(go), effect = Label(go),
+                cost = Label(go), one = Button("One"), ten = Button("Ten"), max = Button("Max")
+            }).ToArray();
+            popup.totalRows = Enumerable.Range(0, count).Select(i => Label(go)).ToArray();
+            go.SetActive(true);
+            return popup;
+        }
+
         [Fact]
         public void RelicUpgradesSpendKarmaAndTooLittleKarmaIsRefused()
         {
             var rules = new RelicRules(SingletonObject<DataGame>.Instance.CommonData.GetRuleServer);
-            int level = P.Storage.RelicLevels[0];
-            long karma = P.Storage.Karma;
-            ApiClient.Instance.UpgradeRelic(1, level + 1);
-            Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
-            Assert.Equal(level + 1, P.Storage.RelicLevels[0]);
-            Assert.Equal(karma - rules.Quote(level, level + 1), P.Storage.Karma);
-            Assert.Equal(P.Storage.Karma, GameFixture.ServerState().Karma);
+            RelicPopup popup = OpenRelicPopup();
+            try
+            {
+                // The first row's +1.
+                int level = P.Storage.RelicLevels[0];
+                long karma = P.Storage.Karma;
+                popup.rows[0].one.onClick.Invoke();
+                Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
+                Assert.Equal(level + 1, P.Storage.RelicLevels[0]);
+                Assert.Equal(karma - rules.Quote(level, level + 1), P.Storage.Karma);
+                Assert.Equal(P.Storage.Karma, GameFixture.ServerState().Karma);
 
-            // "Max" takes the relic as far as the karma goes; then ten more levels cost too much.
-            level = P.Storage.RelicLevels[0];
-            int max = rules.AffordableTarget(level, P.Storage.Karma);
-            ApiClient.Instance.UpgradeRelic(1, max);
-            Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
-            Assert.Equal(max, (int)GameFixture.ServerState().RelicLevels[0]);
-            ApiClient.Instance.UpgradeRelic(1, max + 10);
-            Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
-            Assert.Equal(max, (int)P.Storage.RelicLevels[0]);
-            Assert.Equal(max, (int)GameFixture.ServerState().RelicLevels[0]);
+                // "Max" takes the relic as far as the karma goes; then ten more levels cost too much.
+                level = P.Storage.RelicLevels[0];
+                int max = rules.AffordableTarget(level, P.Storage.Karma);
+                popup.rows[0].max.onClick.Invoke();
+                Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
+                Assert.Equal(max, (int)GameFixture.ServerState().RelicLevels[0]);
+                popup.rows[0].ten.onClick.Invoke();
+                Assert.True(GameFixture.Run(() => !ApiClient.Instance.RelicBusy));
+                Assert.Equal(max, (int)P.Storage.RelicLevels[0]);
+                Assert.Equal(max, (int)GameFixture.ServerState().RelicLevels[0]);
+            }
+            finally
+            {
+                popup.close.onClick.Invoke();
+                UnityEngine.Object.Destroy(popup.gameObject);
+            }
         }
 
         static void Click(string button) =>
@@ -228,6 +272,7 @@ namespace Game.Tests
             after = GameFixture.ServerState();
             long made = P.Storage.GetGearInventory().Single(g => !known.Contains(g.InstanceId)).InstanceId;
             Assert.True(P.IsNewGear(made));
+            Assert.Equal("Weapon", SingletonObject<DataGame>.Instance.CommonData.GetGearStatGroup(P.Storage.GetGearInstance(made).SlotType));
             Assert.Contains(after.Gears, g => g.InstanceId == made);
             Assert.Equal(before.User.Gold - CubeBandRules.CraftGoldByBand[0], after.User.Gold);
 
@@ -487,6 +532,11 @@ namespace Game.Tests
                     Assert.True(P.WithdrawToBag(cell.Container, cell.Slot));
                 }
                 Assert.True(P.Storage.GetInventoryLayout().Count(e => plain(e) && e.Container == (int)InventoryContainer.Bag) >= 9, "too few plain gears");
+
+                // Magic pieces (earlier tests' chest drops) go to warehouse page 2, so the synthesis takes the plain ones.
+                foreach (InventorySlotProperty cell in P.Storage.GetInventoryLayout().Where(e => e.Kind == (int)InventoryEntryKind.Gear
+                    && e.Container == (int)InventoryContainer.Bag && P.Storage.GetGearInstance(e.GearInstanceId)?.GradeTier == 2).ToList())
+                    Assert.True(P.DepositToWarehouse(cell.Slot, 2));
 
                 // First run: weapons to warehouse page 1, plain gears synthesized nine at a time.
                 var before = GameFixture.ServerState();

@@ -273,6 +273,7 @@ namespace Game.Tests
             GameFixture.Await((IEnumerator)complete.Invoke(api, new object[] { finish, (System.Action<ApiResult<LeagueActionResponseDto>>)(r => done = r), api.SessionGeneration }));
             Assert.True(done.Ok, done.ErrorCode);
             Assert.Equal(GameStruct.LeagueMatchOutcome.Victory, done.Data.Settlement.Outcome);
+            Assert.Equal("COMPLETED", done.Data.Settlement.TerminalKind);   // the kind after which LeagueBattleRunner offers a rematch
             Assert.Equal(admitted.Data.Admission.RatingBefore + done.Data.Settlement.RatingDelta, done.Data.League.Rating);
             Assert.True(done.Data.Settlement.RatingDelta > 0);
             Assert.Null(done.Data.League.ActiveMatch);

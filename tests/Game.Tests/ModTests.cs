@@ -261,10 +261,26 @@ namespace Game.Tests
                         }),
                             "auto-open did not open a chest");
                     });
+
+                    // "Batch": one request opens a kind's whole stock (two stage boss chests or more here).
+                    RunFor(() => !player.IsBoxOpenRunning, 100);
+                    while (player.Storage.GetRandomBoxCount(1) < 2)
+                        GameFixture.ClearStage(1, 1);
+                    ModSettings.ClearBoxHistory();
+                    int bossChests = player.Storage.GetRandomBoxCount(1);
+                    ModSettings.AutoOpenBatch = true;
+                    WithAutomationDlc(() => Assert.True(RunFor(() =>
+                    {
+                        Player.ApplyDlcOwnershipHints("owned", null, null);
+                        return player.Storage.GetRandomBoxCount(1) == 0 && !player.IsBoxOpenRunning;
+                    }), "batch auto-open did not empty the stage boss chests"));
+                    var batch = ModSettings.BoxHistory.FindAll(r => r.BoxKind == 1);
+                    Assert.Equal(bossChests, Assert.Single(batch).OpenedCount);
                 }
                 finally
                 {
                     ModSettings.AutoOpenBoxes = false;
+                    ModSettings.AutoOpenBatch = false;
                     ModSettings.AutoOpenInterval = 0.5f;
                     ModSettings.SavePreferences();
                 }
@@ -497,9 +513,10 @@ namespace Game.Tests
         {
             Player player = GameFixture.Player;
             Menu();
-            int before = Sum(GameFixture.ServerState().RuneNodeLevels);
+            var before = new Dictionary<int, int>(GameFixture.ServerState().RuneNodeLevels ?? new Dictionary<int, int>());
             int bought = ModSettings.TotalOrbsPurchased;
             ModSettings.AutoBuyOrbsEnabled = true;
+            ModSettings.OrbPriority = ModSettings.OrbBranchPriority.RedBranch;
             ModSettings.OrbGoldReserve = player.Storage.UserProp.Gold + 1e9;
             ModSettings.SavePreferences();
             try
@@ -514,9 +531,15 @@ namespace Game.Tests
             {
                 ModSettings.AutoBuyOrbsEnabled = false;
                 ModSettings.OrbGoldReserve = 0;
+                ModSettings.OrbPriority = ModSettings.OrbBranchPriority.Balanced;
                 ModSettings.SavePreferences();
             }
-            Assert.True(Sum(GameFixture.ServerState().RuneNodeLevels) > before);
+            // Only orbs of the chosen branch's cluster rose on the server.
+            var risen = new List<int>();
+            foreach (var kv in GameFixture.ServerState().RuneNodeLevels)
+                if (kv.Value > (before.TryGetValue(kv.Key, out int was) ? was : 0)) risen.Add(kv.Key);
+            Assert.NotEmpty(risen);
+            Assert.All(risen, id => Assert.Equal("RED", DataGame.Instance.CommonData.GetRuneNode(id).Cluster));
         }
 
         [Fact]

@@ -93,16 +93,18 @@ namespace Game.Tests
         public void AutoLaunchWritesAndRemovesItsEntryAndSavesTheChoice()
         {
             string home = Repo.NewTempDir("home");
-            string entry = Path.Combine(home, "Library", "LaunchAgents", "com.deskheroes.autolaunch.plist");
+            string entry = Path.Combine(home, "Library", "LaunchAgents", DesktopAutoLaunchPolicy.LaunchId + ".plist");
             WithHome(home, () =>
             {
                 Assert.True(DesktopAutoLaunch.SetEnabled(true));
                 Assert.True(File.Exists(entry));
                 Assert.True(DesktopAutoLaunchPolicy.IsSteamRegistration(File.ReadAllText(entry), false, SingletonObject<DataGame>.Instance.UseTestServer));
                 Assert.True(Stored.AutoLaunch && Saved().AutoLaunch);
+                Assert.True(DesktopAutoLaunch.IsEnabled());
 
                 Assert.True(DesktopAutoLaunch.SetEnabled(false));
                 Assert.False(File.Exists(entry));
+                Assert.False(DesktopAutoLaunch.IsEnabled());
                 Assert.False(Stored.AutoLaunch || Saved().AutoLaunch);
             });
 
