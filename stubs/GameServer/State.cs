@@ -170,16 +170,18 @@ namespace GameServer
         }
 
         /// <summary>
-        /// Keeps an item's layout cells at its count, by the layout rule of the client (Player.ReconcileInventoryLayout):
-        /// surplus units leave unlocked cells first, the last container and slot first; missing units top up the item's
-        /// unlocked bag cells, then take the first free bag cells, 5 a cell. What finds no free cell stays unplaced.
+        /// Keeps an item's layout cells at its count by the client's own rules: spent units leave the cells as
+        /// InventoryRules.ConsumeFromLayout takes them (unlocked cells, bag before warehouse, the smallest and then the last
+        /// cell first); new units top up the item's unlocked bag cells, then take the first free bag cells, 5 a cell
+        /// (Player.ReconcileInventoryLayout). What finds no free cell stays unplaced.
         /// </summary>
         static void FitCells(Player p, int type, int id)
         {
             const int CellUnits = 5;
             var layout = (JArray)p.S["InventoryLayout"];
             var cells = layout.OfType<JObject>().Where(e => (int)e["Kind"] == 1 && (int)e["ItemType"] == type && (int)e["ItemId"] == id)
-                .OrderBy(e => (bool?)e["Locked"] == true).ThenByDescending(e => (int)e["Container"]).ThenByDescending(e => (int)e["Slot"]).ToList();
+                .OrderBy(e => (bool?)e["Locked"] == true).ThenBy(e => (int)e["Container"]).ThenBy(e => Math.Max(1, (long)e["Count"]))
+                .ThenByDescending(e => (int)e["Slot"]).ToList();
             long missing = ItemCount(p, type, id) - cells.Sum(e => Math.Max(1, (long)e["Count"]));
             for (int i = 0; i < cells.Count && missing < 0; i++)
             {

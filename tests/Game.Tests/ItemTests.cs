@@ -521,14 +521,14 @@ namespace Game.Tests
                 // Nine plain pieces (weapons aside) in the bag: the starter kit keeps more in the warehouse, withdrawn as needed.
                 Func<InventorySlotProperty, bool> plain = e => e.Kind == (int)InventoryEntryKind.Gear && P.Storage.GetGearInstance(e.GearInstanceId) is GearInstanceProperty g
                     && g.GradeTier == 1 && g.SlotType != "WEAPON" && !g.Locked && g.EquippedCreatureType == CreatureType.None && !AutomationMode.IsEnhanced(g);
-                // (A full bag first sends another of its cells the other way, gear before items.)
+                // (A full bag first sends another of its cells the other way, gear before items; the weapons stay for the stash.)
                 foreach (InventorySlotProperty cell in P.Storage.GetInventoryLayout().Where(e => plain(e) && e.Container != (int)InventoryContainer.Bag).ToList())
                 {
                     if (P.Storage.GetInventoryLayout().Count(e => plain(e) && e.Container == (int)InventoryContainer.Bag) >= 9)
                         break;
                     if (P.IsInventoryFull())
-                        Assert.True(P.DepositToWarehouse(P.Storage.GetInventoryLayout().Where(e => e.Container == (int)InventoryContainer.Bag && !plain(e))
-                            .OrderBy(e => e.Kind).First().Slot));
+                        Assert.True(P.DepositToWarehouse(P.Storage.GetInventoryLayout().Where(e => e.Container == (int)InventoryContainer.Bag && !plain(e)
+                            && (e.Kind != (int)InventoryEntryKind.Gear || P.Storage.GetGearInstance(e.GearInstanceId)?.SlotType != "WEAPON")).OrderBy(e => e.Kind).First().Slot));
                     Assert.True(P.WithdrawToBag(cell.Container, cell.Slot));
                 }
                 Assert.True(P.Storage.GetInventoryLayout().Count(e => plain(e) && e.Container == (int)InventoryContainer.Bag) >= 9, "too few plain gears");
