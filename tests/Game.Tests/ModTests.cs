@@ -778,29 +778,26 @@ namespace Game.Tests
             var before = GameFixture.ServerState();
             long gained = Tickets(before) - had;
             Assert.True(gained >= 1, "no entry stone from the clears");
-            WithBagOpen(() =>   // the stones are counted in the bag's cells
+            ModSettings.AutoActBossSweep = true;
+            ModSettings.ActBossSweepAct = 0;
+            ModSettings.ActBossSweepKeepStones = (int)Tickets(before);   // every stone kept: nothing is swept
+            ModSettings.SavePreferences();
+            try
             {
-                ModSettings.AutoActBossSweep = true;
-                ModSettings.ActBossSweepAct = 0;
-                ModSettings.ActBossSweepKeepStones = (int)Tickets(before);   // every stone kept: nothing is swept
+                Assert.True(RunFor(() => ModSettings.ActBossSweepStatus.StartsWith("Nothing to sweep"), 100), ModSettings.ActBossSweepStatus);
+                // One stone above the reserve: one sweep (the others' stones stay).
+                ModSettings.ActBossSweepKeepStones = (int)Tickets(before) - 1;
                 ModSettings.SavePreferences();
-                try
-                {
-                    Assert.True(RunFor(() => ModSettings.ActBossSweepStatus.StartsWith("Nothing to sweep"), 100), ModSettings.ActBossSweepStatus);
-                    // One stone above the reserve: one sweep (the others' stones stay).
-                    ModSettings.ActBossSweepKeepStones = (int)Tickets(before) - 1;
-                    ModSettings.SavePreferences();
-                    Assert.True(RunFor(() => ModSettings.ActBossSweepStatus.StartsWith("Swept"), 100), ModSettings.ActBossSweepStatus);
-                    ModSettings.AutoActBossSweep = false;
-                    Assert.True(RunFor(() => !ApiClient.Instance.ActBossSweepBusy, 200));
-                }
-                finally
-                {
-                    ModSettings.AutoActBossSweep = false;
-                    ModSettings.ActBossSweepKeepStones = 0;
-                    ModSettings.SavePreferences();
-                }
-            });
+                Assert.True(RunFor(() => ModSettings.ActBossSweepStatus.StartsWith("Swept"), 100), ModSettings.ActBossSweepStatus);
+                ModSettings.AutoActBossSweep = false;
+                Assert.True(RunFor(() => !ApiClient.Instance.ActBossSweepBusy, 200));
+            }
+            finally
+            {
+                ModSettings.AutoActBossSweep = false;
+                ModSettings.ActBossSweepKeepStones = 0;
+                ModSettings.SavePreferences();
+            }
             var after = GameFixture.ServerState();
             Assert.Equal(Tickets(before) - 1, Tickets(after));
             Assert.Equal(before.RandomBoxStash.Counts[2] + 1, after.RandomBoxStash.Counts[2]);
