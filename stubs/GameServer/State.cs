@@ -178,22 +178,22 @@ namespace GameServer
         static void FitCells(Player p, int type, int id)
         {
             const int CellUnits = 5;
+            static long Units(JObject cell) => Math.Max(1, (long)cell["Count"]);   // a cell with no count holds one unit
             var layout = (JArray)p.S["InventoryLayout"];
             var cells = layout.OfType<JObject>().Where(e => (int)e["Kind"] == 1 && (int)e["ItemType"] == type && (int)e["ItemId"] == id)
-                .OrderBy(e => (bool?)e["Locked"] == true).ThenBy(e => (int)e["Container"]).ThenBy(e => Math.Max(1, (long)e["Count"]))
-                .ThenByDescending(e => (int)e["Slot"]).ToList();
-            long missing = ItemCount(p, type, id) - cells.Sum(e => Math.Max(1, (long)e["Count"]));
+                .OrderBy(e => (bool?)e["Locked"] == true).ThenBy(e => (int)e["Container"]).ThenBy(Units).ThenByDescending(e => (int)e["Slot"]).ToList();
+            long missing = ItemCount(p, type, id) - cells.Sum(Units);
             for (int i = 0; i < cells.Count && missing < 0; i++)
             {
-                long units = Math.Max(1, (long)cells[i]["Count"]);
+                long units = Units(cells[i]);
                 if (units <= -missing) cells[i].Remove(); else cells[i]["Count"] = units + missing;
                 missing += units;
             }
             foreach (JObject cell in cells.Where(e => (int)e["Container"] == 0 && (bool?)e["Locked"] != true).OrderBy(e => (int)e["Slot"]))
             {
                 if (missing <= 0) break;
-                long add = Math.Min(missing, Math.Max(0, CellUnits - (long)cell["Count"]));
-                cell["Count"] = (long)cell["Count"] + add;
+                long add = Math.Min(missing, Math.Max(0, CellUnits - Units(cell)));
+                cell["Count"] = Units(cell) + add;
                 missing -= add;
             }
             var used = layout.Where(e => (int)e["Container"] == 0).Select(e => (int)e["Slot"]).ToHashSet();

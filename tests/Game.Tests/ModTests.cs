@@ -249,17 +249,17 @@ namespace Game.Tests
                     RunFor(() => false, 20);
                     Assert.Equal(before, Boxes());
 
+                    // Every state the server sends carries its "notOwned" hint, so the owner's hint is set again each frame.
+                    bool RunOwned(Func<bool> condition) => RunFor(() =>
+                    {
+                        Player.ApplyDlcOwnershipHints("owned", null, null);
+                        return condition();
+                    });
                     long opened = ModSettings.TotalChestsOpened;
                     WithAutomationDlc(() =>
                     {
                         Assert.True(ModSettings.AutoOpenBoxes);
-                        // Every state the server sends carries its "notOwned" hint, so the owner's hint is set again each frame.
-                        Assert.True(RunFor(() =>
-                        {
-                            Player.ApplyDlcOwnershipHints("owned", null, null);
-                            return Boxes() < before && ModSettings.TotalChestsOpened > opened;
-                        }),
-                            "auto-open did not open a chest");
+                        Assert.True(RunOwned(() => Boxes() < before && ModSettings.TotalChestsOpened > opened), "auto-open did not open a chest");
                     });
 
                     // "Batch": one request opens a kind's whole stock (two stage boss chests or more here).
@@ -269,11 +269,8 @@ namespace Game.Tests
                     ModSettings.ClearBoxHistory();
                     int bossChests = player.Storage.GetRandomBoxCount(1);
                     ModSettings.AutoOpenBatch = true;
-                    WithAutomationDlc(() => Assert.True(RunFor(() =>
-                    {
-                        Player.ApplyDlcOwnershipHints("owned", null, null);
-                        return player.Storage.GetRandomBoxCount(1) == 0 && !player.IsBoxOpenRunning;
-                    }), "batch auto-open did not empty the stage boss chests"));
+                    WithAutomationDlc(() => Assert.True(RunOwned(() => player.Storage.GetRandomBoxCount(1) == 0 && !player.IsBoxOpenRunning),
+                        "batch auto-open did not empty the stage boss chests"));
                     var batch = ModSettings.BoxHistory.FindAll(r => r.BoxKind == 1);
                     Assert.Equal(bossChests, Assert.Single(batch).OpenedCount);
                 }
