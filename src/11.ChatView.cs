@@ -100,7 +100,7 @@ namespace TordeTec
                 string ranking = SingletonObject<DataText>.Instance.GetText("TEXT_NEWBIE");
                 ranking = SingletonObject<DataText>.Instance.GetTextValue("TEXT_RANK", chat.StageRanking + 1);
 
-                string leagueName = "TEXT_TRAINEE";
+                string leagueName = SingletonObject<DataText>.Instance.GetText("TEXT_TRAINEE");
                 if (0 < chat.League)
                 {
                     GameStruct.LeagueData leagueData = SingletonObject<DataGame>.Instance.CommonData.GetLeagueByDataId(chat.League);
