@@ -140,6 +140,11 @@ namespace TordeTec
                 objList[index].SetActive(false);
             }
         }
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= new ProcessPacket.RecvSuccessPacketHandler(processPacket);
+        }
+
         private void processPacket(PROTOCOL protocol, FreeNet.CPacket msg)
         {
             switch (protocol)
