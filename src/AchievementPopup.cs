@@ -138,6 +138,11 @@ namespace TordeTec
 			title.text = SingletonObject<DataText>.Instance.GetText("TEXT_QUEST");
 		}
 
+		void OnDestroy()
+		{
+			Player.DailyAchievementResetEvent -= updateList;
+		}
+
 		// Use this for initialization
 		void Start()
 		{
