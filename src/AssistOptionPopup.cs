@@ -120,6 +120,13 @@ namespace TordeTec
             updateItemList();
         }
 
+        private void OnDestroy()
+        {
+            Player.AssistOptionChangedEvent -= updateItemList;
+            Player.SpecialReleaseEvent -= leagueChanged;
+            Player.HigherAssistOptionAcquisitionEvent -= checkHigherAssistOptionAcquisition;
+        }
+
         public override void OnEnable()
         {
             if (null != SingletonObject<PopupManager>.Instance)
