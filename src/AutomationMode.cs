@@ -57,6 +57,7 @@ namespace TordeTec
         private static bool _stopRequested;
         private static bool _sweepRequested;
         private static bool _subscribed;
+        private static int _loopGeneration;
 
         public static bool IsOn { get; private set; }
 
@@ -246,6 +247,7 @@ namespace TordeTec
 
             AddLine(L("TEXT_AUTOMATION_LINE_START"), LogKind.Status);
             RaiseState();
+            _loopGeneration++;
             ApiClient.Instance.StartCoroutine(runLoop());
             return true;
         }
@@ -284,9 +286,10 @@ namespace TordeTec
         {
             // The player is captured once, and the loop polls once per frame while idle.
             Player pl = SingletonObject<Player>.Instance;
+            int generation = _loopGeneration;
             while (true)
             {
-                if (_stopRequested)
+                if (_stopRequested || generation != _loopGeneration)
                 {
                     break;
                 }
@@ -308,6 +311,12 @@ namespace TordeTec
                 // schedules one more pass.
                 _sweepRequested = false;
                 yield return sweepOnce(pl);
+            }
+
+            // A loop replaced by a newer start leaves the running state to that loop.
+            if (generation != _loopGeneration)
+            {
+                yield break;
             }
 
             // Reached only through a stop request, which resets all running state.
