@@ -1135,10 +1135,19 @@ namespace TordeTec
 
         void flushPendingSave()
         {
-            if (_dirty && !_saving)
+            if (_dirty)
             {
-                RunOnHost(saveRoutine(false, false));
+                RunOnHost(flushAfterSave());
             }
+        }
+
+        /// <summary>
+        /// Waits for any save in flight, then sends edits still pending.
+        /// </summary>
+        System.Collections.IEnumerator flushAfterSave()
+        {
+            while (_saving) yield return null;
+            if (_dirty) yield return saveRoutine(false, false);
         }
 
         void Update()
