@@ -86,6 +86,9 @@ namespace TordeTec
 			if (SuppressSave)
 				return;
 
+			// An empty list is not written below, so the previous file is removed first.
+			try { if (File.Exists(getDataPath(type))) File.Delete(getDataPath(type)); } catch (Exception) { }
+
 			// 데이터별로 각각 처리
 			if (PropertySyncType.UserProp == type)												push<UserProperty>(Player.Instance.Storage.UserProp, getDataPath(type));
 			if (PropertySyncType.HeroStatus == type && 0 < Player.Instance.Storage.HeroStatusList.Count)					push<Dictionary<CreatureType, Dictionary<int, HeroStatusProperty>>>(Player.Instance.Storage.HeroStatusList, getDataPath(type));
