@@ -380,6 +380,8 @@ namespace BrateBex
             GUILayout.Space(2);
             GUILayout.BeginHorizontal();
             GUILayout.Label(L(string.Format(L("Min Level: <b>{0}</b>"), ModSettings.CombineMinLevel)), GUILayout.Width(110f));
+            int oldCombineMin = ModSettings.CombineMinLevel;
+            int oldCombineMax = ModSettings.CombineMaxLevel;
             // The (int) cast truncates toward zero. A slider at 99.7 stores 99, so 100 is reached
             // only at the far right end of the track.
             ModSettings.CombineMinLevel = (int)GUILayout.HorizontalSlider(ModSettings.CombineMinLevel, 1, 100);
@@ -389,6 +391,10 @@ namespace BrateBex
             // The maximum wins when the bounds cross: the minimum is lowered to match it, so the
             // combine level range never ends below where it starts.
             if (ModSettings.CombineMinLevel > ModSettings.CombineMaxLevel) ModSettings.CombineMinLevel = ModSettings.CombineMaxLevel;
+            if (oldCombineMin != ModSettings.CombineMinLevel || oldCombineMax != ModSettings.CombineMaxLevel)
+            {
+                ModSettings.SavePreferences();
+            }
             GUILayout.EndHorizontal();
 
             GUILayout.Label(L(string.Format(L("Total Gears Synthesized: <color=#66FF66><b>{0}</b></color> | Status: {1}"), ModSettings.TotalGearsCombined, ModSettings.LastCombineStatus)));
@@ -517,7 +523,12 @@ namespace BrateBex
             GUILayout.Label(L(string.Format(L("Keep per material: <b>{0}</b>"), ModSettings.MaterialSellKeepCount)), GUILayout.Width(150f));
             // The (int) cast truncates, so the keep count moves in whole units from 0 to 50. For
             // example, 12.9 becomes 12.
+            int oldMatKeep = ModSettings.MaterialSellKeepCount;
             ModSettings.MaterialSellKeepCount = (int)GUILayout.HorizontalSlider(ModSettings.MaterialSellKeepCount, 0, 50);
+            if (oldMatKeep != ModSettings.MaterialSellKeepCount)
+            {
+                ModSettings.SavePreferences();
+            }
             GUI.backgroundColor = ModSettings.MaterialIncludeWarehouse ? new Color(0.2f, 0.7f, 1.0f) : new Color(0.4f, 0.4f, 0.4f);
             if (GUILayout.Button(L(ModSettings.MaterialIncludeWarehouse ? L("Warehouse: INCLUDED") : L("Warehouse: BAG ONLY")), GUILayout.Width(170f), GUILayout.Height(20)))
             {
