@@ -237,8 +237,8 @@ namespace TordeTec
 		{
 			yield return new WaitForSeconds(2f);
 
-			uiTopFrame.SetActive(false);
-			uiMoneyFrame.SetActive(false);
+			uiTopFrame.SetActive(true);
+			uiMoneyFrame.SetActive(true);
 		}
 
 		private void StartStage()
