@@ -450,7 +450,7 @@ namespace TordeTec
 
                     SkillProperty skill = storage.GetSkill(Type, id);
                     if (skill == null)
-                        return;
+                        continue;
 
                     bool findSkill = false;
                     int index;
@@ -463,7 +463,7 @@ namespace TordeTec
                         }
                     }
 
-                    if (findSkill)
+                    if (!findSkill)
                     {
                         GameStruct.SkillData gameSkill = SingletonObject<DataGame>.Instance.CommonData.GetSkillData(Type, id);
 
