@@ -306,7 +306,7 @@ namespace TordeTec
             leagueReads.Reset();
             listView.SetActive(false);
             leagueView.SetActive(true);
-            back.gameObject.SetActive(false);
+            back.gameObject.SetActive(true);
             title.text = GameLogUI.L("TEXT_LEAGUE");
             SelectDetails(showRewards);
             RefreshLeagueState();
