@@ -544,7 +544,7 @@ namespace TordeTec
 								int devilType = i + 1;
 
 								List<DevilAbilityData> data = commonData.GetDevilAbilityData(devilType);
-								if (data != null && NEED_LEAGUE_ID >= data[0].OpenLeagueId)
+								if (data != null && Player.Instance.MaxLeagueId >= data[0].OpenLeagueId)
 								{
 									ContentQuotaProperty quotaProp = storage.GetContentQuota(ContentQuotaType.DEVIL_WORLD_QUOTA, devilType);
 
