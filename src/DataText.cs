@@ -186,7 +186,7 @@ namespace TordeTec
                 string[] subStrs = new string[lines.Length];
                 subStrs[0] = lines[0];
                 int index;
-                for (int i = 0; i < lines.Length; ++i)
+                for (int i = 1; i < lines.Length; ++i)
                 {
                     bool parsed = false;
                     index = -1;
