@@ -37,6 +37,7 @@ namespace TordeTec
         private float curSqzL;
         private float curSqzR;
         private Rect lastMon;
+        private bool slotAdded;
 
         private readonly Dictionary<RectTransform, float> slotBase = new Dictionary<RectTransform, float>();
         private readonly List<RectTransform> slotPrune = new List<RectTransform>();
@@ -78,7 +79,7 @@ namespace TordeTec
                              || (newDx == 0f && curDx != 0f);
             bool squeezeChanged = Mathf.Abs(sqzL - curSqzL) >= 1f || Mathf.Abs(sqzR - curSqzR) >= 1f;
 
-            if (!sideChanged && !dxChanged && !squeezeChanged)
+            if (!sideChanged && !dxChanged && !squeezeChanged && !slotAdded)
                 return;
 
             curSide = newSide;
@@ -153,6 +154,7 @@ namespace TordeTec
             sqzL = 0f;
             sqzR = 0f;
 
+            slotAdded = false;
             clampEntries.Clear();
             slotPrune.Clear();
             foreach (KeyValuePair<RectTransform, float> entry in slotBase)
@@ -191,7 +193,10 @@ namespace TordeTec
                 {
                     // 캐시는 첫 관측 기준으로 고정
                     if (!slotBase.ContainsKey(ch))
+                    {
                         slotBase[ch] = baseX;
+                        slotAdded = true;
+                    }
 
                     slotPrune.Remove(ch);
                 }
