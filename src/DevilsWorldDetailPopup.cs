@@ -210,7 +210,7 @@ namespace TordeTec
 
             // This shows the entries left against the charging value from the quota data.
             leftQuota.text = SingletonObject<DataText>.Instance.GetTextValue("TEXT_DUNGEON_LEFT_QUOTA",
-                                q.Value, data.ChargingValue);
+                                q != null ? q.Value : 0, data != null ? data.ChargingValue : 0);
         }
 
         void BattleChanged(BattleContentsType type)
