@@ -148,6 +148,11 @@ namespace TordeTec
             }
         }
 
+        private void OnDestroy()
+        {
+            Battle.ItemDropEvent -= this.AddDropInfo;
+        }
+
         private void OnDisable()
         { 
         }
