@@ -62,6 +62,12 @@ namespace TordeTec
             challengeInProgress = false;
         }
 
+        void OnDestroy()
+        {
+            Player.DungeonQuotaChangedEvent -= updateQuota;
+            Battle.BattleChangedEvent -= BattleChanged;
+        }
+
         /// <summary> 던전 소탕 팝업 출력 </summary>
         void showSweepPopup()
         {
