@@ -58,6 +58,11 @@ namespace TordeTec
             btnConfrim.transform.Find("Text").GetComponent<TextMeshProUGUI>().text = SingletonObject<DataText>.Instance.GetText("TEXT_SWEEP");
         }
 
+        private void OnDestroy()
+        {
+            Player.DungeonQuotaChangedEvent -= updateQuota;
+        }
+
         public void Show(int id)
         {
             dungeonId = id;
