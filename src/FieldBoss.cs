@@ -90,9 +90,9 @@ namespace TordeTec
 					}
 
 					long val = (long)GameUtil.Random(elem.ValueMin, elem.ValueMax + 1);
-					// The factor is bonus + 1.0. With no bonus the rolled value is kept. With
-					// ItemRewardUp 1.5, a roll of 4 becomes (long)(4 × 2.5) = 10.
-					val = (long)(val * (rewardBonusRate + randomBoxRate));
+					// The factor is the bonus, or 1.0 without one. With no bonus the rolled value is kept. With
+					// ItemRewardUp 1.5, a roll of 4 becomes (long)(4 × 1.5) = 6.
+					val = (long)(val * (0 < rewardBonusRate ? rewardBonusRate : randomBoxRate));
 
 					RewardData reward = new RewardData();
 					reward.ItemType = elem.RewardType;
