@@ -9,7 +9,7 @@ namespace TordeTec
         {
             transform.DOGoto(GetGotoValue, false);
             // Loops forever back and forth. The duration is picked once per Play call.
-            transform.DOLocalMoveY(transform.position.y + moveAmount, Random.Range(minDuration, maxDuration))
+            transform.DOLocalMoveY(transform.localPosition.y + moveAmount, Random.Range(minDuration, maxDuration))
                 .SetEase(ease)
                 .SetLoops(-1, LoopType.Yoyo);
         }
