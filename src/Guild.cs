@@ -389,6 +389,7 @@ namespace TordeTec
                     else if (4 == guildMemberListNotifyPacket.NotifyReason) {
                         foreach (var info in guildMemberListNotifyPacket.MemberList) {
                             GuildMemberListNotifyPacket.GuildMemberInfo findInfo = GetMember(info.MemberProp.UserNo);
+                            if (findInfo == null) continue;
                             findInfo.MemberProp = info.MemberProp;
                             findInfo.LeagueId = info.LeagueId;
                             findInfo.UserName = info.UserName;
