@@ -117,6 +117,13 @@ namespace TordeTec
 
         }
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= new ProcessPacket.RecvSuccessPacketHandler(processPacket);
+            ProcessPacket.RecvFailPacketEvent -= new ProcessPacket.RecvFailPacketHandler(RecvFailPacketHandler);
+            GuildMarkSelectionPopup.GuildMarkChangedEvent -= new GuildMarkSelectionPopup.GuildMarkChangedHandler(updateMark);
+        }
+
         /// <summary>
         /// Runs when the emblem selection popup reports a change. An id below 1 means no emblem is
         /// chosen, and an id without emblem data is ignored too; both leave the previous preview in
