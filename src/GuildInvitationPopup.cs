@@ -146,6 +146,11 @@ namespace TordeTec
             }
         }
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= new ProcessPacket.RecvSuccessPacketHandler(processPacket);
+        }
+
         private void processPacket(PROTOCOL protocol, CPacket msg)
         {
             switch (protocol)
