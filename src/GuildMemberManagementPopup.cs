@@ -28,7 +28,8 @@ namespace TordeTec
         public Button confirmBtn;
         public Button exitBtn;
 
-        ActionType currentType;
+        // With no selection, confirm shows a prompt instead of sending.
+        ActionType currentType = ActionType.INVALID;
         long targetUserNo = 0;
 
         void Start()
@@ -60,9 +61,6 @@ namespace TordeTec
                 });
                 ++actionType;
             }
-
-            // With no selection, confirm shows a prompt instead of sending.
-            currentType = ActionType.INVALID;
         }
 
         public void SetData(long userNo, GuildMemberGrade grade)
