@@ -142,21 +142,21 @@ namespace TordeTec
         {
             bool unlocked = GameStruct.ClassMasteryRules.IsUnlocked(hero);
             bool mastery = this.masteryPreferred && unlocked;
-            this.masteryToggle.interactable = unlocked;
-            this.masteryToggleLock.SetActive(!unlocked);
-            this.masteryToggleLabel.text = SingletonObject<DataText>.Instance.GetText(mastery ? "TEXT_MASTERY_HERO_LEVEL" : "TEXT_CLASS_MASTERY");
-            this.masteryToggleTooltip.SetText(unlocked ? "TEXT_MASTERY_SWITCH_TOOLTIP" : "TEXT_MASTERY_UNLOCK_TOOLTIP", true, null);
-            this.masteryActions.SetActive(mastery);
-            this.masteryEnhance.interactable = false;
-            this.masteryEnhanceLabel.text = SingletonObject<DataText>.Instance.GetText("TEXT_ENHANCEMENT");
-            this.masteryEnhanceTooltip.SetText("TEXT_MASTERY_ENHANCE_TOOLTIP", true, null);
+            if (this.masteryToggle != null) this.masteryToggle.interactable = unlocked;
+            if (this.masteryToggleLock != null) this.masteryToggleLock.SetActive(!unlocked);
+            if (this.masteryToggleLabel != null) this.masteryToggleLabel.text = SingletonObject<DataText>.Instance.GetText(mastery ? "TEXT_MASTERY_HERO_LEVEL" : "TEXT_CLASS_MASTERY");
+            if (this.masteryToggleTooltip != null) this.masteryToggleTooltip.SetText(unlocked ? "TEXT_MASTERY_SWITCH_TOOLTIP" : "TEXT_MASTERY_UNLOCK_TOOLTIP", true, null);
+            if (this.masteryActions != null) this.masteryActions.SetActive(mastery);
+            if (this.masteryEnhance != null) this.masteryEnhance.interactable = false;
+            if (this.masteryEnhanceLabel != null) this.masteryEnhanceLabel.text = SingletonObject<DataText>.Instance.GetText("TEXT_ENHANCEMENT");
+            if (this.masteryEnhanceTooltip != null) this.masteryEnhanceTooltip.SetText("TEXT_MASTERY_ENHANCE_TOOLTIP", true, null);
             if (mastery)
             {
                 // The rules object is built once, on the first mastery render, and then reused.
                 if (this.masteryRules == null)
                     this.masteryRules = new GameStruct.ClassMasteryRules(SingletonObject<DataGame>.Instance.CommonData.GetRuleServer);
                 this.levelText.text = SingletonObject<DataText>.Instance.GetText("TEXT_CLASS_MASTERY") + " Lv. " + hero.MasteryLevel.ToString("N0");
-                this.masteryPoints.text = SingletonObject<DataText>.Instance.GetTextValue("TEXT_MASTERY_POINTS", hero.MasteryPoints.ToString("N0"));
+                if (this.masteryPoints != null) this.masteryPoints.text = SingletonObject<DataText>.Instance.GetTextValue("TEXT_MASTERY_POINTS", hero.MasteryPoints.ToString("N0"));
                 long currentLevelExp = this.masteryRules.RequiredExp(hero.MasteryLevel);
                 // Progress is exp earned past this level's threshold, floored at 0. For example,
                 // 1,300 total minus a 1,000 threshold shows 300.
