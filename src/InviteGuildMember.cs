@@ -28,6 +28,12 @@ namespace TordeTec
 			confirmBtn.transform.Find("Text").GetComponent<TextMeshProUGUI>().text = SingletonObject<DataText>.Instance.GetText("TEXT_GUILD_MANAGEMENT_MENU_3");
 		}
 
+		void OnDestroy()
+		{
+			ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+			ProcessPacket.RecvFailPacketEvent -= RecvFailPacketHandler;
+		}
+
 		void confirmAction()
 		{
 			GameStruct.GuildMemberListNotifyPacket.GuildMemberInfo info = SingletonObject<Guild>.Instance.GetMember(SingletonObject<Player>.Instance.UserNo);
