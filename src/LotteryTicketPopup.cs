@@ -89,7 +89,7 @@ namespace TordeTec
                 {
                     // A stored ticket number above zero means this week's ticket is already
                     // bought, so selection changes are refused.
-                    if( 0 < SingletonObject<Player>.Instance.Storage.GetLotteryTicketProperty().LotteryNumbers)
+                    if( 0 < SingletonObject<Player>.Instance.Storage.GetLotteryTicketProperty()?.LotteryNumbers)
                     {
                         Popup.Notification (SingletonObject<DataText>.Instance.GetText ("TEXT_ALREADY_BUY_LOTTERY_TICKETS"));
                         return;
@@ -116,7 +116,7 @@ namespace TordeTec
                 int btnIdx = i;
                 itemList2[i].btnAction.onClick.AddListener(() =>
                 {
-                    if (0 < SingletonObject<Player>.Instance.Storage.GetLotteryTicketProperty().LotteryNumbers)
+                    if (0 < SingletonObject<Player>.Instance.Storage.GetLotteryTicketProperty()?.LotteryNumbers)
                     {
                         Popup.Notification (SingletonObject<DataText>.Instance.GetText ("TEXT_ALREADY_BUY_LOTTERY_TICKETS"));
                         return;
