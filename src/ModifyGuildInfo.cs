@@ -99,8 +99,8 @@ namespace TordeTec
                 selectJoinType(GuildJoinType.APPROVAL);
             });
 
-            selectOpenType(GuildOpenType.EXPOSE);
-            selectJoinType(GuildJoinType.FREE);
+            selectOpenType((GuildOpenType)Guild.Instance.GuildProp.OpenType);
+            selectJoinType((GuildJoinType)Guild.Instance.GuildProp.JoinType);
 
             // Starts as the guild's current emblem, so confirming without opening the popup sends
             // the same emblem again.
@@ -126,6 +126,14 @@ namespace TordeTec
         {
             // Reloads on every show, so unsaved edits from an earlier opening are dropped.
             updateInfo();
+        }
+
+
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+            ProcessPacket.RecvFailPacketEvent -= RecvFailPacketHandler;
+            GuildMarkSelectionPopup.GuildMarkChangedEvent -= changeMark;
         }
 
 
