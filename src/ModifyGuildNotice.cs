@@ -42,6 +42,13 @@ namespace TordeTec
         }
 
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+            ProcessPacket.RecvFailPacketEvent -= RecvFailPacketHandler;
+        }
+
+
         void confirmAction()
         {
             var member = Guild.Instance.GetMember(Player.Instance.UserNo);
