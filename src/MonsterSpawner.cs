@@ -447,7 +447,8 @@ namespace TordeTec
                             int poolNeeded = defensiveData.MonsterSpawnProbList[creatureIndex];
 
                             // One quota entry is added for each non-zero percentage whose creature
-                            // resolves. SummonDefensiveBattleMonster reads this list with the same
+                            // resolves, and an empty quota for each zero percentage.
+                            // SummonDefensiveBattleMonster reads this list with the same
                             // tribe index it uses for MonsterIdList.
                             _defensiveBattleMonsterList.Add(poolNeeded);
 
@@ -458,8 +459,12 @@ namespace TordeTec
                                 yield return new WaitUntil(() => poolNeeded <= SingletonObject<ObjectPool>.Instance.GetPoolCount(creatureData.Prefab));
                             }
                         }
-                        creatureIndex++;
                     }
+                    else
+                    {
+                        _defensiveBattleMonsterList.Add(0);
+                    }
+                    creatureIndex++;
                 }
 
                 _poolingCompleted = true;
