@@ -90,7 +90,15 @@ public class MovingLineEffect : MonoBehaviour
         // Width 400 to 599, height 4 to 7.
         instance.transform.GetComponent<RectTransform>().sizeDelta = new Vector2(Random.Range(400, 600), Random.Range(4, 8));
         // Every line travels 1200 units left in a fixed 0.45 s.
-        instance.transform.DOLocalMoveX(instance.transform.localPosition.x - 1200f, Random.Range(0.45f, 0.45f)).SetEase(Ease.Linear);
+        instance.transform.DOLocalMoveX(instance.transform.localPosition.x - 1200f, Random.Range(0.45f, 0.45f)).SetEase(Ease.Linear)
+            .OnComplete(() =>
+            {
+                effectList.Remove(instance);
+                if (instance != null)
+                {
+                    Destroy(instance);
+                }
+            });
 
         effectList.Add(instance);
     }

@@ -128,6 +128,15 @@ namespace DG.Tweening
             }
             return t;
         }
+
+        public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween
+        {
+            if (t != null)
+            {
+                t.onComplete = action;
+            }
+            return t;
+        }
     }
 
     public static class TweenExtensions
