@@ -492,7 +492,7 @@ namespace TordeTec
 			// Started on every Connect call, even when already connected.
 			yield return new WaitForSeconds(15f);
 
-            if (noResoponse)
+            if (noResoponse && !IsConnected())
             {
 				ConnectedStatePopup();
 			}
@@ -621,7 +621,7 @@ namespace TordeTec
 				case PROTOCOL.SOUL_INSTILLATION_FAIL:
 					Loading(false);
 					// This is the only place that clears the flag, so the 15 second check still
-					// shows the popup unless one of these responses has arrived.
+					// shows the popup when not connected unless one of these responses has arrived.
 					noResoponse = false;
 					break;
 				default:
