@@ -153,10 +153,9 @@ namespace TordeTec
         //---------------------------------------------------------------------
         private void updateHeroName()
         {
-            int index = 0;
             // Walks the classes TANKER..HEALER in enum order and skips locked classes or classes
-            // with no hero. index only advances on a shown hero, so names pack from slot 0 with no
-            // gaps.
+            // with no hero. Each name goes in the row of its class (Type minus 1), matching the
+            // damage rows.
             for (GameStruct.CreatureType i = GameStruct.CreatureType.TANKER ; i <= GameStruct.CreatureType.HEALER ; i++)
             {
                 if (SingletonObject<Player>.Instance.IsClassUnlocked(i) == false)
@@ -176,9 +175,8 @@ namespace TordeTec
                     continue;
                 }
 
+                int index = (int)i - 1;
                 heroNameList[index].text = string.Format("Lv.{0} {1}", heroStatusProperty.Level, SingletonObject<DataText>.Instance.GetText(creatureData.NameAlias));
-
-                index++;
             }
         }
         //---------------------------------------------------------------------
