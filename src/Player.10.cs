@@ -935,7 +935,7 @@ namespace TordeTec
                 if (itemProperty == null || itemProperty.Count < requireCount)
                 {
                     Popup.Notification(SingletonObject<DataText>.Instance.GetText("TEXT_NOTIFICATION_NOT_ENOUGH_GROCERY"));
-                    return;
+                    break;
                 }
 
                 Storage.UpdateItem(ItemType.ITEM, petData.CostGroceryId, -requireCount, false);
