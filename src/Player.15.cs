@@ -340,27 +340,27 @@ namespace TordeTec
                     var creatureData = SingletonObject<DataGame>.Instance.CommonData.GetCreature(chat.DataId);
                     // The text key is built from the enum name, e.g.
                     // "TEXT_SYSTEM_MSG_CREATURE_RECRUIT".
-                    result = string.Format(SingletonObject<DataText>.Instance.GetTextValue("TEXT_SYSTEM_MSG_" + GameStruct.SystemMsgType.CREATURE_RECRUIT,
+                    result = SingletonObject<DataText>.Instance.GetTextValue("TEXT_SYSTEM_MSG_" + GameStruct.SystemMsgType.CREATURE_RECRUIT,
                             chat.Name,
                             SingletonObject<DataGame>.Instance.GetItemClassText(chat.ItemGrade),
-                            SingletonObject<DataText>.Instance.GetText(creatureData.NameAlias)));
+                            SingletonObject<DataText>.Instance.GetText(creatureData.NameAlias));
                     break;
                 // 몬스터 진화
                 case GameStruct.SystemMsgType.MONSTER_EVOLUTION:
                     {
                         var MonsterData = SingletonObject<DataGame>.Instance.CommonData.GetCreature(chat.DataId);
-                        result = string.Format(SingletonObject<DataText>.Instance.GetTextValue("TEXT_SYSTEM_MSG_" + GameStruct.SystemMsgType.MONSTER_EVOLUTION,
+                        result = SingletonObject<DataText>.Instance.GetTextValue("TEXT_SYSTEM_MSG_" + GameStruct.SystemMsgType.MONSTER_EVOLUTION,
                                     chat.Name,
                                     SingletonObject<DataGame>.Instance.GetItemClassText(chat.ItemGrade),
                                     SingletonObject<DataText>.Instance.GetText(MonsterData.NameAlias),
-                                    chat.TranscendenceLevel));
+                                    chat.TranscendenceLevel);
                     }
                     break;
                 // 매직 타워 스테이지 갱신
                 case GameStruct.SystemMsgType.MAGICTOWER_UPDATE:
-                    result = string.Format(SingletonObject<DataText>.Instance.GetTextValue("TEXT_SYSTEM_MSG_" + GameStruct.SystemMsgType.MAGICTOWER_UPDATE,
+                    result = SingletonObject<DataText>.Instance.GetTextValue("TEXT_SYSTEM_MSG_" + GameStruct.SystemMsgType.MAGICTOWER_UPDATE,
                                     chat.Name,
-                                    (chat.Page + 1)));
+                                    (chat.Page + 1));
                     break;
             }
             // Message types without a case return an empty string.
