@@ -234,9 +234,9 @@ namespace TordeTec
                     double goldUp = heroCollection.AbilityValueList[count - 1];
 
                     if ((GameStruct.AbilityType)heroCollection.AbilityType == GameStruct.AbilityType.StageGoldUp)
-                        goldUpByCollection = goldUp * 0.01;
+                        goldUpByCollection += goldUp * 0.01;
                     else if ((GameStruct.AbilityType)heroCollection.AbilityType == GameStruct.AbilityType.StageExpUp)
-                        expUpByCollection = goldUp * 0.01;
+                        expUpByCollection += goldUp * 0.01;
                 }
             }
 
@@ -288,9 +288,9 @@ namespace TordeTec
                 double guildBuffValue = guildBuffData.BuffValue;
 
                 if ((AbilityType)guildBuffData.BuffAbility == GameStruct.AbilityType.StageGoldUp)
-                    guildGoldUpByBuff = guildBuffValue * 0.01;
+                    guildGoldUpByBuff += guildBuffValue * 0.01;
                 else if ((AbilityType)guildBuffData.BuffAbility == GameStruct.AbilityType.StageExpUp)
-                    guildExpUpByBuff = guildBuffValue * 0.01;
+                    guildExpUpByBuff += guildBuffValue * 0.01;
             }
 
             // 현재 어시스트 옵션 페이지의 골드/경험치 획득량 증가 배율
