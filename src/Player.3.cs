@@ -19,15 +19,13 @@ namespace TordeTec
     {
         public void GiveGuildAttendanceReward()
         {
-            // With no quota entry or a value below 1, nothing is granted. One quota is used before
-            // the reward is drawn.
+            // With no quota entry or a value below 1, nothing is granted. One quota is used only
+            // once the reward has been granted.
             ContentQuotaProperty prop = Storage.GetContentQuota(GameStruct.ContentQuotaType.GuildAttendance, 1);
             if (null == prop || 1 > prop.Value)
             {
                 return;
             }
-
-            Storage.UpdateContentQuota(GameStruct.ContentQuotaType.GuildAttendance, 1, prop.ChargingTime, prop.Value - 1);
 
             int l_leagueId = GetCurrentLeagueId();
             List<GameStruct.RewardData> rewardDatas = DataGame.Instance.CommonData.GetBonusGameRewardDatas(l_leagueId);
@@ -45,7 +43,12 @@ namespace TordeTec
             reward.Value = UnityEngine.Random.Range((int)reward.Value, (int)(reward.Value * 1.5));
             // The value above comes from integer Random.Range with an exclusive top. A base of 10
             // yields 10 to 14, with fractions dropped, and a base of 1 always gives 1.
-            GiveReward(reward.ItemType, reward.DataId, reward.Value);
+            if (!GiveReward(reward))
+            {
+                return;
+            }
+            ShowItemAcquisitionNotification(reward);
+            Storage.UpdateContentQuota(GameStruct.ContentQuotaType.GuildAttendance, 1, prop.ChargingTime, prop.Value - 1);
 
             Popup.Notification(DataText.Instance.GetText("TEXT_GUILD_ATTENDANCE_REWARD_DESC"));
             SendPacket.Guild.UpdateGuildAttendanceReq();
@@ -344,18 +347,43 @@ namespace TordeTec
             );
         }
 
+        private bool hasSweepTickets(int dungeonId, int countToConsume, bool consumeQuota)
+        {
+            int ticketsNeeded = countToConsume;
+            if (true == consumeQuota)
+            {
+                ContentQuotaProperty freeQuotaProp = Storage.GetContentQuota(GameStruct.ContentQuotaType.DungeonFree, dungeonId);
+                if (null != freeQuotaProp && 0 < freeQuotaProp.Value)
+                {
+                    ticketsNeeded -= Math.Min(ticketsNeeded, freeQuotaProp.Value);
+                }
+            }
+            if (0 >= ticketsNeeded)
+            {
+                return true;
+            }
+            int itemId = DataGame.Instance.CommonData.GetGroceryData("ITEM_DUNGEON_TICKET").Id;
+            ItemProperty itemProp = Storage.GetItem(GameStruct.ItemType.Grocery, itemId);
+            return null != itemProp && ticketsNeeded <= itemProp.Count;
+        }
+
         /// <summary>
         /// 던전 소탕
         /// </summary>
         public void SweepDungeon(int dungeonId, int countToConsume, bool consumeQuota)
         {
-            // The sweep quota is checked and deducted before free entries and tickets.
+            // The sweep quota and ticket stock are checked, then the quota is deducted before
+            // free entries and tickets.
             ContentQuotaProperty prop = Storage.GetContentQuota(GameStruct.ContentQuotaType.DungeonSweep, dungeonId);
             if (null == prop)
             {
                 return;
             }
             if (prop.Value < countToConsume)
+            {
+                return;
+            }
+            if (!hasSweepTickets(dungeonId, countToConsume, consumeQuota))
             {
                 return;
             }
@@ -589,8 +617,7 @@ namespace TordeTec
                     rewardList.Add(rewardData);
                     curCount2 = GetItemCount(rewardData.DataId);
                 }
-                // Each mail is removed while the list is built, before any reward is granted.
-                Storage.RemoveMail(prop);
+                // Mails are removed below, after their merged reward is granted.
 
                 if (GameStruct.ItemType.Diamond == prop.AttachItemType)
                 {
@@ -610,7 +637,19 @@ namespace TordeTec
 
             foreach (var reward in rewardList)
             {
-                GiveReward(reward);
+                // Mails whose inventory reward cannot be granted stay in the mailbox.
+                if (!GiveReward(reward) && (GameStruct.ItemType.Grocery == reward.ItemType || GameStruct.ItemType.Gear == reward.ItemType
+                    || GameStruct.ItemType.Wing == reward.ItemType || GameStruct.ItemType.WingBox == reward.ItemType || GameStruct.ItemType.RandomBox == reward.ItemType))
+                {
+                    continue;
+                }
+                foreach (var prop in propList)
+                {
+                    if (prop.AttachItemType == reward.ItemType && prop.AttachItemId == reward.DataId)
+                    {
+                        Storage.RemoveMail(prop);
+                    }
+                }
             }
 
             // 보상 아이템 획득 UI 호출
