@@ -291,7 +291,7 @@ namespace TordeTec
 			int next = Math.Min(MAX_INVENTORY_SLOT_COUNT, cur + amount);
 			int gained = next - cur;
 			if (gained <= 0) return 0;
-			Storage.UserProp.InventorySlotCount = next;
+			Storage.UserProp.InventorySlotCount = next - (int)GetRuneBonus(RuneEffectType.InventoryCapacityBonus);
 			Storage.SetDataChanged(PropertySyncType.UserProp);
 			return gained;
 		}
