@@ -402,6 +402,7 @@ namespace TordeTec
             // Online, the gold is only an estimate sent with the request. The server's GoldGained
             // is what reaches onConfirmed.
             long goldSoFar = 0;
+            var sellableGearIds = new List<long>();
             if (hasGear)
             {
                 foreach (var id in instanceIds)
@@ -410,6 +411,7 @@ namespace TordeTec
                     if (gear == null || gear.Locked || gear.EquippedCreatureType != 0)
                         continue;
                     goldSoFar += GetGearSellPrice(id);
+                    sellableGearIds.Add(id);
                 }
             }
             long materialFixedGold = 0;
@@ -424,7 +426,7 @@ namespace TordeTec
             var materialItems = new object[materialPlan.Count];
             for (int i = 0; i < materialPlan.Count; i++)
                 materialItems[i] = new { type = (int)materialPlan[i].Type, templateId = materialPlan[i].Id, count = materialPlan[i].Count };
-            long[] gearIds = hasGear ? instanceIds.ToArray() : new long[0];
+            long[] gearIds = sellableGearIds.ToArray();
             long batchUnits = gearIds.Length;
             foreach (var stack in materialPlan)
                 batchUnits = checked(batchUnits + stack.Count);

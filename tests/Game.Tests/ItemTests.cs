@@ -294,6 +294,15 @@ namespace Game.Tests
             Assert.True(GameFixture.Action("GearLock", () => P.ToggleGearLock(locked)));
             CubePopup.ToggleExternalGear(locked);
             Assert.False(CubePopup.IsInCube(locked));
+            // Sold beside a free gear by a direct call (as the mod's sweep calls it), the locked one stays and the free one goes.
+            long free = BagGears(1)[0].InstanceId;
+            gold = P.ApplyCubeSellGoldBonus(P.GetGearSellPrice(free), 0);
+            Assert.True(GameFixture.Action("SellCombined", () => P.SellCombined(new List<long> { locked, free }, null, false) > 0));
+            before = after;
+            after = GameFixture.ServerState();
+            Assert.Equal(before.User.Gold + gold, after.User.Gold);
+            Assert.Contains(after.Gears, g => g.InstanceId == locked);
+            Assert.DoesNotContain(after.Gears, g => g.InstanceId == free);
             Assert.True(GameFixture.Action("GearLock", () => !P.ToggleGearLock(locked)));
             CubePopup.CloseIfOpen();
         }
