@@ -101,6 +101,11 @@ namespace TordeTec
             updateItemList();
         }
 
+        private void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+        }
+
 		public void ChangeMenu(MenuType type)
 		{
 			currentType = type;
