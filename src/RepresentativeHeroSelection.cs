@@ -313,7 +313,7 @@ namespace TordeTec
                     }
                     else
                     {
-                        t = timer / Duration;
+                        t = (timer - halfDuration) / halfDuration;
                         rt.anchoredPosition3D = Vector3.Lerp(EndPosition, StartPosition, t);
                     }
                 }
@@ -377,7 +377,7 @@ namespace TordeTec
                     }
                     else
                     {
-                        t = timer / Duration;
+                        t = (timer - halfDuration) / halfDuration;
                         rt.localScale = Vector3.Lerp(EndScale, StartScale, t);
                     }
                 }
@@ -402,10 +402,11 @@ namespace TordeTec
             {
                 var parentScale = rt.localScale;
                 // Index 0 is this object itself, which GetComponentsInChildren returns first. Each
-                // other RectTransform gets the inverse scale: a parent at 1.25 gives 0.8. A zero
-                // axis gives an infinite scale.
+                // direct child RectTransform gets the inverse scale: a parent at 1.25 gives 0.8. A
+                // zero axis gives an infinite scale.
                 for (int i = 1; i < rts.Length; ++i)
                 {
+                    if (rts[i].parent != rt) continue;
                     Vector3 childScale = new Vector3(1f / parentScale.x, 1f / parentScale.y, 1f / parentScale.z);
                     rts[i].localScale = childScale;
                 }
