@@ -98,11 +98,25 @@ namespace TordeTec
         }
 
         /// <summary>
-        /// Clearing the flag makes the next OnEnable reload the rewards for the new league.
+        /// Clearing the flag makes the next OnEnable reload the rewards for the new league; an open,
+        /// idle popup redraws them at once.
         /// </summary>
         private void getPromoted()
         {
+            // While the popup is open and idle, the rewards for the new league are drawn at once.
+            if (completed && isActiveAndEnabled)
+            {
+                placeRandomItem();
+                return;
+            }
+
             completed = false;
+        }
+
+        private void OnDestroy()
+        {
+            Player.LeagueChangedEvent -= getPromoted;
+            Player.RouletteChangedEvent -= updateItemList;
         }
 
 
@@ -119,7 +133,15 @@ namespace TordeTec
                 return;
             }
 
-            // A cleared flag means the first open, a promotion, or an unfinished spin, so the
+            // A spin that was turning when the popup was disabled carries on until it stops.
+            if (0 < stopDelay)
+            {
+                StartCoroutine(Rolling());
+                updateItemList();
+                return;
+            }
+
+            // A cleared flag means the first open, a promotion, or a spin cut off after it stopped, so the
             // rewards are drawn again. After a finished spin, StartDelay has already reshuffled
             // them.
             if (!completed)
@@ -127,6 +149,8 @@ namespace TordeTec
                 placeRandomItem();
             }
 
+            btnRolling.interactable = true;
+            btnRollingAd.interactable = true;
             completed = true;
             updateItemList();
         }
@@ -250,6 +274,7 @@ namespace TordeTec
             {
                 float currentAngle = stepAngle * i;
                 float offsetAngle = Math.Abs(zAngle - currentAngle);
+                offsetAngle = Math.Min(offsetAngle, 360 - offsetAngle);
                 if (offsetAngle < minAngle)
                 {
                     minAngle = offsetAngle;
