@@ -952,9 +952,9 @@ namespace TordeTec
             {
                 Debug.Log("[SteamAuth] 웹 티켓 발급 성공(len=" + ticketHex.Length + ")");
             }
-            // On timeout or an empty ticket, the handle is cancelled so it is not left active.
+            // On timeout or an empty ticket, the handle, if still the active one, is cancelled so it is not left active.
             // onDone then receives null.
-            if (!done || string.IsNullOrEmpty(ticketHex))
+            if ((!done || string.IsNullOrEmpty(ticketHex)) && _activeWebApiTicket == handle)
             {
                 ReleaseWebApiTicket();
             }
