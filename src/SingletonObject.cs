@@ -13,10 +13,15 @@ namespace TordeTec
 
 		private void Awake()
 		{
-			// Only the first instance becomes Instance; a later copy still runs PreInit and Init.
+			// Only the first instance becomes Instance; a later copy destroys itself without initialising.
 			if (Instance == null)
 			{
 				Instance = (object)this as TClass;
+			}
+			else if ((object)Instance != this)
+			{
+				Destroy(gameObject);
+				return;
 			}
 
 			PreInit();
@@ -24,6 +29,11 @@ namespace TordeTec
 
 		private void Start()
 		{
+			if ((object)Instance != this)
+			{
+				return;
+			}
+
 			Init();
 			DontDestroyOnLoad(gameObject);
 			SingletonDestroyer.AddManager(gameObject);
@@ -31,6 +41,11 @@ namespace TordeTec
 
 		private void OnDestroy()
 		{
+			if ((object)Instance != this)
+			{
+				return;
+			}
+
 			Release();
 
 			// A duplicate being destroyed leaves the registered Instance in place.
