@@ -1388,9 +1388,10 @@ namespace TordeTec
 
                     for (int roof1 = 0; roof1 < battleUnitCount; ++roof1)
                     {
+                        bool found = false;
                         for (int idx = 0; idx < 100; ++idx)
                         {
-                            randomUnit = battle.GetBattleUnit(_targetTag, (int)Random.Range(0f, battleUnitCount));
+                            randomUnit = battle.GetBattleUnit(_targetTag, (int)Random.Range(0f, battle.GetBattleUnitCount(_targetTag)));
                             if (null == randomUnit || randomUnit.IsDied())
                                 continue;
 
@@ -1414,9 +1415,13 @@ namespace TordeTec
 
                             if (true == pass)
                             {
+                                found = true;
                                 break;
                             }
                         }
+
+                        if (false == found)
+                            continue;
 
                         arrRandomUnit.Add(randomUnit);
 
@@ -1887,7 +1892,10 @@ namespace TordeTec
                                 _targetCount++;
                                 // The skill is released at once when it reaches TargetCount.
                                 if (_data.TargetCount <= _targetCount)
+                                {
                                     DestoryObject(0f);
+                                    return;
+                                }
                             }
                         }
                         break;
