@@ -549,6 +549,12 @@ namespace TordeTec
 
 		private void AddSFX(string alias, AudioSource source)
 		{
+			// A reused pooled source is listed only under the alias it now plays.
+			foreach (List<AudioSource> list in sfxList.Values)
+			{
+				list.Remove(source);
+			}
+
 			if (!sfxList.ContainsKey(alias))
 			{
 				sfxList.Add(alias, new List<AudioSource>());
