@@ -102,6 +102,8 @@ namespace TordeTec
 
             if (null == target)
             {
+                duration = 0f;
+                Destroy(gameObject);
                 return;
             }
 
