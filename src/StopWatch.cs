@@ -24,7 +24,7 @@ namespace TordeTec
                 // A tick is 100 ns, so dividing by 10000 gives milliseconds. For example,
                 // 25,000,000 ticks gives 2500 ms.
                 returnResult = (long)((System.DateTime.Now.Ticks - lastTicks) / 10000D);
-                elapseds[label] = returnResult;
+                elapseds.Remove(label);
             }
             else
             {
