@@ -148,7 +148,7 @@ namespace TordeTec
             for (var i = 0; i < count; i++)
             {
                 var id = i + 1;
-                var dataValue = SingletonObject<DataGame>.Instance.CommonData.GetDevilAbilityData(id)[i];
+                var dataValue = SingletonObject<DataGame>.Instance.CommonData.GetDevilAbilityData(id)[0];
                 var openLeagueId = dataValue.OpenLeagueId;
                 if (maxLeagueId < openLeagueId)
                 {
