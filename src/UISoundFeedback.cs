@@ -36,7 +36,7 @@ namespace TordeTec
         // Idempotent wire of every button in the scene, inactive ones included.
         internal static void WireAllButtons()
         {
-            foreach (Button button in Object.FindObjectsByType<Button>(FindObjectsInactive.Include))
+            foreach (Button button in Object.FindObjectsByType<Button>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 WireButton(button);
         }
 
