@@ -174,11 +174,11 @@ namespace TordeTec
                             float a = ((float)(curInfo.param2 - curInfo.param1) * this.time) / curInfo.duration;
                             if (objectType == ObjectType.IMAGE)
                             {
-                                this.transform.localScale = Vector3.one * (1 + a);
+                                this.transform.localScale = Vector3.one * (curInfo.param1 + a);
                             }
                             else
                             {
-                                GetComponent<TMPro.TextMeshProUGUI>().fontSize = 1 + a;
+                                GetComponent<TMPro.TextMeshProUGUI>().fontSize = curInfo.param1 + a;
                             }
                         }
                         else
@@ -477,7 +477,7 @@ namespace TordeTec
             if (double.IsNaN(value) || double.IsInfinity(value))    // value 가 무한이나 NaN 일때 exit
                 return "0";
 
-            double v = value;
+            double v = System.Math.Abs(value);
             double extent = 0;
             double remain = 0;
             int idx = 1;
@@ -517,6 +517,9 @@ namespace TordeTec
                 {
                     str = string.Format(string.Format("{0}{1} {2}{3}", (int)extent, UnitSymbol[idx], (int) remain, UnitSymbol[idx - 1]));
                 }
+
+                if (value <= -1)
+                    str = "-" + str;
             }
             else
             {
