@@ -161,6 +161,7 @@ namespace TordeTec
             if (LeagueUnit is null && ContentsType.RAID == _contentsData.ContentsType)
             {
                 updateRaidBossBattleParameter();
+                _playBattleParam = _battleParam;
             }
             if (null == _hpSlider)
             {
