@@ -97,6 +97,13 @@ namespace TordeTec
 
             lastChatMsg = "";
         }
+
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= new ProcessPacket.RecvSuccessPacketHandler(processPacket);
+            ProcessPacket.RecvFailPacketEvent -= new ProcessPacket.RecvFailPacketHandler(RecvFailPacketHandler);
+            ChatView.ChatReportEvent -= new ChatView.ChatReportHandler(showReportPopup);
+        }
         
         /// <summary>
         /// Hooks up the tab buttons. menuList must hold one button per MenuType value, in enum

@@ -88,6 +88,11 @@ namespace TordeTec
 
             updateInfo();
         }
+
+        void OnDestroy()
+        {
+            Player.NicknameChangedEvent -= updateNickname;
+        }
         public override void OnEnable()
         {
             if (null != SingletonObject<PopupManager>.Instance)

@@ -71,6 +71,11 @@ namespace TordeTec
             blockUserListText.text = SingletonObject<DataText>.Instance.GetText("TEXT_BLOCK_LIST");
         }
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvFailPacketEvent -= RecvFailPacketHandler;
+        }
+
         public void SetUser(string userName)
         {
             inputField.text = userName;

@@ -80,6 +80,12 @@ namespace TordeTec
             challengeInProgress = false;
         }
 
+        void OnDestroy()
+        {
+            Player.DevilsWorldQuotaChangedEvent -= updateQuota;
+            Battle.BattleChangedEvent -= BattleChanged;
+        }
+
         void showChallengeReward()
         {
             challengeRewardPopup.GetComponent<DevilChallengeReward>().SetData(devilId);

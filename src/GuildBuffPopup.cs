@@ -73,6 +73,11 @@ namespace TordeTec
 
         }
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= new ProcessPacket.RecvSuccessPacketHandler(processPacket);
+        }
+
         public override void OnEnable()
         {
             if (null != SingletonObject<PopupManager>.Instance)

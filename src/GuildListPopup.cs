@@ -91,6 +91,12 @@ namespace TordeTec
             refreshGuildList();
         }
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+            ProcessPacket.RecvFailPacketEvent -= RecvFailPacketHandler;
+        }
+
         /// <summary>
         /// OnEnable can run before Start on first activation, when itemList is still null, so the
         /// redraw waits for Start's own refresh in that case.

@@ -76,6 +76,11 @@ namespace TordeTec
             title.text = SingletonObject<DataText>.Instance.GetText("TEXT_GUILD_MANAGEMENT");
         }
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+        }
+
         void Start()
         {
             // Opens the tab held in currentType, whether set in the inspector or by a ChangeMenu

@@ -63,6 +63,11 @@ namespace TordeTec
             }
         }
 
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+        }
+
         public void SetData(long userNo, GuildMemberGrade grade)
         {
             targetUserNo = userNo;

@@ -97,6 +97,13 @@ namespace TordeTec
 			guildList = guildListPopup.GetComponent<GuildListPopup>();
 		}
 
+		void OnDestroy()
+		{
+			ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+			Player.GuildAttendanceRewardChangedEvent -= updateMemberList;
+			Guild.GuildBuffChangedEvent -= updateItemList;
+		}
+
 		/// <summary>
 		/// The whole screen is rebuilt every time it is shown, because guild state may have changed
 		/// while it was hidden.

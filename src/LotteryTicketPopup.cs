@@ -142,6 +142,11 @@ namespace TordeTec
             updateNumber ();
             updatePrevInfo ();
         }
+
+        void OnDestroy()
+        {
+            ProcessPacket.RecvSuccessPacketEvent -= processPacket;
+        }
         public override void OnEnable()
         {                 
             if (null != SingletonObject<PopupManager>.Instance)
