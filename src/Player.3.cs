@@ -458,7 +458,10 @@ namespace TordeTec
         
         public void GetRaidRankingReward(GameStruct.RaidType raidType, GameStruct.RewardData reward)
         {
-            GiveReward(reward);
+            if (!GiveReward(reward))
+            {
+                return;
+            }
 
             // 보상 아이템 획득 UI 호출
             ShowItemAcquisitionNotification(reward, 0.65f);

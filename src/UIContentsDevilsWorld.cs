@@ -166,7 +166,7 @@ namespace TordeTec
                 var contentQuotaData = commonData.GetContentQuotaData(ContentQuotaType.DEVILS_WORLD, id);
                 var contentQuotaProperty = storage.GetContentQuota(ContentQuotaType.DEVILS_WORLD, id);
                 itemList[i].leftQuota.text = SingletonObject<DataText>.Instance.GetTextValue("TEXT_DUNGEON_LEFT_QUOTA",
-                    contentQuotaProperty.Value, contentQuotaData.ChargingValue);
+                    null != contentQuotaProperty ? contentQuotaProperty.Value : 0, null != contentQuotaData ? contentQuotaData.ChargingValue : 0);
             }
         }
     }
