@@ -461,7 +461,7 @@ namespace BrateBex
                 if (count <= 0 || count >= 140) continue;
                 // For example, 20 monsters, count 40 and a 60-minute window give 30. With O = 1.5
                 // and 10 waves, that is (30−15)/work.
-                double c = ((double)a.Monsters / count * VerificationWindowMinutes - _advCalO * a.Waves) / a.Work;
+                double c = ((double)a.Monsters / count * SecondsPerMinute - _advCalO * a.Waves) / a.Work;
                 if (c > 0) ccs.Add(c);
             }
             if (ccs.Count == 0) return false;

@@ -83,9 +83,9 @@ namespace BrateBex
                     a.PredictedSeconds = Math.Max(5, _advCalC * a.Work + _advCalO * a.Waves);
                     CleanClear mine;
                     if (_cleanClears.TryGetValue(a.ContentsId, out mine)) a.MeasuredSeconds = mine.Seconds;
-                    // Kills per predicted second, scaled by VerificationWindowMinutes. For
-                    // example, 60 monsters in a 30 s prediction with a window of 60 gives 120.
-                    a.Kpm = a.Monsters / a.PredictedSeconds * VerificationWindowMinutes;
+                    // Kills per predicted second, scaled to a minute. For
+                    // example, 60 monsters in a 30 s prediction gives 120 a minute.
+                    a.Kpm = a.Monsters / a.PredictedSeconds * SecondsPerMinute;
                     // ModelStage leaves gold and experience as per-kill amounts, and this
                     // multiplies them in place into rates. This loop must run once per freshly
                     // modelled list, because a second pass would compound the values.
@@ -381,9 +381,9 @@ namespace BrateBex
                 result.HpMultiplierNeeded = Math.Round(needHp, 2);
 
                 // Ready means danger within 5% of capacity and a predicted time no longer than the
-                // larger of VerificationWindowMinutes and 1.5 × the goal. For a 30 s goal, the
+                // larger of one minute and 1.5 × the goal. For a 30 s goal, the
                 // time limit is at least 45 s.
-                bool legit = advice.DangerRatio <= 1.05 && advice.PredictedSeconds <= Math.Max(VerificationWindowMinutes, result.GoalSeconds * 1.5);
+                bool legit = advice.DangerRatio <= 1.05 && advice.PredictedSeconds <= Math.Max(SecondsPerMinute, result.GoalSeconds * 1.5);
                 result.IsLegit = legit;
                 // The geometric mean of both needs. Example: 2.0x damage and 1.125x HP give
                 // sqrt(2.25) = 1.5, so RequiredStagePower is 1.5 × party power and the deficit is

@@ -721,7 +721,7 @@ namespace BrateBex
             if (seconds < 90)
                 return string.Format("{0:F0}s", seconds);
             if (seconds < 90 * 60)
-                return string.Format(ModLang.L("{0:F0} min"), seconds / VerificationWindowMinutes);
+                return string.Format(ModLang.L("{0:F0} min"), seconds / SecondsPerMinute);
             if (seconds < 48 * 3600)
                 return string.Format("{0:F1} h", seconds / 3600);
             return string.Format(ModLang.L("{0:F1} days"), seconds / 86400);
@@ -749,7 +749,7 @@ namespace BrateBex
                 long gained = exp - meter.StartExp;
                 double elapsed = Time.realtimeSinceStartup - meter.StartTime;
                 sb.AppendFormat(" | farmed <color=#66FF66>+{0:N0} XP</color> in {1}", gained, FarmDuration(elapsed));
-                if (elapsed >= VerificationWindowMinutes && gained > 0)
+                if (elapsed >= SecondsPerMinute && gained > 0)
                 {
                     // The rate is in XP per second. For example, 3,000 XP in 600 s is 5 XP/s, or
                     // 18,000 XP/h, and 9,000 XP still to go takes about 1,800 s.

@@ -449,7 +449,7 @@ namespace BrateBex
                     if (!cleared) continue;
                 }
                 seconds[stage] = EstimateClearSeconds(cd, player, heroes, stage, diff, waves);
-                double rate = chance / seconds[stage] * VerificationWindowMinutes;
+                double rate = chance / seconds[stage] * SecondsPerMinute;
                 plan.Candidates++;
                 if (actBoss)
                 {
@@ -491,7 +491,7 @@ namespace BrateBex
             plan.PerClear = perClear[target];
             plan.Seconds = seconds[target];
             // For a sweep target Seconds is 0, so PerMinute is 0.
-            plan.PerMinute = plan.Seconds > 0 ? plan.PerClear / plan.Seconds * VerificationWindowMinutes : 0;
+            plan.PerMinute = plan.Seconds > 0 ? plan.PerClear / plan.Seconds * SecondsPerMinute : 0;
             GearDropOdds chosen = odds[target];
             if (chosen != null)
             {

@@ -19,7 +19,7 @@ namespace BrateBex
         public static readonly string[] AutoPipelinePhaseNames = { "Auto-Equip", "Auto-Craft", "Auto-Combine", "Auto-Sell" };
         public static readonly int[] EnchantScrollIds = { 1, 2, 3, 4, 5, 6, 7, 8, 11, 12, 13, 14, 15, 16, 17, 18 };
         private static readonly Player.GearLayer[] TowerExtractOrder = { Player.GearLayer.AWAKEN, Player.GearLayer.ENCHANT, Player.GearLayer.SOCKET };
-        public const double VerificationWindowMinutes = 60.0;   // seconds per minute, for per-minute rates
+        public const double SecondsPerMinute = 60.0;   // for per-minute rates and the one-minute checks
         public const string TagPassiveUp = "SkillPassiveUp", TagActiveUp = "SkillActiveUp", TagPassiveReset = "SkillPassiveReset", TagActiveReset = "SkillActiveReset", TagDeckSlot = "DeckSlot";
 
         // ---- chests ----
