@@ -1,4 +1,4 @@
-// ModSettings.14 spells CreatureType.NONE as CreatureKind.None.
+// ModSettings.ForgeAndTowerFarm spells CreatureType.NONE as CreatureKind.None.
 global using CreatureKind = GameStruct.CreatureType;
 using System;
 using System.Collections.Generic;

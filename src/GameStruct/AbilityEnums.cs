@@ -24,7 +24,7 @@ namespace GameStruct
         ATTACK_DAMAGE = Attack, // BrateBex
         Hp = 11,
         HP = Hp, // StatusPopup, ContentsNotification, BrateBex
-        HEALTH = Hp, // Player.4 (hero ability)
+        HEALTH = Hp, // Player.ItemsAndSkillPoints (hero ability)
         Defence = 12,
         ARMOR = Defence, // StatusPopup
         CriticalDamage = 13,
@@ -131,24 +131,24 @@ namespace GameStruct
         PassiveMaxHealthPct = 77,
         ABOUT_POWER = 78,
         GOLD_REWARD_UP = 79,
-        StageGoldUp = GOLD_REWARD_UP, // Player.2
+        StageGoldUp = GOLD_REWARD_UP, // Player.OfflineRewardAndResets
         EXP_REWARD_UP = 80,
-        StageExpUp = EXP_REWARD_UP, // Player.2
+        StageExpUp = EXP_REWARD_UP, // Player.OfflineRewardAndResets
         ITEM_REWARD_UP = 81,
         EQUIPMENT_REWARD_UP = 82,
         DUNGEON_REWARD_UP = 83,
-        DungeonRewardUp = DUNGEON_REWARD_UP, // Player.3
+        DungeonRewardUp = DUNGEON_REWARD_UP, // Player.RewardsAndBoxes
         DUNGEON1_REWARD_UP = 84,
         DUNGEON2_REWARD_UP = 85,
         DUNGEON3_REWARD_UP = 86,
         DUNGEON4_REWARD_UP = 87,
         RAID_CHALLENGE_REWARD_UP = 88,
         RAID_CHALLEGE_REWARD_UP = RAID_CHALLENGE_REWARD_UP, // CharacterBattleParameter
-        RaidChallengeRewardUp = RAID_CHALLENGE_REWARD_UP, // Player.3
+        RaidChallengeRewardUp = RAID_CHALLENGE_REWARD_UP, // Player.RewardsAndBoxes
         TOWER_REWARD_UP = 89,
-        MagicTowerRewardUp = TOWER_REWARD_UP, // Player.3
+        MagicTowerRewardUp = TOWER_REWARD_UP, // Player.RewardsAndBoxes
         DEFENSIVE_BATTLE_REWARD_UP = 90,
-        DefensiveBattleRewardUp = DEFENSIVE_BATTLE_REWARD_UP, // Player.3
+        DefensiveBattleRewardUp = DEFENSIVE_BATTLE_REWARD_UP, // Player.RewardsAndBoxes
         DungeonGoldRewardUp = 91,
         InventoryMaterialUp = 92,
         InventoryEquipmentUp = 93,
@@ -170,7 +170,7 @@ namespace GameStruct
     /// Rune and pet bonus effects (rune node data, PetData.BonusEffect*). The mod (ModSettings.cs) reads effects by
     /// number (1 attack, 2 attack %, 5 critical damage, 6 attack speed, 7 gold, 8/9 gold per kill/boss, 11 gold %,
     /// 12-14 exp, 16 exp %, 17 bag slots, 18 stash pages, 21-23 keystones, 30/31 drop, 35/36 offline gold/exp, 38
-    /// cube exp, 37 cube gold %, 42 armor %, 47 move speed, 49 evasion, 50 chest slot), Player.6 the class unlocks as
+    /// cube exp, 37 cube gold %, 42 armor %, 47 move speed, 49 evasion, 50 chest slot), Player.Inventory the class unlocks as
     /// 52-55; the game names that mean the same effect carry those numbers.
     /// </summary>
     public enum RuneEffectType
@@ -188,28 +188,28 @@ namespace GameStruct
         Gold = 7,
         GoldNormal = 8,
         GoldBossStage = 9,
-        BossGold = GoldBossStage, // Player.2
+        BossGold = GoldBossStage, // Player.OfflineRewardAndResets
         GoldPercent = 11,
-        GoldAll = GoldPercent, // Player.2
+        GoldAll = GoldPercent, // Player.OfflineRewardAndResets
         Exp = 12,
         ExpNormal = 13,
         ExpBossStage = 14,
-        BossExp = ExpBossStage, // Player.2
+        BossExp = ExpBossStage, // Player.OfflineRewardAndResets
         ExpPercent = 16,
-        ExpAll = ExpPercent, // Player.2
+        ExpAll = ExpPercent, // Player.OfflineRewardAndResets
         AdditionalAllInventorySlot = 17,
-        InventoryCapacityBonus = AdditionalAllInventorySlot, // Player.6
+        InventoryCapacityBonus = AdditionalAllInventorySlot, // Player.Inventory
         Inventory_Page = 18,
-        WarehousePageCount = Inventory_Page, // Player.6
+        WarehousePageCount = Inventory_Page, // Player.Inventory
         KeystoneAttack = 21,
         KeystoneCritical = 22,
         KeystoneDef = 23,
         AnyActorDropChance = 30,
         ChestRateBonus = 31,
         OfflineRewardGold = 35,
-        OfflineGoldUp = OfflineRewardGold, // Player.2
+        OfflineGoldUp = OfflineRewardGold, // Player.OfflineRewardAndResets
         OfflineRewardExp = 36,
-        OfflineExpUp = OfflineRewardExp, // Player.2
+        OfflineExpUp = OfflineRewardExp, // Player.OfflineRewardAndResets
         CubeGoldPercent = 37,
         CubeExpPct = 38,
         CubeAlchemyExpRate = CubeExpPct, // BrateBex

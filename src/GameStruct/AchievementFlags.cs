@@ -1,6 +1,6 @@
 namespace GameStruct
 {
-    // Player.8 names the achievement reward flags this way; they are AchievementRewardType's values.
+    // Player.CubeLevelsAndItemCells names the achievement reward flags this way; they are AchievementRewardType's values.
     public static class Property
     {
         public enum FinishFlag : byte

@@ -119,7 +119,7 @@ namespace GameStruct
         th = Thai,
     }
 
-    /// <summary>Badges shown by ContentsNotification. Player.11 refreshes every value from BUFF_ADS_READY up to MAX.</summary>
+    /// <summary>Badges shown by ContentsNotification. Player.BootAndQuests refreshes every value from BUFF_ADS_READY up to MAX.</summary>
     public enum NotificationType
     {
         BUFF_ADS_READY = 0,
@@ -223,7 +223,7 @@ namespace GameStruct
     }
 
     /// <summary>
-    /// Content quotas (ContentQuotaProperty / ContentQuotaData keys, with a sub type). Player.2 refills every type from
+    /// Content quotas (ContentQuotaProperty / ContentQuotaData keys, with a sub type). Player.OfflineRewardAndResets refills every type from
     /// Battle up to MAX and spells them CamelCase; the content screens use UPPER_CASE names for the same quotas.
     /// </summary>
     public enum ContentQuotaType
@@ -241,16 +241,16 @@ namespace GameStruct
         Raid = 9,
         RAID = Raid,                                    // ContentsNotification, UIContentsRaid
         AttendanceReward = 10,
-        GuildAttendance = AttendanceReward,             // GuildPopup, Player.3
+        GuildAttendance = AttendanceReward,             // GuildPopup, Player.RewardsAndBoxes
         GUILD_ATTENDANCE = AttendanceReward,            // ContentsNotification
         Tower = 11,
         TOWER = Tower,                                  // ContentsNotification, UIContentsTower
         Dungeon1 = 12,
         DUNGEON = Dungeon1,                             // ContentsNotification, DungeonDetailPopup, UIContentsDungeon
-        DungeonFree = Dungeon1,                         // Player.3
+        DungeonFree = Dungeon1,                         // Player.RewardsAndBoxes
         DUNGEON_ENTRY = Dungeon1,                       // DungeonSweepPopup
         Dungeon2 = 13,
-        DungeonSweep = Dungeon2,                        // Player.3
+        DungeonSweep = Dungeon2,                        // Player.RewardsAndBoxes
         DUNGEON_SWEEP = Dungeon2,                       // DungeonSweepPopup
         Dungeon6 = 14,
         DevilsWorld = 15,
@@ -261,7 +261,7 @@ namespace GameStruct
         DEFENSIVE_BATTLE = DefensiveBattle,             // ContentsNotification
         DimensionPlunder = 17,
         DIMENSION_PLUNDER = DimensionPlunder,           // ContentsNotification, UIContentsDimensionPlunder
-        DIMENSIONPLUNDER_QUOTA_REMAINED = DimensionPlunder, // Player.9
+        DIMENSIONPLUNDER_QUOTA_REMAINED = DimensionPlunder, // Player.HeroesAndLeagueResult
         MonsterRaceFree = 18,
         MONSTER_RACE = MonsterRaceFree,                 // ContentsNotification, UIContentsMonsterRace
         RouletteFree = 19,
@@ -285,20 +285,20 @@ namespace GameStruct
 
     /// <summary>
     /// Parts of the account state that BinaryLog saves one file each and PropertySync sends. BinaryLog walks UserProp up
-    /// to Max, PropertySync UserInformation up to End. UserProp is 0, so Player.7's
+    /// to Max, PropertySync UserInformation up to End. UserProp is 0, so Player.SellAndCraft's
     /// "TYPE_BASIC_GEAR | TYPE_USER_PROPERTY" names the gear part (the user part is always sent).
     /// </summary>
     public enum PropertySyncType
     {
         UserProp = 0,
         UserInformation = UserProp,     // PropertySync
-        USERPROP = UserProp,            // Player.8
-        TYPE_USER_PROPERTY = UserProp,  // Player.7
-        User = UserProp,                // Player.14
+        USERPROP = UserProp,            // Player.CubeLevelsAndItemCells
+        TYPE_USER_PROPERTY = UserProp,  // Player.SellAndCraft
+        User = UserProp,                // Player.PacketHandling
         HeroStatus = 1,
         HeroCommon = HeroStatus,        // PropertySync
-        Hero = HeroStatus,              // Player.14
-        HERO_STATUS = HeroStatus,       // Player.4, Player.9
+        Hero = HeroStatus,              // Player.PacketHandling
+        HERO_STATUS = HeroStatus,       // Player.ItemsAndSkillPoints, Player.HeroesAndLeagueResult
         HeroAbility = 2,
         Item = 3,
         ContentQuota = 4,
@@ -324,11 +324,11 @@ namespace GameStruct
         HeroCollection = 24,
         Accessory = 25,
         GearInventory = 26,
-        GEAR_INSTANCE = GearInventory,  // Player.8
-        TYPE_BASIC_GEAR = GearInventory,// Player.7
-        EQUIPMENT = GearInventory,      // Player.5, Player.8
+        GEAR_INSTANCE = GearInventory,  // Player.CubeLevelsAndItemCells
+        TYPE_BASIC_GEAR = GearInventory,// Player.SellAndCraft
+        EQUIPMENT = GearInventory,      // Player.GearAndRunes, Player.CubeLevelsAndItemCells
         InventoryLayout = 27,
-        LAYOUT = InventoryLayout,       // Player.13
+        LAYOUT = InventoryLayout,       // Player.LeagueExpAndLayout
         RuneNode = 28,
         StarLevel = 29,
         MonsterKillCount = 30,
@@ -345,7 +345,7 @@ namespace GameStruct
         DAILY = 1,
         ACHIEVEMENT_DAILY = DAILY,          // AchievementPopup
         REPEAT = 2,
-        Repeat = REPEAT,                    // Player.2
+        Repeat = REPEAT,                    // Player.OfflineRewardAndResets
         ACHIEVEMENT_REPEAT = REPEAT,        // AchievementPopup
         PERMANENT = 3,
         ACHIEVEMENT_PERMANENT = PERMANENT,  // AchievementPopup
@@ -356,10 +356,10 @@ namespace GameStruct
         PASS_LEVEL = 8,
         ACCUMULATED = 9,
         HERO = 10,
-        PROMOTION = HERO,                   // Player.9, UIGrowthPromotion (ContentsNotification: HERO_PROMOTION_REWARD)
+        PROMOTION = HERO,                   // Player.HeroesAndLeagueResult, UIGrowthPromotion (ContentsNotification: HERO_PROMOTION_REWARD)
         EQUIPMENT = 11,                     // ContentsNotification: GEAR_COLLECTION_REWARD
         IMMORTAL = 12,
-        HERO_COLLECTION = IMMORTAL,         // Player.9 (ContentsNotification: HERO_COLLECTION_REWARD)
+        HERO_COLLECTION = IMMORTAL,         // Player.HeroesAndLeagueResult (ContentsNotification: HERO_COLLECTION_REWARD)
         EQUIPMENT_DRAW = 13,
         CHARACTERTITLE_LEVEL = 14,
         EVENT_STONE = 15,
@@ -375,10 +375,10 @@ namespace GameStruct
     {
         NONE = 0,
         TEST_ALAN_QUEST_TUTORIAL_FIRST = 701,
-        BEGINNER_QUEST_FIRST = TEST_ALAN_QUEST_TUTORIAL_FIRST,  // Player.11
+        BEGINNER_QUEST_FIRST = TEST_ALAN_QUEST_TUTORIAL_FIRST,  // Player.BootAndQuests
         TEST_ALAN_QUEST_TUTORIAL_LAST = 752,
         ID_752 = TEST_ALAN_QUEST_TUTORIAL_LAST,                 // UIWorld: the tutorial is over from here
-        BEGINNER_QUEST_END = 753,                               // Player.11: one past the last beginner quest
+        BEGINNER_QUEST_END = 753,                               // Player.BootAndQuests: one past the last beginner quest
         MONSTER_KILL = 9001,
         RANKING_RATING = 9002,
         ACHIEVEMENT_VIP_POINT = 9003,
@@ -445,14 +445,14 @@ namespace GameStruct
         OTHERS = 0,
         ACH = 10,                   // "AD ..." diamonds gained
         MON = 11,                   // "CD ..." diamonds spent
-        CreatureDeal = MON,         // Player.15: "CD ..."
+        CreatureDeal = MON,         // Player.Callbacks: "CD ..."
         GE_0CNT = 12,
         GE_1CNT = 13,
         QUO = 18,                   // "UQ ..."
-        CONTENT_QUOTA = QUO,        // Player.10: "UQ ..."
+        CONTENT_QUOTA = QUO,        // Player.DrawsAndShop: "UQ ..."
     }
 
-    /// <summary>Sub types of ClientLoggingType.CreatureDeal (Player.15 builds "CD, DH/DE/DS/DAF/DTT").</summary>
+    /// <summary>Sub types of ClientLoggingType.CreatureDeal (Player.Callbacks builds "CD, DH/DE/DS/DAF/DTT").</summary>
     public enum ClientLoggingSubType
     {
         CD_DH = 0,
@@ -479,20 +479,20 @@ namespace GameStruct
     }
 
     /// <summary>
-    /// Chat channels. 13.ChattingInfo and Player use UPPER_CASE, Player.14 (received chat) other names; the spellings
+    /// Chat channels. ChatManager and Player use UPPER_CASE, Player.PacketHandling (received chat) other names; the spellings
     /// of one channel are aliases.
     /// </summary>
     public enum ChatType
     {
         NORMAL = 0,
-        Public = NORMAL,            // Player.14
+        Public = NORMAL,            // Player.PacketHandling
         GUILD = 1,
-        Guild = GUILD,              // Player.14
+        Guild = GUILD,              // Player.PacketHandling
         WHOLE = 2,
-        WholeServer = WHOLE,        // Player.14
-        ALL = WHOLE,                // Player.10: system messages to every server
+        WholeServer = WHOLE,        // Player.PacketHandling
+        ALL = WHOLE,                // Player.DrawsAndShop: system messages to every server
         SYSTEM = 3,
-        System = SYSTEM,            // Player.14
+        System = SYSTEM,            // Player.PacketHandling
     }
 
     public enum SystemMsgType
@@ -545,7 +545,7 @@ namespace GameStruct
     public enum RaidType
     {
         PERSONAL = 0,
-        Personal = PERSONAL,                // Player.3
+        Personal = PERSONAL,                // Player.RewardsAndBoxes
         GUILD = 1,
     }
 
@@ -594,7 +594,7 @@ namespace GameStruct
 
     /// <summary>
     /// Game log categories. LogPopup shows one toggle per value 0-14 (GameLogUI's order); GearObtain and ItemObtain
-    /// (Player.3) are the box-reward lines of GearAcquire and BoxOpen.
+    /// (Player.RewardsAndBoxes) are the box-reward lines of GearAcquire and BoxOpen.
     /// </summary>
     public enum GameLogCategory
     {

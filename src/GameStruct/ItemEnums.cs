@@ -10,73 +10,73 @@ namespace GameStruct
     public enum ItemType
     {
         NONE = 0,
-        None = NONE,                    // HeroCostumeFrame, Player.3
+        None = NONE,                    // HeroCostumeFrame, Player.RewardsAndBoxes
         NULL = NONE,                    // DataGame (lower bound of the visible range)
         ITEM_NULL = NONE,               // WarehousePopup: empty cell
         _NONE_ = NONE,                  // TradeVesselPopup
 
         GOLD = 1,
-        Gold = GOLD,                    // Player.3, OfflinewReward, ContentHubPopup
+        Gold = GOLD,                    // Player.RewardsAndBoxes, OfflinewReward, ContentHubPopup
         Coin = GOLD,                    // CoinText: the gold coin icon
         MONEY = GOLD,                   // Player: MoneyAcquiredEvent
         WALLET_GOLD = GOLD,             // Player.OnlineState: MoneyAcquiredEvent
         ETC = GOLD,                     // ApiClient: gold gained by a stage clear
 
         DIAMOND = 2,
-        Diamond = DIAMOND,              // Player.2, Player.3, RoulettePopup
-        CASH = DIAMOND,                 // Player.15
+        Diamond = DIAMOND,              // Player.OfflineRewardAndResets, Player.RewardsAndBoxes, RoulettePopup
+        CASH = DIAMOND,                 // Player.Callbacks
 
         EXP = 3,
-        Exp = EXP,                      // Player.3
+        Exp = EXP,                      // Player.RewardsAndBoxes
         EXP_CONVERT = EXP,              // ItemTooltip: exp icon
 
         VIP = 4,
-        VIP_POINT = VIP,                // Player.10
+        VIP_POINT = VIP,                // Player.DrawsAndShop
 
         EQUIPMENT = 5,                  // the old equipment table ("equipment{id}", UI_Equipment atlas)
         EQUIP = EQUIPMENT,              // FieldBoss
 
         RANDOM_BOX = 6,
-        RandomBox = RANDOM_BOX,         // Player.3
+        RandomBox = RANDOM_BOX,         // Player.RewardsAndBoxes
         BOX = RANDOM_BOX,               // ApiClient, BrateBex (boxes granted by id)
 
         /// <summary>Stackable items of the grocery table (materials, tickets, stones, soul stones, coin chests).</summary>
         GROCERY = 7,
-        Grocery = GROCERY,              // Player.3, Player.6
+        Grocery = GROCERY,              // Player.RewardsAndBoxes, Player.Inventory
         GROCETY = GROCERY,              // DungeonSweepPopup, EventItemPopup, EventPopup
         GROCERY_ITEM = GROCERY,         // ItemTooltip
         ITEM_MATERIAL = GROCERY,        // WarehousePopup
         MATERIAL = GROCERY,             // UIWorld
-        ITEM = GROCERY,                 // Player.9, Player.10, DropItemInfo, UIWorld
+        ITEM = GROCERY,                 // Player.HeroesAndLeagueResult, Player.DrawsAndShop, DropItemInfo, UIWorld
         Item = GROCERY,                 // RoulettePopup
-        CraftMaterial = GROCERY,        // Player.7, BrateBex (craft ores, soul stones and coin chests are grocery ids)
+        CraftMaterial = GROCERY,        // Player.SellAndCraft, BrateBex (craft ores, soul stones and coin chests are grocery ids)
         NormalItem = GROCERY,           // AutomationMode
-        COIN = GROCERY,                 // Player.4: coin chest 601 and act boss entry items (grocery ids); Battle
+        COIN = GROCERY,                 // Player.ItemsAndSkillPoints: coin chest 601 and act boss entry items (grocery ids); Battle
         COIN_CHEST = GROCERY,           // ApiClient: coin chest 601
-        HERO_SOUL = GROCERY,            // Player.4: soul stone preparation items
-        PK_GROCERY = GROCERY,           // Player.11: shop price paid in a grocery item
+        HERO_SOUL = GROCERY,            // Player.ItemsAndSkillPoints: soul stone preparation items
+        PK_GROCERY = GROCERY,           // Player.BootAndQuests: shop price paid in a grocery item
         STONE = GROCERY,                // EventDungeonPopup, EventPopupExchange
         FOOD = GROCERY,                 // ItemInfoWidget
-        POTION = GROCERY,               // Player.15
-        KEY_RESOURCE = GROCERY,         // Player.8
+        POTION = GROCERY,               // Player.Callbacks
+        KEY_RESOURCE = GROCERY,         // Player.CubeLevelsAndItemCells
 
         GEAR = 8,
-        Gear = GEAR,                    // Player.3, ItemTooltipTrigger, TradeVesselPopup
+        Gear = GEAR,                    // Player.RewardsAndBoxes, ItemTooltipTrigger, TradeVesselPopup
         GEAR_ITEM = GEAR,               // ItemTooltip
         ITEM_EQUIP = GEAR,              // WarehousePopup
         EquipItem = GEAR,               // ItemDropInfo
-        EQUIPMENT_GEAR = GEAR,          // Player.9
+        EQUIPMENT_GEAR = GEAR,          // Player.HeroesAndLeagueResult
         MasterGear = GEAR,              // ContentHubPopup
 
         GEM = 9,
-        Gem = GEM,                      // Player.6, Player.7, BrateBex
+        Gem = GEM,                      // Player.Inventory, Player.SellAndCraft, BrateBex
         GEM_ITEM = GEM,                 // ItemTooltip
         ITEM_GEM = GEM,                 // WarehousePopup
         CryotearCrystal = GEM,          // AutomationMode
         RED_CRYSTAL = GEM,              // WorldMapResistanceGuide
 
         AWAKEN_MATERIAL = 10,
-        AwakenMaterial = AWAKEN_MATERIAL,           // Player.6, Player.7, AutomationMode
+        AwakenMaterial = AWAKEN_MATERIAL,           // Player.Inventory, Player.SellAndCraft, AutomationMode
         AWAKENING_MATERIAL_ITEM = AWAKEN_MATERIAL,  // ItemTooltip
         ITEM_AWAKEN_MATERIAL = AWAKEN_MATERIAL,     // WarehousePopup
         EngraveMaterial = AWAKEN_MATERIAL,          // BrateBex
@@ -86,7 +86,7 @@ namespace GameStruct
         /// <summary>Enchant scrolls (ids 1-8 prefix, 11-18 suffix).</summary>
         ENCHANT_AFFIX_SCROLL = 11,
         SCROLL = ENCHANT_AFFIX_SCROLL,              // BattleLootBurst, BrateBex
-        Scroll = ENCHANT_AFFIX_SCROLL,              // Player.7
+        Scroll = ENCHANT_AFFIX_SCROLL,              // Player.SellAndCraft
         ITEM_SCROLL = ENCHANT_AFFIX_SCROLL,         // WarehousePopup
         ENCHANT_SCROLL_ITEM = ENCHANT_AFFIX_SCROLL, // ItemTooltip
         GEAR_ENCHANT_SCROLL = ENCHANT_AFFIX_SCROLL, // BrateBex
@@ -95,11 +95,11 @@ namespace GameStruct
         GEM_FUSION_SCROLL = ENCHANT_AFFIX_SCROLL,   // InventoryPopup
         RANDOM_ENCHANT_SCROLL = ENCHANT_AFFIX_SCROLL, // WorldMapResistanceGuide
         RANDOM_REWARD_BOX = RANDOM_BOX,             // WorldMapResistanceGuide
-        EXTRACT = ENCHANT_AFFIX_SCROLL,             // Player.4: scroll preparation items
+        EXTRACT = ENCHANT_AFFIX_SCROLL,             // Player.ItemsAndSkillPoints: scroll preparation items
 
         BUNDLE_BOX = 12,
         CREATURE = 13,
-        HERO = CREATURE,                // Player.10
+        HERO = CREATURE,                // Player.DrawsAndShop
         COSTUME = 14,
         VEHICLE = 15,
         Pet = 16,
@@ -110,7 +110,7 @@ namespace GameStruct
         KillCountPerMin = 21,
         HuntingLog = 22,
         MasteryExp = 23,
-        HERO_EXP = 24,                  // Player.9: exp already shared among heroes, shown as a reward line
+        HERO_EXP = 24,                  // Player.HeroesAndLeagueResult: exp already shared among heroes, shown as a reward line
         Material = 25,                  // MailPopup: material chest attachments
         PrizeReward = 26,               // MailPopup: prize chest attachments
         ABNORMAL_ITEM = 27,
@@ -131,8 +131,8 @@ namespace GameStruct
     {
         NONE = -1,
         NORMAL_NORMAL_0 = 0,
-        COMMON = NORMAL_NORMAL_0,       // Player.10
-        GRADE1 = NORMAL_NORMAL_0,       // Player.11: first grade of a weighted roll
+        COMMON = NORMAL_NORMAL_0,       // Player.DrawsAndShop
+        GRADE1 = NORMAL_NORMAL_0,       // Player.BootAndQuests: first grade of a weighted roll
         NORMAL_NORMAL_1,
         NORMAL_NORMAL_2,
         NORMAL_NORMAL_3,
@@ -164,18 +164,18 @@ namespace GameStruct
         GODS_NORMAL_1,
         GODS_NORMAL_2,
         GODS_NORMAL_3,
-        NIHILITY,                       // Player.10: the grade above GODS
+        NIHILITY,                       // Player.DrawsAndShop: the grade above GODS
     }
 
     /// <summary>Item classes (ItemGrade / 4), in grade order.</summary>
     public enum ItemClass
     {
         NORMAL = 0,
-        COMMON_0 = NORMAL,              // Player.11 (assist option grade table index)
+        COMMON_0 = NORMAL,              // Player.BootAndQuests (assist option grade table index)
         BLUE = 1,
         RED = 2,
         PURPLE = 3,
-        HERO_0 = PURPLE,                // Player.11: from here a draw counts as a higher class
+        HERO_0 = PURPLE,                // Player.BootAndQuests: from here a draw counts as a higher class
         GOLD = 4,
         LEGEND = GOLD,                  // AssistOptionPopup: titled in yellow
         TOPAZ = 5,
@@ -207,19 +207,19 @@ namespace GameStruct
     public enum EquipmentType
     {
         GEAR = 0,
-        TYPE_GEAR = GEAR,               // Player.7
+        TYPE_GEAR = GEAR,               // Player.SellAndCraft
         PICKAXE = 1,
     }
 
     /// <summary>What an inventory layout cell holds (InventorySlotProperty.Kind): 0 a gear, 1 an item stack, as
-    /// InventoryPopup, WarehousePopup, Player.15 and AutomationMode write and read it.</summary>
+    /// InventoryPopup, WarehousePopup, Player.Callbacks and AutomationMode write and read it.</summary>
     public enum InventoryItemKind
     {
         GEAR = 0,
         ITEM = 1,
     }
 
-    /// <summary>The same cell kinds as InventoryItemKind, as Player.6 spells them.</summary>
+    /// <summary>The same cell kinds as InventoryItemKind, as Player.Inventory spells them.</summary>
     public enum InventoryEntryKind
     {
         Gear = InventoryItemKind.GEAR,

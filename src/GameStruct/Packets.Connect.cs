@@ -173,7 +173,7 @@ namespace GameStruct
         public List<BaguaProperty> PropList;
     }
 
-    // The name's spelling ("Challengeg") is the one Player.14 uses.
+    // The name's spelling ("Challengeg") is the one Player.PacketHandling uses.
     public class ConnectDevilChallengegNotifyPacket
     {
         public List<DevilChallengeProperty> PropList;

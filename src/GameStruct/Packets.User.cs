@@ -74,7 +74,7 @@ namespace GameStruct
     {
     }
 
-    // The name's spelling ("Pakcet") is the one Player.14 uses.
+    // The name's spelling ("Pakcet") is the one Player.PacketHandling uses.
     public class UserBlockNotifyPakcet
     {
         public BlockReasonType Type;

@@ -25,7 +25,7 @@ namespace TordeTec
     }
 
     /// <summary>
-    /// Random box kinds as the box-open API carries them (OpenBoxGrantDto.Kind, 0-2). Player.3's log names the stage
+    /// Random box kinds as the box-open API carries them (OpenBoxGrantDto.Kind, 0-2). Player.RewardsAndBoxes's log names the stage
     /// boss box Boss and the act boss box CurrentWorldBoss.
     /// </summary>
     public enum RandomBoxKind
