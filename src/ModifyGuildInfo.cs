@@ -128,7 +128,6 @@ namespace TordeTec
             updateInfo();
         }
 
-
         void OnDestroy()
         {
             ProcessPacket.RecvSuccessPacketEvent -= processPacket;

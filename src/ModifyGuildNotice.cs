@@ -41,7 +41,6 @@ namespace TordeTec
             inputField.text = Guild.Instance.GuildProp.Notice;
         }
 
-
         void OnDestroy()
         {
             ProcessPacket.RecvSuccessPacketEvent -= processPacket;

@@ -47,12 +47,7 @@ namespace TordeTec
 			}
 
 			Release();
-
-			// A duplicate being destroyed leaves the registered Instance in place.
-			if ((object)Instance == this)
-			{
-				Instance = null;
-			}
+			Instance = null;
 
 			SingletonDestroyer.OnManagerDestroy();
 		}
