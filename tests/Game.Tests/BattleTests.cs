@@ -103,7 +103,8 @@ namespace Game.Tests
             Assert.True(GameFixture.Run(() => !P.IsBoxOpenRunning, 3000));
             Assert.Equal(total - 1, Boxes(GameFixture.ServerState()));
 
-            // A full bag refuses the click: cells withdrawn from the warehouse fill it, and go back after.
+            // A full bag refuses the click: cells withdrawn from the warehouse fill it, and go back after
+            // (each into a free bag cell of its own, so that no item stack merges into a partial one).
             GameFixture.Run(() => false, 2);
             have = P.Storage.GetRandomBoxCount(kind);
             Button open = canvas.transform.Find(columnPath + "/OpenHitTarget").GetComponent<Button>();
@@ -113,7 +114,7 @@ namespace Game.Tests
             {
                 if (P.IsInventoryFull())
                     break;
-                Assert.True(P.WithdrawToBag(cell.Container, cell.Slot));
+                Assert.True(P.MoveInventoryEntryToSlot(cell.Container, cell.Slot, (int)InventoryContainer.Bag, P.FindFreeContainerSlot((int)InventoryContainer.Bag)));
             }
             Assert.True(P.IsInventoryFull());
             open.onClick.Invoke();
