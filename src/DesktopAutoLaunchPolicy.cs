@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Microsoft.Win32;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 
@@ -55,20 +56,32 @@ namespace TordeTec {
 		static string ExecutablePath() { try { return Process.GetCurrentProcess().MainModule?.FileName; } catch { return null; } }
 
 		static string ReadRegistration() {
+			if (Windows) { using (var key = Registry.CurrentUser.OpenSubKey(RunKey)) return key?.GetValue(DesktopAutoLaunchPolicy.WindowsValueName) as string; }
 			var path = PlistPath(); return File.Exists(path) ? File.ReadAllText(path) : null;
 		}
 
 		/// <summary>
-		/// Returns an undo that puts back the earlier file content, or deletes the file if there
-		/// was none.
+		/// Returns an undo that puts back the earlier file content or Run value, or deletes it if
+		/// there was none. On Windows the Run value starts the Steam client that Steam registered.
 		/// </summary>
 		static Action ApplyRegistration(bool enabled) {
+			if (Windows) {
+				var before = ReadRegistration();
+				WriteRunValue(enabled ? DesktopAutoLaunchPolicy.WindowsCommand(Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamExe", null) as string, UseTestServer) : null);
+				return () => WriteRunValue(before);
+			}
 			var path = PlistPath(); var previous = File.Exists(path) ? File.ReadAllText(path) : null;
 			WritePlist(path, enabled ? DesktopAutoLaunchPolicy.MacPlist(UseTestServer) : null);
 			return () => WritePlist(path, previous);
 		}
 
 		static string PlistPath() { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "LaunchAgents", "com.deskheroes.autolaunch.plist"); }
+
+		static void WriteRunValue(string command) {
+			using (var key = Registry.CurrentUser.CreateSubKey(RunKey)) {
+				if (command == null) key.DeleteValue(DesktopAutoLaunchPolicy.WindowsValueName, false); else key.SetValue(DesktopAutoLaunchPolicy.WindowsValueName, command);
+			}
+		}
 
 		static void WritePlist(string path, string content) {
             // Null content means disable: the file is removed.
