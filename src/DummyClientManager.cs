@@ -76,7 +76,7 @@ namespace TordeTec
             ES3.Save<StoredDummyData>(STORED_USER_ID_LIST_KEY, storedDummyData);
         }
         
-        public class DummyClient
+        public class DummyClient : IPacketHandler
         {
             public Queue<CPacket> sending_queue;
             public CFreeNetUnityService freenet;
@@ -114,9 +114,11 @@ namespace TordeTec
                     var ip = netSetting.IP[0];
                     var port = netSetting.Port[0];
 
-                    freenet.connect(ip, port, new ProcessPacket());
+                    freenet.connect(ip, port, this);
                 }
             }
+
+            public void on_recv(CPacket msg) => on_message(msg);
 
             private void on_message(CPacket msg)
             {
