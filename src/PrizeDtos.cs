@@ -73,8 +73,8 @@ namespace TordeTec
 	public sealed class LotteryEntryDto
 	{
 		/// <summary>
-		/// As a plain int, a missing field reads as 0, not null.
+		/// Nullable so a missing field reads as null, not as 0.
 		/// </summary>
-		public int SelectedNumber;
+		public int? SelectedNumber;
 	}
 }
