@@ -85,6 +85,13 @@ namespace TordeTec
             updateList();
         }
 
+        private void OnDestroy() {
+            Player.SkillDeckChangedEvent -= this.updateList;
+            Player.SkillSlotChangedEvent -= this.updateList;
+            Player.SpecialReleaseEvent -= newSlotOpen;
+            Battle.BattleChangedEvent -= this.battleChanged;
+        }
+
         /// <summary>
         /// Ignored outside battle, for an empty slot (id 0), while the skill is active, or while
         /// its mask is above zero. The fill set by Update doubles as the ready check.
