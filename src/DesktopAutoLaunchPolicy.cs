@@ -38,7 +38,7 @@ namespace TordeTec {
 		}
 
 		/// <summary>
-		/// Only rewrites when the saved flag is on and the file launches this running executable
+		/// Only rewrites when the saved flag is on and the registration launches this running executable
 		/// directly.
 		/// </summary>
 		public static void MigrateSavedRegistration() {
